@@ -1,0 +1,174 @@
+using System;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media;
+using Color = System.Drawing.Color;
+
+namespace TORRAVIO;
+
+/// <summary>KeyPressEventArgs for the text filters that windows attach to
+/// numeric text boxes.</summary>
+public class KeyPressEventArgs : EventArgs
+{
+	public KeyPressEventArgs(char keyChar) { KeyChar = keyChar; }
+	public char KeyChar { get; set; }
+	public bool Handled { get; set; }
+}
+
+public static class AppPaths
+{
+	/// <summary>The folder the .exe sits in, without a trailing separator.</summary>
+	public static string StartupPath => AppContext.BaseDirectory.TrimEnd('\\', '/');
+
+	/// <summary>The writeable folder for databases, config, images and logs
+	/// (Program Files is read-only for a normal account).</summary>
+	public static string DataPath
+	{
+		get
+		{
+			var dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TORRAVIO Restaurant");
+			// Runs on every read; creating an existing folder does nothing.
+			System.IO.Directory.CreateDirectory(dir);
+			return dir;
+		}
+	}
+}
+
+public static class Compat
+{
+	/// <summary>Adapts the old key-press handler shape: KeyChar arrives
+	/// per typed character, Enter, Backspace and Escape are delivered as their
+	/// ASCII controls, and Handled suppresses the control's own handling.</summary>
+	public static void KeyPress(this UIElement element, KeyPressEventHandler handler)
+	{
+		element.PreviewTextInput += (s, a) =>
+		{
+			// Only the first character of the input reaches the handler.
+			if (string.IsNullOrEmpty(a.Text)) return;
+			var args = new KeyPressEventArgs(a.Text[0]);
+			handler(s, args);
+			if (args.Handled) a.Handled = true;
+		};
+		// Enter, Backspace and Escape are passed on from the key-down event. Other keys are
+		// ignored here.
+		element.PreviewKeyDown += (s, a) =>
+		{
+			char keyChar = a.Key switch
+			{
+				Key.Enter => '\r',
+				Key.Back => '\b',
+				Key.Escape => (char)27,
+				_ => '\0'
+			};
+			if (keyChar == '\0') return;
+			var args = new KeyPressEventArgs(keyChar);
+			handler(s, args);
+			// Handled is never applied to Enter, so the control still gets its own Enter handling.
+			if (args.Handled && keyChar != '\r') a.Handled = true;
+		};
+	}
+
+	/// <summary>A WinForms Color as a WPF solid brush (frozen, so it is free
+	/// for the app to share).</summary>
+	public static Brush ToBrush(this Color color)
+	{
+		// An empty colour gives a null brush, and ToDrawingColor maps any non-solid brush back to
+		// Empty.
+		if (color.IsEmpty) return null!;
+		var brush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(color.A, color.R, color.G, color.B));
+		// A frozen brush cannot change and can be used from any thread.
+		brush.Freeze();
+		return brush;
+	}
+
+	/// <summary>A solid WPF brush back to a WinForms Color.</summary>
+	public static Color ToDrawingColor(this Brush brush)
+	{
+		if (brush is not SolidColorBrush solid) return Color.Empty;
+		return Color.FromArgb(solid.Color.A, solid.Color.R, solid.Color.G, solid.Color.B);
+	}
+
+	internal static string GetLegacyText(ContentControl c)
+	{
+		// A value the code put there beats the rendered content.
+		var stored = c.GetValue(LegacyTextProperty) as string;
+		// A stored value is returned exactly as set, '&' markers included.
+		if (stored != null) return stored;
+		string text = c.Content switch
+		{
+			string s => s,
+			AccessText accessText => accessText.Text,
+			TextBlock block => block.Text,
+			Panel panel => string.Join("\r\n", panel.Children.OfType<TextBlock>().Select(t => t.Text)),
+			_ => c.Content?.ToString() ?? ""
+		};
+		// The first '_' is the access-key marker; it reads back as '&'.
+		int marker = text.IndexOf('_');
+		// Only the first underscore is converted: "_Save" reads back as "&Save".
+		return marker < 0 ? text : text.Remove(marker, 1).Insert(marker, "&");
+	}
+
+	/// <summary>Stores the value as given and renders it with WPF's access-key
+	/// marker: "&amp;&amp;" is a literal ampersand, a lone "&amp;" becomes '_'.</summary>
+	internal static void SetLegacyText(ContentControl c, string value)
+	{
+		c.SetValue(LegacyTextProperty, value);
+		// "\x01" holds the doubled ampersands aside so they are not turned into '_': "Fish &&
+		// &Chips" renders "Fish & _Chips". A null value stores null, so a later read falls back to
+		// the empty content.
+		c.Content = (value ?? "").Replace("&&", "\x01").Replace("&", "_").Replace("\x01", "&");
+	}
+
+	public static readonly System.Windows.DependencyProperty LegacyTextProperty =
+		System.Windows.DependencyProperty.RegisterAttached("LegacyText", typeof(string), typeof(Compat));
+}
+
+/// <summary>The legacy control surface on top of the WPF port: the old code
+/// uses WinForms property names (Visible/Enabled/Text/BackColor/...), which
+/// these members map onto the WPF equivalents so call sites stay untouched.</summary>
+public static class WinFormsMemberExtensions
+{
+	// Visible
+	public static bool get_Visible(UIElement element) => element.Visibility == Visibility.Visible;
+	/// <summary>
+	/// Collapsed rather than Hidden, so a hidden control takes no layout space.
+	/// </summary>
+	public static void set_Visible(UIElement element, bool value) => element.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
+
+	// Enabled
+	public static bool get_Enabled(UIElement element) => element.IsEnabled;
+	public static void set_Enabled(UIElement element, bool value) => element.IsEnabled = value;
+
+	// Text for buttons and labels
+	public static string get_Text(ButtonBase control) => Compat.GetLegacyText(control);
+	public static void set_Text(ButtonBase control, string value) => Compat.SetLegacyText(control, value);
+	public static string get_Text(Label control) => Compat.GetLegacyText(control);
+	public static void set_Text(Label control, string value) => Compat.SetLegacyText(control, value);
+
+	// BackColor / ForeColor go through ThemeColors.
+
+	public static Color get_BackColor(Control control) => ThemeColors.GetBack(control, control.Background);
+	public static void set_BackColor(Control control, Color value) =>
+		ThemeColors.SetBack(control, Control.BackgroundProperty, Control.ForegroundProperty, value);
+	public static Color get_ForeColor(Control control) => ThemeColors.GetFore(control, control.Foreground);
+	public static void set_ForeColor(Control control, Color value) =>
+		ThemeColors.SetFore(control, Control.ForegroundProperty, value);
+
+	public static Color get_ForeColor(TextBlock block) => ThemeColors.GetFore(block, block.Foreground);
+	public static void set_ForeColor(TextBlock block, Color value) => ThemeColors.SetFore(block, TextBlock.ForegroundProperty, value);
+	public static Color get_BackColor(TextBlock block) => ThemeColors.GetBack(block, block.Background);
+	public static void set_BackColor(TextBlock block, Color value) =>
+		ThemeColors.SetBack(block, TextBlock.BackgroundProperty, TextBlock.ForegroundProperty, value);
+
+	public static bool get_ReadOnly(TextBoxBase box) => box.IsReadOnly;
+	public static void set_ReadOnly(TextBoxBase box, bool value) => box.IsReadOnly = value;
+
+	/// <summary>
+	/// The indeterminate state reads as false.
+	/// </summary>
+	public static bool get_Checked(ToggleButton toggle) => toggle.IsChecked ?? false;
+	public static void set_Checked(ToggleButton toggle, bool value) => toggle.IsChecked = value;
+}
