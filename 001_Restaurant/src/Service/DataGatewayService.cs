@@ -99,7 +99,7 @@ public sealed class DataGatewayService : IDataGateway
 
     public BackupOverview GetBackupOverview()
     {
-        return Guard("GetBackupOverview", () => _backup.Overview(), maintenance: true);
+        return Guard("GetBackupOverview", () => _backup.Overview(null!), maintenance: true);
     }
 
     public BackupResult RunBackup(string user)
@@ -183,7 +183,7 @@ public sealed class DataGatewayService : IDataGateway
         {
             _backup.RequireAdminName(user);
             _updates.CheckAsync(user, CancellationToken.None, true).GetAwaiter().GetResult();
-            return _updates.Status();
+            return _updates.Status(null, false);
         }, maintenance: true);
     }
 
@@ -193,7 +193,7 @@ public sealed class DataGatewayService : IDataGateway
         {
             _backup.RequireAdmin(user, password);
             string message = _updates.Schedule(action, user);
-            SoftwareUpdateStatus status = _updates.Status();
+            SoftwareUpdateStatus status = _updates.Status(null, false);
             status.Message = message;
             return status;
         }, maintenance: true);
@@ -205,7 +205,7 @@ public sealed class DataGatewayService : IDataGateway
         {
             _backup.RequireAdmin(user, password);
             _updates.SaveSettings(settings, user);
-            return _updates.Status();
+            return _updates.Status(null, false);
         }, maintenance: true);
     }
 
@@ -230,7 +230,7 @@ public sealed class DataGatewayService : IDataGateway
     {
         return Guard("TestBackupDestination", () =>
         {
-            BackupEngine.Destination check = _backup.TestDestination(folder);
+            BackupEngine.Destination check = _backup.TestDestination(folder, create: true, requiredBytes: 0);
             return new DestinationStatus
             {
                 Ok = check.Ok,

@@ -223,7 +223,7 @@ public sealed class UpdateManager : BackgroundService
                 return msg;
             }
 
-            var pick = UpdateFormat.RecommendFor(feed, _installedVersion);
+            var pick = UpdateFormat.Pick(feed, _installedVersion, LoadSettings().Channel, _licence.InstallationCode);
             if (pick == null)
             {
                 const string msg = "You have the latest version.";

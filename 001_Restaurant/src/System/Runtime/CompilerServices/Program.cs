@@ -21,7 +21,7 @@ if (args.Length >= 2 && args[0] == "--create-db")
     return 0;
 }
 if (args.Length >= 2 && args[0] == "--apply-update")
-    return Updates.Updater.Run(args[1]);
+    return Restaurant.Service.Updates.Updater.Run(args[1]);
 if (args.Length >= 2 && (args[0] == "--verify" || args[0] == "--restore"))
     return RunBackupCommand(args[0], args[1]);
 
@@ -165,7 +165,7 @@ app.MapGet("/health", (ConnectionRegistry registry, DatabaseMaintenance maintena
                         StringComparison.Ordinal),
         update = updates.Status(null, false).Phase,
         database = database.Path,
-        databaseCheck = maintenance.Check().Status, maintenance = maintenance.LastMigration,
+        databaseCheck = maintenance.Check().State, maintenance = maintenance.LastMigration,
         lanAccess = options.AllowRemote,
         openConnections = registry.Count,
         now = DateTime.Now
