@@ -5,7 +5,7 @@ namespace Restaurant.Contracts;
 
 public static class GatewayInfo
 {
-    public const string Namespace = "http://restaurant-gateway.example/restaurant/2026";
+    public const string Namespace = "http://norrotec.in/restaurant/2026";
     public const int DefaultPort = 8765;
     public const string EndpointPath = "/RestaurantGateway";
 }
