@@ -920,6 +920,7 @@ public sealed class BackupEngine
     {
         // The folder is given a trailing backslash before the call. The result is clamped into a
         // long, and -1 means the call failed.
+        if (!OperatingSystem.IsWindows()) return new DriveInfo(folder).AvailableFreeSpace;
         return GetDiskFreeSpaceEx(folder.EndsWith('\\') ? folder : folder + "\\", out var free, out _, out _)
             ? (long)Math.Min(free, long.MaxValue) : -1;
     }

@@ -150,7 +150,7 @@ public sealed class LicenceManager
             foreach (var key in ReadAll("Key"))
             {
                 var payload = LicenceFormat.Verify(key, _publicKey, out _);
-                if (payload != null && LicenceFormat.NormalizeCode(payload.InstallationCode) == InstallationCode)
+                if (payload != null && LicenceFormat.NormalizeCode(payload.InstallationCode) == LicenceFormat.NormalizeCode(InstallationCode))
                 {
                     _licence = payload;
                     Store("Key", key);   // make sure it is held in every place
@@ -227,7 +227,7 @@ public sealed class LicenceManager
         var payload = LicenceFormat.Verify(key, _publicKey, out var problem);
         if (payload == null)
             throw new InvalidOperationException(problem);
-        if (LicenceFormat.NormalizeCode(payload.InstallationCode) != InstallationCode)
+        if (LicenceFormat.NormalizeCode(payload.InstallationCode) != LicenceFormat.NormalizeCode(InstallationCode))
             throw new InvalidOperationException(
                 $"This licence key is for another PC (installation code {payload.InstallationCode}). " +
                 $"This PC's code is {InstallationCode}: email it to support@posvendor.example.");

@@ -283,10 +283,10 @@ public static class Updater
                     $"http://localhost:{job.HealthPort}/health").GetAwaiter().GetResult());
                 var root = doc.RootElement;
                 var v = root.TryGetProperty("version", out var vv) ? vv.GetString() ?? "" : "";
-                var db = root.TryGetProperty("databaseStatus", out var dd) ? dd.GetString() ?? "" : "";
-                // A missing schemaOk counts as true; a property that is not a boolean throws and
+                var db = root.TryGetProperty("databaseCheck", out var dd) ? dd.GetString() ?? "" : "";
+                // A missing migration counts as true; a property that is not a boolean throws and
                 // is treated like an unreachable service.
-                var schema = root.TryGetProperty("schemaOk", out var ss) ? ss.GetBoolean() : true;
+                var schema = root.TryGetProperty("migration", out var ss) ? ss.GetBoolean() : true;
                 last = $"version {v}, database {db}, schema {(schema ? "ok" : "failed")}";
                 // Versions are compared after parsing, not as text, so differently formatted
                 // strings for the same version match.

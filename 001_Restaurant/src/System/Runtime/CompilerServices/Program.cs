@@ -235,7 +235,7 @@ static bool IsServiceRunningFromThisFolder()
         return string.Equals(Path.GetFullPath(folder).TrimEnd('\\'),
                              AppContext.BaseDirectory.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
     }
-    catch (InvalidOperationException) { return false; }   // not installed as a service
+    catch (Exception e) when (e is InvalidOperationException or PlatformNotSupportedException) { return false; }   // not installed as a service
 }
 
 /// <summary>True when the file exists and cannot be opened exclusively.</summary>
