@@ -1,0 +1,140 @@
+// Stand-in for System.Data.OleDb.OleDbDataReader (Windows-only OLE DB provider): reads SQLite rows and
+// hands each value back as the Jet column type would (DATETIME as DateTime, BIT as bool, CURRENCY as
+// decimal, LONG and COUNTER as int).
+using System.Collections;
+using System.Data.Common;
+using Microsoft.Data.Sqlite;
+
+namespace System.Data.OleDb;
+
+public sealed class OleDbDataReader : DbDataReader
+{
+    private readonly SqliteDataReader? _inner;
+    private readonly SqliteCommand? _command;
+    private readonly OleDbConnection? _closeWith;
+    private readonly Type?[] _types;
+    private readonly string[] _names;
+    private bool _closed;
+
+    internal OleDbDataReader(SqliteDataReader? inner, SqliteCommand? command, CommandBehavior behavior, OleDbConnection? closeWith = null)
+    {
+        _inner = inner;
+        _command = command;
+        _closeWith = closeWith;
+        int n = inner?.FieldCount ?? 0;
+        _types = new Type?[n];
+        _names = new string[n];
+        for (int i = 0; i < n; i++)
+        {
+            _names[i] = inner!.GetName(i);
+            _types[i] = Jet.ClrType(inner.GetDataTypeName(i));
+        }
+    }
+
+    public override int Depth => 0;
+    public override int FieldCount => _names.Length;
+    public override bool HasRows => _inner?.HasRows ?? false;
+    public override bool IsClosed => _closed;
+    public override int RecordsAffected => _inner?.RecordsAffected ?? -1;
+
+    public override object this[int ordinal] => GetValue(ordinal);
+    public override object this[string name] => GetValue(GetOrdinal(name));
+
+    public override bool Read() => _inner != null && Jet.Run(_inner.Read);
+
+    public override bool NextResult() => false;
+
+    public override string GetName(int ordinal) => _names[ordinal];
+
+    public override int GetOrdinal(string name)
+    {
+        for (int i = 0; i < _names.Length; i++)
+            if (string.Equals(_names[i], name, StringComparison.OrdinalIgnoreCase)) return i;
+        throw new IndexOutOfRangeException(name);
+    }
+
+    public override string GetDataTypeName(int ordinal) => Jet.OleDbTypeName(GetFieldType(ordinal));
+
+    public override Type GetFieldType(int ordinal)
+    {
+        if (ordinal < 0 || ordinal >= _names.Length) throw new IndexOutOfRangeException(ordinal.ToString());
+        if (_types[ordinal] != null) return _types[ordinal]!;
+        var first = _inner!.IsDBNull(ordinal) ? null : Jet.FromStorage(_inner.GetValue(ordinal), null);
+        return first?.GetType() ?? typeof(string);
+    }
+
+    public override object GetValue(int ordinal)
+    {
+        if (_inner == null || ordinal < 0 || ordinal >= _names.Length) throw new IndexOutOfRangeException(ordinal.ToString());
+        return Jet.FromStorage(_inner.GetValue(ordinal), _types[ordinal]);
+    }
+
+    public override int GetValues(object[] values)
+    {
+        int n = Math.Min(values.Length, FieldCount);
+        for (int i = 0; i < n; i++) values[i] = GetValue(i);
+        return n;
+    }
+
+    public override bool IsDBNull(int ordinal) => GetValue(ordinal) is DBNull;
+
+    public override bool GetBoolean(int ordinal) => Convert.ToBoolean(GetValue(ordinal));
+    public override byte GetByte(int ordinal) => Convert.ToByte(GetValue(ordinal));
+    public override char GetChar(int ordinal) => Convert.ToChar(GetValue(ordinal));
+    public override DateTime GetDateTime(int ordinal) => Convert.ToDateTime(GetValue(ordinal));
+    public override decimal GetDecimal(int ordinal) => Convert.ToDecimal(GetValue(ordinal));
+    public override double GetDouble(int ordinal) => Convert.ToDouble(GetValue(ordinal));
+    public override float GetFloat(int ordinal) => Convert.ToSingle(GetValue(ordinal));
+    public override Guid GetGuid(int ordinal) => GetValue(ordinal) is Guid g ? g : Guid.Parse(GetString(ordinal));
+    public override short GetInt16(int ordinal) => Convert.ToInt16(GetValue(ordinal));
+    public override int GetInt32(int ordinal) => Convert.ToInt32(GetValue(ordinal));
+    public override long GetInt64(int ordinal) => Convert.ToInt64(GetValue(ordinal));
+    public override string GetString(int ordinal) => (string)GetValue(ordinal);
+
+    public override long GetBytes(int ordinal, long dataOffset, byte[]? buffer, int bufferOffset, int length)
+    {
+        var bytes = (byte[])GetValue(ordinal);
+        if (buffer == null) return bytes.Length;
+        int n = (int)Math.Max(0, Math.Min(length, bytes.Length - dataOffset));
+        Array.Copy(bytes, dataOffset, buffer, bufferOffset, n);
+        return n;
+    }
+
+    public override long GetChars(int ordinal, long dataOffset, char[]? buffer, int bufferOffset, int length)
+    {
+        var text = GetString(ordinal);
+        if (buffer == null) return text.Length;
+        int n = (int)Math.Max(0, Math.Min(length, text.Length - dataOffset));
+        text.CopyTo((int)dataOffset, buffer, bufferOffset, n);
+        return n;
+    }
+
+    public override IEnumerator GetEnumerator() => new DbEnumerator(this, closeReader: false);
+
+    public override DataTable GetSchemaTable()
+    {
+        var table = new DataTable("SchemaTable");
+        table.Columns.Add("ColumnName", typeof(string));
+        table.Columns.Add("ColumnOrdinal", typeof(int));
+        table.Columns.Add("ColumnSize", typeof(int));
+        table.Columns.Add("DataType", typeof(Type));
+        table.Columns.Add("AllowDBNull", typeof(bool));
+        for (int i = 0; i < FieldCount; i++) table.Rows.Add(GetName(i), i, -1, GetFieldType(i), true);
+        return table;
+    }
+
+    public override void Close()
+    {
+        if (_closed) return;
+        _closed = true;
+        _inner?.Dispose();
+        _command?.Dispose();
+        _closeWith?.Close();
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing) Close();
+        base.Dispose(disposing);
+    }
+}
