@@ -82,22 +82,23 @@ internal static class Jet
         };
     }
 
-    /// <summary>The CLR type a column of this declared SQLite type reads as; null where it depends on each value.</summary>
+    /// <summary>The CLR type a column of this declared SQLite type reads as; null where it depends on the values
+    /// (an expression, or a COUNTER, which SQLite must declare as plain INTEGER).</summary>
     internal static Type? ClrType(string? declared)
     {
         var t = (declared ?? "").ToUpperInvariant();
-        int paren = t.IndexOf('(');
-        if (paren >= 0) t = t[..paren];
-        return t.Trim() switch
+        int cut = t.IndexOfAny(new[] { '(', ' ' });
+        if (cut >= 0) t = t[..cut];
+        return t switch
         {
-            "VARCHAR" or "LONGTEXT" or "CHAR" => typeof(string),
+            "VARCHAR" or "LONGTEXT" => typeof(string),
             "DATETIME" => typeof(DateTime),
             "BIT" => typeof(bool),
             "CURRENCY" or "DECIMAL" => typeof(decimal),
-            "INTEGER" => typeof(int),
+            "LONG" => typeof(int),
             "SMALLINT" => typeof(short),
             "TINYINT" => typeof(byte),
-            "DOUBLE" or "REAL" => typeof(double),
+            "DOUBLE" => typeof(double),
             "SINGLE" => typeof(float),
             "GUID" => typeof(Guid),
             "LONGBINARY" or "BINARY" => typeof(byte[]),
@@ -105,21 +106,49 @@ internal static class Jet
         };
     }
 
+    /// <summary>The type of a column Jet would have typed from its expression, read off all its values.</summary>
+    internal static Type InferType(IEnumerable<object?> values)
+    {
+        bool any = false, whole = true, real = false, dates = true, text = false, blob = false, wide = false;
+        foreach (var v in values)
+        {
+            if (v == null || v is DBNull) continue;
+            any = true;
+            switch (v)
+            {
+                case long l: if (l is < int.MinValue or > int.MaxValue) wide = true; dates = false; break;
+                case double: real = true; whole = false; dates = false; break;
+                case string s: text = true; whole = false; if (!StoredDate.IsMatch(s)) dates = false; break;
+                default: blob = true; whole = false; dates = false; break;
+            }
+        }
+        if (!any) return typeof(string);
+        if (blob) return typeof(byte[]);
+        if (text) return dates && !real ? typeof(DateTime) : typeof(string);
+        if (real) return typeof(decimal);
+        return whole && !wide ? typeof(int) : typeof(long);
+    }
+
+    /// <summary>The declared type SELECT … INTO gives a column read as this type.</summary>
+    internal static string DeclaredType(Type type) =>
+        type == typeof(string) ? "LONGTEXT"
+        : type == typeof(DateTime) ? "DATETIME"
+        : type == typeof(bool) ? "BIT"
+        : type == typeof(decimal) ? "CURRENCY REAL"
+        : type == typeof(int) || type == typeof(long) ? "LONG"
+        : type == typeof(short) ? "SMALLINT"
+        : type == typeof(byte) ? "TINYINT"
+        : type == typeof(double) ? "DOUBLE"
+        : type == typeof(float) ? "SINGLE"
+        : type == typeof(Guid) ? "GUID"
+        : "LONGBINARY";
+
     internal static bool IsText(string declared) => ClrType(declared) == typeof(string);
 
-    /// <summary>A stored value as the Jet column type gives it; with no type, as the value itself suggests.</summary>
-    internal static object FromStorage(object? value, Type? type)
+    /// <summary>A stored value as the Jet column type gives it.</summary>
+    internal static object FromStorage(object? value, Type type)
     {
         if (value == null || value is DBNull) return DBNull.Value;
-        if (type == null)
-        {
-            return value switch
-            {
-                long l when l is >= int.MinValue and <= int.MaxValue => (int)l,
-                string s when StoredDate.IsMatch(s) => ParseDate(s),
-                _ => value,
-            };
-        }
         try
         {
             if (type == typeof(string)) return value is byte[] b ? Text.Encoding.UTF8.GetString(b) : Convert.ToString(value, CultureInfo.InvariantCulture)!;
@@ -131,7 +160,7 @@ internal static class Jet
                 _ => value,
             };
             if (type == typeof(bool)) return Convert.ToDouble(value, CultureInfo.InvariantCulture) != 0;
-            if (type == typeof(decimal)) return Math.Round(Convert.ToDecimal(value, CultureInfo.InvariantCulture), 4);
+            if (type == typeof(decimal)) return Convert.ToDecimal(value, CultureInfo.InvariantCulture);
             if (type == typeof(int)) return value is long l && (l < int.MinValue || l > int.MaxValue) ? l : Convert.ToInt32(value, CultureInfo.InvariantCulture);
             if (type == typeof(Guid)) return value is byte[] g ? new Guid(g) : Guid.Parse(Convert.ToString(value, CultureInfo.InvariantCulture)!);
             if (type == typeof(byte[])) return value is string t ? Text.Encoding.UTF8.GetBytes(t) : value;

@@ -84,7 +84,7 @@ public sealed class OleDbCommand : DbCommand
         if (statement.Kind != JetStatementKind.Plain)
         {
             ExecuteNonQuery();
-            return new OleDbDataReader(null, null, behavior);
+            return new OleDbDataReader(null);
         }
         var conn = OpenConnection();
         for (int i = 0; i < statement.Statements.Count - 1; i++)
@@ -92,17 +92,12 @@ public sealed class OleDbCommand : DbCommand
             using var pre = Build(conn, statement.Statements[i], statement.ParameterCount);
             Jet.Run(() => pre.ExecuteNonQuery());
         }
-        var cmd = Build(conn, statement.Statements[^1], statement.ParameterCount);
-        try
+        using var cmd = Build(conn, statement.Statements[^1], statement.ParameterCount);
+        return Jet.Run(() =>
         {
-            var inner = Jet.Run(() => cmd.ExecuteReader());
-            return new OleDbDataReader(inner, cmd, behavior, behavior.HasFlag(CommandBehavior.CloseConnection) ? conn : null);
-        }
-        catch
-        {
-            cmd.Dispose();
-            throw;
-        }
+            using var inner = cmd.ExecuteReader();
+            return new OleDbDataReader(inner, behavior.HasFlag(CommandBehavior.CloseConnection) ? conn : null);
+        });
     }
 
     protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => ExecuteReader(behavior);
@@ -145,8 +140,7 @@ public sealed class OleDbCommand : DbCommand
         {
             for (int i = 0; i < r.FieldCount; i++)
             {
-                string type = r.GetDataTypeName(i);
-                if (string.IsNullOrEmpty(type) || type == "BLOB") type = "";
+                string type = Jet.ClrType(r.GetDataTypeName(i)) is Type t ? Jet.DeclaredType(t) : r.GetDataTypeName(i) == "INTEGER" ? "LONG" : "";
                 columns.Add(JetSql.Quote(r.GetName(i)) + (type.Length > 0 ? " " + type : "") + (Jet.IsText(type) ? " COLLATE NOCASE" : ""));
             }
         }

@@ -9,38 +9,61 @@ namespace System.Data.OleDb;
 
 public sealed class OleDbDataReader : DbDataReader
 {
-    private readonly SqliteDataReader? _inner;
-    private readonly SqliteCommand? _command;
-    private readonly OleDbConnection? _closeWith;
-    private readonly Type?[] _types;
+    private readonly List<object?[]> _rows = new();
+    private readonly Type[] _types;
     private readonly string[] _names;
+    private readonly int _recordsAffected;
+    private readonly OleDbConnection? _closeWith;
+    private int _row = -1;
     private bool _closed;
 
-    internal OleDbDataReader(SqliteDataReader? inner, SqliteCommand? command, CommandBehavior behavior, OleDbConnection? closeWith = null)
+    /// <summary>Reads every row at once, so the column types can follow all the values, as Jet types an expression.</summary>
+    internal OleDbDataReader(SqliteDataReader? inner, OleDbConnection? closeWith = null)
     {
-        _inner = inner;
-        _command = command;
         _closeWith = closeWith;
         int n = inner?.FieldCount ?? 0;
-        _types = new Type?[n];
+        _types = new Type[n];
         _names = new string[n];
+        if (inner == null)
+        {
+            _recordsAffected = -1;
+            return;
+        }
+        var declared = new Type?[n];
         for (int i = 0; i < n; i++)
         {
-            _names[i] = inner!.GetName(i);
-            _types[i] = Jet.ClrType(inner.GetDataTypeName(i));
+            _names[i] = inner.GetName(i);
+            declared[i] = Jet.ClrType(inner.GetDataTypeName(i));
+        }
+        while (inner.Read())
+        {
+            var row = new object?[n];
+            for (int i = 0; i < n; i++) row[i] = inner.IsDBNull(i) ? null : inner.GetValue(i);
+            _rows.Add(row);
+        }
+        _recordsAffected = inner.RecordsAffected;
+        for (int i = 0; i < n; i++)
+        {
+            _types[i] = declared[i] ?? Jet.InferType(_rows.Select(r => r[i]));
+            foreach (var row in _rows) row[i] = Jet.FromStorage(row[i], _types[i]);
         }
     }
 
     public override int Depth => 0;
     public override int FieldCount => _names.Length;
-    public override bool HasRows => _inner?.HasRows ?? false;
+    public override bool HasRows => _rows.Count > 0;
     public override bool IsClosed => _closed;
-    public override int RecordsAffected => _inner?.RecordsAffected ?? -1;
+    public override int RecordsAffected => _recordsAffected;
 
     public override object this[int ordinal] => GetValue(ordinal);
     public override object this[string name] => GetValue(GetOrdinal(name));
 
-    public override bool Read() => _inner != null && Jet.Run(_inner.Read);
+    public override bool Read()
+    {
+        if (_closed) throw new InvalidOperationException("Invalid attempt to call Read when reader is closed.");
+        if (_row < _rows.Count) _row++;
+        return _row < _rows.Count;
+    }
 
     public override bool NextResult() => false;
 
@@ -55,18 +78,13 @@ public sealed class OleDbDataReader : DbDataReader
 
     public override string GetDataTypeName(int ordinal) => Jet.OleDbTypeName(GetFieldType(ordinal));
 
-    public override Type GetFieldType(int ordinal)
-    {
-        if (ordinal < 0 || ordinal >= _names.Length) throw new IndexOutOfRangeException(ordinal.ToString());
-        if (_types[ordinal] != null) return _types[ordinal]!;
-        var first = _inner!.IsDBNull(ordinal) ? null : Jet.FromStorage(_inner.GetValue(ordinal), null);
-        return first?.GetType() ?? typeof(string);
-    }
+    public override Type GetFieldType(int ordinal) => _types[ordinal];
 
     public override object GetValue(int ordinal)
     {
-        if (_inner == null || ordinal < 0 || ordinal >= _names.Length) throw new IndexOutOfRangeException(ordinal.ToString());
-        return Jet.FromStorage(_inner.GetValue(ordinal), _types[ordinal]);
+        if (ordinal < 0 || ordinal >= _names.Length) throw new IndexOutOfRangeException(ordinal.ToString());
+        if (_row < 0 || _row >= _rows.Count) throw new InvalidOperationException("No data exists for the row/column.");
+        return _rows[_row][ordinal] ?? DBNull.Value;
     }
 
     public override int GetValues(object[] values)
@@ -127,8 +145,6 @@ public sealed class OleDbDataReader : DbDataReader
     {
         if (_closed) return;
         _closed = true;
-        _inner?.Dispose();
-        _command?.Dispose();
         _closeWith?.Close();
     }
 
