@@ -73,7 +73,7 @@ public sealed class JetDatabase
 
     void CreateEmptyFile()
     {
-        Type adoxType = Type.GetTypeFromProgID("ADOX.Catalog")
+        Type adoxType = Type.GetTypeFromProgID("ADOX.Catalog") ?? Type.GetType("ADOX.Catalog, System.Data.OleDb")
             ?? throw new InvalidOperationException("ADOX (Microsoft ADO Ext.) is not available on this machine.");
         object catalog = Activator.CreateInstance(adoxType)!;
         try
@@ -82,9 +82,9 @@ public sealed class JetDatabase
             object conn = adoxType.InvokeMember("Create", System.Reflection.BindingFlags.InvokeMethod, null, catalog,
                 new object[] { "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + Path + ";Jet OLEDB:Engine Type=5;" })!;
             conn.GetType().InvokeMember("Close", System.Reflection.BindingFlags.InvokeMethod, null, conn, null);
-            Marshal.FinalReleaseComObject(conn);
+            if (Marshal.IsComObject(conn)) Marshal.FinalReleaseComObject(conn);
         }
-        finally { Marshal.FinalReleaseComObject(catalog); }
+        finally { if (Marshal.IsComObject(catalog)) Marshal.FinalReleaseComObject(catalog); }
     }
 
     /// <summary>Runs each statement of the embedded schema script over an exclusive connection.</summary>

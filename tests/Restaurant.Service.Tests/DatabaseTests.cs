@@ -1,0 +1,87 @@
+using Microsoft.Data.Sqlite;
+using Xunit;
+
+namespace Restaurant.Service.Tests;
+
+/// <summary>The database as the program creates it, and its schema updates at start.</summary>
+public class DatabaseTests
+{
+    /// <summary>Reads the database file directly (the OLE DB stand-in keeps it as an SQLite file).</summary>
+    static T Read<T>(string file, Func<SqliteConnection, T> read)
+    {
+        using var c = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = file, Mode = SqliteOpenMode.ReadWrite, Pooling = false }.ToString());
+        c.Open();
+        return read(c);
+    }
+
+    static object? Scalar(string file, string sql) => Read(file, c => { using var cmd = c.CreateCommand(); cmd.CommandText = sql; return cmd.ExecuteScalar(); });
+
+    static bool HasTable(string file, string table) =>
+        Convert.ToInt32(Scalar(file, $"SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name='{table}'")) == 1;
+
+    static List<(long Version, string Backup)> Versions(string file) => Read(file, c =>
+    {
+        using var cmd = c.CreateCommand();
+        cmd.CommandText = "SELECT Version, BackupFile FROM tblSchemaVersion ORDER BY Version";
+        using var r = cmd.ExecuteReader();
+        var list = new List<(long, string)>();
+        while (r.Read()) list.Add((r.GetInt64(0), r.IsDBNull(1) ? "" : r.GetString(1)));
+        return list;
+    });
+
+    [Fact]
+    public void CreateDbMakesALatestDatabaseTheServiceOpens()
+    {
+        var folder = Directory.CreateTempSubdirectory("restaurant-test-").FullName;
+        var file = Path.Combine(folder, "Data", "Restaurant.mdb");
+
+        var (exit, output) = ServiceHost.Run("--create-db", file);
+
+        Assert.True(exit == 0, output);
+        Assert.Contains("Empty database created: " + file, output);
+        Assert.Equal(Enumerable.Range(1, 21).Select(v => (long)v), Versions(file).Select(v => v.Version));
+        using var service = new ServiceHost(folder);
+        var health = service.Health();
+        Assert.Contains("\"databaseCheck\":\"Ok\"", health);
+        Assert.Contains("\"migration\":true", health);
+        Assert.Contains("Schema is up to date (version 21).", health);
+        // The factory password of the administrator is hashed at start.
+        Assert.StartsWith("PBKDF2$", (string?)Scalar(file, "SELECT PasswordHash FROM tblUserLogin WHERE UserAutoID=4"));
+    }
+
+    [Fact]
+    public void ANewDatabaseIsUpdatedFromVersion0AfterItsBackup()
+    {
+        using var service = new ServiceHost(null, "--Database:CreateIfMissing=true");
+
+        var versions = Versions(service.DatabasePath);
+        var backup = Path.Combine(service.Folder, "Backups", versions[0].Backup);
+        Assert.Equal(Enumerable.Range(1, 21).Select(v => (long)v), versions.Select(v => v.Version));
+        Assert.All(versions, v => Assert.Equal(versions[0].Backup, v.Backup));
+        Assert.StartsWith("BeforeMigration_v21_", versions[0].Backup);
+        Assert.False(HasTable(backup, "tblSchemaVersion"));
+        Assert.Contains("Schema updated from version 0 to 21; backup " + versions[0].Backup, service.Health());
+    }
+
+    [Fact]
+    public void AFailedUpdatePutsTheBackupBack()
+    {
+        var folder = Directory.CreateTempSubdirectory("restaurant-test-").FullName;
+        using (var first = new ServiceHost(folder, "--Database:CreateIfMissing=true")) { }
+        // The version-0 copy taken before that update, with a floor-plan table a trial build left
+        // behind: update 2 creates the same table and fails.
+        var live = Path.Combine(folder, "Data", "Restaurant.mdb");
+        File.Move(Directory.GetFiles(Path.Combine(folder, "Backups"), "BeforeMigration_*.mdb").Single(), live, true);
+        Read(live, c => { using var cmd = c.CreateCommand(); cmd.CommandText = "CREATE TABLE tblArea (ID INTEGER, AreaName TEXT)"; return cmd.ExecuteNonQuery(); });
+
+        using var service = new ServiceHost(folder);
+
+        var health = service.Health();
+        Assert.Contains("\"migration\":false", health);
+        Assert.Contains("Schema update failed and the database was restored from its backup: Schema update 2", health);
+        Assert.Contains("\"databaseCheck\":\"Ok\"", health);
+        // Version 1 was applied before update 2 failed; the restored file does not have it.
+        Assert.False(HasTable(live, "tblSchemaVersion"));
+        Assert.True(HasTable(live, "tblArea"));
+    }
+}
