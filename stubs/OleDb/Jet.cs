@@ -161,7 +161,7 @@ internal static class Jet
             };
             if (type == typeof(bool)) return Convert.ToDouble(value, CultureInfo.InvariantCulture) != 0;
             if (type == typeof(decimal)) return Convert.ToDecimal(value, CultureInfo.InvariantCulture);
-            if (type == typeof(int)) return value is long l && (l < int.MinValue || l > int.MaxValue) ? l : Convert.ToInt32(value, CultureInfo.InvariantCulture);
+            if (type == typeof(int)) return value is long l && (l < int.MinValue || l > int.MaxValue) ? l : (object)Convert.ToInt32(value, CultureInfo.InvariantCulture);
             if (type == typeof(Guid)) return value is byte[] g ? new Guid(g) : Guid.Parse(Convert.ToString(value, CultureInfo.InvariantCulture)!);
             if (type == typeof(byte[])) return value is string t ? Text.Encoding.UTF8.GetBytes(t) : value;
             return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);

@@ -167,7 +167,7 @@ internal static class JetFunctions
         if (v is string s && s.Length == Jet.DateFormat.Length && Date(s) is DateTime d) return Store(d.Date);
         if (Number(v) is not double x) return null;
         double r = f(x);
-        return Math.Abs(r) < long.MaxValue ? (long)r : r;
+        return Math.Abs(r) < long.MaxValue ? (long)r : (object)r;
     }
 
     private static object? Round(object? v, int digits)

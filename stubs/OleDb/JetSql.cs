@@ -251,7 +251,7 @@ internal static class JetSql
                     o.Add(new Tok(K.Str, JetFunctions.Store(ParseDateLiteral(t.Text))));
                     continue;
                 case K.Word when qualified:
-                    o.Add(t);
+                    o.Add(new Tok(K.Ident, t.Text));
                     continue;
                 case K.Word when !call && t.Is("TRUE"):
                     o.Add(new Tok(K.Num, Jet.True.ToString(CultureInfo.InvariantCulture)));
