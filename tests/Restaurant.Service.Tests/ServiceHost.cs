@@ -67,18 +67,22 @@ public sealed class ServiceHost : IDisposable
     }
 
     /// <summary>Runs the program with the arguments to its end (command-line modes).</summary>
-    public static (int Exit, string Output) Run(params string[] args)
+    public static (int Exit, string Output) Run(params string[] args) => Run(new Dictionary<string, string>(), args);
+
+    /// <summary>The same, with environment variables (e.g. Database__Path) for the modes that read them.</summary>
+    public static (int Exit, string Output) Run(IDictionary<string, string> environment, params string[] args)
     {
         var output = new System.Text.StringBuilder();
-        using var process = Start(args, output);
+        using var process = Start(args, output, environment);
         if (!process.WaitForExit(120_000)) { process.Kill(true); throw new TimeoutException("The program did not end."); }
         process.WaitForExit();
         lock (output) return (process.ExitCode, output.ToString());
     }
 
-    static Process Start(string[] args, System.Text.StringBuilder output)
+    static Process Start(string[] args, System.Text.StringBuilder output, IDictionary<string, string>? environment = null)
     {
         var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        foreach (var (name, value) in environment ?? new Dictionary<string, string>()) info.Environment[name] = value;
         info.ArgumentList.Add(ProgramPath);
         foreach (var a in args) info.ArgumentList.Add(a);
         var process = Process.Start(info)!;

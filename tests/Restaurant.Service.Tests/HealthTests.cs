@@ -1,0 +1,34 @@
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace Restaurant.Service.Tests;
+
+public class HealthTests
+{
+    [Fact]
+    public void Health_reports_licence_backup_database_migration_update_and_connections()
+    {
+        using var host = Site.Start();
+        var g = host.Local();
+        var before = JsonNode.Parse(host.Health())!;
+        Assert.Null((DateTime?)before["lastBackup"]);
+        g.RunBackup("admin");
+        g.OpenConnection();
+
+        var health = JsonNode.Parse(host.Health())!;
+        Assert.Equal(("Trial", 15, false), ((string?)health["licence"], (int)health["licenceDays"]!, (bool)health["existingCustomer"]!));
+        Assert.NotNull((DateTime?)health["lastBackup"]);
+        Assert.Equal(("Ok", true, "Idle"), ((string?)health["databaseCheck"], (bool)health["migration"]!, (string?)health["update"]));
+        Assert.Equal((host.DatabasePath, 1, false), ((string?)health["database"], (int)health["openConnections"]!, (bool)health["lanAccess"]!));
+        Assert.Equal("ok", (string?)health["program"]);
+    }
+
+    [Fact]
+    public void Without_its_database_the_service_runs_and_health_says_so()
+    {
+        using var host = new ServiceHost();
+        var health = JsonNode.Parse(host.Health())!;
+        Assert.Equal("Missing", (string?)health["databaseCheck"]);
+        Assert.Contains("was not found", Site.Refusal(() => host.Local().OpenConnection()));
+    }
+}

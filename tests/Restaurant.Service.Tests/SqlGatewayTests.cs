@@ -1,0 +1,81 @@
+using Restaurant.Contracts;
+using Xunit;
+
+namespace Restaurant.Service.Tests;
+
+public class SqlGatewayTests
+{
+    [Fact]
+    public void A_till_saves_in_a_transaction_and_reads_back_what_was_committed()
+    {
+        using var host = Site.Start();
+        var g = host.Local();
+        var c = g.OpenConnection();
+
+        g.BeginTransaction(c);
+        Assert.Equal(1, g.ExecuteNonQuery(c, "INSERT INTO tblWaiter (WaiterName, ContactNumber) VALUES (?, ?)", Site.Args("Ravi", "98450")));
+        var id = Convert.ToInt32(GatewayValueConverter.To(g.ExecuteScalar(c, "SELECT @@IDENTITY", null)));
+        g.CommitTransaction(c);
+        g.BeginTransaction(c);
+        g.ExecuteNonQuery(c, "INSERT INTO tblWaiter (WaiterName) VALUES (?)", Site.Args("Anil"));
+        g.RollbackTransaction(c);
+
+        var rows = Site.Table(g.Fill(c, "SELECT ID, WaiterName FROM tblWaiter ORDER BY ID", null)).Rows;
+        Assert.Equal(new[] { "Ravi" }, rows.Cast<System.Data.DataRow>().Select(r => (string)r["WaiterName"]));
+        Assert.Equal(id, Convert.ToInt32(rows[0]["ID"]));
+        g.CloseConnection(c);
+        Assert.Contains("closed", Site.Refusal(() => g.ExecuteScalar(c, "SELECT COUNT(*) FROM tblWaiter", null)));
+    }
+
+    [Fact]
+    public void The_clients_Jet_SQL_runs()
+    {
+        using var host = Site.Start();
+        var g = host.Local();
+        var c = g.OpenConnection();
+        var day = new DateTime(2026, 3, 14);
+        g.ExecuteNonQuery(c, "INSERT INTO tblTableName (TableName) VALUES ('T1')", null);
+        g.ExecuteNonQuery(c, "INSERT INTO tblTranMaster (BillNo, BillDate, TranType, TableIDNo, TableStatus, GrandTotal) VALUES (?, ?, 2, 1, 0, ?)",
+            Site.Args("B7", day, 250.5m));
+        var bill = Convert.ToInt32(GatewayValueConverter.To(g.ExecuteScalar(c, "select @@IDENTITY", null)));
+        object? Scalar(string sql) => GatewayValueConverter.To(g.ExecuteScalar(c, sql, Site.Args(bill)));
+
+        Assert.Equal("B7", Scalar("SELECT TOP 1 BillNo FROM tblTranMaster WHERE TranType=2 AND ID=? ORDER BY ID DESC"));
+        Assert.Equal("B7/T1", Scalar("SELECT M.BillNo & '/' & T.TableName FROM tblTranMaster M INNER JOIN tblTableName T ON M.TableIDNo=T.ID WHERE M.ID=?"));
+        Assert.Equal("OPEN", Scalar("SELECT IIF(TableStatus=0, 'OPEN', 'CLOSED') FROM tblTranMaster WHERE ID=?"));
+        Assert.Equal(1, Convert.ToInt32(Scalar("SELECT COUNT(*) FROM tblTranMaster WHERE ID=? AND BillDate >= #03/14/2026# AND BillDate < #03/15/2026#")));
+        Assert.True(Convert.ToInt32(Scalar("SELECT DateDiff('d', BillDate, Now()) FROM tblTranMaster WHERE ID=?")) > 0);
+        Assert.Equal("B7", Scalar("SELECT UCASE(TRIM(CSTR(BillNo))) FROM tblTranMaster WHERE ID=?"));
+        Assert.Equal(day, GatewayValueConverter.To(g.ExecuteScalar(c, "SELECT BillDate FROM tblTranMaster WHERE ID=?", Site.Args(bill))));
+        Assert.Equal(1, g.ExecuteNonQuery(c, "UPDATE tblTranMaster SET TableStatus=1, GrandTotal=GrandTotal+? WHERE ID=?", Site.Args(1.5m, bill)));
+        Assert.Equal(252m, Convert.ToDecimal(Scalar("SELECT IIF(GrandTotal IS NULL, 0, GrandTotal) FROM tblTranMaster WHERE ID=?")));
+    }
+
+    [Fact]
+    public void Password_columns_transactions_and_locks_follow_the_gateways_rules()
+    {
+        using var host = Site.Start();
+        var g = host.Local();
+
+        // Raw SQL never reaches the password or PIN columns; the other account columns stay readable.
+        Assert.Contains("Passwords are handled", Site.Refusal(() => g.Fill(Guid.Empty, "select * from tblUserLogin", null)));
+        Assert.Contains("Passwords are handled", Site.Refusal(() => g.Execute("UPDATE tblUserLogin SET PinHash='' WHERE UserAutoID=4")));
+        Assert.Equal("admin", g.Scalar("SELECT UserName FROM tblUserLogin WHERE UserAutoID=?", 4));
+
+        var other = host.Local();
+        var a = g.OpenConnection();
+        var b = other.OpenConnection();
+        g.BeginTransaction(a);
+        Assert.Contains("parallel transactions", Site.Refusal(() => g.BeginTransaction(a)));
+        Assert.Contains("has completed", Site.Refusal(() => other.CommitTransaction(b)));
+
+        // A save behind another terminal's open transaction waits for it instead of failing.
+        g.ExecuteNonQuery(a, "INSERT INTO tblWaiter (WaiterName) VALUES ('First')", null);
+        var second = Task.Run(() => other.ExecuteNonQuery(b, "INSERT INTO tblWaiter (WaiterName) VALUES ('Second')", null));
+        Thread.Sleep(1500);
+        Assert.False(second.IsCompleted);
+        g.CommitTransaction(a);
+        Assert.Equal(1, second.Wait(TimeSpan.FromSeconds(20)) ? second.Result : -1);
+        Assert.Equal(2, Convert.ToInt32(g.Scalar("SELECT COUNT(*) FROM tblWaiter")));
+    }
+}
