@@ -852,7 +852,7 @@ public sealed class UpdateManager : BackgroundService
         Directory.CreateDirectory(Folder);
         // Permissions are set only when the service runs as SYSTEM, which can write the new rules;
         // other accounts keep the folder's inherited access.
-        if (System.Security.Principal.WindowsIdentity.GetCurrent().IsSystem)
+        if (OperatingSystem.IsWindows() && System.Security.Principal.WindowsIdentity.GetCurrent().IsSystem)
         {
             // Only SYSTEM and the administrators may change what is installed from here.
             var security = new System.Security.AccessControl.DirectorySecurity();
