@@ -11,6 +11,9 @@ internal static class Jet
     /// <summary>How long a statement waits out another connection's lock before it fails as Jet's "currently locked".</summary>
     internal const int BusyWaitSeconds = 5;
 
+    /// <summary>How long a new transaction waits for another connection's transaction to end.</summary>
+    internal const int TransactionWaitSeconds = 20;
+
     /// <summary>Dates are kept as text in one fixed layout, so they compare and sort as dates.</summary>
     internal const string DateFormat = "yyyy-MM-dd HH:mm:ss";
 

@@ -17,6 +17,9 @@ internal sealed class JetStatement
     public string Target = "";
     public string? NewPassword;
     public string? OldPassword;
+
+    /// <summary>For a plain t.column in the select list, "t.column": Jet's name for it when two columns share a name.</summary>
+    public List<string?>? QualifiedNames;
 }
 
 internal static class JetSql
@@ -86,6 +89,7 @@ internal static class JetSql
                 toks.RemoveRange(into, 2);
             }
             else if (toks[0].Is("UPDATE")) toks = UpdateJoin(toks);
+            if (toks[0].Is("SELECT")) st.QualifiedNames = QualifiedNames(toks);
             else if (toks[0].Is("DELETE")) toks = Delete(toks);
             st.Statements.Add(Emit(Expression(toks, ref param)));
         }
@@ -405,6 +409,29 @@ internal static class JetSql
             else if (depth == 0 && toks[i].Is("INTO")) return i;
         }
         return -1;
+    }
+
+    private static List<string?>? QualifiedNames(List<Tok> toks)
+    {
+        int from = -1, depth = 0;
+        for (int i = 1; i < toks.Count && from < 0; i++)
+        {
+            if (toks[i].Kind == K.LParen) depth++;
+            else if (toks[i].Kind == K.RParen) depth--;
+            else if (depth == 0 && toks[i].Is("FROM")) from = i;
+        }
+        if (from < 0) return null;
+        int start = 1;
+        while (start < from && (toks[start].Is("DISTINCT") || toks[start].Is("DISTINCTROW") || toks[start].Is("ALL"))) start++;
+        if (start + 1 < from && toks[start].Is("TOP")) start += toks[start + 2].Is("PERCENT") ? 3 : 2;
+        var names = new List<string?>();
+        foreach (var item in SplitCommas(toks, start, from))
+        {
+            if (item.Any(t => t.IsOp("*"))) return null;
+            names.Add(item.Count == 3 && item[0].Kind is K.Word or K.Ident && item[1].IsOp(".") && item[2].Kind is K.Word or K.Ident
+                ? item[0].Text + "." + item[2].Text : null);
+        }
+        return names;
     }
 
     /// <summary>UPDATE a INNER JOIN b ON c SET … [WHERE w] becomes UPDATE a SET … FROM b WHERE c [AND (w)].</summary>

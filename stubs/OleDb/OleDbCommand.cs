@@ -96,7 +96,7 @@ public sealed class OleDbCommand : DbCommand
         return Jet.Run(() =>
         {
             using var inner = cmd.ExecuteReader();
-            return new OleDbDataReader(inner, behavior.HasFlag(CommandBehavior.CloseConnection) ? conn : null);
+            return new OleDbDataReader(inner, behavior.HasFlag(CommandBehavior.CloseConnection) ? conn : null, statement.QualifiedNames);
         });
     }
 

@@ -112,7 +112,13 @@ public sealed class OleDbConnection : DbConnection
     public new OleDbTransaction BeginTransaction(IsolationLevel isolationLevel)
     {
         if (_transaction != null) throw new InvalidOperationException("OleDbConnection does not support parallel transactions.");
-        var inner = Jet.Run(() => Inner.BeginTransaction(deferred: true));
+        // The write lock is taken at the start, so two transactions never wait on each other half way;
+        // a second one waits here for the first to end.
+        var conn = Inner;
+        conn.DefaultTimeout = Jet.TransactionWaitSeconds;
+        SqliteTransaction inner;
+        try { inner = Jet.Run(() => conn.BeginTransaction(deferred: false)); }
+        finally { conn.DefaultTimeout = Jet.BusyWaitSeconds; }
         _transaction = new OleDbTransaction(this, inner, isolationLevel == IsolationLevel.Unspecified ? IsolationLevel.ReadCommitted : isolationLevel);
         return _transaction;
     }

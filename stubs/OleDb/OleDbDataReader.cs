@@ -18,7 +18,7 @@ public sealed class OleDbDataReader : DbDataReader
     private bool _closed;
 
     /// <summary>Reads every row at once, so the column types can follow all the values, as Jet types an expression.</summary>
-    internal OleDbDataReader(SqliteDataReader? inner, OleDbConnection? closeWith = null)
+    internal OleDbDataReader(SqliteDataReader? inner, OleDbConnection? closeWith = null, List<string?>? qualifiedNames = null)
     {
         _closeWith = closeWith;
         int n = inner?.FieldCount ?? 0;
@@ -35,6 +35,11 @@ public sealed class OleDbDataReader : DbDataReader
             _names[i] = inner.GetName(i);
             declared[i] = Jet.ClrType(inner.GetDataTypeName(i));
         }
+        // Two columns of one name are told apart as Jet does, by the table they come from: "T.ID", "TD.ID".
+        if (qualifiedNames != null && qualifiedNames.Count == n)
+            foreach (var same in Enumerable.Range(0, n).GroupBy(i => _names[i], StringComparer.OrdinalIgnoreCase).Where(g => g.Count() > 1))
+                foreach (int i in same)
+                    if (qualifiedNames[i] != null) _names[i] = qualifiedNames[i]!;
         while (inner.Read())
         {
             var row = new object?[n];
