@@ -30,7 +30,7 @@ internal sealed class NetTcpListener(IPEndPoint endpoint, ServiceBuilder service
             while (true)
             {
                 var client = await listener.AcceptTcpClientAsync(stop);
-                _ = Task.Run(() => ServeAsync(client, stop), stop);
+                _ = ServeAsync(client, stop);
             }
         }
         catch (OperationCanceledException) when (stop.IsCancellationRequested) { }

@@ -141,7 +141,7 @@ public sealed class ServiceHost : IDisposable
     }
 
     /// <summary>Adds the client's headers (RetailKeyTerminal, RetailKeySession) to each call.</summary>
-    sealed class HeaderChannel : DispatchProxy
+    class HeaderChannel : DispatchProxy
     {
         public static IDataGateway Create(IDataGateway inner, string? key, string? session)
         {
