@@ -64,6 +64,7 @@ public sealed class ServiceHost : IDisposable
         args.AddRange(extra);
         _process = Start(args.ToArray(), _output);
         WaitForPort(Port, TimeSpan.FromSeconds(60));
+        WaitForPort(HealthPort, TimeSpan.FromSeconds(60));
     }
 
     /// <summary>Runs the program with the arguments to its end (command-line modes).</summary>
