@@ -64,6 +64,7 @@ public sealed class ServiceHost : IDisposable
         args.AddRange(extra);
         _process = Start(args.ToArray(), _output);
         WaitForPort(Port, TimeSpan.FromSeconds(60));
+        WaitForPort(HealthPort, TimeSpan.FromSeconds(60));
     }
 
     /// <summary>Runs the program with the arguments to its end (command-line modes).</summary>
@@ -145,7 +146,7 @@ public sealed class ServiceHost : IDisposable
     }
 
     /// <summary>Adds the client's headers (RetailKeyTerminal, RetailKeySession) to each call.</summary>
-    sealed class HeaderChannel : DispatchProxy
+    class HeaderChannel : DispatchProxy
     {
         public static IDataGateway Create(IDataGateway inner, string? key, string? session)
         {
