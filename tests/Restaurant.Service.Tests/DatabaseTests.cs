@@ -30,7 +30,7 @@ public class DatabaseTests
     });
 
     [Fact]
-    public void CreateDbMakesALatestDatabaseTheServiceOpens()
+    public void Create_db_makes_a_database_at_the_latest_version_that_the_service_opens()
     {
         var folder = Directory.CreateTempSubdirectory("restaurant-test-").FullName;
         var file = Path.Combine(folder, "Data", "Restaurant.mdb");
@@ -50,7 +50,7 @@ public class DatabaseTests
     }
 
     [Fact]
-    public void ANewDatabaseIsUpdatedFromVersion0AfterItsBackup()
+    public void A_database_at_version_0_is_updated_after_the_backup_taken_first()
     {
         using var service = new ServiceHost(null, "--Database:CreateIfMissing=true");
 
@@ -59,12 +59,13 @@ public class DatabaseTests
         Assert.Equal(Enumerable.Range(1, 21).Select(v => (long)v), versions.Select(v => v.Version));
         Assert.All(versions, v => Assert.Equal(versions[0].Backup, v.Backup));
         Assert.StartsWith("BeforeMigration_v21_", versions[0].Backup);
+        Assert.True(File.Exists(backup));
         Assert.False(HasTable(backup, "tblSchemaVersion"));
         Assert.Contains("Schema updated from version 0 to 21; backup " + versions[0].Backup, service.Health());
     }
 
     [Fact]
-    public void AFailedUpdatePutsTheBackupBack()
+    public void A_failed_update_puts_the_backup_back()
     {
         var folder = Directory.CreateTempSubdirectory("restaurant-test-").FullName;
         using (var first = new ServiceHost(folder, "--Database:CreateIfMissing=true")) { }
