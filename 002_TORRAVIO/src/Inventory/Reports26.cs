@@ -31,7 +31,7 @@ public static class Reports26
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     /// <summary>What a customer spent, on what each bill earned and lost.</summary>
-    private sealed class Spend
+    internal sealed class Spend
     {
         public int Bills;
         public decimal Gross, Discount, Points, Net;
@@ -46,7 +46,7 @@ public static class Reports26
     /// a bill counts for each share's customer, the WHOLE bill counting 1 per bill (never per
     /// head), with its value, its discount, its points, its refunds and its methods in parts.
     /// </summary>
-    private static Dictionary<int, Spend> Spending(DateTime from, DateTime to)
+    internal static Dictionary<int, Spend> Spending(DateTime from, DateTime to)
     {
         var spend = new Dictionary<int, Spend>();
         // Gets the customer's entry, creating an empty one on first use.

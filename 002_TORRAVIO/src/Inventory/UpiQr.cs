@@ -70,7 +70,7 @@ public static class UpiQr
 
     /// <summary>The UPI link for an amount - what the QR image encodes and what every app understands. pa = the id, am = the
     /// amount, tn = the bill number (the guest sees it as the payment note).</summary>
-    public static string Link(decimal amount, string? billNo)
+    public static string Link(decimal amount, string? billNo = null)
     {
         if (!Configured) throw new InventoryException("Set the restaurant's UPI ID first (SETTINGS > UPI).");
         if (amount <= 0) throw new InventoryException("A UPI QR needs an amount above 0.");
