@@ -105,7 +105,7 @@ public sealed class ComboWindow : InvWindow
     /// days must hold at least seven characters; only position-wise '1' ticks a day, any other
     /// character clears it.
     /// </summary>
-    internal void Validity(DateTime? from, DateTime? to, string days, string timeFrom, string timeTo)
+    internal void Validity(DateTime? from, DateTime? to, string days, string timeFrom = "", string timeTo = "")
     {
         _from.SelectedDate = from; _to.SelectedDate = to;
         // Days are read by position, so "1111100" ticks Monday to Friday and clears Saturday and

@@ -207,7 +207,7 @@ static partial class E2EScenarios
         {
             w.SetPayment(1, new TORRAVIO.Inventory.PayPart(0, 100m), new TORRAVIO.Inventory.PayPart(4, 100m));
             w.SetPayment(2, new TORRAVIO.Inventory.PayPart(0, 200m));
-        }, complete: true);
+        }, finalise: true);
         var jSplit = counter.Take(1);
         // Item1 holds the IDs of the split bills and Item2 the share number, which is logged with
         // the result.

@@ -254,7 +254,7 @@ namespace TORRAVIO
             // the void confirmation.
             E2E.AnswerWhen("Are you sure", DialogResult.Yes); // retrospective law: the void confirm
             // One point per Rs 100 earned, each point worth Rs 0.01 when used.
-            Sales.SaveLoyalty(enabled: true, perPoint: 100, pointValue: 0.01M);
+            Sales.SaveLoyalty(true, 100, 0.01M);
 
             // QA 2.6 D3: 50 points on Rs 200 at Rs 0.01 per point = Rs 0.50 off, nothing lost to rounding (was Rs 1.00).
             await Kot("L1", ("Food", "QA Plain", 1));
@@ -270,7 +270,7 @@ namespace TORRAVIO
                 $"{shown}|{S(E2E.Num(r["PointsApplied"]))}|{S(E2E.Num(r["pointamt"]))}|{S(E2E.Num(r["GrandTotal"]))}|{S(BillPoints(d3, MobA, "REDEEM"))}|{S(E2E.Num(E2E.Scalar($"select sum(Amount) from tblLoyalty where Kind='REDEEM' and TranID={d3}")))}", msg);
 
             // QA 2.6 D3: Rs 1 per point, 1 point of A on a Rs 200 bill -> Rs 199
-            Sales.SaveLoyalty(enabled: true, perPoint: 100, pointValue: 1);
+            Sales.SaveLoyalty(true, 100, 1);
             await Kot("L2", ("Food", "QA Plain", 1));
             sale = await TableBill("L2");
             await TableLoyalty(sale, w => { w.AddMobile(MobA); w.Use(MobA, 1); });

@@ -45,7 +45,7 @@ public sealed class PurchaseWindow : InvWindow
         _entry = new LineEntry(_lines,
             _raws.Select(r => r.Name),
             Inventory.Units.All().Where(u => u.Known).Select(u => u.Name),
-            unitsFor: n => _raws.FirstOrDefault(r => r.Name == n)?.UnitName, costMode: true);
+            stockUnitOf: n => _raws.FirstOrDefault(r => r.Name == n)?.UnitName, purchase: true);
         // Totals are recomputed whenever lines are added, removed or cleared, including by
         // ShowDoc.
         _lines.CollectionChanged += (_, _) => ShowTotals();
@@ -265,7 +265,7 @@ public sealed class PurchaseWindow : InvWindow
 
     private void Cancel()
     {
-        var w = new TextPromptWindow("CANCEL INVOICE " + _doc.InvoiceNo, "WHY IS THIS INVOICE CANCELLED? (e.g. entered twice, wrong quantity)");
+        var w = new TextPromptWindow("CANCEL INVOICE " + _doc.InvoiceNo, "WHY IS THIS INVOICE CANCELLED? (e.g. entered twice, wrong quantity)", "", null);
         // Anything but OK leaves the invoice posted and unchanged.
         if (w.ShowDialog() != DialogResult.OK) return;
         var reason = w.Value;

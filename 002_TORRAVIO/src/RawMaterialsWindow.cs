@@ -99,9 +99,9 @@ public sealed class RawMaterialsWindow : InvWindow
         {
             // A raw material with this name already exists; editing goes through the list so no
             // duplicate is made.
-            if (hit.Raw) { MessageBox.Show(this, _name.Text.Trim() + " is already a raw material; double-click it in the list to change it.", Title); return; }
+            if (hit.IsRaw) { MessageBox.Show(this, _name.Text.Trim() + " is already a raw material; double-click it in the list to change it.", Title); return; }
             // An item with a recipe of its own cannot turn into an ingredient.
-            if (hit.UsedInBom > 0)
+            if (hit.RecipeCount > 0)
             {
                 MessageBox.Show(this,
                     $"\"{_name.Text.Trim()}\" is a MENU item (group {hit.Group}) with a recipe of its own, so it cannot become a raw material. "
@@ -109,7 +109,7 @@ public sealed class RawMaterialsWindow : InvWindow
                 return;
             }
             if (!Confirm($"\"{_name.Text.Trim()}\" already exists as a MENU item (group {hit.Group}, rate {Stock.Money(hit.Rate)})"
-                         + (hit.InBills > 0 ? $" and is on {hit.InBills} bill line(s), which stay as they are" : "")
+                         + (hit.SaleCount > 0 ? $" and is on {hit.SaleCount} bill line(s), which stay as they are" : "")
                          + ".\n\nMake it a raw material? It will move to the group RAW MATERIAL and no longer appear on the billing screens."))
                 return;
             // Saving with the found item's id converts that item in place instead of inserting a

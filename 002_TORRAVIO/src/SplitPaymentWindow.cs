@@ -99,7 +99,7 @@ public sealed class SplitPaymentWindow : InvWindow
     /// <summary>OK the way the button does it (the tests drive it instead of clicking).</summary>
     internal void OkNow() => Ok();
 
-    private SplitPaymentWindow(decimal billTotal, Customer? forCustomer, string note, decimal amount1, decimal amount2)
+    public SplitPaymentWindow(decimal billTotal, Customer? forCustomer, string note, decimal amount1, decimal amount2)
     {
         _total = billTotal;
         // The credit method is offered only when Sales.Available26 is true. Otherwise FillCredit

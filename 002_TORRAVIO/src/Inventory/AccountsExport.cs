@@ -183,7 +183,7 @@ public static class AccountsExport
                 // The first two lines are always Returns and Tax Reversed. The party is whatever
                 // was credited next, which is the first refund part that was not skipped, or Round
                 // Off when none remains.
-                v.Party = v.Lines.Skip(2).Select(x => x.Name).FirstOrDefault() ?? "";
+                v.Party = v.Lines.Skip(2).Select(x => x.Ledger).FirstOrDefault() ?? "";
                 list.Add(v);
             }
             // -- every confirmed provider refund, on the day it confirmed (when not the same day as the return)
@@ -320,7 +320,7 @@ public static class AccountsExport
         foreach (string col in new[] { "Ledger", "Debit", "Credit" }) byLedger.Columns.Add(col, col == "Ledger" ? typeof(string) : typeof(decimal));
         // Lines are grouped by ledger name, so every line posted to a ledger name adds into one
         // row. The rows are in name order.
-        foreach (var g in vouchers.SelectMany(v => v.Lines).GroupBy(l => l.Name).OrderBy(g => g.Key))
+        foreach (var g in vouchers.SelectMany(v => v.Lines).GroupBy(l => l.Ledger).OrderBy(g => g.Key))
             byLedger.Rows.Add(g.Key, g.Sum(l => l.Dr), g.Sum(l => l.Cr));
         summary.Tables.Add(("Totals by ledger (trial of the export)", byLedger));
         summary.Add("Files", Path.GetFileName(xmlPath) + ", " + Path.GetFileName(csvPath));

@@ -27,7 +27,7 @@ public sealed class EscPos
 
     private void Raw(params byte[] b) => _out.Write(b, 0, b.Length);
 
-    public EscPos Center(bool on)
+    public EscPos Center(bool on = true)
     {
         // A command is sent only when the state changes, so the bytes and the markup tags stay in
         // step.
@@ -35,7 +35,7 @@ public sealed class EscPos
         return this;
     }
 
-    public EscPos Bold(bool on)
+    public EscPos Bold(bool on = true)
     {
         if (_bold != on) { _bold = on; Raw(ESC, (byte)'E', (byte)(on ? 1 : 0)); }
         return this;

@@ -21,7 +21,7 @@ namespace TORRAVIO.Printing
         /// </summary>
         public static List<KotItem> Reduced(Dictionary<int, KotItem> before, IDictionary<int, decimal> now)
             => before.Values.Where(b => b.Qty > (now.TryGetValue(b.ItemId, out var n) ? n : 0))
-                .Select(b => { b.Qty -= now.TryGetValue(b.ItemId, out var n) ? n : 0; return b; }).ToList();
+                .Select(b => b with { Qty = b.Qty - (now.TryGetValue(b.ItemId, out var n) ? n : 0) }).ToList();
 
         public static KotItem ByName(string name, decimal qty)
         {
@@ -132,7 +132,7 @@ namespace TORRAVIO.Printing
                     // 2, now 5 gives a slip line of 3. Items absent before count as 0, so a wholly
                     // new dish prints its full quantity.
                     var added = saved.Values.Where(n => n.Qty > (before.TryGetValue(n.ItemId, out var b) ? b.Qty : 0))
-                        .Select(n => { n.Qty -= before.TryGetValue(n.ItemId, out var b) ? b.Qty : 0; return n; }).ToList();
+                        .Select(n => n with { Qty = n.Qty - (before.TryGetValue(n.ItemId, out var b) ? b.Qty : 0) }).ToList();
                     var cancelled = Reduced(before, saved.ToDictionary(k => k.Key, k => k.Value.Qty));
                     if (added.Count > 0) jobs.Add((Clone(main, "KOT - ADDED"), "KOT-ADD", added));
                     if (cancelled.Count > 0) jobs.Add((Clone(main, "KOT (CANCEL)"), "KOT-CANCEL", cancelled));

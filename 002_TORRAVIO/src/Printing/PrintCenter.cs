@@ -125,7 +125,7 @@ public static class PrintCenter
         }
         // The drawer opens only for an original bill. That is PayMode "0", or any split payment
         // that includes a Cash part. Reprints never open it.
-        bool openDrawer = !duplicate && (m.PayMode == "0" || m.Payments.Any(p => p.Kind == "Cash"));
+        bool openDrawer = !duplicate && (m.PayMode == "0" || m.Payments.Any(p => p.Name == "Cash"));
 
         PrintOutcome o = Send(printer, duplicate ? "DUPLICATE" : "RECEIPT", tranId, m.BillNo, copy,
             w => m.Graphic(copy, w), cols => m.Text(cols, copy), drawer: openDrawer, attempt: attempt);

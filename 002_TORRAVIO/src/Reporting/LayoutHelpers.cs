@@ -122,8 +122,8 @@ namespace TORRAVIO.Reporting
             return p;
         }
 
-        public static Paragraph Centered(string text, double size = 0, bool bold = false, Brush? foreground = null, double bottom = 0)
-            => Line(text, size, bold, TextAlignment.Center, foreground, 0, bottom);
+        public static Paragraph Centered(string text, double size = 0, bool bold = false, Brush? color = null, double bottom = 0, double top = 0)
+            => Line(text, size, bold, TextAlignment.Center, color, top, bottom);
 
         /// <summary>A full-width dashed rule — the thermal "separator line".</summary>
         public static BlockUIContainer Dashed(double top = 3, double bottom = 3) => RuleBlock(dashed: true, thickness: 1, top, bottom);
@@ -292,7 +292,7 @@ namespace TORRAVIO.Reporting
             => Amounts(rows, 3.4, 1.3);
 
         /// <summary>A statement-closing line — the bill total. <paramref name="label"/> carries any qualifier ("GRAND TOTAL (incl. Service Charge)").</summary>
-        public static Table GrandTotal(string label, string amount, double size)
+        public static Table GrandTotal(string label, string amount, double size = 0)
             => Amounts(new[] { (label, "Rs. " + MoneyText(amount), true, size) }, 1.0, 1.15);
 
         public static Table Amounts(IEnumerable<(string label, string amount, bool bold, double size)> rows,
