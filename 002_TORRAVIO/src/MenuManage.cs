@@ -139,8 +139,8 @@ namespace TORRAVIO
         private readonly PasswordBox _pin = new PasswordBox { MinHeight = 40, MaxLength = 6 };
         private readonly PasswordBox _pin2 = new PasswordBox { MinHeight = 40, MaxLength = 6 };
         // Each action a manager may approve, exactly as the service keeps it (Users.PinKinds).
-        private readonly Dictionary<string, CheckBox> _kinds = Users.PinKinds.ToDictionary(k => k.Name,
-            k => new CheckBox { Content = k.Display, Margin = new Thickness(0, 4, 0, 4) });
+        private readonly Dictionary<string, CheckBox> _kinds = Users.PinKinds.ToDictionary(k => k.kind,
+            k => new CheckBox { Content = k.label, Margin = new Thickness(0, 4, 0, 4) });
         private readonly TextBlock _holders = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 15 };
         private readonly TextBox _discountAbove = new TextBox { Width = 90 };
         private readonly CheckBox _priceRule = new CheckBox { Content = "A cashier changing an item's price needs approval",

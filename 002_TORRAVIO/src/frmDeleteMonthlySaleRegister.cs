@@ -71,7 +71,7 @@ public partial class frmDeleteMonthlySaleRegister : FormWindow
 	{
 		DirectPortUi.AttachDateMask(txtDate);
 		DirectPortUi.AttachDateMask(txtDateTo);
-		base.Compat.KeyPress(txtDate, txtDate_KeyPress);
+		txtDate.KeyPress(txtDate_KeyPress);
 	}
 
 	/// <summary>

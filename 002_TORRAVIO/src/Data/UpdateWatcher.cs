@@ -201,12 +201,12 @@ public static class UpdateWatcher
     /// <summary>This PC is behind and should take its own signed copy.</summary>
     public static bool ThisPcBehind(SoftwareUpdateStatus? s) =>
         s != null && !OnServerPc() &&
-        Restaurant.Updates.UpdateFormat.V(ThisVersion) < Restaurant.Updates.UpdateFormat.V(s.InstalledVersion);
+        Restaurant.Updates.UpdateFormat.ParseVersion(ThisVersion) < Restaurant.Updates.UpdateFormat.ParseVersion(s.InstalledVersion);
 
     /// <summary>The installed program is below the server's minimum: nothing else may run.</summary>
     public static bool ThisPcMustUpdate(SoftwareUpdateStatus? s) =>
         ThisPcBehind(s) && s!.MinimumClientVersion.Length > 0 &&
-        Restaurant.Updates.UpdateFormat.V(ThisVersion) < Restaurant.Updates.UpdateFormat.V(s.MinimumClientVersion);
+        Restaurant.Updates.UpdateFormat.ParseVersion(ThisVersion) < Restaurant.Updates.UpdateFormat.ParseVersion(s.MinimumClientVersion);
 
     private static string PublicKey() =>
         Restaurant.Updates.UpdateFormat.BuiltIn(typeof(UpdateWatcher).Assembly).Item1;
@@ -227,7 +227,7 @@ public static class UpdateWatcher
         // Versions are compared as parsed values rather than text, so different spellings of the
         // same version still match.
         var release = feed.Releases.FirstOrDefault(r =>
-            Restaurant.Updates.UpdateFormat.V(r.Version) == Restaurant.Updates.UpdateFormat.V(s.InstalledVersion))
+            Restaurant.Updates.UpdateFormat.ParseVersion(r.Version) == Restaurant.Updates.UpdateFormat.ParseVersion(s.InstalledVersion))
             ?? throw new InvalidOperationException("Version " + s.InstalledVersion + " is not in TORRAVIO's release information.");
         // The size comes from the signed feed and bounds the download loop, so a server reporting
         // another size is refused before any bytes arrive.
