@@ -71,7 +71,7 @@ public static class Reports
     }
 
     /// <summary>Bill totals by payment method: the recorded parts, else what the bill header says.</summary>
-    private static Dictionary<string, decimal> ModeTotals(DataTable bills)
+    internal static Dictionary<string, decimal> ModeTotals(DataTable bills)
     {
         var paid = Sales.PaymentsOf(bills.Rows.Cast<DataRow>().Select(b => Db.Int(b["ID"])));
         var modes = new Dictionary<string, decimal>();

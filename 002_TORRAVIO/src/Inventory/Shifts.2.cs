@@ -130,14 +130,7 @@ public static class Shifts
     {
         var s = Load(shiftId);
         var bills = Db.Read("SELECT ID, GrandTotal, PaymentMode FROM tblTranMaster WHERE ShiftID=? AND TranType IN (2,3)", shiftId);
-        var paid = Sales.PaymentsOf(bills.Rows.Cast<DataRow>().Select(b => Db.Int(b["ID"])));
-        var modes = new Dictionary<string, decimal>();
-        foreach (DataRow b in bills.Rows)
-        {
-            var parts = paid.TryGetValue(Db.Int(b["ID"]), out var p) ? p
-                : new Dictionary<string, decimal> { [Sales.PayName(Db.Str(b["PaymentMode"]))] = Db.Dec(b["GrandTotal"]) };
-            foreach (var (mode, amount) in parts) modes[mode] = (modes.TryGetValue(mode, out var a) ? a : 0) + amount;
-        }
+        var modes = Reports.ModeTotals(bills);
         decimal M(string m) => modes.TryGetValue(m, out var v) ? v : 0;
         decimal sales = bills.Rows.Cast<DataRow>().Sum(b => Db.Dec(b["GrandTotal"]));
         decimal Moved(string kind) => Db.Dec(Db.ReadScalar("SELECT SUM(Amount) FROM tblShiftCash WHERE ShiftID=? AND Kind=?", shiftId, kind));
