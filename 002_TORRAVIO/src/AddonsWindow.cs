@@ -93,7 +93,7 @@ public sealed class AddonsWindow : InvWindow
         _opts.MinHeight = 120;
         _dishes.MinHeight = 80;
         _list.MinHeight = 120;
-        Layout(file, Card(new ScrollViewer { Content = lists, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }), right: 470);
+        Layout(file, Card(new ScrollViewer { Content = lists, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }), 470);
 
         _list.SelectionChanged += (_, _) =>
         {

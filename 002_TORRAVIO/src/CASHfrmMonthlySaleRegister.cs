@@ -7,7 +7,6 @@ using TORRAVIO.Data;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows;
-using S = TORRAVIO.Controls.Styles;
 
 namespace TORRAVIO
 {

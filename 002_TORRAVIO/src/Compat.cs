@@ -22,7 +22,6 @@ namespace TORRAVIO.Controls
     public delegate void DataGridViewCellEventHandler(object? sender, DataGridViewCellEventArgs e);
     public enum DataGridViewContentAlignment { NotSet = 0, TopLeft = 1, TopCenter = 2, TopRight = 4, MiddleLeft = 16, MiddleCenter = 32, MiddleRight = 64, BottomLeft = 256, BottomCenter = 512, BottomRight = 1024 }
     public enum DataGridViewSelectionMode { CellSelect, FullRowSelect, FullColumnSelect, RowHeaderSelect, ColumnHeaderSelect }
-    public enum DateTimePickerFormat { Long = 1, Short = 2, Time = 4, Custom = 8 }
     public enum TouchKeyboardLayout { Full, Numeric }
 }
 
@@ -33,4 +32,5 @@ namespace System.Windows.Forms
     public enum DataGridViewElementStates { None = 0, Displayed = 1, Frozen = 2, ReadOnly = 4, Resizable = 8, ResizableSet = 16, Selected = 32, Visible = 64 }
     public enum DataGridViewImageCellLayout { NotSet, Normal, Stretch, Zoom }
     public enum DataGridViewTriState { NotSet, True, False }
+    public readonly record struct Padding(int Left, int Top, int Right, int Bottom);
 }

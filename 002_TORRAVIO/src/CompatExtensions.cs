@@ -131,44 +131,72 @@ public static class Compat
 /// these members map onto the WPF equivalents so call sites stay untouched.</summary>
 public static class WinFormsMemberExtensions
 {
-	// Visible
-	public static bool get_Visible(UIElement element) => element.Visibility == Visibility.Visible;
-	/// <summary>
-	/// Collapsed rather than Hidden, so a hidden control takes no layout space.
-	/// </summary>
-	public static void set_Visible(UIElement element, bool value) => element.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
+	extension(UIElement element)
+	{
+		// Visible
+		/// <summary>
+		/// Collapsed rather than Hidden, so a hidden control takes no layout space.
+		/// </summary>
+		public bool Visible
+		{
+			get => element.Visibility == Visibility.Visible;
+			set => element.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
+		}
 
-	// Enabled
-	public static bool get_Enabled(UIElement element) => element.IsEnabled;
-	public static void set_Enabled(UIElement element, bool value) => element.IsEnabled = value;
+		// Enabled
+		public bool Enabled { get => element.IsEnabled; set => element.IsEnabled = value; }
+	}
 
 	// Text for buttons and labels
-	public static string get_Text(ButtonBase control) => Compat.GetLegacyText(control);
-	public static void set_Text(ButtonBase control, string value) => Compat.SetLegacyText(control, value);
-	public static string get_Text(Label control) => Compat.GetLegacyText(control);
-	public static void set_Text(Label control, string value) => Compat.SetLegacyText(control, value);
+	extension(ButtonBase control)
+	{
+		public string Text { get => Compat.GetLegacyText(control); set => Compat.SetLegacyText(control, value); }
+	}
+	extension(Label control)
+	{
+		public string Text { get => Compat.GetLegacyText(control); set => Compat.SetLegacyText(control, value); }
+	}
 
 	// BackColor / ForeColor go through ThemeColors.
 
-	public static Color get_BackColor(Control control) => ThemeColors.GetBack(control, control.Background);
-	public static void set_BackColor(Control control, Color value) =>
-		ThemeColors.SetBack(control, Control.BackgroundProperty, Control.ForegroundProperty, value);
-	public static Color get_ForeColor(Control control) => ThemeColors.GetFore(control, control.Foreground);
-	public static void set_ForeColor(Control control, Color value) =>
-		ThemeColors.SetFore(control, Control.ForegroundProperty, value);
+	extension(Control control)
+	{
+		public Color BackColor
+		{
+			get => ThemeColors.GetBack(control, control.Background);
+			set => ThemeColors.SetBack(control, Control.BackgroundProperty, Control.ForegroundProperty, value);
+		}
+		public Color ForeColor
+		{
+			get => ThemeColors.GetFore(control, control.Foreground);
+			set => ThemeColors.SetFore(control, Control.ForegroundProperty, value);
+		}
+	}
 
-	public static Color get_ForeColor(TextBlock block) => ThemeColors.GetFore(block, block.Foreground);
-	public static void set_ForeColor(TextBlock block, Color value) => ThemeColors.SetFore(block, TextBlock.ForegroundProperty, value);
-	public static Color get_BackColor(TextBlock block) => ThemeColors.GetBack(block, block.Background);
-	public static void set_BackColor(TextBlock block, Color value) =>
-		ThemeColors.SetBack(block, TextBlock.BackgroundProperty, TextBlock.ForegroundProperty, value);
+	extension(TextBlock block)
+	{
+		public Color ForeColor
+		{
+			get => ThemeColors.GetFore(block, block.Foreground);
+			set => ThemeColors.SetFore(block, TextBlock.ForegroundProperty, value);
+		}
+		public Color BackColor
+		{
+			get => ThemeColors.GetBack(block, block.Background);
+			set => ThemeColors.SetBack(block, TextBlock.BackgroundProperty, TextBlock.ForegroundProperty, value);
+		}
+	}
 
-	public static bool get_ReadOnly(TextBoxBase box) => box.IsReadOnly;
-	public static void set_ReadOnly(TextBoxBase box, bool value) => box.IsReadOnly = value;
+	extension(TextBoxBase box)
+	{
+		public bool ReadOnly { get => box.IsReadOnly; set => box.IsReadOnly = value; }
+	}
 
-	/// <summary>
-	/// The indeterminate state reads as false.
-	/// </summary>
-	public static bool get_Checked(ToggleButton toggle) => toggle.IsChecked ?? false;
-	public static void set_Checked(ToggleButton toggle, bool value) => toggle.IsChecked = value;
+	extension(ToggleButton toggle)
+	{
+		/// <summary>
+		/// The indeterminate state reads as false.
+		/// </summary>
+		public bool Checked { get => toggle.IsChecked ?? false; set => toggle.IsChecked = value; }
+	}
 }

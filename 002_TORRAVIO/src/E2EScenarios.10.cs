@@ -1,9 +1,5 @@
 using TORRAVIO.Inventory;
 using TORRAVIO.Reporting;
-using TORRAVIO.WPFControl;
-using TORRAVIO.WPFControl.Bill;
-using TORRAVIO.WPFControl.Search;
-using TORRAVIO.WPFControl.KOT;
 using System;
 using System.Collections.Generic;
 using System.Data;

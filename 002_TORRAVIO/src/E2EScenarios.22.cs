@@ -6,12 +6,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using TORRAVIO.Catalogue;
 using TORRAVIO.Controls;
 using TORRAVIO.Inventory;
-using TORRAVIO.Labels;
 using TORRAVIO.Reporting;
-using TORRAVIO.Sales;
 
 namespace TORRAVIO;
 

@@ -1,7 +1,6 @@
 using System.Data;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using TORRAVIO.Comms;
 using TORRAVIO.Inventory;
 using TORRAVIO.Reporting;
 

@@ -5,10 +5,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using TORRAVIO.Controls;
 using TORRAVIO.Inventory;
-using TORRAVIO.OrderOperations;
-using TORRAVIO.Procurement;
-using TORRAVIO.Reception;
-using TORRAVIO.Tables;
 using static TORRAVIO.E2E;
 
 namespace TORRAVIO;

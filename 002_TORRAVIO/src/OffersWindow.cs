@@ -1,5 +1,4 @@
 using TORRAVIO.Inventory;
-using TORRAVIO.SupplyChain;
 using System;
 using System.Collections.Generic;
 using System.Data;

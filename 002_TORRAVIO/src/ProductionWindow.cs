@@ -64,7 +64,7 @@ public sealed class ProductionWindow : InvWindow
         DockPanel.SetDock(stockHead, Dock.Top);
         stockPanel.Children.Add(stockHead);
         stockPanel.Children.Add(_grid);
-        Layout(entry, Card(stockPanel), entryWidth: 470);
+        Layout(entry, Card(stockPanel), 470);
     }
 
     protected override void OnLoad()

@@ -57,7 +57,7 @@ public sealed class PurchaseWindow : InvWindow
             var sp = new StackPanel { Margin = new Thickness(0, 0, 10, 0) };
             sp.Children.Add(Label(label));
             sp.Children.Add(c);
-            Grid.SetColumn(sp, col);
+            System.Windows.Controls.Grid.SetColumn(sp, col);
             head.Children.Add(sp);
         }
         Cell(0, "SUPPLIER", _supplier);
@@ -81,7 +81,7 @@ public sealed class PurchaseWindow : InvWindow
         var noteSp = new StackPanel();
         noteSp.Children.Add(Label("NOTE"));
         noteSp.Children.Add(_notes);
-        Grid.SetColumn(noteSp, 1);
+        System.Windows.Controls.Grid.SetColumn(noteSp, 1);
         misc.Children.Add(othSp);
         misc.Children.Add(noteSp);
         _editPanel.Children.Add(misc);
@@ -130,7 +130,7 @@ public sealed class PurchaseWindow : InvWindow
         grid.Children.Add(Card(new ScrollViewer { Content = _editPanel,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto }));
         var listCard = Card(listPanel);
-        Grid.SetColumn(listCard, 2);
+        System.Windows.Controls.Grid.SetColumn(listCard, 2);
         grid.Children.Add(listCard);
         Content = grid;
         // ShowDoc uses _entry and all four action buttons, so it must run after they are created

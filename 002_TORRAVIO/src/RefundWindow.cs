@@ -156,7 +156,7 @@ public sealed class RefundWindow : InvWindow
                 element.VerticalAlignment = VerticalAlignment.Center;
                 element.Margin = new(0, 0, 8, 0);
             }
-            Grid.SetColumn(cells[i], i);
+            System.Windows.Controls.Grid.SetColumn(cells[i], i);
             grid.Children.Add(cells[i]);
         }
         return grid;

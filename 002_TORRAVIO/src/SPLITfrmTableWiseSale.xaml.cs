@@ -10,7 +10,7 @@ using System.Windows.Controls;
 using TORRAVIO.Controls;
 using TORRAVIO.Data;
 using TORRAVIO.Reporting;
-using MessageBox = TORRAVIO.Controls.MessageBox;
+using MessageBox = TORRAVIO.MessageBox;
 using ComboBox = System.Windows.Controls.ComboBox;
 using Form = System.Windows.Window;
 using DialogResult = TORRAVIO.DialogResult;

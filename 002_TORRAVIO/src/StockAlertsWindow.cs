@@ -77,7 +77,7 @@ public sealed class StockAlertsWindow : InvWindow
         DockPanel.SetDock(bh, Dock.Top);
         content.Children.Add(bh);
         content.Children.Add(_batches);
-        Layout(new ScrollViewer { Content = side, VerticalScrollBarVisibility = VerticalScrollBarVisibility.Auto }, Card(content), sideWidth: 460);
+        Layout(new ScrollViewer { Content = side, VerticalScrollBarVisibility = VerticalScrollBarVisibility.Auto }, Card(content), 460);
         _onlyLow.Click += (_, _) => ShowPars();
         _item.Committed += (_, _) =>
         {

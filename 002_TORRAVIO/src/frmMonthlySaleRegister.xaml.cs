@@ -1,11 +1,9 @@
 using TORRAVIO.Controls;
 using TORRAVIO.Data;
-using TORRAVIO.Models;
 using System;
 using System.Data;
 using System.Windows;
 using System.Windows.Controls;
-using TORRAVIO.Services;
 
 namespace TORRAVIO
 {

@@ -6,7 +6,6 @@ using TORRAVIO.Inventory;
 using TORRAVIO.Controls;
 using TORRAVIO.Reporting;
 using TORRAVIO.Data;
-using TORRAVIO.Inventory.WpfHost;
 namespace TORRAVIO
 {
 	public partial class frmTableWiseSale : FormWindow
@@ -395,36 +394,36 @@ namespace TORRAVIO
 		}
 		private void btnPayment_Click(object sender, RoutedEventArgs e)
 		{
-			TORRAVIO.Inventory.WpfHost.WinFormsMemberExtensions.set_Enabled(btnSave, true);
-			TORRAVIO.Inventory.WpfHost.WinFormsMemberExtensions.set_Visible(lblCardAmount, false);
-			TORRAVIO.Inventory.WpfHost.WinFormsMemberExtensions.set_Visible(txtCardAmount, false);
-			TORRAVIO.Inventory.WpfHost.WinFormsMemberExtensions.set_Visible(lblCardName, false);
-			TORRAVIO.Inventory.WpfHost.WinFormsMemberExtensions.set_Visible(txtCardNo, false);
+			TORRAVIO.WinFormsMemberExtensions.set_Enabled(btnSave, true);
+			TORRAVIO.WinFormsMemberExtensions.set_Visible(lblCardAmount, false);
+			TORRAVIO.WinFormsMemberExtensions.set_Visible(txtCardAmount, false);
+			TORRAVIO.WinFormsMemberExtensions.set_Visible(lblCardName, false);
+			TORRAVIO.WinFormsMemberExtensions.set_Visible(txtCardNo, false);
 		}
 		private void btnCreditcard_Click(object sender, RoutedEventArgs e)
 		{
-			TORRAVIO.Inventory.WpfHost.WinFormsMemberExtensions.set_Enabled(btnSave, true);
-			TORRAVIO.Inventory.WpfHost.WinFormsMemberExtensions.set_Visible(CREDITBOX, true);
-			TORRAVIO.Inventory.WpfHost.WinFormsMemberExtensions.set_Visible(CHEQUEBOX, false);
+			TORRAVIO.WinFormsMemberExtensions.set_Enabled(btnSave, true);
+			TORRAVIO.WinFormsMemberExtensions.set_Visible(CREDITBOX, true);
+			TORRAVIO.WinFormsMemberExtensions.set_Visible(CHEQUEBOX, false);
 			Payment = 1;
 			txtCardNo.Focus();
-			TORRAVIO.Inventory.WpfHost.WinFormsMemberExtensions.set_Visible(lblCardAmount, true);
-			TORRAVIO.Inventory.WpfHost.WinFormsMemberExtensions.set_Visible(txtCardAmount, true);
-			TORRAVIO.Inventory.WpfHost.WinFormsMemberExtensions.set_Visible(lblCardName, true);
-			TORRAVIO.Inventory.WpfHost.WinFormsMemberExtensions.set_Visible(txtCardNo, true);
+			TORRAVIO.WinFormsMemberExtensions.set_Visible(lblCardAmount, true);
+			TORRAVIO.WinFormsMemberExtensions.set_Visible(txtCardAmount, true);
+			TORRAVIO.WinFormsMemberExtensions.set_Visible(lblCardName, true);
+			TORRAVIO.WinFormsMemberExtensions.set_Visible(txtCardNo, true);
 		}
 		private void btnCash_Click(object sender, RoutedEventArgs e)
 		{
 			_payParts = null; _tendered = _change = 0;
-			TORRAVIO.Inventory.WpfHost.WinFormsMemberExtensions.set_Enabled(btnSave, true);
+			TORRAVIO.WinFormsMemberExtensions.set_Enabled(btnSave, true);
 			btnSave.Focus();
 			Payment = 0;
-			TORRAVIO.Inventory.WpfHost.WinFormsMemberExtensions.set_Visible(lblCardAmount, false);
-			TORRAVIO.Inventory.WpfHost.WinFormsMemberExtensions.set_Visible(txtCardAmount, false);
-			TORRAVIO.Inventory.WpfHost.WinFormsMemberExtensions.set_Visible(lblCardName, false);
-			TORRAVIO.Inventory.WpfHost.WinFormsMemberExtensions.set_Visible(txtCardNo, false);
-			TORRAVIO.Inventory.WpfHost.WinFormsMemberExtensions.set_Visible(CREDITBOX, false);
-			TORRAVIO.Inventory.WpfHost.WinFormsMemberExtensions.set_Visible(CHEQUEBOX, false);
+			TORRAVIO.WinFormsMemberExtensions.set_Visible(lblCardAmount, false);
+			TORRAVIO.WinFormsMemberExtensions.set_Visible(txtCardAmount, false);
+			TORRAVIO.WinFormsMemberExtensions.set_Visible(lblCardName, false);
+			TORRAVIO.WinFormsMemberExtensions.set_Visible(txtCardNo, false);
+			TORRAVIO.WinFormsMemberExtensions.set_Visible(CREDITBOX, false);
+			TORRAVIO.WinFormsMemberExtensions.set_Visible(CHEQUEBOX, false);
 		}
 		private void KeyBoard_UserKeyPressed(object sender, TouchKeyEventArgs e)
 		{
@@ -460,7 +459,7 @@ namespace TORRAVIO
 			int r0 = dgvKotdetails.SelectedCells[0].RowIndex; if (r0 < 0 || r0 >= dgvKotdetails.Rows.Count) return; tranid = Convert.ToInt32(dgvKotdetails.Rows[r0].Cells["ID"].Value.ToString());
 			txtKOT.Text = dgvKotdetails.Rows[r0].Cells["BillNo"].Value.ToString();
 			TblID = dgvKotdetails.Columns.Contains("TableIDNo") && int.TryParse(Convert.ToString(dgvKotdetails.Rows[r0].Cells["TableIDNo"].Value), out int tid) ? tid : 0;
-			TORRAVIO.Inventory.WpfHost.WinFormsMemberExtensions.set_Visible(pnlkotdetails, false);
+			TORRAVIO.WinFormsMemberExtensions.set_Visible(pnlkotdetails, false);
 			dgvKotdetails.DataSource = null;
 			DataTable dt = Util.SelectParticular("tblTranMaster", "*", "ID=" + tranid.ToString());
 			if (dt.Rows.Count > 0)
@@ -485,13 +484,13 @@ int winW; if (int.TryParse(Convert.ToString(dt.Rows[0]["WaiterID"]), out winW)) 
 				Payment = Convert.ToInt32(dt.Rows[0]["PaymentMode"].ToString());
 				if (Payment == 3)
 				{
-					TORRAVIO.Inventory.WpfHost.WinFormsMemberExtensions.set_Visible(CHEQUEBOX, true);
+					TORRAVIO.WinFormsMemberExtensions.set_Visible(CHEQUEBOX, true);
 					bankname.Text = dt.Rows[0]["bank"].ToString();
 					chqueno.Text = dt.Rows[0]["cheque_no"].ToString();
 				}
 				else if (Payment == 1)
 				{
-					TORRAVIO.Inventory.WpfHost.WinFormsMemberExtensions.set_Visible(CREDITBOX, true);
+					TORRAVIO.WinFormsMemberExtensions.set_Visible(CREDITBOX, true);
 					txtCardAmount.Text = dt.Rows[0]["CARDAMOUNT"].ToString();
 					txtCardNo.Text = dt.Rows[0]["CARDNO"].ToString();
 				}
@@ -507,7 +506,7 @@ int winW; if (int.TryParse(Convert.ToString(dt.Rows[0]["WaiterID"]), out winW)) 
 				}
 				GSTAMT.Text = Math.Round(cgsttotal + sgsttotal, MidpointRounding.AwayFromZero).ToString("0.00");
 				VATAMOUNT.Text = Math.Round(vat, MidpointRounding.AwayFromZero).ToString("0.00");
-				TORRAVIO.Inventory.WpfHost.WinFormsMemberExtensions.set_Enabled(btnSave, false);
+				TORRAVIO.WinFormsMemberExtensions.set_Enabled(btnSave, false);
 			}
 		}
 		private void dgvKotdetails_DoubleClick(object sender, EventArgs e)

@@ -11,7 +11,7 @@ using Color = System.Drawing.Color;
 using DataGridViewCellEventArgs = TORRAVIO.Controls.DataGridViewCellEventArgs;
 using DataGridViewCellStyle = TORRAVIO.Controls.DataGridViewCellStyle;
 using MessageBox = TORRAVIO.MessageBox;
-using DataGridViewTriState = TORRAVIO.Controls.DataGridViewTriState;
+using DataGridViewTriState = System.Windows.Forms.DataGridViewTriState;
 
 namespace TORRAVIO
 {

@@ -38,7 +38,7 @@ public partial class frmDevlivaryType : global::TORRAVIO.Controls.FormWindow {
             if ((validation() == "")
                         && (MessageBox.Show(this, "Are you sure you want to save this record?", "Alert", TORRAVIO.MessageBoxButtons.YesNo) == TORRAVIO.DialogResult.Yes)) {
                 Util = new ClsUtility();
-                if (Util.CON.State == TORRAVIO.Data.ConnectionState.Closed) {
+                if (Util.CON.State == System.Data.ConnectionState.Closed) {
                     Util.CON.Open();
                 }
                 // The typed name goes into the SQL text only after FixQuotes, so every value added

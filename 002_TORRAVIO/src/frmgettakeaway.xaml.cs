@@ -8,8 +8,6 @@ using System.Windows.Media;
 
 using TORRAVIO.Data;
 using TORRAVIO.Controls;
-using TORRAVIO.Windows;
-using TORRAVIO.Windows.Controls;
 namespace TORRAVIO
 {
     public partial class frmGetTakeAway : FormWindow

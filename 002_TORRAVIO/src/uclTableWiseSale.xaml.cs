@@ -5,8 +5,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using TORRAVIO.Data;
-using TORRAVIO.Control;
-using TORRAVIO.ApnaRestoApi;
 
 
 namespace TORRAVIO

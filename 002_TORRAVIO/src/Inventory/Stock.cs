@@ -1,6 +1,5 @@
 using System.Data;
 using System.Globalization;
-using TORRAVIO.Services;
 
 namespace TORRAVIO.Inventory;
 
