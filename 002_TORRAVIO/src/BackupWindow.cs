@@ -52,13 +52,13 @@ public sealed class MoveTablesWindow : InvWindow
         var all = TableMoves.Tables();
         // Only busy tables can be a source, since only they have an open order to move; every
         // table, busy or free, is offered as a target.
-        _from.ItemsSource = all.Where(t => t.Busy).Select(t => new T(t.Id, t.Name)).ToList();
+        _from.ItemsSource = all.Where(t => t.Occupied).Select(t => new T(t.Id, t.Name)).ToList();
         // The " (in use)" suffix is part of the stored name here, so code matching TO names by
         // text must allow for it.
-        _to.ItemsSource = all.Select(t => new T(t.Id, t.Name + (t.Busy ? " (in use)" : ""))).ToList();
+        _to.ItemsSource = all.Select(t => new T(t.Id, t.Name + (t.Occupied ? " (in use)" : ""))).ToList();
         var table = new System.Data.DataTable();
         table.Columns.Add("Table"); table.Columns.Add("Status"); table.Columns.Add("Order value", typeof(decimal));
-        foreach (var t in all) table.Rows.Add(t.Name, t.Busy ? "in use" : "free", t.Value);
+        foreach (var t in all) table.Rows.Add(t.Name, t.Occupied ? "in use" : "free", t.Value);
         _list.ItemsSource = table.DefaultView;
     }
 
