@@ -20,7 +20,7 @@ public abstract class InvWindow : FormWindow
     {
         Title = title;
         Subtitle = subtitle;
-        Glyph = icon;
+        if (!string.IsNullOrEmpty(icon)) Glyph = icon;
         Width = width;
         Height = height;
         Loaded += (_, _) =>
