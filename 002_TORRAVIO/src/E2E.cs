@@ -178,7 +178,7 @@ internal static class E2E
 
     // ---------------- dialog / idle orchestration ----------------
     public static void Answer(params DialogResult[] answers) { foreach (var a in answers) _answers.Enqueue(a); }
-    public static void AnswerWhen(string textPart, DialogResult? answer)
+    public static void AnswerWhen(string textPart, DialogResult? answer = null)
     {
         if (answer is null) _rules.Remove(textPart); else _rules[textPart] = answer.Value;
     }
@@ -289,13 +289,19 @@ internal static class E2E
 
     public static T C<T>(object owner, string name) where T : class
     {
-        // A field wins over a XAML name; FindName is tried only when no field of that name exists
-        // or its value is null.
-        object? o = owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(owner);
-        o ??= (owner as FrameworkElement)?.FindName(name);
+        object? o = Find(owner, name);
         if (o is null) throw new InvalidOperationException($"{owner.GetType().Name}.{name} not found");
         return o as T ?? throw new InvalidOperationException($"{owner.GetType().Name}.{name} is {o.GetType().Name}, not {typeof(T).Name}");
     }
+
+    /// <summary>Whether the owner has a field or named element of that name and type.</summary>
+    public static bool Is<T>(object owner, string name) where T : class => Find(owner, name) is T;
+
+    // A field wins over a XAML name; FindName is tried only when no field of that name exists
+    // or its value is null.
+    private static object? Find(object owner, string name) =>
+        owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(owner)
+        ?? (owner as FrameworkElement)?.FindName(name);
 
     /// <summary>
     /// Unlike C, a missing field always throws and there is no fallback to named elements; static
@@ -442,8 +448,8 @@ internal static class E2E
         () => Key(C<UIElement>(w, name), '\r'));
 
     /// <summary>Click a dbGrid cell the way the mouse would.</summary>
-    public static Task GridClick(object w, string grid, int col, int row, bool dbl = false) => Do($"{w.GetType().Name}: {(dbl ? "double-" : "")}click {grid}[{col},{row}]",
-        () => C<DataGridView>(w, grid).SimulateCellClick(col, row, dbl));
+    public static Task GridClick(object w, string grid, int dataCol, int row, bool doubleClick = false) => Do($"{w.GetType().Name}: {(doubleClick ? "double-" : "")}click {grid}[{dataCol},{row}]",
+        () => C<DataGridView>(w, grid).SimulateCellClick(dataCol, row, doubleClick));
 
     /// <summary>Drive a dbGrid cell edit through the grid's own simulation of a user
     /// editing the cell.</summary>
@@ -507,7 +513,12 @@ internal static class E2E
     /// <summary>Render a window to a PNG. The window sits offscreen (MoveOffScreen) so the
     /// test never steals the user's screen, and RenderTargetBitmap.Render paints an
     /// offscreen window the same as an onscreen one.</summary>
-    public static void Snap(Window w, string name)
+    public static void Snap(Window w, string name) => Render(w, Path.Combine(OutDir, "screen_" + name + ".png"));
+
+    /// <summary>Render a window to name.png beside the output folder, where the result files go.</summary>
+    public static void Shot(Window w, string name) => Render(w, Path.Combine(Path.GetDirectoryName(OutDir)!, name + ".png"));
+
+    private static void Render(Window w, string path)
     {
         try
         {
@@ -529,7 +540,6 @@ internal static class E2E
             bmp.Render(dv);
             var enc = new PngBitmapEncoder();
             enc.Frames.Add(BitmapFrame.Create(bmp));
-            string path = Path.Combine(OutDir, "screen_" + name + ".png");
             using (var fs = File.Create(path)) enc.Save(fs);
             Log("  SCREEN " + Path.GetFileName(path));
         }

@@ -239,13 +239,13 @@ namespace TORRAVIO
         .Rows.Cast<System.Data.DataRow>().Select(r => (int)E2E.Num(r["ID"])).ToList()
         .Select(id => new
         {
-          bill = bns($"select ID, BillNo, TranType, TableIDNo, SubTotal, GrandTotal, PaymentMode, PointsApplied, pointamt, disamt, CustomerID, DocKind, ParentOrderID, SplitMode, SplitToken from tblTranMaster where ID={id}").FirstOrDefault(),
-          items = bns($"select I.ItemName, D.Qty, D.Rate, D.DiscountPer, D.DiscountAmount, D.Amount, D.TaxPer, D.TaxAmount, D.CGSTPer, D.CGSTAmt, D.SGSTPer, D.SGSTAmt, D.IGSTPer, D.IGSTAmt, D.OtherTaxPer, D.OtherTaxUnit, D.OtherTaxAmt from tblTranDetail D, tblItem I where D.ItemID=I.ID and D.TranID={id} order by D.ID"),
-          shares = bns($"select ShareNo, Amount, CustomerID, PayMode from tblBillShare where TranID={id} order by ShareNo"),
-          payments = bns($"select ShareNo, PayMode, Amount, CustomerID from tblBillPayment where TranID={id} order by ShareNo, PayMode"),
-          loyalty = bns($"select ShareNo, CustomerID, PointsUsed, PointsValue, EarnBase from tblBillLoyalty where TranID={id} order by ShareNo, CustomerID"),
-          ledger = bns($"select CustomerID, Kind, Points, Amount from tblLoyalty where TranID={id} order by ID"),
-          credit = bns($"select CustomerID, Kind, Debit, Credit from tblCustomerLedger where TranID={id} order by ID")
+          bill = Rows($"select ID, BillNo, TranType, TableIDNo, SubTotal, GrandTotal, PaymentMode, PointsApplied, pointamt, disamt, CustomerID, DocKind, ParentOrderID, SplitMode, SplitToken from tblTranMaster where ID={id}").FirstOrDefault(),
+          items = Rows($"select I.ItemName, D.Qty, D.Rate, D.DiscountPer, D.DiscountAmount, D.Amount, D.TaxPer, D.TaxAmount, D.CGSTPer, D.CGSTAmt, D.SGSTPer, D.SGSTAmt, D.IGSTPer, D.IGSTAmt, D.OtherTaxPer, D.OtherTaxUnit, D.OtherTaxAmt from tblTranDetail D, tblItem I where D.ItemID=I.ID and D.TranID={id} order by D.ID"),
+          shares = Rows($"select ShareNo, Amount, CustomerID, PayMode from tblBillShare where TranID={id} order by ShareNo"),
+          payments = Rows($"select ShareNo, PayMode, Amount, CustomerID from tblBillPayment where TranID={id} order by ShareNo, PayMode"),
+          loyalty = Rows($"select ShareNo, CustomerID, PointsUsed, PointsValue, EarnBase from tblBillLoyalty where TranID={id} order by ShareNo, CustomerID"),
+          ledger = Rows($"select CustomerID, Kind, Points, Amount from tblLoyalty where TranID={id} order by ID"),
+          credit = Rows($"select CustomerID, Kind, Debit, Credit from tblCustomerLedger where TranID={id} order by ID")
         }).ToList();
       var r = Loyalty.Rules();
       // The file goes to the parent of the output folder, next to the results table.
@@ -254,7 +254,7 @@ namespace TORRAVIO
       {
         version = "Windows RetailKey " + typeof(E2E).Assembly.GetName().Version?.ToString(3) + " scenario qa26 (SPLIT BILL, CUSTOMERS AND POINTS, counter customer / credit)",
         settings = new { on = r.On, spendPerPoint = r.SpendPerPoint, pointValue = r.PointValue, minPoints = r.MinPoints, maxPercent = r.MaxPercent, earnOnNet = r.EarnOnNet, earnWhenRedeem = r.EarnWhenRedeem, expiryMonths = r.ExpiryMonths },
-        customers = bns("select ID, MainName, ContactMobile from tblClient order by ID"),
+        customers = Rows("select ID, MainName, ContactMobile from tblClient order by ID"),
         bills = slice
       }, new JsonSerializerOptions { WriteIndented = true }));
       E2E.Log($"  golden 2.6 cases written: {slice.Count} bills -> {file}");

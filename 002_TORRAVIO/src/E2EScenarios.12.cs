@@ -112,22 +112,22 @@ internal static partial class E2EScenarios
             .Cast<System.Data.DataRow>().Select(R => (int)E2E.Num(R["ID"])).ToList()
             .Select(id => new
             {
-                bill = bnt($"select ID, BillNo, TranType, GrandTotal, PaymentMode, CustomerID, PointsApplied, pointamt from tblTranMaster where ID={id}").FirstOrDefault(),
-                payments = bnt($"select P.ShareNo, P.[LineNo], P.PayMode, M.MethodName, M.Kind, P.Amount, P.Reference, P.Status, P.CustomerID, P.Tendered, P.ChangeDue from tblBillPayment P LEFT JOIN tblPaymentMethod M ON P.MethodID=M.ID where P.TranID={id} order by P.ShareNo, P.[LineNo]"),
-                refunds = bnt($"select PayMode, Amount from tblRefund where TranID={id}"),
-                refundParts = bnt($"select PayMode, Amount from tblRefundPart where TranID={id} order by PayMode"),
-                allocs = bnt($"select CustomerID, Amount from tblReceiptAlloc where TranID={id} order by ID"),
-                ledger = bnt($"select CustomerID, Kind, Debit, Credit from tblCustomerLedger where TranID={id} order by ID"),
-                loyalty = bnt($"select CustomerID, Kind, Points, Amount from tblLoyalty where TranID={id} order by ID"),
+                bill = Rows($"select ID, BillNo, TranType, GrandTotal, PaymentMode, CustomerID, PointsApplied, pointamt from tblTranMaster where ID={id}").FirstOrDefault(),
+                payments = Rows($"select P.ShareNo, P.[LineNo], P.PayMode, M.MethodName, M.Kind, P.Amount, P.Reference, P.Status, P.CustomerID, P.Tendered, P.ChangeDue from tblBillPayment P LEFT JOIN tblPaymentMethod M ON P.MethodID=M.ID where P.TranID={id} order by P.ShareNo, P.[LineNo]"),
+                refunds = Rows($"select PayMode, Amount from tblRefund where TranID={id}"),
+                refundParts = Rows($"select PayMode, Amount from tblRefundPart where TranID={id} order by PayMode"),
+                allocs = Rows($"select CustomerID, Amount from tblReceiptAlloc where TranID={id} order by ID"),
+                ledger = Rows($"select CustomerID, Kind, Debit, Credit from tblCustomerLedger where TranID={id} order by ID"),
+                loyalty = Rows($"select CustomerID, Kind, Points, Amount from tblLoyalty where TranID={id} order by ID"),
             }).ToList();
         // The file goes to the parent of the output folder, one level above per-run output.
         var path = Path.Combine(Path.GetDirectoryName(E2E.OutDir)!, "golden_payments.json");
         File.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(new
         {
             source = "Windows RetailKey " + typeof(E2E).Assembly.GetName().Version?.ToString(3) + " scenario qa28 (DEF-N01 refunds per part, M1 mixed payments, credit limits, receipt allocation)",
-            methods = bnt("select ID, MethodName, Kind, PayMode, NeedsReference, Active, SortOrder from tblPaymentMethod order by SortOrder, ID"),
-            clients = bnt("select ID, MainName, ContactMobile, CreditLimit from tblClient order by ID"),
-            receipts = bnt("select CustomerID, EntryDate, Credit, PayMode from tblCustomerLedger where Kind='RECEIPT' order by ID"),
+            methods = Rows("select ID, MethodName, Kind, PayMode, NeedsReference, Active, SortOrder from tblPaymentMethod order by SortOrder, ID"),
+            clients = Rows("select ID, MainName, ContactMobile, CreditLimit from tblClient order by ID"),
+            receipts = Rows("select CustomerID, EntryDate, Credit, PayMode from tblCustomerLedger where Kind='RECEIPT' order by ID"),
             bills,
         }, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
         // The check passes only when at least one bill was found and the file exists; an empty run

@@ -251,12 +251,12 @@ internal static partial class E2EScenarios
         // database failure while a BILL is saved: the save fails and is undone - no bill,
         // line or payment kept, the KOT stays open; saved again, the bill is saved exactly
         // once (one bill, one payment).
-        string before = boa();
+        string before = TenantRowCounts();
         decimal dueC = Due(_payC);
         Sales.SimulateFailure = "RETURN";
         // The expected due stays at 500 after the failed reversal and drops to 0 after the retry.
         var dbC1 = await RefundBill(_payC, w => { w.Full(); w.Reason("QA: reversal while the database fails"); });
-        string afterFail = boa();
+        string afterFail = TenantRowCounts();
         decimal dueFail = Due(_payC);
         // The same reversal then goes through.
         var dbC2 = await RefundBill(_payC, w => { w.Full(); w.Reason("QA: reversal after the failure"); });

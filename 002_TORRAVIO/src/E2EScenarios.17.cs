@@ -158,7 +158,7 @@ namespace TORRAVIO
             // comes up in that time, the dish is taken as one that asks no add-ons and the status
             // stays "none".
             await E2E.Idle(500);
-            ModPickWindow w = bob();
+            ModPickWindow w = ShownModPick();
             var status = "none";
             if (w != null)
             {
@@ -171,7 +171,7 @@ namespace TORRAVIO
                     // OK can leave the picker open, so the status is read again from the window
                     // still showing, and that window is closed so the next tap starts with no
                     // picker up.
-                    var still = bob();                                 // a refusal ("Cheese: choose one.") keeps the picker up
+                    var still = ShownModPick();                                 // a refusal ("Cheese: choose one.") keeps the picker up
                     if (still != null) { status = still.Status; await E2E.Do("ADD-ONS: Cancel", () => still.Close()); }
                 }
             }

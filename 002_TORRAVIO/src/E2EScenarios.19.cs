@@ -175,8 +175,8 @@ namespace TORRAVIO
             await Kot("RC1", ("Food", "Chowmein", 1)); // 430 in all
             // RC1 now holds the Thali bill plus the added Chowmein, 430 in all, which clears the
             // 300 minimum. So the first use gives 10 % of 430 = 43.
-            var (_, one, msg1) = await bof("RC1", new (string, string, int)[0], "QA10", false);
-            var (_, two, msg2) = await bof("RC2", new[] { ("Food", "Thali", 1), ("Food", "Chowmein", 1) }, "QA10", false);
+            var (_, one, msg1) = await SaleWithCoupon("RC1", new (string, string, int)[0], "QA10", false);
+            var (_, two, msg2) = await SaleWithCoupon("RC2", new[] { ("Food", "Thali", 1), ("Food", "Chowmein", 1) }, "QA10", false);
             // a third use
             await Kot("RC3", ("Food", "Thali", 1), ("Food", "Chowmein", 1));
             sale = await TableBill("RC3");

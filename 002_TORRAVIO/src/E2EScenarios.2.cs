@@ -20,7 +20,8 @@ namespace TORRAVIO
         private static async Task GoldenTables()
         {
             // 1) TAX MASTERS: HSN codes with dual CGST and SGST rows and a single VAT row.
-            var taxIds = new Dictionary<string, int>{ ["CGST"] = Id("CGST"), ["SGST"] = Id("SGST"), ["VAT"] = Id("VAT"), ["CESS"] = Id("CESS") };
+            var taxIds = new Dictionary<string, int>{ ["CGST"] = GstTaxId("CGST"), ["SGST"] = GstTaxId("SGST"), ["VAT"] = GstTaxId("VAT"), ["CESS"] = GstTaxId("CESS") };
+            var steps = new GoldenBillSteps { taxIds = taxIds };
             // Each HSN code and its rates are added only when the code is missing, so a rerun does
             // not duplicate the tax masters.
             foreach (var (code, taxes) in new[] {
@@ -58,7 +59,7 @@ namespace TORRAVIO
                 // and water rows pass explicit parts, and the last value is the Service figure
                 // from the row.
                 TORRAVIO.Inventory.Taxes.SaveItemTaxes((int)E2E.Num(E2E.Scalar($"select ID from tblItem where ItemName='{item}'")),
-                    splits?.Select(sp => new TORRAVIO.Inventory.TaxPart { Tax = sp.Item1, Percent = sp.Item2, PerUnit = sp.Item3 }).ToList(), srv);
+                    splits?.Select(sp => steps.MakePart(sp)).ToList(), srv);
             }
 
             // 3) the tables and the waiter everyone serves under
@@ -66,35 +67,35 @@ namespace TORRAVIO
             foreach (var t in tables)
                 Exec($"insert into tblTableName (TableName, Status, Visibility) values ('{t}', 0, 1)");
             Exec("insert into tblWaiter (WaiterName, ContactNumber) values ('Golden Waiter', '')");
-            waiter = (int)E2E.Num(E2E.Scalar("select ID from tblWaiter where WaiterName='Golden Waiter'"));
+            steps.waiter = (int)E2E.Num(E2E.Scalar("select ID from tblWaiter where WaiterName='Golden Waiter'"));
 
             // live answer to every confirmation the cases run under
             E2E.AnswerWhen("Are you sure", DialogResult.Yes);
             E2E.AnswerWhen("not registered", DialogResult.No);
 
             // T1 TWO KOTs on one table.
-            await Fyi("G3A", ("HA Tea", 2), ("HB Wrap", 3));
+            await steps.TakeKot("G3A", ("HA Tea", 2), ("HB Wrap", 3));
             // A second KOT on G3A, so the first case settles a table that holds two KOTs.
-            await Fyi("G3A", ("HC Cake", 1));
+            await steps.TakeKot("G3A", ("HC Cake", 1));
             // T2 one KOT, 10% bill discount.
-            await Fyi("G3B", ("HA Tea", 3), ("HB Wrap", 1), ("HC Cake", 2));
+            await steps.TakeKot("G3B", ("HA Tea", 3), ("HB Wrap", 1), ("HC Cake", 2));
             // T3 one KOT: VAT Beer, CGST+SGST Tea and Wrap.
-            await Fyi("G3C", ("HD Beer", 2), ("HA Tea", 1), ("HB Wrap", 1));
+            await steps.TakeKot("G3C", ("HD Beer", 2), ("HA Tea", 1), ("HB Wrap", 1));
             // T4 one KOT: cess Cigarette + MRP Water, 5% bill discount.
-            await Fyi("G3D", ("HE Cigarette", 5), ("HF Water MRP", 2), ("HA Tea", 1));
+            await steps.TakeKot("G3D", ("HE Cigarette", 5), ("HF Water MRP", 2), ("HA Tea", 1));
             // one KOT for the EQUAL SPLIT case, one for the TABLE SPLIT case.
-            await Fyi("G3E", ("HA Tea", 1), ("HC Cake", 3));
-            await Fyi("G3F", ("HA Tea", 2), ("HB Wrap", 2), ("HC Cake", 1));
+            await steps.TakeKot("G3E", ("HA Tea", 1), ("HC Cake", 3));
+            await steps.TakeKot("G3F", ("HA Tea", 2), ("HB Wrap", 2), ("HC Cake", 1));
 
             var kots = new Dictionary<string, List<object>>();
             foreach (var t in tables)
-                kots[t] = ExportDocs3($"select ID, BillNo, SubTotal, GrandTotal, DocKind, disper, disamt from tblTranMaster where TranType=1 and TableIDNo={Str(t)} order by ID");
-            bills = new();
+                kots[t] = ExportDocs3($"select ID, BillNo, SubTotal, GrandTotal, DocKind, disper, disamt from tblTranMaster where TranType=1 and TableIDNo={TableId(t)} order by ID");
+            steps.bills = new();
             // The second argument is the bill discount percent; an empty string means no discount.
-            await Case("G3A", "", "two KOTs, no discount");
-            await Case("G3B", "10", "bill discount 10 %");
-            await Case("G3C", "7", "VAT + GST two documents, discount 7 %");
-            await Case("G3D", "5", "cess and MRP items, discount 5 %");
+            await steps.SettleTable("G3A", "", "two KOTs, no discount");
+            await steps.SettleTable("G3B", "10", "bill discount 10 %");
+            await steps.SettleTable("G3C", "7", "VAT + GST two documents, discount 7 %");
+            await steps.SettleTable("G3D", "5", "cess and MRP items, discount 5 %");
 
             // EQUAL SPLIT of G3E in three
             var lastE = (int)E2E.Num(E2E.Scalar("select max(ID) from tblTranMaster"));
@@ -143,25 +144,25 @@ namespace TORRAVIO
             // TableFree is true only when G3F's Status is back to 0 once both parts are saved; the
             // tables were inserted with Status 0.
             var tableSplit = new { Table = "G3F", Screens = new[] { E2E.Num(part1), E2E.Num(part2) },
-                TableFree = E2E.Num(E2E.Scalar($"select Status from tblTableName where ID={Str("G3F")}")) == 0,
+                TableFree = E2E.Num(E2E.Scalar($"select Status from tblTableName where ID={TableId("G3F")}")) == 0,
                 Docs = ExportDocs3($"select ID, BillNo, SubTotal, GrandTotal, DocKind, disper, disamt from tblTranMaster where TranType=3 and ID>{lastF} order by ID") };
 
             // COMPLIMENTARY bill on G3G
             var lastC = (int)E2E.Num(E2E.Scalar("select max(ID) from tblTranMaster"));
-            complimentary = await E2E.Open<frmcomplementrySale>();
-            await E2E.Click((ButtonBase)Tile(E2E.C<Panel>(complimentary, "pnlTable"), "G3G"), "golden3 COMPLIMENTARY: G3G");
+            steps.cs = await E2E.Open<frmcomplementrySale>();
+            await E2E.Click((ButtonBase)Tile(E2E.C<Panel>(steps.cs, "pnlTable"), "G3G"), "golden3 COMPLIMENTARY: G3G");
             // The waiter is picked by a helper with its own 60 second limit instead of a plain
             // click.
-            await E2E.Do("golden3 COMPLIMENTARY: waiter", PickComplimentaryWaiter, 60000);
-            await E2E.Click((ButtonBase)Tile(E2E.C<Panel>(complimentary, "panel4"), "Tables3"), "golden3 COMPLIMENTARY: group");
+            await E2E.Do("golden3 COMPLIMENTARY: waiter", steps.PickWaiter, 60000);
+            await E2E.Click((ButtonBase)Tile(E2E.C<Panel>(steps.cs, "panel4"), "Tables3"), "golden3 COMPLIMENTARY: group");
             // Two clicks on the tile add HA Tea twice, so the complimentary bill holds quantity 2.
             for (var i = 0; i < 2; i++)
-                await E2E.Click((ButtonBase)Tile(E2E.C<Panel>(complimentary, "panel5"), "HA Tea"), "golden3 COMPLIMENTARY: HA Tea");
-            var compScreen = E2E.GetText(complimentary, "txtamt");
+                await E2E.Click((ButtonBase)Tile(E2E.C<Panel>(steps.cs, "panel5"), "HA Tea"), "golden3 COMPLIMENTARY: HA Tea");
+            var compScreen = E2E.GetText(steps.cs, "txtamt");
             // The save button is kept in a field for SaveComplimentary, which runs under its own
             // 60 second limit.
-            complimentarySave = E2E.C<Button>(complimentary, "btnSave");
-            await E2E.Do("golden3 COMPLIMENTARY: save", SaveComplimentary, 60000);
+            steps.csave = E2E.C<Button>(steps.cs, "btnSave");
+            await E2E.Do("golden3 COMPLIMENTARY: save", steps.ClickSave, 60000);
             await E2E.Idle(400);
             await E2E.CloseAll();
             var comp = new { Table = "G3G", Screen = E2E.Num(compScreen),
@@ -172,7 +173,7 @@ namespace TORRAVIO
             E2E.AnswerWhen("not registered", null);
 
             // MODIFY the settled G3B bill: HA Tea down to 2
-            var modified = (int)E2E.Num(E2E.Scalar($"select top 1 ID from tblTranMaster where TranType=3 and TableIDNo={Str("G3B")} order by ID desc"));
+            var modified = (int)E2E.Num(E2E.Scalar($"select top 1 ID from tblTranMaster where TranType=3 and TableIDNo={TableId("G3B")} order by ID desc"));
             var lines = Sales.Lines(modified);
             foreach (var line in lines.Where(l => l.Item == "HA Tea"))
                 line.Qty = 2m;
@@ -205,7 +206,7 @@ namespace TORRAVIO
                     new { Code = "G1818", Rates = new[] { new { Tax = "CGST", Percent = 9.0 }, new { Tax = "SGST", Percent = 9.0 } } },
                     new { Code = "V2020", Rates = new[] { new { Tax = "VAT", Percent = 20.0 } } } },
                 Kots = kots,
-                Bills = bills,
+                Bills = steps.bills,
                 EqualSplit = equal,
                 TableSplit = tableSplit,
                 Complimentary = comp,
@@ -275,7 +276,7 @@ namespace TORRAVIO
             var dg = E2E.C<DataGridView>(item, "dgvGroup");
             // The row is found by a "Food" value in column 1, which was typed in as the group name
             // just before; First throws if no such row exists.
-            await E2E.GridClick(item, "dgvGroup", 1, Enumerable.Range(0, dg.Rows.Count).First(r => Convert.ToString(dg.Rows[r].Cells[1].Value) == "Food"), check: true);
+            await E2E.GridClick(item, "dgvGroup", 1, Enumerable.Range(0, dg.Rows.Count).First(r => Convert.ToString(dg.Rows[r].Cells[1].Value) == "Food"), doubleClick: true);
             E2E.SetText(item, "txtItemName", name);
             E2E.SetText(item, "txtRate", rate);
             var hc = E2E.C<ComboBoxEx>(item, "cmbHSN");

@@ -233,7 +233,6 @@ internal static partial class E2EScenarios
     /// <summary>
     /// Quotes are doubled because the name is placed straight into the SQL text.
     /// </summary>
-    static int TableId(string name) => (int)E2E.Num(E2E.Scalar("select ID from tblTableName where TableName='" + (name ?? "").Replace("'", "''") + "'"));
     /// <summary>
     /// Rows[0] throws when no transaction matches, so a missing KOT fails the caller at once. A
     /// table of -1 means any table.

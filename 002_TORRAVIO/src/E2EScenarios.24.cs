@@ -291,7 +291,7 @@ internal static partial class E2EScenarios
         TORRAVIO.Controls.DataGridView grp = E2E.C<TORRAVIO.Controls.DataGridView>(ih, "dgvGroup");
         await E2E.GridClick(ih, "dgvGroup", 1, Enumerable.Range(0, grp.Rows.Count)
             .First(r => Convert.ToString(grp.Rows[r].Cells[1].Value) == "Beverages"),
-            wait: true);
+            doubleClick: true);
         E2E.SetText(ih, "txtItemName", "Plain Water");
         E2E.SetText(ih, "txtRate", "10");
         TORRAVIO.Controls.ComboBoxEx item = E2E.C<TORRAVIO.Controls.ComboBoxEx>(ih, "cmbHSN");
@@ -322,7 +322,7 @@ internal static partial class E2EScenarios
             + "D.TranID=M.ID and M.TranType in (2,3)");
         // CGST is switched off only between these two reads. It is switched on again before the
         // check so that the tests after this one keep the normal tax.
-        await boi("CGST", false);
+        await SetTaxActive("CGST", false);
         await Kot("Table 1", ("Food", "French Fries", 1));
         // The newest French Fries line on an open KOT is taken (TableStatus 0, highest ID first),
         // which is the line just added with CGST off.
@@ -335,7 +335,7 @@ internal static partial class E2EScenarios
         decimal taxAfter = Dq("select sum(CGSTAmt) from tblTranDetail D, tblTranMaster M where "
             + "D.TranID=M.ID and M.TranType in (2,3)");
         // leave the tax as it was, the rest of the suite uses it
-        await boi("CGST", true);
+        await SetTaxActive("CGST", true);
         T("TAX-004b", "CGST switched off after the day's bills: saved bills keep their "
             + "CGST (no change), a new KOT charges CGST 0 / SGST 2.5; switched on again",
             S(taxBefore) + "|0|2.5|1", S(taxAfter) + "|" + S(E2E.Num(tx[0])) + "|"

@@ -23,22 +23,6 @@ namespace TORRAVIO
         /// </summary>
         internal const int ExpectedSchema = 21;
 
-        /// <summary>
-        /// The tables a 3.1 install must not change by opening a screen, printing, or
-        /// booting the app. Licence* rows are excluded: on a fresh run frmLogin writes the
-        /// persisted key pair there (known194 finding) so a second run sees a licensed
-        /// system.
-        /// </summary>
-        private static readonly string[] DataTables =
-        {
-            "tblSchemaVersion", "tblTable", "tblTableName", "tblMenu", "tblGroup", "tblItem",
-            "tblCategory", "tblTax_HSN", "tblHSNCode", "tblGSTTax", "tblTax_Rate", "tblCharges",
-            "tblTranMaster", "tblTranDetail", "tblBillNo", "tblDeletedOrders", "tblCounters",
-            "tblWaiter", "tblUserLogin", "tblVersion", "tblSettings", "tblPrinter",
-            "tblCompanyMaster", "tblInventoryLog", "tblCustomers", "tblMenuOnlineSlotSync",
-            "tblPricelists", "tblPricelistRules",
-        };
-
         private static async Task Vat()
         {
             E2E.AnswerWhen("not registered", DialogResult.No);
@@ -182,13 +166,13 @@ namespace TORRAVIO
             // receipt. This relies on the print order.
             if (printed.Count == 2)
             {
-                E2E.Log("  VAT receipt: " + bol(printed[0]));
-                E2E.Log("  GST receipt: " + bol(printed[1]));
+                E2E.Log("  VAT receipt: " + OneLine(printed[0]));
+                E2E.Log("  GST receipt: " + OneLine(printed[1]));
                 E2E.Check("VAT receipt: VAT INVOICE, VAT TIN, VA1", printed[0].Contains("VAT INVOICE") && printed[0].Contains("VAT TIN : 06VAT123456")
                           && printed[0].Contains("VA1") && !printed[0].Contains("GSTIN"), null);
                 E2E.Check("GST receipt: TAX INVOICE, GSTIN, CA bill", printed[1].Contains("TAX INVOICE") && printed[1].Contains("GSTIN") && printed[1].Contains("CA" + (caBefore + 1)), null);
-                E2E.CheckEq("VAT receipt grand total = saved bill", "360.00", bok(printed[0]));
-                E2E.CheckEq("GST receipt grand total = saved bill", "263.00", bok(printed[1]));
+                E2E.CheckEq("VAT receipt grand total = saved bill", "360.00", GrandTotal(printed[0]));
+                E2E.CheckEq("GST receipt grand total = saved bill", "263.00", GrandTotal(printed[1]));
                 E2E.Check("no service charge line on either receipt (R-D10)", !printed.Any(p => p.Contains("SERVICES CHGS"))
                           && !printed.Any(p => Regex.IsMatch(p, @"on 0\s")), null);
             }
@@ -250,12 +234,12 @@ namespace TORRAVIO
             E2E.CheckEq("counter: two receipts", 2, counterPrints.Count);
             if (counterPrints.Count == 2)
             {
-                E2E.Log("  counter VAT receipt: " + bol(counterPrints[0]));
-                E2E.Log("  counter GST receipt: " + bol(counterPrints[1]));
+                E2E.Log("  counter VAT receipt: " + OneLine(counterPrints[0]));
+                E2E.Log("  counter GST receipt: " + OneLine(counterPrints[1]));
                 E2E.Check("counter VAT receipt: VAT INVOICE + VAT TIN", counterPrints[0].Contains("VAT INVOICE") && counterPrints[0].Contains("VAT TIN : 06VAT123456") && !counterPrints[0].Contains("GSTIN"), null);
                 E2E.Check("counter GST receipt: TAX INVOICE + GSTIN", counterPrints[1].Contains("TAX INVOICE") && counterPrints[1].Contains("GSTIN"), null);
-                E2E.CheckEq("counter VAT receipt total", "360.00", bok(counterPrints[0]));
-                E2E.CheckEq("counter GST receipt total", "263.00", bok(counterPrints[1]));
+                E2E.CheckEq("counter VAT receipt total", "360.00", GrandTotal(counterPrints[0]));
+                E2E.CheckEq("counter GST receipt total", "263.00", GrandTotal(counterPrints[1]));
             }
             var nextQ = E2E.Win<frmDirectSale>();
             // Saving leaves a direct-sale window in counter mode. The liquor-only order below is

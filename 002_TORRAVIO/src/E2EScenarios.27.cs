@@ -16,8 +16,6 @@ namespace TORRAVIO;
 
 internal static partial class E2EScenarios
 {
-    private const string CountBills = "select count(*) from tblTranMaster";
-
     /// <summary>A complete backup cycle: Backup Now, Verify and Restore; the live data must end up
     /// exactly as it was when the backup was made, with the second copy, the numbering continuing
     /// from the backup, the restored bills open in the register, the users and the history kept,

@@ -26,7 +26,7 @@ internal static partial class E2EScenarios
             // A drill-down counts only if the window count grows; the newest window alone could be
             // the report itself or an older dialog.
             var before = E2E.OpenWindows().Count();
-            await E2E.GridClick(w, "dgvSaleRegister", 1, doubleClick: true);   // double-click drill-down
+            await E2E.GridClick(w, "dgvSaleRegister", 1, 1, doubleClick: true);   // double-click drill-down
             var drilled = E2E.OpenWindows().LastOrDefault();
             // Nothing is logged or closed unless a new window other than the report appeared, so a
             // row with no drill-down is not treated as a failure.
@@ -83,7 +83,7 @@ internal static partial class E2EScenarios
         return sum;
     }
 
-    private static async Task Reports()
+    private static async Task ReportsScenario()
     {
         // Dates are built as MM/dd/yyyy inside #...# literals, so today's rows are matched
         // whatever the machine's regional format is.
@@ -245,7 +245,7 @@ internal static partial class E2EScenarios
     }
 
     // ---------------- Inventory ----------------
-    private static async Task Inventory()
+    private static async Task InventoryScenario()
     {
         // frmItem: add a raw material item
         var itf = await E2E.Open<frmItem>();

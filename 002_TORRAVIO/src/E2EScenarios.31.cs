@@ -180,15 +180,7 @@ internal static partial class E2EScenarios
             Exec($"insert into tblGSTTax (TaxName, TaxCode, Status) values ('{quoted}', '{quoted}', 1)");
         return (int)E2E.Num(E2E.Scalar("select ID from tblGSTTax where TaxName='" + quoted + "'"));
     }
-    internal static int TaxIdFor(string name)
-    {
-        string quoted = (name ?? "").Replace("'", "''");
-        if (E2E.Num(E2E.Scalar("select count(*) from tblGSTTax where TaxName='" + quoted + "'")) == 0)
-            Exec($"insert into tblGSTTax (TaxName, TaxCode, Status) values ('{quoted}', '{quoted}', 1)");
-        return (int)E2E.Num(E2E.Scalar("select ID from tblGSTTax where TaxName='" + quoted + "'"));
-    }
 
-    internal static int TableId(string t) => (int)E2E.Num(E2E.Scalar("select ID from tblTableName where TableName='" + (t ?? "").Replace("'", "''") + "'"));
     internal static string HeldItems(int t) => string.Join(", ", E2E.Q("select I.ItemName, D.Qty from tblTranDetail D, tblTranMaster M, tblItem I where D.TranID=M.ID and D.ItemID=I.ID and M.TranType=1 and M.TableIDNo=" + t + " order by I.ItemName").Rows.Cast<DataRow>().Select(r => $"{r[0]} x{E2E.Num(r[1])}"));
     /// <summary>
     /// Closing stock is asked for ten years ahead so that every ledger entry up to that date is
@@ -196,11 +188,11 @@ internal static partial class E2EScenarios
     /// </summary>
     internal static string StockState() => string.Join(";", Inventory.Stock.Closing(DateTime.Today.AddYears(10)).Select(r => r.Name + "=" + S(r.Qty))) + $"|bills={E2E.Num(E2E.Scalar("select count(*) from tblTranMaster where TranType in (2,3,4)"))}|total={S(Dq("select sum(GrandTotal) from tblTranMaster where TranType in (2,3,4)"))}";
     internal static bool PrintHas(string j, string x) => Body(j).Any(l => l.Contains(x));
-    static string PrinterFor(string g, ref wz a)
+    static string PrinterFor(string g, Dictionary<int, string> routes)
     {
         // An empty string means no route for the group; a route whose printer is not found gives
         // null.
-        if (!a.routes.TryGetValue(GroupId(g), out var p)) return "";
+        if (!routes.TryGetValue(GroupId(g), out var p)) return "";
         return Inventory.PrinterStore.Find(p)?.Name;
     }
 
@@ -225,9 +217,6 @@ internal static partial class E2EScenarios
     internal static string RowCounts() => $"{E2E.Num(E2E.Scalar("select count(*) from tblBillPayment"))}|{E2E.Num(E2E.Scalar("select count(*) from tblLoyalty"))}|{E2E.Num(E2E.Scalar("select count(*) from tblStockLedger"))}|{E2E.Num(E2E.Scalar(CountBills))}";
     internal static string SummaryValue(Inventory.Report rp, string label) => rp.Summary.First(x => x.Label.StartsWith(label)).Value;
     internal static List<Dictionary<string, object>> Rows(string sql)
-        => E2E.Q(sql).Rows.Cast<DataRow>().Select(r => r.Table.Columns.Cast<DataColumn>().ToDictionary(
-        c => c.ColumnName, c => r[c] == DBNull.Value ? null : r[c] is DateTime d ? (object)d.ToString("yyyy-MM-dd HH:mm:ss") : r[c])).ToList();
-    internal static List<Dictionary<string, object>> RowsOf(string sql)
         => E2E.Q(sql).Rows.Cast<DataRow>().Select(r => r.Table.Columns.Cast<DataColumn>().ToDictionary(
         c => c.ColumnName, c => r[c] == DBNull.Value ? null : r[c] is DateTime d ? (object)d.ToString("yyyy-MM-dd HH:mm:ss") : r[c])).ToList();
 
@@ -305,7 +294,7 @@ internal static partial class E2EScenarios
             ("Ice", "100", "g"),
         }),
     };
-    static readonly List<(string bill, string kind, double due, int switches)> _spooled = new();
+    static readonly List<(string Printer, string Text, double Columns, int Copies)> _spooled = new();
     static List<int> _spl23 = new();
     static string _qa30Only = "";
 

@@ -13,7 +13,7 @@ using System.Windows.Input;
 using TORRAVIO.Controls;
 using TORRAVIO.Data;
 using TORRAVIO.Inventory;
-using TORRAVIO.Inventory.Kitchen;
+using static TORRAVIO.Inventory.Kitchen;
 using static TORRAVIO.E2E;
 
 namespace TORRAVIO
@@ -270,7 +270,7 @@ namespace TORRAVIO
                 // The window runs from an hour before now to an hour after, so the happy-hour list
                 // is in force while the test runs.
                 pw.When(null, null, weekdays: "1111111",
-                    ft: Hhmm(now.AddHours(-1)), tt: Hhmm(now.AddHours(1)));
+                    ft: HourMinute(now.AddHours(-1)), tt: HourMinute(now.AddHours(1)));
                 pw.ClearPrices();
                 pw.Price("Chowmein", "150"); pw.Price("Burger", "170");
                 pw.SaveNow();
@@ -301,7 +301,7 @@ namespace TORRAVIO
             {
                 pw.Edit("Happy hour");
                 pw.When(null, null, weekdays: "1111111",
-                    ft: Hhmm(now.AddHours(-1)), tt: Hhmm(now.AddHours(1)), pr: 2);
+                    ft: HourMinute(now.AddHours(-1)), tt: HourMinute(now.AddHours(1)), pr: 2);
                 pw.SaveNow();
             }
 
@@ -326,7 +326,7 @@ namespace TORRAVIO
             {
                 pw.Edit("Happy hour");
                 // Moves the window two to three hours ahead, so happy hour no longer applies now.
-                pw.When(null, null, weekdays: "1111111", ft: Hhmm(now.AddHours(2)), tt: Hhmm(now.AddHours(3)), pr: 1);
+                pw.When(null, null, weekdays: "1111111", ft: HourMinute(now.AddHours(2)), tt: HourMinute(now.AddHours(3)), pr: 1);
                 pw.SaveNow();
             }
 

@@ -267,7 +267,7 @@ internal static partial class E2EScenarios
             var all = PrinterStore.All(); var routes = PrinterStore.Routes();
             T("PRN-15", "after the service and the program are restarted, the saved printers are still there: Kitchen (default KOT), Cash Counter Receipt (default receipt), Bar 58 mm, routes Food -> Kitchen, Beverages -> Bar, KOT for counter sales on",
                 "yes|Kitchen|Cash Counter Receipt|58|Kitchen|Bar|1",
-                $"{(all.Count >= 4 ? "yes" : all.Count.ToString())}|{PrinterStore.DefaultFor(true)?.Name}|{PrinterStore.DefaultFor(false)?.Name}|{all.FirstOrDefault(p => p.Name == "Bar")?.PaperMM}|{RouteTo("Food", routes)}|{RouteTo("Beverages", routes)}|{PrinterStore.Setting("KotOnCounterSale", "")}",
+                $"{(all.Count >= 4 ? "yes" : all.Count.ToString())}|{PrinterStore.DefaultFor(true)?.Name}|{PrinterStore.DefaultFor(false)?.Name}|{all.FirstOrDefault(p => p.Name == "Bar")?.PaperMM}|{PrinterFor("Food", routes)}|{PrinterFor("Beverages", routes)}|{PrinterStore.Setting("KotOnCounterSale", "")}",
                 $"{all.Count} printers: " + string.Join(", ", all.Select(p => p.Name + " " + p.Where)));
         }
         finally

@@ -294,7 +294,7 @@ static partial class E2EScenarios
         string w3 = TORRAVIO.Inventory.PrinterStore.Save(new TORRAVIO.Inventory.PrinterInfo { Name = "Shared receipt", Purpose = "RECEIPT", ConnType = "WINDOWS", QueueName = "\\\\QA-SERVER\\Receipt" });
         var wr = TORRAVIO.Printing.PrintCenter.Receipt(cash, true, TORRAVIO.Inventory.PrinterStore.Find(w3), 1);
         T("PRN-03", "Windows shared printer \\\\QA-SERVER\\Receipt: the bill goes through the Windows spooler path to that share (two physical PCs: PRN-H3)", "True|\\\\QA-SERVER\\Receipt|yes",
-            $"{wr.Ok}|{_spooled.FirstOrDefault().Share}|{((_spooled.FirstOrDefault().Text ?? "").Contains(No(cash)) ? "yes" : "no")}", wr.Message);
+            $"{wr.Ok}|{_spooled.FirstOrDefault().Printer}|{((_spooled.FirstOrDefault().Text ?? "").Contains(No(cash)) ? "yes" : "no")}", wr.Message);
         // Removes the temporary Windows printer so later scenarios do not see a second receipt
         // printer.
         TORRAVIO.Inventory.PrinterStore.Delete(w3);

@@ -324,14 +324,14 @@ namespace TORRAVIO
             // QA 2.6 D1: COUNTER SALE with a customer and points, on credit, and on credit without a customer
             decimal a0 = PointsOf(MobA);
             int m0 = MessageBox.SilentLog.Count;
-            int counter = await bnp("Veg Burger", q => q.SetCounterLoyalty(PlanOf((MobA, 20m, 190m))));
+            int counter = await QsrBill("Veg Burger", q => q.SetCounterLoyalty(PlanOf((MobA, 20m, 190m))));
             r = E2E.Q($"select * from tblTranMaster where ID={counter}").Rows[0];
             T("D1-001", "COUNTER SALE with customer A using 20 points: 210 - 20 = 190, bill linked to A, ledger -20 and +1 (190 / 100)",
                 $"190|{Cust(MobA)}|20|-20|1|{S(a0 - 19)}",
                 $"{S(E2E.Num(r["GrandTotal"]))}|{S(E2E.Num(r["CustomerID"]))}|{S(E2E.Num(r["PointsApplied"]))}|{S(BillPoints(counter, MobA, "REDEEM"))}|{S(BillPoints(counter, MobA, "EARN"))}|{S(PointsOf(MobA))}", LastMsg(m0));
 
             decimal c0 = Owes(MobC);
-            counter = await bnp("Veg Burger", q =>
+            counter = await QsrBill("Veg Burger", q =>
             {
                 q.SetCounterLoyalty(PlanOf((MobC, 0m, 0m)));
                 E2E.C<RadioButton>(q, "rbPayCredit").IsChecked = true;
@@ -342,7 +342,7 @@ namespace TORRAVIO
             // Counts counter bills (TranType 2) so a refused save can be shown to add none.
             int before = (int)E2E.Num(E2E.Scalar("select count(*) from tblTranMaster where TranType=2"));
             m0 = MessageBox.SilentLog.Count;
-            await bnp("Veg Burger", q => E2E.C<RadioButton>(q, "rbPayCredit").IsChecked = true);
+            await QsrBill("Veg Burger", q => E2E.C<RadioButton>(q, "rbPayCredit").IsChecked = true);
             TCheck("D1-003", "COUNTER SALE on CREDIT without a customer is refused (nothing saved)",
                 LastMsg(m0).Contains("needs its customer") && E2E.Num(E2E.Scalar("select count(*) from tblTranMaster where TranType=2")) == before, LastMsg(m0), "");
 

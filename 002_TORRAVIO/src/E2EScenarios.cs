@@ -16,8 +16,6 @@ namespace TORRAVIO;
 /// <summary>Scripted counter billing runs whose saved bills, an edited bill, loyalty points and
 /// payment checks are written to golden_counter_taxes.json.</summary>
 internal static partial class E2EScenarios {
-    internal const int ExpectedSchema = 21;
-
     private static string _kitchenId, _barId, _counterId, _winId; private static int _p2Bill;
     private const string MobA = "9000000101", MobB = "9000000102", MobC = "9000000103";
 
@@ -41,7 +39,7 @@ internal static partial class E2EScenarios {
 
     private static List<string> _changedCounterBill;
     private static async Task GoldenTaxes() {
-        var cgst = TaxCodeId("CGST"); var sgst = TaxCodeId("SGST"); var vat = TaxCodeId("VAT"); var cess = TaxCodeId("CESS");
+        var cgst = GstTaxId("CGST"); var sgst = GstTaxId("SGST"); var vat = GstTaxId("VAT"); var cess = GstTaxId("CESS");
         Exec("insert into tblGroup (GroupName, Visibility) values ('Taxes2', 1)");
         var group = (int)E2E.Num(E2E.Scalar("select max(ID) from tblGroup where GroupName='Taxes2'"));
         // Every item row first gets the TaxID of an existing item; the real tax setup comes from

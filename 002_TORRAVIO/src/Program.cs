@@ -10,7 +10,7 @@ namespace TORRAVIO
         private static async System.Threading.Tasks.Task QaItemDiscountTables()
         {
             // a QA group, HSN tax rates and five QA tables
-            var taxId = new Dictionary<string, int> { ["CGST"] = bog("CGST"), ["SGST"] = bog("SGST"), ["VAT"] = bog("VAT"), ["CESS"] = bog("CESS") };
+            var taxId = new Dictionary<string, int> { ["CGST"] = GstTaxId("CGST"), ["SGST"] = GstTaxId("SGST"), ["VAT"] = GstTaxId("VAT"), ["CESS"] = GstTaxId("CESS") };
             // VAT is switched on so the 20 % rate of the D2020 items takes effect.
             Exec("update tblGSTTax set Status=1 where TaxName='VAT'");
             foreach (var h in new[] { new { Hsn = "D0505", Rates = new[] { (Name: "CGST", Pct: 2.5), (Name: "SGST", Pct: 2.5) } },
@@ -167,7 +167,7 @@ namespace TORRAVIO
             // The stored rows and the row counts are snapshotted before the preview so any write
             // caused by reprinting shows up as a difference.
             var before = Stored(id);
-            var c0 = boh();
+            var c0 = BillingSnapshot();
             printed.Clear();
             // Only messages logged after this count are read, so earlier scenarios cannot fail
             // this check.
@@ -185,7 +185,7 @@ namespace TORRAVIO
             var msg = LastMsg(n);
             var text = string.Join("\n", printed);
             var diff = Differ(before, Stored(id));
-            var c1 = boh();
+            var c1 = BillingSnapshot();
             TCheck("REPRINT-001", "SALE WITH TABLE > View > " + no + " (bill discount 10 %) > Preview Bill: no error; the saved bill is printed marked DUPLICATE with its total 229; bill, lines, payments, stock and preview tables unchanged",
                 !msg.Contains("AfterDiscount") && !msg.Contains("Exception") && text.Contains("DUPLICATE") && text.Contains("229") && diff == "" && c0 == c1,
                 $"message: {msg}; printed: {(text == "" ? "nothing" : "yes")}; changed: {diff}; counts {c0} -> {c1}", text.Replace("\n", " / "));
