@@ -189,7 +189,7 @@ namespace TORRAVIO
             cw = await E2E.Open<ComboWindow>();
             await E2E.Do("COMBOS: not today", () => {
                 cw.Edit("Burger Meal");
-                cw.Validity(null, null, Bits(today));
+                cw.Validity(null, null, DayMask(today));
                 cw.SaveNow();
             });
             await E2E.CloseAll();

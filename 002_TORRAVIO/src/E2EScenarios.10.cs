@@ -105,7 +105,7 @@ namespace TORRAVIO
 
             // 6. auto split by tax category : liquor = VAT bill, food+beverage = GST bill
             await Kot("S6", ("Food", "QA Beer", 1), ("Food", "Veg Burger", 1), ("Beverages", "Cold Coffee", 1));
-            (ids, info, _) = await Split("S6", "TAX");
+            (ids, info, _) = await Split("S6", "TAX", 0, null);
             T("SPL-06", "by tax category: VAT bill (liquor) 360, GST bill (food 5 % + beverage 18 %) 387",
               "VAT 360|GST 387",
               string.Join("|", ids.Select(i => $"{E2E.Scalar($"select DocKind from tblTranMaster where ID={i}")} {S(E2E.Num(E2E.Scalar($"select GrandTotal from tblTranMaster where ID={i}")))}")), info);
@@ -311,7 +311,7 @@ namespace TORRAVIO
             Sales.Sync();
 
             // -- reprint: duplicate, no effect on anything --------------------------
-            string stateBefore = StateSnapshot();
+            string stateBefore = RowCounts();
             var printed = new List<string>();
             // Printing is redirected into a list of text pages so the DUPLICATE and share markers
             // can be checked. The hook is cleared right after the print.
@@ -327,7 +327,7 @@ namespace TORRAVIO
             string view = string.Join("\n", printed);
             TCheck("SPL-25", "reprint of the split invoice: marked DUPLICATE with its shares; payments, points, stock and bills not duplicated",
                    view.Contains("DUPLICATE") && view.Contains("Share 1") && view.Contains("Share 2") &&
-                   StateSnapshot() == stateBefore, stateBefore + " -> " + StateSnapshot(), view.Replace("\n", " / "));
+                   RowCounts() == stateBefore, stateBefore + " -> " + RowCounts(), view.Replace("\n", " / "));
 
             // -- bill numbering and traceability ------------------------------------
             var bills = Enumerable.ToList(Enumerable.Cast<DataRow>(E2E.Q($"select ID, ParentOrderID, SplitToken, SplitMode from tblTranMaster where ID in ({string.Join(",", (IEnumerable<int>)_spl23.DefaultIfEmpty(0))}) order by ID").Rows));
@@ -353,8 +353,8 @@ namespace TORRAVIO
             // figure all three report lines must match.
             decimal billed = (decimal)E2E.Num(E2E.Scalar($"select sum(GrandTotal) from tblTranMaster where TranType in (2,3) and BillDate=#{DateTime.Today:MM/dd/yyyy}#"));
             TCheck("SPL-28", "reports: sales summary and payment reconciliation equal the bills (split bills once); billed by mode adds up to the bill totals",
-                   V(day, "Amount billed") == Stock.Money(billed) && V(recon, "Billed (bill totals)") == Stock.Money(billed) && V(recon, "Billed by mode") == Stock.Money(billed),
-                   "bills " + Stock.Money(billed) + ", summary " + V(day, "Amount billed") + ", reconciliation " + V(recon, "Billed (bill totals)") + " / by mode " + V(recon, "Billed by mode"), "");
+                   SummaryValue(day, "Amount billed") == Stock.Money(billed) && SummaryValue(recon, "Billed (bill totals)") == Stock.Money(billed) && SummaryValue(recon, "Billed by mode") == Stock.Money(billed),
+                   "bills " + Stock.Money(billed) + ", summary " + SummaryValue(day, "Amount billed") + ", reconciliation " + SummaryValue(recon, "Billed (bill totals)") + " / by mode " + SummaryValue(recon, "Billed by mode"), "");
             // These are only the bills that came from a split, meaning a non-empty SplitToken. The
             // prefix rule in SPL-29 is checked against them: VAT first, then cash mode 0, then
             // everything else.

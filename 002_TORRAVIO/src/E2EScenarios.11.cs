@@ -174,15 +174,15 @@ namespace TORRAVIO
       var owesC = Owes(MobC);
       var win = await E2E.Open<frmQsrSale>();
       await E2E.Idle(200);
-      await E2E.Click(Tile(win.C<Panel>("panel4"), "Food"), "QSR: group Food");
-      await E2E.Click(Tile(win.C<Panel>("panel5"), "Veg Burger"), "QSR: Veg Burger");   // 210
+      await E2E.Click(Tile(E2E.C<Panel>(win, "panel4"), "Food"), "QSR: group Food");
+      await E2E.Click(Tile(E2E.C<Panel>(win, "panel5"), "Veg Burger"), "QSR: Veg Burger");   // 210
       await E2E.Do("QSR: C earns on 210, CREDIT", () =>
       {
         // The plan holds the mobile, the points used (0) and the earning base (210).
         win.SetCounterLoyalty(PlanOf((MobC, 0m, 210m)));
-        ((System.Windows.Controls.Primitives.ToggleButton)win.C<System.Windows.Controls.RadioButton>("rbPayCredit")).IsChecked = true;
+        ((System.Windows.Controls.Primitives.ToggleButton)E2E.C<System.Windows.Controls.RadioButton>(win, "rbPayCredit")).IsChecked = true;
       });
-      var save = win.C<Button>("btnSave");
+      var save = E2E.C<Button>(win, "btnSave");
       await E2E.Do("QSR: Save", () => save.RaiseEvent(new System.Windows.RoutedEventArgs(ButtonBase.ClickEvent, save)));
       await E2E.Idle(400);
       await E2E.CloseAll();

@@ -221,7 +221,7 @@ internal static partial class E2EScenarios
 
     // A Payment Reconciliation figure for one method (PayMode) and column
     // of the report.
-    private static decimal Reconciled(string mode, int col)
+    private static decimal Reconciled(string mode, int col = 1)
     {
         var r = TORRAVIO.Inventory.Reports26.PaymentReconciliation(DateTime.Today, DateTime.Today)
             .Tables[0].Item2.Rows.Cast<System.Data.DataRow>().First(row => System.Convert.ToString(row[0]) == mode);

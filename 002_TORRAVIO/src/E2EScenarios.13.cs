@@ -326,7 +326,7 @@ internal static partial class E2EScenarios
     /// The bill is saved only when asked and the panel has closed; the last message and the panel status
     /// are returned with the figures.
     /// </summary>
-    private static async Task<(int bill, string figures, string message)> PanelTable(string table,
+    private static async Task<(int tranId, string figures, string message)> PanelTable(string table,
         (string Name, int Qty)[] items, Action<SplitPaymentWindow> fill, bool save = true, string? snap = null)
     {
         await Kot(table, items.Select(i => ("Food", i.Name, i.Qty)).ToArray());

@@ -97,7 +97,7 @@ internal static partial class E2EScenarios
         // never reached the table. The covers of 6 are Asha's 4 plus Esha's 2.
         T("RSV30-04", "no-show: a guest 30 minutes late (grace 15 minutes) becomes NO-SHOW automatically (audited), Bina is marked by hand; the reservations report counts bookings by status, walk-ins, covers (seated + completed guests) and the no-show rate",
             "1|NO_SHOW|NO_SHOW|6|1|1|1|2|1|6",
-            $"{auto}|{BookingStatus("Hari Late")}|{BookingStatus("Bina Shah")}|{h("Bookings")}|{h("BOOKED")}|{h("SEATED")}|{h("COMPLETED")}|{h("NO-SHOW")}|{h("Walk-ins")}|{h("Covers")}", "");
+            $"{auto}|{BookingStatus("Hari Late")}|{BookingStatus("Bina Shah")}|{SummaryValue(rep, "Bookings")}|{SummaryValue(rep, "BOOKED")}|{SummaryValue(rep, "SEATED")}|{SummaryValue(rep, "COMPLETED")}|{SummaryValue(rep, "NO-SHOW")}|{SummaryValue(rep, "Walk-ins")}|{SummaryValue(rep, "Covers")}", "");
     }
 
     // QA-30: accounts export, reports and the item-wise margin report.

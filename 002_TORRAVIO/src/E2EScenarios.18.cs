@@ -39,7 +39,7 @@ internal static partial class E2EScenarios
         await E2E.Click(Tile(E2E.C<Panel>(k, "panel5"), "Chowmein"), "KOT: Chowmein");
         // Row 0 is Thali and row 1 Chowmein, in the order the tiles were tapped; course 2 on
         // Chowmein is what makes it HELD on the kitchen display.
-        await E2E.Do("KOT: course and notes", () => { SetNotes(0, "less spicy"); SetCourse(1, 2); }, 60_000);
+        await E2E.Do("KOT: course and notes", () => { k.SetLineInfo(thali, 1, "less spicy"); k.SetLineInfo(chow, 2, ""); }, 60_000);
         await E2E.Click(k, "btnSave");
         await E2E.CloseAll();
         // The KOT id is read only after Save and CloseAll, so the Status helper above queries this
@@ -76,7 +76,7 @@ internal static partial class E2EScenarios
         T("B31-02", "KITCHEN DISPLAY: the KD1 ticket lists Thali (course 1) and Chowmein (course 2, held); a tap moves Thali to COOKING, READY, SERVED; the held Chowmein cannot be moved; firing course 2 makes it NEW (the cook starts it)",
             "KD1|2|COOKING, READY, SERVED|yes|1|NEW",
             $"{mine.FirstOrDefault()?.Table}|{mine.Count}|{string.Join(", ", steps)}|{(heldBump.Contains("held") ? "yes" : heldBump)}|{fired}|{Status(chow)}");
-        var (counter, _) = await CounterCash("Chhole Bhature");
+        var (counter, _) = await QsrLaunchRushE2E(new[] { "Chhole Bhature" });
         T("B31-03", "a counter sale (Chhole Bhature) goes to the kitchen display as an order without a table",
             "1|NEW",
             $"{E2E.Num(E2E.Scalar($"select count(*) from tblKdsLine where KotTranID={counter}"))}|{E2E.Scalar($"select Status from tblKdsLine where KotTranID={counter}")}");
@@ -245,7 +245,7 @@ internal static partial class E2EScenarios
         // Status is read plus 1, so a free MV1 with status 0 prints as 1 in the expected text.
         T("TBL31-01", "MOVE / MERGE TABLE: the open order of MV1 moves to the free MV2 (MV1 free, MV2 status in use); moving onto MV3 which has an order is refused (merge instead); the bill of MV2 has the moved item",
             "yes|0|1|1|Chhole Bhature 1 x 140|140",
-            $"{(inUse.Contains("use Merge") ? "yes" : inUse)}|{Po("MV1")}|{E2E.Num(E2E.Scalar($"select Status from tblTableName where ID={Tid("MV1")}")) + 1}|{(moved.Contains("Moved: 1 KOT") ? 1 : 0)}|{LinesOf(k)}|{S(E2E.Num(E2E.Scalar($"select GrandTotal from tblTranMaster where ID={k}")))}", moved);
+            $"{(inUse.Contains("use Merge") ? "yes" : inUse)}|{OpenDineInOrders("MV1")}|{E2E.Num(E2E.Scalar($"select Status from tblTableName where ID={TableId("MV1")}")) + 1}|{(moved.Contains("Moved: 1 KOT") ? 1 : 0)}|{LinesOf(k)}|{S(E2E.Num(E2E.Scalar($"select GrandTotal from tblTranMaster where ID={k}")))}", moved);
         await Kot("MV4", ("Food", "Thali", 1));
         mw = await E2E.Open<MoveTablesWindow>();
         dialogCount = MessageBox.SilentLog.Count;
@@ -255,13 +255,13 @@ internal static partial class E2EScenarios
         var free = LastMsg(dialogCount);
         await E2E.Do("TABLES: MV3 -> MV4 by Merge", () => { mw.Choose("MV3", "MV4"); mw.MergeNow(); });
         await E2E.CloseAll();
-        var kots = Po("MV4");
+        var kots = OpenDineInOrders("MV4");
         var k2 = await SaveTable(await TableBill("MV4"));
         // Exactly two audit rows are expected, one move and one merge, so this assumes a database
         // with no earlier table audit rows.
         T("TBL31-02", "merge: the order of MV3 joins MV4 - one bill of both (2 KOTs); MV3 free; merging onto a free table is refused (move instead); audited",
             "yes|2|0|Chowmein, Thali|yes",
-            $"{(free.Contains("use Move") ? "yes" : free)}|{kots}|{Po("MV3")}|{string.Join(", ", E2E.Q($"select I.ItemName from tblTranDetail D, tblItem I where D.ItemID=I.ID and D.TranID={k2} order by I.ItemName").Rows.Cast<DataRow>().Select(r => r[0]))}|{(E2E.Num(E2E.Scalar("select count(*) from tblAuditLog where [Action] in ('TABLE MOVED','TABLES MERGED')")) == 2 ? "yes" : "no")}");
+            $"{(free.Contains("use Move") ? "yes" : free)}|{kots}|{OpenDineInOrders("MV3")}|{string.Join(", ", E2E.Q($"select I.ItemName from tblTranDetail D, tblItem I where D.ItemID=I.ID and D.TranID={k2} order by I.ItemName").Rows.Cast<DataRow>().Select(r => r[0]))}|{(E2E.Num(E2E.Scalar("select count(*) from tblAuditLog where [Action] in ('TABLE MOVED','TABLES MERGED')")) == 2 ? "yes" : "no")}");
     }
 
     /// <summary>

@@ -48,7 +48,7 @@ internal static partial class E2EScenarios
           opened);
 
         // ---------- 31.2 BILLS JOIN THE OPEN SHIFT; CASH MOVEMENTS ----------
-        var tbC = await CounterCash("Chhole Bhature");
+        var tbC = await QsrLaunchRushE2E(new[] { "Chhole Bhature" });
         // Together with the counter bill above this gives the 140 + 250 = 390 cash sales that the
         // expected drawer figure is built from.
         await Kot("SH1", ("Food", "Thali", 1));
@@ -104,7 +104,7 @@ internal static partial class E2EScenarios
         // ---------- 31.4 HANDOVER BY THE NEXT CASHIER + SHIFTS REQUIRED + REPORTS ----------
         Shifts.SetRequired(true);
         // While no one has taken over, nothing is sold: bills are left unsaved on screen.
-        var tbRefused = await CounterCash("Chhole Bhature");
+        var tbRefused = await QsrLaunchRushE2E(new[] { "Chhole Bhature" });
         // Tried after the refused counter bill and before the handover is accepted; once the
         // handover is accepted this would no longer be refused.
         var openRefused = "";
@@ -122,7 +122,7 @@ internal static partial class E2EScenarios
         var s2 = Shifts.Current();
         // The same counter sale as the refused one now saves, into the shift opened by the
         // handover.
-        var tb2 = await CounterCash("Chhole Bhature");
+        var tb2 = await QsrLaunchRushE2E(new[] { "Chhole Bhature" });
         // Switched back off so later scenarios can bill without an open shift.
         Shifts.SetRequired(false);
         T("SHF31-05",

@@ -154,7 +154,7 @@ static partial class E2EScenarios
         // Panel: UPI 250, saved with the flag pending, then the printed bill.
         string panelQr = "";
         var (bill, _, panel) = await PanelTable("UP1", [("Thali", 1)],
-            p => { p.Fill("", "250", "", ""); p.SetReference(4, "", true); panelQr = p.UpiQrText; }, multi: true);
+            p => { p.Fill("", "250", "", ""); p.SetReference(4, "", true); panelQr = p.UpiQrText; }, save: true);
         var model = Printing.ReceiptModel.Load(bill);
         string billNo = Convert.ToString(E2E.Scalar($"select BillNo from tblTranMaster where ID={bill}"));
         string markup = model.Text(48, 0).Markup;

@@ -24,22 +24,22 @@ namespace TORRAVIO
             {
                 var rw = await Open<RecipeWindow>();
                 var find = Field<TORRAVIO.Controls.TypeAssistBox>(rw, "_find");
-                var search = "RECIPES: find " + item.Name;
+                var search = "RECIPES: find " + item.dish;
                 // The search text is the first word in lower case plus the first two letters of
                 // the second word, e.g. "Veg Burger" becomes "veg bu", so the match relies on type
                 // assist rather than the full name. A second word shorter than two letters would
                 // make Substring throw.
-                await TypeAssist(find, item.Name.Split(' ')[0].ToLowerInvariant()
-                    + (item.Name.Contains(' ') ? " " + item.Name.Split(' ')[1].Substring(0, 2) : ""), search);
+                await TypeAssist(find, item.dish.Split(' ')[0].ToLowerInvariant()
+                    + (item.dish.Contains(' ') ? " " + item.dish.Split(' ')[1].Substring(0, 2) : ""), search);
                 // The test id drops spaces from the item name so that every menu item gets its own
                 // stable id.
-                T("REC-" + item.Name.Replace(" ", ""),
+                T("REC-" + item.dish.Replace(" ", ""),
                     "menu item found by typing part of its name",
-                    item.Name, (Field<ListBox>(rw, "_menu").SelectedItem as TORRAVIO.Inventory.MenuDish)?.Name);
+                    item.dish, (Field<ListBox>(rw, "_menu").SelectedItem as TORRAVIO.Inventory.MenuDish)?.Name);
 
                 var entry = Field<LineEntry>(rw, "_entry");
-                foreach (var bom in item.Bom)
-                    await TypeLine(entry, bom.Raw, bom.Qty, bom.Unit, null, null);
+                foreach (var bom in item.recipe)
+                    await TypeLine(entry, bom.ingredient, bom.qty, bom.unit, null, null);
 
                 await Press(rw, "_Save recipe (Ctrl+S)");
                 await CloseAll();
@@ -51,10 +51,10 @@ namespace TORRAVIO
             // The expected text is built from the planned BOM and compared with what Stock.Recipe
             // reads back, so the order of ingredients must match the recipe's SortOrder.
             foreach (var item in Menu)
-                T("BOM-" + item.Name.Replace(" ", ""),
-                    item.Name + ": recipe linked to the menu item, ingredients, quantities and units saved",
-                    string.Join(", ", item.Bom.Select(b => $"{b.Raw} {b.Qty} {b.Unit}")),
-                    string.Join(", ", Stock.Recipe((int)Num(Scalar("select ID from tblItem where ItemName='" + item.Name + "'")))
+                T("BOM-" + item.dish.Replace(" ", ""),
+                    item.dish + ": recipe linked to the menu item, ingredients, quantities and units saved",
+                    string.Join(", ", item.recipe.Select(b => $"{b.ingredient} {b.qty} {b.unit}")),
+                    string.Join(", ", Stock.Recipe((int)Num(Scalar("select ID from tblItem where ItemName='" + item.dish + "'")))
                         .Select(l => $"{l.RawName} {S(l.Qty)} {l.Unit}")));
             // Recipes hold quantities only; any stock ledger row at this point would mean saving a
             // recipe moved stock.
@@ -130,7 +130,7 @@ namespace TORRAVIO
             // All thirteen product lines, one by one, with the keyboard only.
             var pe = Field<LineEntry>(pw, "_entry");
             foreach (var r in Raw)
-                await TypeLine(pe, r.Name, S(r.BoughtQty), r.Bought, S(r.Rate), "0");
+                await TypeLine(pe, r.ingredient, S(r.buyQty), r.buyUnit, S(r.rate), "0");
             // Thirteen is the number of raw items entered above; the expected counts in PUR-004
             // and PUR-006 depend on it too.
             T("PUR-011", "13 purchase lines entered with the keyboard only", 13, pe.Lines.Count);
@@ -152,8 +152,8 @@ namespace TORRAVIO
 
             // Stock now shows the received quantities.
             foreach (var r in Raw)
-                T("PUR-QTY-" + r.Name.Replace(" ", ""), $"{r.Name}: stock after purchase ({S(r.BoughtQty)} {r.Bought} bought)",
-                    S(r.Qty) + " " + r.Unit, S(StockOf(r.Name)) + " " + r.Unit);
+                T("PUR-QTY-" + r.ingredient.Replace(" ", ""), $"{r.ingredient}: stock after purchase ({S(r.buyQty)} {r.buyUnit} bought)",
+                    S(r.qty) + " " + r.unit, S(StockOf(r.ingredient)) + " " + r.unit);
 
             // A posted invoice is read-only.
             T("PUR-005", "Post button disabled on the posted invoice", false,

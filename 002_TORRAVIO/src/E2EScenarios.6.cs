@@ -26,10 +26,10 @@ internal static partial class E2EScenarios
         {
             // The test ID is built from the item name with spaces removed. The expected and actual
             // values are the summed SALE quantity and the closing stock, rounded to 6 places.
-            T("STK-" + x.Item.Replace(" ", ""), x.Item + ": used " + S(x.Used) + " " + x.Unit + ", closing " + S(x.Closing) + " " + x.Unit,
-              S(x.Used) + "|" + S(x.Closing),
-              S(Math.Round(Dq("select sum(QtyOut) from tblStockLedger L, tblItem I where L.ItemID=I.ID and I.ItemName='" + x.Item +
-                  "' and L.Kind='SALE'"), 6)) + "|" + S(StockOf(x.Item)));
+            T("STK-" + x.ingredient.Replace(" ", ""), x.ingredient + ": used " + S(x.closing.used) + " " + x.unit + ", closing " + S(x.closing.left) + " " + x.unit,
+              S(x.closing.used) + "|" + S(x.closing.left),
+              S(Math.Round(Dq("select sum(QtyOut) from tblStockLedger L, tblItem I where L.ItemID=I.ID and I.ItemName='" + x.ingredient +
+                  "' and L.Kind='SALE'"), 6)) + "|" + S(StockOf(x.ingredient)));
         }
         // Running sync again posts nothing: the ledger is the truth, not a flag.
         var again = BillStock.Sync();
@@ -37,49 +37,50 @@ internal static partial class E2EScenarios
 
         // ---------- REP: daily sales / item / category / order type / payment / bill register ----------
         var day = Reports.DaySummary(Today, Today);
+        var rc = new DayReportChecks { day = day };
         File.WriteAllText(Path.Combine(Path.GetDirectoryName(OutDir), "report_day_summary.csv"), day.ToCsv());
         // Average bill value is 2127 / 4 = 531.75. Tax is 76 + 81 = 157, and 1970 + 157 = 2127.
         T("REP-001", "sales summary: before tax / tax / incl. tax / bills / servings / average bill",
-          "1970|157|2127|4|11|531.75", S(day, "Sales before tax") + "|" + S(day, "Tax") + "|" + S(day, "Sales including tax") + "|" +
-                                       S(day, "Completed bills") + "|" + S(day, "Menu servings sold") + "|" + S(day, "Average bill value"), "report_day_summary.csv");
-        T("REP-001b", "amount billed = sales incl. tax (no service charge / rounding difference)", "2127", S(day, "Amount billed (bill totals)"));
-        var items = Sec(day, "Sales by item");
+          "1970|157|2127|4|11|531.75", Money(day, "Sales before tax") + "|" + Money(day, "Tax") + "|" + Money(day, "Sales including tax") + "|" +
+                                       Money(day, "Completed bills") + "|" + Money(day, "Menu servings sold") + "|" + Money(day, "Average bill value"), "report_day_summary.csv");
+        T("REP-001b", "amount billed = sales incl. tax (no service charge / rounding difference)", "2127", Money(day, "Amount billed (bill totals)"));
+        rc.items = rc.TableOf("Sales by item");
         T("REP-002", "sales by item (qty / before tax)", "3/600|2/560|3/360|3/450",
-          U(items, "Veg Burger") + "|" + U(items, "Chicken Burger") + "|" + U(items, "French Fries") + "|" + U(items, "Cold Coffee"));
-        var cat = Sec(day, "Sales by category");
-        T("REP-003", "sales by category before tax: food / beverages", "1520|450", V(cat, "Food") + "|" + V(cat, "Beverages"));
-        var tax = Sec(day, "Tax");
+          rc.ItemQtyAndValue("Veg Burger") + "|" + rc.ItemQtyAndValue("Chicken Burger") + "|" + rc.ItemQtyAndValue("French Fries") + "|" + rc.ItemQtyAndValue("Cold Coffee"));
+        rc.cat = rc.TableOf("Sales by category");
+        T("REP-003", "sales by category before tax: food / beverages", "1520|450", rc.CategoryValue("Food") + "|" + rc.CategoryValue("Beverages"));
+        rc.tax = rc.TableOf("Tax");
         // Food: 5% of 1520 = 76. Beverages: 18% of 450 = 81.
-        T("REP-004", "tax report: food 5 % taxable/tax, beverage 18 % taxable/tax", "1520/76|450/81", W(tax, "GST 5 %") + "|" + W(tax, "GST 18 %"));
-        var ot = Sec(day, "Sales by order type");
-        T("REP-005", "order type incl. tax: table service / QSR", "1194|933", X(ot, "Table service") + "|" + X(ot, "QSR / counter"));
-        var pay = Sec(day, "Payment modes");
-        T("REP-006", "payment modes: cash / UPI", "933|1194", Y(pay, "Cash") + "|" + Y(pay, "UPI"));
-        var reg = Sec(day, "Bill register");
+        T("REP-004", "tax report: food 5 % taxable/tax, beverage 18 % taxable/tax", "1520/76|450/81", rc.TaxValue("GST 5 %") + "|" + rc.TaxValue("GST 18 %"));
+        rc.ot = rc.TableOf("Sales by order type");
+        T("REP-005", "order type incl. tax: table service / QSR", "1194|933", rc.OrderTypeTotal("Table service") + "|" + rc.OrderTypeTotal("QSR / counter"));
+        rc.pay = rc.TableOf("Payment modes");
+        T("REP-006", "payment modes: cash / UPI", "933|1194", rc.PaymentAmount("Cash") + "|" + rc.PaymentAmount("UPI"));
+        var reg = rc.TableOf("Bill register");
         // The register's last row holds the total, so the bill count is Rows.Count minus one.
         T("REP-007", "bill register: 4 bills totalling 2127", "4|2127", (reg.Rows.Count - 1) + "|" + S(reg.Rows[reg.Rows.Count - 1]["Bill total"]));
-        var tw = Sec(day, "Table-wise sales");
-        T("REP-008", "table-wise: Table 1 / Table 2", "546|648", Z(tw, "Table 1") + "|" + Z(tw, "Table 2"));
-        var cr = Sec(day, "Cashier report");
+        rc.tw = rc.TableOf("Table-wise sales");
+        T("REP-008", "table-wise: Table 1 / Table 2", "546|648", rc.TableTotal("Table 1") + "|" + rc.TableTotal("Table 2"));
+        var cr = rc.TableOf("Cashier report");
         T("REP-009", "cashier report: one login, 4 bills, cash 933, UPI 1194", "1|4|933|1194",
           cr.Rows.Count + "|" + S(cr.Rows[0]["Bills"]) + "|" + S(cr.Rows[0]["Cash"]) + "|" + S(cr.Rows[0]["UPI"]),
           "login user = " + cr.Rows[0]["Cashier"] + " (the product has one login; 'Test Cashier' is the waiter / served-by)");
         // ---------- REP-010 / REP-012 / REP-013: cost and stock reports ----------
-        T("REP-010", "COGS at the sample costs and gross margin", "402.5|1567.5", S(day, "Ingredient cost of sales (COGS)") + "|" + S(day, "Gross margin before overheads"));
+        T("REP-010", "COGS at the sample costs and gross margin", "402.5|1567.5", Money(day, "Ingredient cost of sales (COGS)") + "|" + Money(day, "Gross margin before overheads"));
         var del = Reports.Deleted(Today, Today);
-        T("REP-011", "void / refund report: none in the base scenario", "0", del.Summary[0].V);
+        T("REP-011", "void / refund report: none in the base scenario", "0", del.Summary[0].Value);
         var closing = Reports.ClosingStock(Today);
         File.WriteAllText(Path.Combine(Path.GetDirectoryName(OutDir), "report_closing_stock.csv"), closing.ToCsv());
         // The expected value is 2870 - 402.50 = 2467.5. The displayed value has "Rs " and the
         // thousands separators removed before comparing.
         T("REP-012", "inventory valuation (weighted average) = purchases 2870 - COGS 402.50", "2467.5",
-          closing.Summary.First(s => s.L == "Stock value").V.Replace("Rs ", "").Replace(",", ""), "report_closing_stock.csv");
+          closing.Summary.First(s => s.Label == "Stock value").Value.Replace("Rs ", "").Replace(",", ""), "report_closing_stock.csv");
         var ledger = Reports.StockLedger(0, Today, Today);
         File.WriteAllText(Path.Combine(Path.GetDirectoryName(OutDir), "report_stock_ledger.csv"), ledger.ToCsv());
-        var moves = ledger.Tables.First(t => t.Name == "Movement summary").Table;
+        var moves = ledger.Tables.First(t => t.Title == "Movement summary").Table;
         TCheck("REP-013", "stock ledger: in = purchase, out = BOM consumption, closing as expected, for all 13",
-               Raw.All(x => moves.Rows.Cast<DataRow>().Any(r => S(r["Raw material"]) == x.Item && (decimal)r["Qty in"] == x.Purchased
-                           && (decimal)r["Qty out"] == x.Used && (decimal)r["Closing qty"] == x.Closing)), "see report_stock_ledger.csv", "report_stock_ledger.csv");
+               Raw.All(x => moves.Rows.Cast<DataRow>().Any(r => S(r["Raw material"]) == x.ingredient && (decimal)r["Qty in"] == x.qty
+                           && (decimal)r["Qty out"] == x.closing.used && (decimal)r["Closing qty"] == x.closing.left)), "see report_stock_ledger.csv", "report_stock_ledger.csv");
         var sup = (int)Num(Scalar("select ID from tblSupplier where SupplierName='Fresh Foods Supplier'"));
         var spr = Reports.SupplierLedger(sup, Today, Today);
         T("REP-014", "supplier ledger: purchase 2870, balance owed 2870", "2870|2870", Money(spr, "Purchases") + "|" + Money(spr, "Balance owed at the end"));
@@ -147,14 +148,14 @@ internal static partial class E2EScenarios
         catch (InventoryException ex) { again = ex.Message; }
         TCheck("NEG-09", "closing the day again is refused; one close row; report totals unchanged",
                again.Contains("already closed") && Num(Scalar("select count(*) from tblDayClose")) == 1
-               && Reports.DaySummary(Today, Today).Summary.First(s => s.L == "Amount billed (bill totals)").V == "Rs 2,127.00", again);
+               && Reports.DaySummary(Today, Today).Summary.First(s => s.Label == "Amount billed (bill totals)").Value == "Rs 2,127.00", again);
     }
 
     private static async Task PlanNegatives(PlanBill[] bills, int purchase)
     {
         // Every negative test that succeeds must bring Snapshot back to this value. It is compared
         // at NEG-05c, NEG-01b, NEG-04, NEG-06 and REG-001.
-        var baseline = Snapshot();
+        var baseline = StockState();
         // The count of files in the print output folder before the reprint. A reprint must add a
         // file here while leaving the snapshot unchanged.
         var printsBefore = Directory.GetFiles(OutDir).Length;
@@ -170,7 +171,7 @@ internal static partial class E2EScenarios
         // snapshot comparison.
         BillStock.Sync();
         TCheck("NEG-08", "reprint of a bill: a receipt is printed; no new bill, payment or ingredient use",
-               Snapshot() == baseline && Directory.GetFiles(OutDir).Length > printsBefore,
+               StockState() == baseline && Directory.GetFiles(OutDir).Length > printsBefore,
                "prints " + printsBefore + " -> " + Directory.GetFiles(OutDir).Length);
 
         // ---------- NEG-03: double tap on Save -> one bill, one consumption ----------
@@ -208,14 +209,14 @@ internal static partial class E2EScenarios
         TCheck("NEG-05b", "void: other bills' lines untouched (legacy deleted line ID = bill ID)",
                Num(Scalar("select count(*) from tblTranDetail D, tblTranMaster M where D.TranID=M.ID and M.TranType in (2,3)")) == 8,
                Num(Scalar("select count(*) from tblTranDetail D, tblTranMaster M where D.TranID=M.ID and M.TranType in (2,3)")) + " lines");
-        T("NEG-05c", "void: ingredients put back once; stock, bills and totals back to the base scenario", baseline, Snapshot());
+        T("NEG-05c", "void: ingredients put back once; stock, bills and totals back to the base scenario", baseline, StockState());
         var del = Reports.Deleted(Today, Today);
         TCheck("NEG-05d", "void: deleted-bill report and audit trail show who deleted which bill",
-               del.Summary[0].V == "1" && Convert.ToString(del.Tables[0].Table.Rows[0]["Details"]).Contains("Bill"),
+               del.Summary[0].Value == "1" && Convert.ToString(del.Tables[0].Table.Rows[0]["Details"]).Contains("Bill"),
                Convert.ToString(del.Tables[0].Table.Rows.Count > 0 ? del.Tables[0].Table.Rows[0]["Details"] : ""));
         var after = Reports.DaySummary(Today, Today);
         T("NEG-05e", "void: sales summary and payment totals back to 4 bills / 2127", "4|Rs 2,127.00",
-          after.Summary.First(s => s.L == "Completed bills").V + "|" + after.Summary.First(s => s.L == "Amount billed (bill totals)").V);
+          after.Summary.First(s => s.Label == "Completed bills").Value + "|" + after.Summary.First(s => s.Label == "Amount billed (bill totals)").Value);
 
         // ---------- NEG-01 ingredient shortfall: bill IS saved, cashier is WARNED, it goes negative ----------
         qs = await Open<frmQsrSale>();
@@ -241,7 +242,7 @@ internal static partial class E2EScenarios
         await DeletePlanBill(shortBill);
         // After the short bill is voided, every patty is put back and the snapshot matches the
         // baseline again.
-        T("NEG-01b", "the short bill voided: stock back to the base scenario", baseline, Snapshot());
+        T("NEG-01b", "the short bill voided: stock back to the base scenario", baseline, StockState());
 
         // ---------- NEG-04: order left before billing commits nothing ----------
         qs = await Open<frmQsrSale>();
@@ -258,7 +259,7 @@ internal static partial class E2EScenarios
         // Sync runs here so the test would catch an unbilled KOT or an abandoned QSR order that
         // had taken stock.
         BillStock.Sync();
-        T("NEG-04", "order cancelled before completion / KOT not billed: no bill, no payment, no ingredient use", baseline, Snapshot(),
+        T("NEG-04", "order cancelled before completion / KOT not billed: no bill, no payment, no ingredient use", baseline, StockState(),
           "documented: ingredients are taken when the BILL is saved; an open KOT keeps the table running");
 
         // The flag makes the next saved bill stop after its bill row is written and before its
@@ -312,13 +313,13 @@ internal static partial class E2EScenarios
         var used = ""; try { Stock.CancelPurchase(purchase, "first invoice"); } catch (InventoryException ex) { used = ex.Message; }
         await CloseAll();
         TCheck("NEG-06", "posted purchase reversed exactly once (stock and supplier balance), history kept; a second cancel and cancelling a used invoice are refused",
-               added && Snapshot() == baseline && Stock.SupplierBalance(sup) == owed && twice.Contains("already cancelled") && used.Contains("cannot be cancelled")
+               added && StockState() == baseline && Stock.SupplierBalance(sup) == owed && twice.Contains("already cancelled") && used.Contains("cannot be cancelled")
                && Stock.LoadPurchase(p2).Status == 2
                && Num(Scalar("select count(*) from tblStockLedger where RefID=" + p2 + " and RefType='PURCHASE'")) == 4,
                "added=" + added + "; second cancel: " + twice + "; used invoice: " + used);
         var pl = Reports.PurchaseRegister(Today, Today);
         T("NEG-06b", "purchase register: invoice 1 posted, invoice 2 shown as cancelled", "1|1",
-          pl.Summary.First(x => x.L == "Posted invoices").V + "|" + pl.Summary.First(x => x.L == "Cancelled").V);
+          pl.Summary.First(x => x.Label == "Posted invoices").Value + "|" + pl.Summary.First(x => x.Label == "Cancelled").Value);
 
         // ---------- NEG-02 (part): lettuce is not in the price list -> conversion refuses ----------
         var bad = new PurchaseDoc { SupplierId = sup, InvoiceNo = "BAD-" + _runId, Credit = true };
@@ -327,7 +328,7 @@ internal static partial class E2EScenarios
         bad.Lines.Add(new PurchaseLine { ItemId = Stock.RawItems().First(x => x.Name == "Lettuce").Id, Qty = 1, Unit = "L", Rate = 10 });
         var bmsg = ""; try { Stock.SaveDraft(bad); } catch (InventoryException ex) { bmsg = ex.Message; }
         TCheck("NEG-02b", "purchase of lettuce (kept in g) in litres is refused", bmsg.Contains("cannot be converted") && Num(Scalar("select count(*) from tblPurchaseInv where InvoiceNo='BAD-" + _runId + "'")) == 0, bmsg);
-        T("REG-001", "after all negative tests: stock, bills and totals equal the base scenario again", baseline, Snapshot());
+        T("REG-001", "after all negative tests: stock, bills and totals equal the base scenario again", baseline, StockState());
         var finalDay = Reports.DaySummary(Today, Today);
         File.WriteAllText(Path.Combine(Path.GetDirectoryName(OutDir), "report_day_summary_final.csv"), finalDay.ToCsv());
     }

@@ -94,7 +94,7 @@ namespace TORRAVIO
                 // Fixtures depend on the taxes, groups and items created by the setup steps, so
                 // they must run after them.
                 Qa26Fixtures();
-                await Qa26Defects(); await Qa26Split(); await Qa26Loyalty(); await Qa26Other();
+                await Qa26Defects(); await Qa26Split(); await LoyaltyAsync(); await Qa26Other();
                 await Qa26Credit();
                 ExportGolden26();
             }
