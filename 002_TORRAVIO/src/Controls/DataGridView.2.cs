@@ -93,6 +93,7 @@ namespace TORRAVIO.Controls
         public System.Windows.Forms.DataGridViewTriState WrapMode { get; set; }
     }
 
+    [System.Windows.Markup.RuntimeNameProperty(nameof(Name))]
     public class DataGridViewColumn
     {
         private static int _seq;
