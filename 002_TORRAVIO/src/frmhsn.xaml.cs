@@ -345,8 +345,64 @@ namespace TORRAVIO
             }
         }
 
+        /// <summary>
+        /// Deletes the HSN loaded from the search grid after the same confirmation as Save; the
+        /// transaction opens only after the user answers Yes.
+        /// </summary>
         private void btnDelete_Click(object sender, RoutedEventArgs e)
         {
+            if (MessageBox.Show(this, "Are you sure you want to delete this record?", "RetailKey Dine", MessageBoxButtons.YesNo) == DialogResult.Yes)
+            {
+                if (util.CON.State == ConnectionState.Closed)
+                {
+                    util.CON.Open();
+                }
+                tran = util.CON.BeginTransaction();
+                Delete();
+                util.CON.Close();
+            }
+        }
+
+        /// <summary>
+        /// An HSN that items or tax rates still name is kept, since their taxes come from it; it can
+        /// be made inactive instead.
+        /// </summary>
+        private void Delete()
+        {
+            try
+            {
+                cmd = new OleDbCommand("select count(*) from tblItem where HSNCode in (select HSNCode from tblTax_HSN where ID=?)", util.CON, tran);
+                cmd.Parameters.AddWithValue("p0", ID);
+                int items = Convert.ToInt32(cmd.ExecuteScalar());
+                cmd = new OleDbCommand("select count(*) from tblTax_Rate where HSNCode=?", util.CON, tran);
+                cmd.Parameters.AddWithValue("p0", ID);
+                int rates = Convert.ToInt32(cmd.ExecuteScalar());
+                if (items + rates > 0)
+                {
+                    tran.Rollback();
+                    MessageBox.Show("This HSN is used by " + items + " item(s) and " + rates + " tax rate(s), so it cannot be deleted. Make it inactive instead.", "RetailKey Dine");
+                    return;
+                }
+                cmd = new OleDbCommand("delete from tblTax_HSN where ID=?", util.CON, tran);
+                cmd.Parameters.AddWithValue("p0", ID);
+                cmd.ExecuteNonQuery();
+                tran.Commit();
+                MessageBox.Show("Deleted successfully", "RetailKey Dine");
+                // Reopens a blank form, as after a save.
+                R_efresh();
+            }
+            catch (Exception)
+            {
+                if (tran != null)
+                {
+                    tran.Rollback();
+                }
+                MessageBox.Show("Delete failed due to an error");
+            }
+            finally
+            {
+                util.CON.Close();
+            }
         }
     }
 }

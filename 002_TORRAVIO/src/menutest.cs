@@ -461,7 +461,7 @@ namespace TORRAVIO
         private void btnState_Click(object sender, RoutedEventArgs e) { new frmState().ShowDialog(); }
         private void btnHsn_Click(object sender, RoutedEventArgs e) { new frmHSN().ShowDialog(); }
         private void btnDelivaryType_Click(object sender, RoutedEventArgs e) { new frmDevlivaryType().ShowDialog(); }
-        private void btnTableReservation_Click(object sender, RoutedEventArgs e) { new frmDeleteMonthlySaleRegister().ShowDialog(); }
+        private void btnTableReservation_Click(object sender, RoutedEventArgs e) { new frmTabelReservation().ShowDialog(); }
         private void btnPayMethods_Click(object sender, RoutedEventArgs e) { new PaymentMethodsWindow().ShowDialog(); }
         private void btnTerminals_Click(object sender, RoutedEventArgs e) { new TerminalsWindow().ShowDialog(); }
         private void button10_Click(object sender, RoutedEventArgs e) { new frmShopMaster().ShowDialog(); }
