@@ -393,6 +393,12 @@ namespace TORRAVIO
             this.chkTakeAway.Unchecked += new System.Windows.RoutedEventHandler(this.chkTakeAway_CheckedChanged);
             this.chkTableWise.Checked += new System.Windows.RoutedEventHandler(this.chkTableWise_CheckedChanged);
             this.chkTableWise.Unchecked += new System.Windows.RoutedEventHandler(this.chkTableWise_CheckedChanged);
+            this.Loaded += new System.Windows.RoutedEventHandler(this.frmTableWiseSale_Load);
+            this.dgvPurchase.CellEndEdit += new DataGridViewCellEventHandler(this.dgvPurchase_CellEndEdit);
+            DirectPortUi.AttachCellLeave(this.dgvPurchase, this.dgvPurchase_CellLeave);
+            this.dgvKotdetails.DoubleClick += new EventHandler(this.dgvKotdetails_DoubleClick);
+            this.dgvCustomerDetails.CellContentClick += new DataGridViewCellEventHandler(this.dgvCustomerDetails_CellContentClick);
+            this.dataGridView1.CellContentClick += new DataGridViewCellEventHandler(this.dataGridView1_CellContentClick);
         }
 
         void setPrinter()
