@@ -54,7 +54,7 @@ public class BackupTests
         Assert.Contains("HH:MM", Site.Refusal(() => g.SaveBackupSettings(new BackupSettings { DailyTime = "25:00" }, "admin", "admin")));
         Assert.Contains("between 3 and 365", Site.Refusal(() => g.SaveBackupSettings(new BackupSettings { KeepAutomatic = 2 }, "admin", "admin")));
         Assert.Contains("different folder", Site.Refusal(() =>
-            g.SaveBackupSettings(new BackupSettings { SecondFolder = Path.Combine(host.Folder, "Backups") }, "admin", "admin")));
+            g.SaveBackupSettings(new BackupSettings { SecondFolder = Path.Combine(host.Folder, "Backups") + "/" }, "admin", "admin")));
         var relative = g.TestBackupDestination("USB/Backups");
         Assert.False(relative.Ok);
         Assert.Contains("complete folder path", relative.Message);

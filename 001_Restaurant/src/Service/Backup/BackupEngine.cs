@@ -1031,10 +1031,10 @@ public sealed class BackupEngine
     };
 
     /// <summary>
-    /// A trailing backslash is trimmed, so C:\B and C:\B\ compare as the same folder.
+    /// A trailing separator is trimmed, so C:\B and C:\B\ compare as the same folder.
     /// </summary>
     private static bool SameFolder(string a, string b) =>
-        string.Equals(Path.GetFullPath(a).TrimEnd('\\'), Path.GetFullPath(b).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
+        string.Equals(Path.GetFullPath(a).TrimEnd('\\', '/'), Path.GetFullPath(b).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase);
 
     private static bool SafeExists(string path) { try { return File.Exists(path); } catch { return false; } }
 
