@@ -69,10 +69,10 @@ public class SqlGatewayTests
         Assert.Contains("parallel transactions", Site.Refusal(() => g.BeginTransaction(a)));
         Assert.Contains("has completed", Site.Refusal(() => other.CommitTransaction(b)));
 
-        // A save behind another terminal's open transaction waits for it instead of failing.
+        // A save behind another terminal's open transaction keeps trying past the engine's own wait instead of failing.
         g.ExecuteNonQuery(a, "INSERT INTO tblWaiter (WaiterName) VALUES ('First')", null);
-        var second = Task.Run(() => other.ExecuteNonQuery(b, "INSERT INTO tblWaiter (WaiterName) VALUES ('Second')", null));
-        Thread.Sleep(1500);
+        var second = Task.Run(() => other.Execute("INSERT INTO tblWaiter (WaiterName) VALUES ('Second')"));
+        Thread.Sleep(6000);
         Assert.False(second.IsCompleted);
         g.CommitTransaction(a);
         Assert.Equal(1, second.Wait(TimeSpan.FromSeconds(20)) ? second.Result : -1);
