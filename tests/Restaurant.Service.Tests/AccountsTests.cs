@@ -2,12 +2,12 @@ using Xunit;
 
 namespace Restaurant.Service.Tests;
 
-public class AccountsTests
+public class AccountsTests : ServiceJobTests
 {
     [Fact]
     public void The_administrator_signs_in_changes_the_factory_password_and_gives_a_cashier_a_password_and_PIN()
     {
-        using var host = Site.Start();
+        using var host = Start();
         var g = host.Local();
         Assert.True(g.AdminHasFactoryPassword());
         var login = g.VerifyLogin("admin", "admin");
@@ -31,7 +31,7 @@ public class AccountsTests
     [Fact]
     public void Passwords_sessions_and_PINs_are_refused_where_the_rules_say()
     {
-        using var host = Site.Start();
+        using var host = Start();
         var g = host.Local();
         Assert.False(g.VerifyLogin("admin", "Admin").Ok);
         Assert.False(g.CheckAdminPassword("wrong1"));

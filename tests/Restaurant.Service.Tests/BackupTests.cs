@@ -6,12 +6,12 @@ using Xunit;
 
 namespace Restaurant.Service.Tests;
 
-public class BackupTests
+public class BackupTests : ServiceJobTests
 {
     [Fact]
     public void The_administrator_backs_up_with_a_second_copy_lists_and_deletes_backups()
     {
-        using var host = Site.Start();
+        using var host = Start();
         var g = host.Local();
         var first = g.RunBackup("admin");
         Assert.True(first.Success, first.Message);
@@ -43,7 +43,7 @@ public class BackupTests
     [Fact]
     public void Backups_are_refused_or_kept_where_the_rules_say()
     {
-        using var host = Site.Start();
+        using var host = Start();
         var g = host.Local();
         Assert.Contains("Only the administrator", Site.Refusal(() => g.RunBackup("cashier")));
         var only = g.RunBackup("admin").Backup!.FileName;
@@ -63,7 +63,7 @@ public class BackupTests
     [Fact]
     public void The_scheduler_makes_the_daily_automatic_backup_once()
     {
-        using var host = Site.Start("--Backup:SchedulerStartDelaySeconds=0", "--Backup:SchedulerSeconds=1");
+        using var host = Start("--Backup:SchedulerStartDelaySeconds=0", "--Backup:SchedulerSeconds=1");
         var g = host.Local();
         var deadline = DateTime.UtcNow.AddSeconds(60);
         BackupOverview overview;

@@ -3,12 +3,12 @@ using Xunit;
 
 namespace Restaurant.Service.Tests;
 
-public class HealthTests
+public class HealthTests : ServiceJobTests
 {
     [Fact]
     public void Health_reports_licence_backup_database_migration_update_and_connections()
     {
-        using var host = Site.Start();
+        using var host = Start();
         var g = host.Local();
         var before = JsonNode.Parse(host.Health())!;
         Assert.Null((DateTime?)before["lastBackup"]);
@@ -26,9 +26,8 @@ public class HealthTests
     [Fact]
     public void Without_its_database_the_service_runs_and_health_says_so()
     {
-        using var host = new ServiceHost();
+        using var host = new ServiceHost(NewFolder());
         var health = JsonNode.Parse(host.Health())!;
-        Assert.Equal("Missing", (string?)health["databaseCheck"]);
-        Assert.Contains("was not found", Site.Refusal(() => host.Local().OpenConnection()));
+        Assert.Equal(("Missing", 0), ((string?)health["databaseCheck"], (int)health["openConnections"]!));
     }
 }

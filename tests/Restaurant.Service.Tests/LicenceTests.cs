@@ -4,12 +4,12 @@ using Xunit;
 
 namespace Restaurant.Service.Tests;
 
-public class LicenceTests
+public class LicenceTests : ServiceJobTests
 {
     [Fact]
     public void A_new_install_runs_a_15_day_trial_and_refuses_a_key_not_signed_for_it()
     {
-        using var host = Site.Start();
+        using var host = Start();
         var g = host.Local();
         var status = g.GetLicenceStatus();
         Assert.Equal(("Trial", 15, true, false), (status.State, status.DaysLeft, status.BillingAllowed, status.ExistingCustomer));
@@ -24,7 +24,7 @@ public class LicenceTests
     public void Bills_already_there_give_60_days_and_an_ended_trial_refuses_new_bills_only()
     {
         string folder;
-        using (var host = Site.Start())
+        using (var host = Start())
         {
             folder = host.Folder;
             var g = host.Local();

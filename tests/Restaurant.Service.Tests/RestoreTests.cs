@@ -2,12 +2,12 @@ using Xunit;
 
 namespace Restaurant.Service.Tests;
 
-public class RestoreTests
+public class RestoreTests : ServiceJobTests
 {
     [Fact]
     public void The_administrator_verifies_and_restores_a_backup_through_the_gateway()
     {
-        using var host = Site.Start();
+        using var host = Start();
         var g = host.Local();
         g.Execute("INSERT INTO tblWaiter (WaiterName) VALUES ('Before')");
         var backup = g.RunBackup("admin").Backup!.FileName;
@@ -26,7 +26,7 @@ public class RestoreTests
     [Fact]
     public void A_damaged_backup_or_a_wrong_password_restores_nothing()
     {
-        using var host = Site.Start();
+        using var host = Start();
         var g = host.Local();
         var backup = Path.Combine(host.Folder, "Backups", g.RunBackup("admin").Backup!.FileName);
         g.Execute("INSERT INTO tblWaiter (WaiterName) VALUES ('Kept')");
@@ -45,7 +45,7 @@ public class RestoreTests
     public void Verify_and_restore_run_from_the_command_line_with_the_service_stopped()
     {
         string folder, backup;
-        using (var host = Site.Start())
+        using (var host = Start())
         {
             folder = host.Folder;
             var g = host.Local();

@@ -5,21 +5,40 @@ using Xunit;
 
 namespace Restaurant.Service.Tests;
 
-/// <summary>A service over a new database, and what the tests of its jobs share.</summary>
-static class Site
+/// <summary>Tests that start the service over new databases in temporary folders, removed after each test.</summary>
+public abstract class ServiceJobTests : IDisposable
 {
-    /// <summary>Starts the service on a new database.</summary>
-    public static ServiceHost Start(params string[] extra) => new(NewDatabase(), extra);
+    readonly List<string> _folders = new();
 
-    /// <summary>A temporary folder with a database made by --create-db in Data.</summary>
-    public static string NewDatabase()
+    /// <summary>Starts the service on a new database.</summary>
+    protected ServiceHost Start(params string[] extra) => new(NewDatabase(), extra);
+
+    /// <summary>An empty temporary folder.</summary>
+    protected string NewFolder()
     {
         var folder = Directory.CreateTempSubdirectory("restaurant-test-").FullName;
+        _folders.Add(folder);
+        return folder;
+    }
+
+    /// <summary>A temporary folder with a database made by --create-db in Data.</summary>
+    protected string NewDatabase()
+    {
+        var folder = NewFolder();
         var (exit, output) = ServiceHost.Run("--create-db", Path.Combine(folder, "Data", "Restaurant.mdb"));
         Assert.True(exit == 0, output);
         return folder;
     }
 
+    public void Dispose()
+    {
+        foreach (var folder in _folders) try { Directory.Delete(folder, true); } catch (IOException) { }
+    }
+}
+
+/// <summary>What the tests of the service's jobs share.</summary>
+static class Site
+{
     /// <summary>A channel with this PC's key (local.key), as the program on the main PC sends it.</summary>
     public static IDataGateway Local(this ServiceHost host, string? session = null) =>
         host.Channel("local:" + File.ReadAllText(Path.Combine(host.Folder, "Keys", "local.key")).Trim(), session);

@@ -3,12 +3,12 @@ using Xunit;
 
 namespace Restaurant.Service.Tests;
 
-public class SqlGatewayTests
+public class SqlGatewayTests : ServiceJobTests
 {
     [Fact]
     public void A_till_saves_in_a_transaction_and_reads_back_what_was_committed()
     {
-        using var host = Site.Start();
+        using var host = Start();
         var g = host.Local();
         var c = g.OpenConnection();
 
@@ -30,7 +30,7 @@ public class SqlGatewayTests
     [Fact]
     public void The_clients_Jet_SQL_runs()
     {
-        using var host = Site.Start();
+        using var host = Start();
         var g = host.Local();
         var c = g.OpenConnection();
         var day = new DateTime(2026, 3, 14);
@@ -54,7 +54,7 @@ public class SqlGatewayTests
     [Fact]
     public void Password_columns_transactions_and_locks_follow_the_gateways_rules()
     {
-        using var host = Site.Start();
+        using var host = Start();
         var g = host.Local();
 
         // Raw SQL never reaches the password or PIN columns; the other account columns stay readable.

@@ -3,12 +3,12 @@ using Xunit;
 
 namespace Restaurant.Service.Tests;
 
-public class TerminalsTests
+public class TerminalsTests : ServiceJobTests
 {
     [Fact]
     public void This_PC_pairs_a_till_which_is_served_until_it_is_removed()
     {
-        using var host = Site.Start();
+        using var host = Start();
         var local = host.Local();
         Assert.True(local.GetTerminalAccess().Paired);
         var unpaired = host.Channel();
@@ -31,7 +31,7 @@ public class TerminalsTests
     public void Pairing_codes_and_the_grace_period_follow_the_access_rules()
     {
         string folder;
-        using (var host = Site.Start())
+        using (var host = Start())
         {
             folder = host.Folder;
             var local = host.Local();

@@ -5,13 +5,13 @@ using Xunit;
 
 namespace Restaurant.Service.Tests;
 
-public class UpdatesTests
+public class UpdatesTests : ServiceJobTests
 {
     [Fact]
     public void The_administrator_checks_a_feed_plans_updates_and_sets_the_update_settings()
     {
         using var feed = new Feed();
-        using var host = Site.Start("--Updates:FeedUrl=" + feed.Url);
+        using var host = Start("--Updates:FeedUrl=" + feed.Url);
         var g = host.Local();
         var status = g.GetUpdateStatus(false);
         Assert.True(status.FeedConfigured);
@@ -34,7 +34,7 @@ public class UpdatesTests
     public void Update_calls_are_refused_or_normalised_where_the_rules_say()
     {
         // An installation cut off (no result, no updater running) is reported and billing goes on.
-        var folder = Site.NewDatabase();
+        var folder = NewDatabase();
         Directory.CreateDirectory(Path.Combine(folder, "Updates"));
         File.WriteAllText(Path.Combine(folder, "Updates", "update-state.json"), "{\"Phase\":\"Installing\"}");
         using var host = new ServiceHost(folder);
