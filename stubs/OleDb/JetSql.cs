@@ -55,6 +55,7 @@ internal static class JetSql
         var st = new JetStatement();
         int param = 0;
         if (toks.Count == 0) throw new OleDbException("Invalid SQL statement; expected 'DELETE', 'INSERT', 'PROCEDURE', 'SELECT', or 'UPDATE'.", -3500);
+        if (toks.Any(t => t.IsOp(";"))) throw new OleDbException("Characters found after end of SQL statement.", -3511);
 
         if (toks[0].Is("ALTER") && toks.Count > 2 && toks[1].Is("DATABASE") && toks[2].Is("PASSWORD"))
         {

@@ -73,6 +73,11 @@ public sealed class OleDbConnection : DbConnection
             if (!string.IsNullOrEmpty(stored) && stored != (Option("Jet OLEDB:Database Password") ?? ""))
                 throw new OleDbException("Not a valid password.", -1905);
         }
+        catch (OleDbException ex) when (ex.Errors[0].NativeError == -1206)
+        {
+            inner.Dispose();
+            throw new OleDbException($"Unrecognized database format '{path}'.", -1206, ex.InnerException);
+        }
         catch
         {
             inner.Dispose();
