@@ -68,7 +68,7 @@ internal static class JetSql
         {
             st.Statements.Add(CreateTable(toks, ref param));
         }
-        else if (toks[0].Is("CREATE") && (toks[1].Is("INDEX") || toks[1].Is("UNIQUE")))
+        else if (toks[0].Is("CREATE") && toks.Count > 1 && (toks[1].Is("INDEX") || toks[1].Is("UNIQUE")))
         {
             st.Statements.Add(CreateIndex(toks));
         }
@@ -90,8 +90,8 @@ internal static class JetSql
                 toks.RemoveRange(into, 2);
             }
             else if (toks[0].Is("UPDATE")) toks = UpdateJoin(toks);
-            if (toks[0].Is("SELECT")) st.QualifiedNames = QualifiedNames(toks);
             else if (toks[0].Is("DELETE")) toks = Delete(toks);
+            if (toks[0].Is("SELECT")) st.QualifiedNames = QualifiedNames(toks);
             st.Statements.Add(Emit(Expression(toks, ref param)));
         }
         st.ParameterCount = param;
@@ -165,10 +165,10 @@ internal static class JetSql
                 int j = i + 1;
                 while (j < n && (char.IsLetterOrDigit(sql[j]) || sql[j] == '_' || sql[j] == '@')) j++;
                 string word = sql[i..j];
-                list.Add(c == '@' && !word.StartsWith("@@", StringComparison.Ordinal) ? new Tok(K.Param, word) : new Tok(K.Word, word));
+                list.Add(c == '@' && !word.StartsWith("@@", StringComparison.Ordinal) ? new Tok(K.Param, "$p" + (list.Count(t => t.Kind == K.Param) + 1)) : new Tok(K.Word, word));
                 i = j;
             }
-            else if (c == '?') { list.Add(new Tok(K.Param, "?")); i++; }
+            else if (c == '?') { list.Add(new Tok(K.Param, "$p" + (list.Count(t => t.Kind == K.Param) + 1))); i++; }
             else if (c == '(') { list.Add(new Tok(K.LParen, "(")); i++; }
             else if (c == ')') { list.Add(new Tok(K.RParen, ")")); i++; }
             else if (c == ',') { list.Add(new Tok(K.Comma, ",")); i++; }
@@ -250,7 +250,8 @@ internal static class JetSql
             switch (t.Kind)
             {
                 case K.Param:
-                    o.Add(new Tok(K.Raw, "$p" + ++param));
+                    param++;
+                    o.Add(new Tok(K.Raw, t.Text));
                     continue;
                 case K.Date:
                     o.Add(new Tok(K.Str, JetFunctions.Store(ParseDateLiteral(t.Text))));

@@ -123,10 +123,7 @@ public sealed class OleDbCommand : DbCommand
             throw new OleDbException("No value given for one or more required parameters.", -3010);
         }
         for (int i = 0; i < parameterCount; i++)
-        {
-            if (!sql.Contains("$p" + (i + 1), StringComparison.Ordinal)) continue;
             cmd.Parameters.AddWithValue("$p" + (i + 1), Jet.ToStorage(Parameters[i].Value, Parameters[i].OleDbType));
-        }
         return cmd;
     }
 
