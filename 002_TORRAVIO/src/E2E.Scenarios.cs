@@ -37,7 +37,7 @@ internal static partial class E2EScenarios
             await E2E.Do("MENU: " + name, () => m.Open(radio)); await E2E.Idle(500);
             await E2E.Do("MENU: shot " + name, () => E2E.Shot(m, "menu_" + name));
         }
-        await E2E.Do("MENU: find 'stock'", () => E2E.C<TextBox>(m, "menuSearch").Text = "stock");
+        await E2E.Do("MENU: find 'stock'", () => E2E.C<TextBox>(m, "txtFind").Text = "stock");
         await E2E.Idle(500);
         await E2E.Do("MENU: shot search", () => E2E.Shot(m, "menu_search"));
         // Five panels plus the search make six captures. Older menu_*.png files in the same folder
@@ -54,13 +54,13 @@ internal static partial class E2EScenarios
         // reuse glyphs from the panel cards.
         var panelCards = cards.Where(c => c.Panel != "pnlHome").ToList();
         var shared = panelCards.GroupBy(c => c.Glyph).Where(g => g.Count() > 1).Select(g => g.Key + ": " + string.Join(", ", g.Select(c => c.Name))).Concat(
-                     cards.Where(QuickAction).Select(c => "quick action " + c.Name + " (" + c.Glyph + ") matches no card"))
+                     cards.Where(c => c.Panel == "pnlHome" && !panelCards.Any(p => p.Name == c.Name && p.Glyph == c.Glyph)).Select(c => "quick action " + c.Name + " (" + c.Glyph + ") matches no card"))
                      .ToList();
         // Only fonts present on this machine are used. With neither file present, the list is
         // empty and MENU-ICONS fails on fonts.Count > 0.
         var fonts = new[] { @"C:\Windows\Fonts\SegoeIcons.ttf", @"C:\Windows\Fonts\segmdl2.ttf" }.Where(File.Exists).Select(f => new GlyphTypeface(new Uri(f))).ToList();
         Func<(string Glyph, string Panel, string Name), string> glyphOf = c => c.Glyph + " " + c.Name;
-        var missingGlyph = cards.Where(NoIcon).Select(glyphOf).Distinct().ToList();
+        var missingGlyph = cards.Where(c => !fonts.All(f => f.CharacterToGlyphMap.ContainsKey(char.ConvertToUtf32(c.Glyph, 0)))).Select(glyphOf).Distinct().ToList();
         TCheck("MENU-ICONS", "every menu card has its own glyph (shared only by the Home quick action and the card for the same screen), present in both icon fonts",
                panelCards.Count >= 90 && shared.Count == 0 && missingGlyph.Count == 0 && fonts.Count > 0,
                panelCards.Count + " cards + " + (cards.Count - panelCards.Count) + " quick actions, " + cards.Select(c => c.Glyph).Distinct().Count()
@@ -94,7 +94,7 @@ internal static partial class E2EScenarios
                same == null && older != null && older.Contains("2.8.0") && later != null && ((UIElement)E2E.C<Border>(m, "aboutWarn")).Visibility != Visibility.Visible, older ?? "");
 
         // About is closed through its own window, found after it is brought up by Open.
-        await E2E.Do("MENU: close About", () => { Open<frmAbout>(m); Win<frmAbout>()!.Close(); });
+        await E2E.Do("MENU: close About", () => { E2E.Open<frmAbout>(m); E2E.Win<frmAbout>()!.Close(); });
 
         // The sign-in screen shows the same version, and only warns when the server is on another release.
         var login = await E2E.Open<frmLogin>(); await E2E.Idle(2500);
@@ -164,6 +164,16 @@ internal static partial class E2EScenarios
             File.WriteAllLines(planFile, new[] { "Test ID\tResult\tWhat\tExpected\tActual\tEvidence" }
                 .Concat(PlanRows.Select(r => string.Join("\t", r.Select(c => (c ?? "").Replace("\t", " ").Replace("\n", " "))))));
             E2E.Log($"  mig30 results: {PlanRows.Count} rows, {PlanRows.Count(r => r[1] == "PASS")} PASS, {PlanRows.Count(r => r[1] == "FAIL")} FAIL -> {planFile}");
+        }
+    }
+
+    /// <summary>The menu cards (buttons) on a panel: glyph, panel name and caption.</summary>
+    static void CardsIn(DependencyObject node, string panel, List<(string Glyph, string Panel, string Name)> cards)
+    {
+        foreach (object child in LogicalTreeHelper.GetChildren(node))
+        {
+            if (child is Button b && b.Content is string name) cards.Add((TORRAVIO.Controls.Tile.GetGlyph(b), panel, name));
+            else if (child is DependencyObject d) CardsIn(d, panel, cards);
         }
     }
 

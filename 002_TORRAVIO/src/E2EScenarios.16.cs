@@ -21,24 +21,20 @@ internal static partial class E2EScenarios
         // SilentLog collects suppressed message boxes; l0 marks where this step's messages begin,
         // so LastMsg reads only the refusal from the next booking.
         int l0 = MessageBox.SilentLog.Count;
-        await E2E.Do("RESERVATIONS: Asha, P1, 4 guests in an hour", () =>
-            w.Book("P1", soon, 4, "Asha Rao", Asha), 60000);
-        await E2E.Do("RESERVATIONS: P1 again 30 min later (overlap)", () =>
-            w.Book("P1", soon.AddMinutes(30), 2, "Asha Two", "9876543211"), 60000);
+        await E2E.Do("RESERVATIONS: Asha, P1, 4 guests in an hour", () => { w.Fill(soon, "P1", 4, "Asha Rao", Asha); w.BookNow(); }, 60000);
+        await E2E.Do("RESERVATIONS: P1 again 30 min later (overlap)", () => { w.Fill(soon.AddMinutes(30), "P1", 2, "Asha Two", "9876543211"); w.BookNow(); }, 60000);
         // The booking at +30 minutes falls inside Asha's 90 minute slot, so the message is
         // expected to say the table "is booked".
         string overlap = LastMsg(l0);
         l0 = MessageBox.SilentLog.Count;
-        await E2E.Do("RESERVATIONS: 6 guests on P2 (4 seats)", () =>
-            w.Book("P2", soon, 6, "Asha Six", "9876543212"), 60000);
+        await E2E.Do("RESERVATIONS: 6 guests on P2 (4 seats)", () => { w.Fill(soon, "P2", 6, "Asha Six", "9876543212"); w.BookNow(); }, 60000);
         string seats = LastMsg(l0);
         l0 = MessageBox.SilentLog.Count;
-        await E2E.Do("RESERVATIONS: Bina on P2 instead", () => w.Book("P2", soon, 4, "Bina Shah", "9876543213"), 60000);
+        await E2E.Do("RESERVATIONS: Bina on P2 instead", () => { w.Fill(soon, "P2", 4, "Bina Shah", "9876543213"); w.BookNow(); }, 60000);
         // Dev starts exactly at +90, where Asha's slot ends, so a booking that touches the end of
         // a slot must be allowed.
-        await E2E.Do("RESERVATIONS: Dev on P1 right after Asha's slot", () =>
-            w.Book("P1", soon.AddMinutes(90), 2, "Dev Mehta", "9876543214"), 60000);
-        await E2E.Do("RESERVATIONS: screenshot", () => w.Snap("30_Reservations_window"), 60000);
+        await E2E.Do("RESERVATIONS: Dev on P1 right after Asha's slot", () => { w.Fill(soon.AddMinutes(90), "P1", 2, "Dev Mehta", "9876543214"); w.BookNow(); }, 60000);
+        await E2E.Do("RESERVATIONS: screenshot", () => E2E.Snap(w, "30_Reservations_window"), 60000);
         await E2E.CloseAll();
         FloorTable p1 = new FloorPlanData().Tables().First(t => t.Name == "P1");
         T("RSV30-01", "bookings: Asha on P1 for 4 in an hour is BOOKED (90 min slot) and the floor plan shows P1 reserved for her; a second booking of P1 inside her slot is refused; 6 guests on a 4-seat table are refused; Bina on P2 and Dev on P1 right after Asha's slot are booked",
@@ -47,7 +43,7 @@ internal static partial class E2EScenarios
 
         // Check-in seats the booking; the KOT and the bill of the table follow.
         w = await E2E.Open<ReservationsWindow>();
-        await E2E.Do("RESERVATIONS: seat Asha", () => w.Seat("P1"), 60000);
+        await E2E.Do("RESERVATIONS: seat Asha", () => { w.Day(soon.Date); w.Pick("Asha Rao"); w.SeatNow(); }, 60000);
         await E2E.CloseAll();
         string seated = BookingStatus("Asha Rao");
         await Kot("P1", ("Food", "Thali", 2));
@@ -62,12 +58,12 @@ internal static partial class E2EScenarios
         // Walk-ins and cancellations.
         w = await E2E.Open<ReservationsWindow>();
         l0 = MessageBox.SilentLog.Count;
-        await E2E.Do("RESERVATIONS: walk-in on P3", () => w.WalkIn("P3", 2, "Walk-in Esha", "9876543215"), 60000);
+        await E2E.Do("RESERVATIONS: walk-in on P3", () => { w.Fill(DateTime.Now, "P3", 2, "Walk-in Esha", "9876543215"); w.WalkInNow(); }, 60000);
         // Bina holds P2 from the same start time, so a walk-in there collides with her slot and is
         // expected to be refused.
-        await E2E.Do("RESERVATIONS: walk-in on P2 (Bina booked in 90 min)", () => w.WalkIn("P2", 2, "Walk-in Esha2", "9876543216"), 60000);
+        await E2E.Do("RESERVATIONS: walk-in on P2 (Bina booked in 90 min)", () => { w.Fill(DateTime.Now, "P2", 2, "Walk-in Esha2", "9876543216"); w.WalkInNow(); }, 60000);
         string walk = LastMsg(l0);
-        await E2E.Do("RESERVATIONS: list", () => w.W.ListBookings(), 60000);
+        await E2E.Do("RESERVATIONS: list", () => w.Day(soon.Date), 60000);
         await E2E.CloseAll();
         int did = (int)E2E.Num(E2E.Scalar("select ID from tblReservation where GuestName='Dev Mehta'"));
         string noReason = "";

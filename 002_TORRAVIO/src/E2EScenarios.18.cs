@@ -54,10 +54,10 @@ internal static partial class E2EScenarios
             "NEW|HELD|Kitchen|less spicy|Thali; ! less spicy; Chowmein [course 2]",
             $"{Status(thali)}|{Status(chow)}|{E2E.Scalar($"select Station from tblKdsLine where KotTranID={kot} and ItemID={thali}")}|{E2E.Scalar($"select [Note] from tblKdsLine where KotTranID={kot} and ItemID={thali}")}|{string.Join("; ", slip)}");
         var w = await E2E.Open<KitchenDisplayWindow>();
-        await E2E.Do("KDS: all stations", () => { w.SelectedTable = 0; w.Refresh(); }, 60_000);
+        await E2E.Do("KDS: all stations", () => w.Show(""), 60_000);
         // Only lines of this KOT are kept, because the display lists every open ticket in all
         // stations once SelectedTable is 0.
-        var mine = w.Lines.Where(l => l.Kot == $"KOT{kot}").ToList();
+        var mine = w.Lines.Where(l => l.KotTranId == kot).ToList();
         await E2E.Do("KDS: screenshot", () => { w.Focus(); E2E.Snap(w, "manual31_kds"); }, 60_000);
         var thaliLine = mine.First(l => l.Item == "Thali").Id;
         var chowLine = mine.First(l => l.Item == "Chowmein").Id;
@@ -85,7 +85,7 @@ internal static partial class E2EScenarios
         // The window starts 3 hours from now and ends 6 hours from now on today's weekday only, so
         // the item is not offered at the current time. Near midnight the window wraps past 00:00,
         // which the 22:00-02:00 case below shows is still handled.
-        await E2E.Do("MENU HOURS: Thali later today", () => { mw.New(); mw.NameBox.Text = "Thali"; mw.FromBox.Text = now.AddHours(3).ToString("HH:mm"); mw.ToBox.Text = now.AddHours(6).ToString("HH:mm"); mw.Days[(int)now.DayOfWeek] = true; mw.Rule(); }, 60_000);
+        await E2E.Do("MENU HOURS: Thali later today", () => mw.Rule(true, "Thali", string.Concat(Enumerable.Range(0, 7).Select(i => i == ((int)now.DayOfWeek + 6) % 7 ? '1' : '0')), now.AddHours(3).ToString("HH:mm"), now.AddHours(6).ToString("HH:mm")), 60_000);
         await E2E.CloseAll();
         var offeredNow = Kitchen.OfferedAt(thali, now);
         var k2 = await E2E.Open<frmKot>(0, 0, "");

@@ -23,34 +23,24 @@ namespace TORRAVIO
             int before = MessageBox.SilentLog.Count;
             // The end comes before the start here, so the list must be refused; the two refusals
             // after it cover a missing end time and an empty item list.
-            await E2E.Do("PRICE LISTS: ends before it starts", () => pw.Fill(
-                "NX", now.AddHours(3), now.AddHours(1), "tblAtd", null, false, null, false, null, false, null, "150", null, false));
+            var steps = new PriceListSteps { pw = pw, today = today, now = now };
+            await E2E.Do("PRICE LISTS: ends before it starts", steps.SaveReversedDates);
             string endsBefore = LastMsg(before);
             before = MessageBox.SilentLog.Count;
-            await E2E.Do("PRICE LISTS: one time only", () => pw.Fill(
-                "NX", now.AddHours(3), null, "tblAtd", null, false, null, false, null, false, null, "150", null, false));
+            await E2E.Do("PRICE LISTS: one time only", steps.SaveTimeWithoutDay);
             string oneTime = LastMsg(before);
             before = MessageBox.SilentLog.Count;
-            await E2E.Do("PRICE LISTS: no items", () => pw.Fill(
-                "NX", now.AddHours(3), now.AddHours(1), "tblAtd", null, false, null, false, null, false, null, "", null, false));
+            await E2E.Do("PRICE LISTS: no items", steps.SaveWithoutPrices);
             string noItems = LastMsg(before);
 
             before = MessageBox.SilentLog.Count;
-            await E2E.Do("PRICE LISTS: Happy hour", () => pw.Fill(
-                "Happy hour", now.AddMinutes(-30), now.AddMinutes(30), "tblAtd", null, false, Ent(), true, null, false, null, "170", null, false));
-            await E2E.Do("PRICE LISTS: Diwali", () => pw.Fill(
-                "Diwali", today, today.AddDays(4), "tblAtd", null, false, null, false, Ent(), true, null, "160", null, false));
-            await E2E.Do("PRICE LISTS: Last week", () =>
-            {
-                // "Last week" is removed and created again so reruns do not pile up duplicates.
-                // Its window ended yesterday, so it must never set a rate.
-                pw.Apply(false);
-                string id = pw.SelectFirst("Last week");
-                if (id != "") pw.Remove(id);
-                pw.Fill("Last week", today.AddDays(-7), today.AddDays(-1), "tblAtd", null, false, null, false, Ent(), true, null, "10", null, false);
-            });
+            await E2E.Do("PRICE LISTS: Happy hour", steps.SaveHappyHour);
+            await E2E.Do("PRICE LISTS: Diwali", steps.SaveDiwali);
+            // "Last week" is edited again on a rerun rather than added twice. Its window is over,
+            // so it must never set a rate.
+            await E2E.Do("PRICE LISTS: Last week", steps.SaveLastWeek);
             string nowText = pw.Now;
-            await E2E.Do("PRICE LISTS: screenshot", () => E2E.Snap(pw, "manual31_pricelists"));
+            await E2E.Do("PRICE LISTS: screenshot", steps.Shoot);
             await E2E.CloseAll();
 
             // The expected count is 3 because all three refused lists leave nothing behind. Only
@@ -87,21 +77,20 @@ namespace TORRAVIO
                 kotRates, Rates(bill), S(E2E.Num(E2E.Scalar("select GrandTotal from tblTranMaster where ID=" + bill)))
             }), "");
 
-            pw = await E2E.Open<PriceListsWindow>();
+            steps.pw = pw = await E2E.Open<PriceListsWindow>();
             // Happy hour is raised to Diwali's priority 2. With priorities equal, the narrower
             // window (Diwali, 5 days) is expected to beat the every-date list.
-            await E2E.Do("PRICE LISTS: Happy hour priority 2", () => { pw.SelectFirst("Happy hour"); pw.Priority("2"); });
+            await E2E.Do("PRICE LISTS: Happy hour priority 2", steps.RaiseHappyHourPriority);
             string equal = S(TORRAVIO.Inventory.PriceLists.RateFor(burger, 200m, null));
-            // The Anytime toggles act on the list still selected, Happy hour. Limiting it to today
-            // at priority 2 makes it the narrower list, so its Burger rate 155 wins. Turning it
-            // back on restores 160.
-            await E2E.Do("PRICE LISTS: Today only", () => pw.Anytime(false));
+            // A list for today only at priority 2 is the narrower list, so its Burger rate 155
+            // wins. Switching it off restores 160.
+            await E2E.Do("PRICE LISTS: Today only", steps.SaveTodayOnly);
             string narrow = S(TORRAVIO.Inventory.PriceLists.RateFor(burger, 200m, null));
-            await E2E.Do("PRICE LISTS: Today only off", () => pw.Anytime(true));
+            await E2E.Do("PRICE LISTS: Today only off", steps.SwitchOffTodayOnly);
             string off = S(TORRAVIO.Inventory.PriceLists.RateFor(burger, 200m, null));
-            // Happy hour moves to a window three to five hours ahead, so it no longer applies now
+            // Happy hour moves to a window two to three hours ahead, so it no longer applies now
             // and Chowmein's rate falls back to its 180 master rate.
-            await E2E.Do("PRICE LISTS: Happy hour later", () => { pw.SelectFirst("Happy hour"); pw.Fill("Happy hour", now.AddHours(3), now.AddHours(5), "tblAtd", null, false, null, false, null, false, null, "180", null, false); });
+            await E2E.Do("PRICE LISTS: Happy hour later", steps.MoveHappyHourLater);
             await E2E.CloseAll();
             T("PL31-04", "equal priority 2: Diwali (5 days) wins over Happy hour (every date) - 160; a list for today only at priority 2 wins - 155; switched off - 160 again; Happy hour moved to a later window - Chowmein 180", "160|155|160|180",
                 string.Join("|", new[] { equal, narrow, off, S(TORRAVIO.Inventory.PriceLists.RateFor(chow, 180m, null)) }), "");
@@ -124,7 +113,7 @@ namespace TORRAVIO
             // Happy hour has only the table bill's Chowmein, since the counter sale came after it
             // was moved.
             T("PL31-06", "REPORTS > SALES BY PRICE LIST: Diwali Rs 320 (2 burgers at 160), Happy hour Rs 150 (1 chowmein); the other lines under 'Item master price'", "Rs 320.00|Rs 150.00|yes",
-                string.Join("|", new[] { Amount(rep, "Diwali"), Amount(rep, "Happy hour"), rep.Summary.Any(x => x.Item1 == "Item master price") ? "yes" : "no" }),
+                string.Join("|", new[] { SummaryValue(rep, "Diwali"), SummaryValue(rep, "Happy hour"), rep.Summary.Any(x => x.Item1 == "Item master price") ? "yes" : "no" }),
                 string.Join("; ", rep.Summary.Select(x => x.Item1 + " " + x.Item2)));
         }
 

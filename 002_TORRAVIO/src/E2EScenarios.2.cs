@@ -287,7 +287,7 @@ namespace TORRAVIO
             await E2E.CloseAll();
         }
 
-        private static async Task EditTaxLine(ItemTaxEditor ed, string tax, string pct, string perUnit)
+        private static async Task EditTaxLine(ItemTaxEditor ed, string tax, string pct, string perUnit = "0")
         {
             // First throws when the editor has no line for this tax.
             var line = ed.Lines.First(l => l.Tax == tax);
@@ -298,7 +298,7 @@ namespace TORRAVIO
             await TypeField(ed.PerUnit, perUnit, true, $"ITEM TAXES: {tax} Rs per unit");
         }
 
-        private static async Task AddTaxLine(ItemTaxEditor ed, string tax, string pct, string perUnit)
+        private static async Task AddTaxLine(ItemTaxEditor ed, string tax, string pct, string perUnit = "0")
         {
             // The tax name is typed in lower case into the assist field.
             await TypeAssist(ed.Tax, tax.ToLowerInvariant(), $"ITEM TAXES: tax {tax}");

@@ -241,15 +241,13 @@ internal static partial class E2EScenarios
 
         async Task Add(string name, string qty, string step)
         {
-            await TypeField(entry.Item, name, false, "RECIPES: item name " + name);
+            await TypeField(EditBox(entry.Item), name, false, "RECIPES: item name " + name);
             await TypeField(entry.Qty, qty, true, "RECIPES: quantity " + qty);
             // Each attempt records the message count first, so each bad line is matched with its
             // own refusal message. msgs keeps the order of the five calls above, which the check
             // indexes by position.
             int before = MessageBox.SilentLog.Count;
-            await E2E.Do("RECIPES: Add line: " + step, () =>
-                (entry.List.ItemsSource as System.Collections.IList)!.Add(
-                    entry.GetNewItem(entry.List)));
+            await E2E.Do("RECIPES: Add line: " + step, () => entry.AddLine());
             msgs.Add(LastMsg(before));
         }
         // The window is closed without saving, so the recipe line count and the stock ledger count

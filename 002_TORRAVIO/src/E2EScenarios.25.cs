@@ -54,7 +54,7 @@ internal static partial class E2EScenarios
         // internal consistency
         E2E.CheckEq("payment split adds up to sales", day.Sales.ToString("0.00"), day.Payments.Sum(p => p.Amount).ToString("0.00"));
         E2E.CheckEq("table + direct = all bills", day.Bills, day.TableBills + day.DirectBills);
-        E2E.CheckEq("daily bars add up to the period", month.Sales.ToString("0.00"), month.Days.Sum(d => d.Sales).ToString("0.00"));
+        E2E.CheckEq("daily bars add up to the period", month.Sales.ToString("0.00"), month.Days.Sum(d => d.Amount).ToString("0.00"));
         // A date five years back is expected to hold no bills, so every figure, including the
         // average bill, must come out as zero rather than fail on a divide.
         var none = new DashboardData().Load(today.AddYears(-5), today.AddYears(-5));

@@ -80,8 +80,8 @@ internal static partial class E2EScenarios
 		await CloseAll();
 		LogTable("select ID,HSNName,HSNCode,Status,CreateUser from tblTax_HSN");
 
-		long hsn1 = Num(Scalar("select ID from tblTax_HSN where HSNCode='996331'"));
-		long hsn2Id = Num(Scalar("select ID from tblTax_HSN where HSNCode='220299'"));
+		long hsn1 = (long)Num(Scalar("select ID from tblTax_HSN where HSNCode='996331'"));
+		long hsn2Id = (long)Num(Scalar("select ID from tblTax_HSN where HSNCode='220299'"));
 		(int hsn, string taxName, string pct)[] rates =
 		{
 			((int)hsn1, "CGST", "2.5"), ((int)hsn1, "SGST", "2.5"),
@@ -94,7 +94,7 @@ internal static partial class E2EScenarios
 			var cmbT = C<ComboBoxEx>(rate, "cmbTaxCode");
 			Log($"  frmRate combos: HSN items={cmbH.Items.Count} tax items={cmbT.Items.Count}");
 			// Tax codes are chosen by database ID because the combo binds to IDs, not names.
-			long taxId = Num(Scalar($"select ID from tblGSTTax where TaxCode='{r.taxName}'"));
+			long taxId = (long)Num(Scalar($"select ID from tblGSTTax where TaxCode='{r.taxName}'"));
 			await Do($"frmRate: select HSN {r.hsn} / tax {r.taxName}", () =>
 			{
 				cmbH.SelectedValue = r.hsn;

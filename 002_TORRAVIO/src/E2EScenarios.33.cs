@@ -248,13 +248,13 @@ namespace TORRAVIO
             {
                 pw.Edit("Bad");
                 // The till date is one day before the from date.
-                pw.When(today, today.AddDays(-1), weekdays: "1111111"); // till before from
+                pw.When(today, today.AddDays(-1), days: "1111111"); // till before from
                 pw.ClearPrices(); pw.Price("Burger", "100"); pw.SaveNow();
             }
 
             internal void SaveTimeWithoutDay()
             {
-                pw.When(null, null, "1111111", ft: "16:00"); // time window with no day set
+                pw.When(null, null, "1111111", timeFrom: "16:00"); // time window with no day set
                 pw.SaveNow();
             }
 
@@ -269,8 +269,8 @@ namespace TORRAVIO
                 pw.Edit("Happy hour");
                 // The window runs from an hour before now to an hour after, so the happy-hour list
                 // is in force while the test runs.
-                pw.When(null, null, weekdays: "1111111",
-                    ft: HourMinute(now.AddHours(-1)), tt: HourMinute(now.AddHours(1)));
+                pw.When(null, null, days: "1111111",
+                    timeFrom: HourMinute(now.AddHours(-1)), timeTo: HourMinute(now.AddHours(1)));
                 pw.ClearPrices();
                 pw.Price("Chowmein", "150"); pw.Price("Burger", "170");
                 pw.SaveNow();
@@ -280,7 +280,7 @@ namespace TORRAVIO
             {
                 pw.Edit("Diwali");
                 // A five-day span starting today, at priority 2.
-                pw.When(today, today.AddDays(4), pr: 2);
+                pw.When(today, today.AddDays(4), priority: 2);
                 pw.ClearPrices(); pw.Price("Burger", "160");
                 pw.SaveNow();
             }
@@ -290,7 +290,7 @@ namespace TORRAVIO
                 pw.Edit("Last week");
                 // Ends three days ago, so this list should never be in force today despite having
                 // the highest priority here (5).
-                pw.When(today.AddDays(-7), today.AddDays(-3), pr: 5);
+                pw.When(today.AddDays(-7), today.AddDays(-3), priority: 5);
                 pw.ClearPrices(); pw.Price("Burger", "10");
                 pw.SaveNow();
             }
@@ -300,15 +300,15 @@ namespace TORRAVIO
             internal void RaiseHappyHourPriority()
             {
                 pw.Edit("Happy hour");
-                pw.When(null, null, weekdays: "1111111",
-                    ft: HourMinute(now.AddHours(-1)), tt: HourMinute(now.AddHours(1)), pr: 2);
+                pw.When(null, null, days: "1111111",
+                    timeFrom: HourMinute(now.AddHours(-1)), timeTo: HourMinute(now.AddHours(1)), priority: 2);
                 pw.SaveNow();
             }
 
             internal void SaveTodayOnly()
             {
                 pw.Edit("Today only");
-                pw.When(today, today, weekdays: "1111111", pr: 2);
+                pw.When(today, today, days: "1111111", priority: 2);
                 pw.ClearPrices(); pw.Price("Burger", "155");
                 pw.SaveNow();
             }
@@ -318,7 +318,7 @@ namespace TORRAVIO
                 pw.Edit("Today only");
                 // Same dates and priority as SaveTodayOnly, but saved inactive. The list stays
                 // stored instead of being removed.
-                pw.When(today, today, weekdays: "1111111", pr: 2, active: false); // off but KEPT
+                pw.When(today, today, days: "1111111", priority: 2, active: false); // off but KEPT
                 pw.SaveNow();
             }
 
@@ -326,7 +326,7 @@ namespace TORRAVIO
             {
                 pw.Edit("Happy hour");
                 // Moves the window two to three hours ahead, so happy hour no longer applies now.
-                pw.When(null, null, weekdays: "1111111", ft: HourMinute(now.AddHours(2)), tt: HourMinute(now.AddHours(3)), pr: 1);
+                pw.When(null, null, days: "1111111", timeFrom: HourMinute(now.AddHours(2)), timeTo: HourMinute(now.AddHours(3)), priority: 1);
                 pw.SaveNow();
             }
 
@@ -539,7 +539,7 @@ namespace TORRAVIO
 
             internal void FindMonthlySale() => C<TextBox>(menu, "txtFind").Text = "monthly sale";
 
-            internal void PressCtrlL() => menu.HandleShortcut(Key.L, ModifierKeys.Control);
+            internal void PressCtrlL() => menu.HandleShortcut(System.Windows.Input.Key.L, ModifierKeys.Control);
         }
 
         sealed class GoldenBillSteps

@@ -71,7 +71,7 @@ internal static partial class E2EScenarios
             }
         E2E.Check("every manual screenshot is in the program", missing.Count == 0,
             string.Join(", ", missing));
-        var toc = guide.Descendants<ListBox>().First();
+        var toc = FindVisual<ListBox>(guide).First();
         for (var i = 0; i < toc.Items.Count; i++)
         {
             // Copies the loop variable so each queued action selects its own chapter rather than
@@ -80,7 +80,7 @@ internal static partial class E2EScenarios
             await E2E.Do($"manual: chapter {idx + 1}", () => toc.SelectedIndex = idx);
         }
         E2E.Check("every manual chapter opens",
-            guide.Descendants<FlowDocumentScrollViewer>().First().Document?.Blocks.Count > 0);
+            FindVisual<FlowDocumentScrollViewer>(guide).First().Document?.Blocks.Count > 0);
         await E2E.Close(guide);
 
         // ---- the search ----

@@ -78,7 +78,7 @@ namespace TORRAVIO
                 // the list, so the check goes through the same keyboard path a user would take.
                 en.List.SelectedItem = en.Lines.First(x => x.Item == "Potatoes");
                 en.List.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice,
-                    PresentationSource.FromVisual(en.List), 0, Key.Enter) { RoutedEvent = Keyboard.PreviewKeyDownEvent });
+                    PresentationSource.FromVisual(en.List), 0, System.Windows.Input.Key.Enter) { RoutedEvent = Keyboard.PreviewKeyDownEvent });
             });
             T("REC-EDIT", "Enter on a recipe line takes it back into the fields to change it",
                 "Potatoes|200|g", $"{en.Item.ChosenText}|{en.Qty.Text}|{en.Unit.ChosenText}");

@@ -83,7 +83,7 @@ internal static partial class E2EScenarios
         try
         {
             E2E.Log($"  printer test run {_runId}");
-            await PrintersStore(kitchen, bar, counter);
+            await PrintKitchen(kitchen, bar, counter);
             await PrintersMasters();
             await PrintersTickets(bar, counter);
             await PrintersReceipts(counter, bar);
@@ -177,8 +177,8 @@ internal static partial class E2EScenarios
         string b58 = bar.Take(1, 3000).FirstOrDefault() ?? "";                       ///< the same bill on a 58 mm printer
         T("PRN-18", "the saved table bill as ESC/POS: 80 mm fits 48 columns, 58 mm fits 32; both show TAX INVOICE, the bill number, Table L1, the items, CGST / SGST and the saved total", "True|True|<=48|<=32|yes|yes",
             $"{a.Ok}|{b.Ok}|{(Widest(b80) > 48 ? Widest(b80).ToString() : "<=48")}|{(Widest(b58) > 32 ? Widest(b58).ToString() : "<=32")}"
-            + $"|{(new[] { "TAX INVOICE", "Bill: " + billNo, "Table: L1", "Veg Burger", "Cold Coffee", "CGST", "SGST", total }.All(x => Contains(b80, x)) ? "yes" : "no: " + string.Join(" / ", Body(b80)))}"
-            + $"|{(new[] { "TAX INVOICE", "Bill: " + billNo, "Veg Burger", "CGST", total }.All(x => Contains(b58, x)) ? "yes" : "no: " + string.Join(" / ", Body(b58)))}",
+            + $"|{(new[] { "TAX INVOICE", "Bill: " + billNo, "Table: L1", "Veg Burger", "Cold Coffee", "CGST", "SGST", total }.All(x => PrintHas(b80, x)) ? "yes" : "no: " + string.Join(" / ", Body(b80)))}"
+            + $"|{(new[] { "TAX INVOICE", "Bill: " + billNo, "Veg Burger", "CGST", total }.All(x => PrintHas(b58, x)) ? "yes" : "no: " + string.Join(" / ", Body(b58)))}",
             a.Message + " / " + b.Message);
         // The same bill through a Windows receipt printer: the spool holds the
         // receipt at the 58 mm printer's width.
@@ -202,7 +202,7 @@ internal static partial class E2EScenarios
         string d81 = counter.Take(1, 3000).FirstOrDefault() ?? "";
         T("PRN-12", "duplicate printed twice: DUPLICATE - COPY 1 then COPY 2, same total; no new bill, line, payment, points, stock, ledger or posting row; copies counted and audited",
             "True|True|yes|yes|" + before + "|2|2",
-            $"{aDup.Ok}|{bDup.Ok}|{(Contains(d80, "DUPLICATE - COPY 1") && Contains(d80, total) ? "yes" : "no")}|{(Contains(d81, "DUPLICATE - COPY 2") ? "yes" : "no")}|{Counts()}"
+            $"{aDup.Ok}|{bDup.Ok}|{(PrintHas(d80, "DUPLICATE - COPY 1") && PrintHas(d80, total) ? "yes" : "no")}|{(PrintHas(d81, "DUPLICATE - COPY 2") ? "yes" : "no")}|{Counts()}"
             + $"|{E2E.Num(E2E.Scalar($"select PrintCount from tblTranMaster where ID={_p2Bill}"))}|{E2E.Num(E2E.Scalar($"select count(*) from tblAuditLog where Action='BILL REPRINTED' and RefID={_p2Bill}"))}");
     }
 
@@ -221,17 +221,17 @@ internal static partial class E2EScenarios
             return (object)new
             {
                 id, m.BillNo, m.TranType, m.DocKind, m.OrderType, m.Grand,
-                payments = m.Payments.Select(p => new { p.Mode, p.Amount, p.RefNo, p.CardHolder, p.Bank }),
+                payments = m.Payments.Select(p => new { p.Name, p.Amount, p.Method, p.Reference, p.Status }),
                 shares = m.Shares.Select(s => new { s.Name, s.Amount }),
                 m.OnCredit, m.OwedNow,
-                narrow = m.Text(48).Markup,                ///< the 80 mm printer (48 columns)
-                compact = m.Text(32).Markup,               ///< the 58 mm printer (32 columns)
+                narrow = m.Text(48, 0).Markup,                ///< the 80 mm printer (48 columns)
+                compact = m.Text(32, 0).Markup,               ///< the 58 mm printer (32 columns)
                 duplicate = m.Text(48, 1).Markup
             };
         }).ToList();
         List<object> kotOut = kots.Select(id =>
         {
-            var k = KotTicket.For(id);
+            var k = KotTicket.For(id, "KOT");
             var items = KotPrint.Saved(id).Values.Select(i => (i.Name, i.Qty)).ToList();
             // The station comes from the KOT's saved items and not from a live route, so the
             // golden text depends only on what the database holds.

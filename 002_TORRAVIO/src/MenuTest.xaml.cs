@@ -111,6 +111,9 @@ namespace TORRAVIO
             if (HandleShortcut(k, Keyboard.Modifiers)) e.Handled = true;
         }
 
+        /// <summary>Presses one of the section buttons (or the help button) by its name.</summary>
+        internal void Open(string button) => ((System.Windows.Controls.Primitives.ToggleButton)FindName(button)).IsChecked = true;
+
         internal bool HandleShortcut(Key key, ModifierKeys modifiers)
         {
             // A single args object is shared by every handler called from here; no handler shown

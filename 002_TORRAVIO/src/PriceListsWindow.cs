@@ -225,8 +225,8 @@ public sealed class PriceListsWindow : InvWindow
         else { New(); _name.Text = name; }
     }
 
-    internal void When(DateTime? from, DateTime? to, string days, string timeFrom, string timeTo,
-        int priority, bool active = true)
+    internal void When(DateTime? from, DateTime? to, string days = "1111111", string timeFrom = "", string timeTo = "",
+        int priority = 1, bool active = true)
     {
         _from.SelectedDate = from; _to.SelectedDate = to;
         // The days string must hold at least seven characters, Monday first, '1' meaning checked.
