@@ -339,9 +339,8 @@ namespace TORRAVIO
             int mark = MessageBox.SilentLog.Count;
             frmItem itemForm = await E2E.Open<frmItem>();
             await E2E.Do("frmItem: type group 'Foo'", delegate { E2E.C<System.Windows.Controls.TextBox>(itemForm, "txtGroupName").Text = "Foo"; });
-            // SelectedIndex -1 is the "no selection" case. Enter must not read a null suggestion
-            // here.
-            await E2E.Do("frmItem: select nothing in the suggestion list", delegate { E2E.C<System.Windows.Controls.ListBox>(itemForm, "lstGroupName").SelectedIndex = -1; });
+            // No row selected in the group suggestions. Enter must not read a null suggestion here.
+            await E2E.Do("frmItem: select nothing in the suggestion list", delegate { E2E.C<TORRAVIO.Controls.DataGridView>(itemForm, "dgvGroup").ClearSelection(); });
             await E2E.Enter(itemForm, "txtGroupName");
             T("ITEM-001", "Enter in the group box with nothing selected: no crash, the suggested group 'Food' is taken", "Food",
                 E2E.GetText(itemForm, "txtGroupName"));
