@@ -9,11 +9,11 @@ using Xunit;
 namespace TORRAVIO.Tests;
 
 /// <summary>The settings screens' jobs, through the client's own code and the running service.</summary>
-public class SettingsTests
+public class SettingsTests : ServiceJobTests
 {
-    static ServiceHost SignedIn()
+    ServiceHost SignedIn()
     {
-        var host = Site.Start();
+        var host = Start();
         Environment.SetEnvironmentVariable("Gateway__KeyFolder", Path.Combine(host.Folder, "Keys"));
         GatewayClient.Reconfigure(new ClientSettings { Server = "127.0.0.1", Port = host.Port });
         Assert.True(new ClsUtility().Verifyuser("admin", "admin"));
