@@ -64,6 +64,7 @@ public sealed class AppearanceWindow : InvWindow
         var right = new ScrollViewer { Content = _editor, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
 
         Layout(left, right, 440);
+        Edit(null);
     }
 
     protected override void OnLoad() => LoadLooks(ThemeManager.Current);
