@@ -23,6 +23,7 @@ public sealed class FloorTable
     /// <summary>-1: never placed, the plan packs it.</summary>
     public int PosX { get; set; } = -1;
     public int PosY { get; set; } = -1;
+    public bool Placed => PosX >= 0 && PosY >= 0;
     public string Shape { get; set; } = "Square";
     public int OpenKots { get; set; }
     public decimal RunningAmount { get; set; }
