@@ -268,6 +268,9 @@ public sealed class SplitBillWindow : InvWindow
 
     internal void FinaliseNow() => Finalise();
 
+    /// <summary>How many bills (or shares) the split has made so far.</summary>
+    internal int Results => Parts().Count;
+
     private void Finalise()
     {
         if (Parts().Count == 0) { MessageBox.Show(this, "Split the order first.", Title); return; }
