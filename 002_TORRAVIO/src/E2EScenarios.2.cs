@@ -58,7 +58,7 @@ namespace TORRAVIO
                 // and water rows pass explicit parts, and the last value is the Service figure
                 // from the row.
                 TORRAVIO.Inventory.Taxes.SaveItemTaxes((int)E2E.Num(E2E.Scalar($"select ID from tblItem where ItemName='{item}'")),
-                    splits?.Select(sp => new TORRAVIO.Inventory.TaxPart { Tax = sp.Item1, Percent = sp.Item2, PerUnit = sp.Item3 }).ToList(), srv);
+                    splits?.Select(sp => new TORRAVIO.Inventory.TaxPart(taxIds[sp.Item1], sp.Item1, sp.Item2, sp.Item3)).ToList(), srv);
             }
 
             // 3) the tables and the waiter everyone serves under

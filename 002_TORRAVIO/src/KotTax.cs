@@ -6,7 +6,7 @@ using TORRAVIO.Controls;
 using TORRAVIO.Data;
 using TORRAVIO.Inventory;
 
-namespace TORRAVIO
+namespace TORRAVIO.Inventory
 {
     /// <summary>
     /// The other tax of a line (cess and the like, update 6: OtherTaxName / Per / Unit / Amt on the

@@ -152,7 +152,7 @@ namespace TORRAVIO
         /// <summary>
         /// Claims the bill number inside the save transaction and works out the next order ID.
         /// </summary>
-        public static void ClaimInSave(OleDbConnection con, OleDbTransaction tran, int type, ref int tranId, TextBox number)
+        public static void ClaimInSave(OleDbConnection con, OleDbTransaction tran, int type, ref int tranId, TextBox billNo)
         {
             if (!BillStock.Available)
             {
@@ -160,7 +160,7 @@ namespace TORRAVIO
             }
             // The number is claimed on the same connection and transaction as the save, so a
             // rollback gives the number up again.
-            number.Text = BillNumbers.Claim(con, tran, type);
+            billNo.Text = BillNumbers.Claim(con, tran, type);
             // The next ID is read inside the transaction, after the claim. An empty table gives
             // DBNull, which makes tranId 1.
             object newStr = new OleDbCommand("select max(ID) from tblTranMaster", con) { Transaction = tran }.ExecuteScalar();

@@ -379,7 +379,7 @@ namespace TORRAVIO
 			dtgstamount.Rows.Add();
 			dtgstamount.Rows[dtgstamount.Rows.Count - 1]["GrandTotal"] = Math.Round(Convert.ToDouble(txtamt.Text.Trim())).ToString("0.00");
 			rpt.SetDataSource(dtt);
-			srpt = rpt.OpenSubreport("CrySubSaleTax.rpt");
+			srpt = (CrySubSaleTax)rpt.OpenSubreport("CrySubSaleTax.rpt");
 			srpt.SetDataSource(dtgstamount);
 			rpt.PrintToPrinter(1, false, 0, 10);
 		}
