@@ -3,9 +3,6 @@ using TORRAVIO.Data;
 using TORRAVIO.Inventory;
 using Xunit;
 
-// The client's gateway and sign-in are process-wide, so its tests run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace TORRAVIO.Tests;
 
 /// <summary>
@@ -13,9 +10,9 @@ namespace TORRAVIO.Tests;
 /// own taxes are GST 5 % and GST 18 %. Bills are written with the rows the sale screens write and
 /// the client's own number, payment, loyalty and posting code.
 /// </summary>
-public sealed class Shop : IDisposable
+public sealed class Shop : ServiceJobTests, IDisposable
 {
-    public ServiceHost Host { get; } = Site.Start();
+    public ServiceHost Host { get; }
     public int Table { get; }
     public int Waiter { get; }
     public int Paneer { get; }
@@ -23,6 +20,7 @@ public sealed class Shop : IDisposable
 
     public Shop()
     {
+        Host = Start();
         Use();
         Assert.True(new ClsUtility().Verifyuser("admin", "admin"));
         Db.Run(db =>
@@ -149,5 +147,9 @@ public sealed class Shop : IDisposable
         cmd.ExecuteNonQuery();
     }
 
-    public void Dispose() => Host.Dispose();
+    public new void Dispose()
+    {
+        Host.Dispose();
+        base.Dispose();
+    }
 }
