@@ -464,7 +464,7 @@ namespace TORRAVIO
 			DataTable dt = Util.SelectParticular("tblTranMaster", "*", "ID=" + tranid.ToString());
 			if (dt.Rows.Count > 0)
 			{
-				DataTable dta = Util.SelectParticular("tblTranMaster as T,tblTranDetail as TD,tblItem as I", "  T.ID," + "TD.KOTNO as KOTNO,T.TableIDNo,TD.ItemID,I.ItemName,TD.Qty,TD.Rate,TD.DiscountPer,TD.DiscountAmount,TD.Amount,TD.CGSTPer,TD.CGSTAmt,TD.SGSTPer,TD.SGSTAmt,TD.IGSTPer AS VATPER,TD.IGSTAmt AS VATAMT,(TD.CGSTAmt+TD.SGSTAmt+TD.IGSTAmt+TD.Amount-TD.DiscountAmount" + TORRAVIO.KotTax.BillTotalPlus + ")AS TOTAL ,T.TableStatus,T.PointsApplied" + TORRAVIO.KotTax.BillSelect, "TD.Tranid=" + tranid.ToString() + " and T.TableStatus=1 and T.ID=TD.TranID and TD.ItemID=I.ID and T.TranType=3 ");
+				DataTable dta = Util.SelectParticular("tblTranMaster as T,tblTranDetail as TD,tblItem as I", "  T.ID," + "TD.KOTNO as KOTNO,T.TableIDNo,TD.ItemID,I.ItemName,TD.Qty,TD.Rate,TD.DiscountPer,TD.DiscountAmount,TD.Amount,TD.CGSTPer,TD.CGSTAmt,TD.SGSTPer,TD.SGSTAmt,TD.IGSTPer AS VATPER,TD.IGSTAmt AS VATAMT,(TD.CGSTAmt+TD.SGSTAmt+TD.IGSTAmt+TD.Amount-TD.DiscountAmount" + TORRAVIO.Inventory.KotTax.BillTotalPlus + ")AS TOTAL ,T.TableStatus,T.PointsApplied" + TORRAVIO.Inventory.KotTax.BillSelect, "TD.Tranid=" + tranid.ToString() + " and T.TableStatus=1 and T.ID=TD.TranID and TD.ItemID=I.ID and T.TranType=3 ");
 				dgvPurchase.DataSource = dta;
 				dgvPurchase.Columns[0].Visible = false;
 				dgvPurchase.Columns[2].Visible = false;

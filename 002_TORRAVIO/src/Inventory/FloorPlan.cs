@@ -31,7 +31,6 @@ public sealed class FloorTable
     public string ReservedFor { get; set; } = "";
     public TableState State { get; set; }
     public bool IsOpen => OpenKots > 0;
-    public bool Placed => PosX >= 0 && PosY >= 0;
 }
 
 /// <summary>Reads and saves the floor plan (update S1: tblArea and the table positions).</summary>
