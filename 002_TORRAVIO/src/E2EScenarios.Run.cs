@@ -1,35 +1,58 @@
-using System.Reflection;
 using System.Threading.Tasks;
 
 namespace TORRAVIO;
 
 internal static partial class E2EScenarios
 {
-    /// <summary>The scenarios a run can name (--e2e &lt;scenario&gt;) and the method each one runs.</summary>
-    private static readonly Dictionary<string, string> Scenarios = new(StringComparer.OrdinalIgnoreCase)
-    {
-        ["tour"] = "Tour", ["floor"] = "Floor", ["diag"] = "Diag", ["diag2"] = "Diag2",
-        ["kot"] = "Kot", ["serve"] = "Serve", ["sale"] = "Sale", ["split"] = "Split", ["direct"] = "Direct",
-        ["reports"] = "ReportsScenario", ["deletebill"] = "DeleteBill", ["inventory"] = "InventoryScenario",
-        ["masters"] = "Masters", ["screens"] = "ScreensScenario", ["menushots"] = "MenuShots",
-        ["mig30"] = "Mig30", ["upg30"] = "Upg30", ["plan"] = "OwnerPlan", ["qa"] = "QaPlan",
-        ["qa26"] = "Qa26", ["qa28"] = "Qa28", ["qa28grace"] = "Qa28Grace", ["qa30"] = "Qa30",
-        ["qa31"] = "Qa31", ["printers"] = "PrintersScenario", ["printersrestart"] = "PrintersRestart",
-        ["goldentaxes"] = "GoldenTaxes", ["goldentables"] = "GoldenTables", ["goldencounter"] = "GoldenCounter",
-        ["dashboard"] = "Dashboard", ["qsr"] = "Qsr", ["vat"] = "Vat", ["vatprobe"] = "VatProbe",
-        ["backup"] = "BackupCycle", ["usb"] = "Usb", ["adminduringbilling"] = "AdminDuringBilling",
-        ["roles"] = "RoleGatesAndRights", ["update"] = "UpdateScenarioAsync", ["multiterminal"] = "MultiTerminalScenarioAsync",
-    };
-
     /// <summary>
-    /// Runs the scenario named on the command line; a name not in the list fails the run.
+    /// Runs the scenario named on the command line (--e2e &lt;scenario&gt;); a name not in the list fails the run.
     /// </summary>
     internal static Task Run(string scenario)
     {
-        if (!Scenarios.TryGetValue(scenario, out string name))
-            throw new ArgumentException("There is no E2E scenario named '" + scenario + "'.");
-        MethodInfo m = typeof(E2EScenarios).GetMethod(name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)
-            ?? throw new ArgumentException("The E2E scenario '" + scenario + "' is not in this build.");
-        return (Task)m.Invoke(null, null);
+        switch (scenario.ToLowerInvariant())
+        {
+            case "tour": return Tour();
+            case "floor": return Floor();
+            case "diag": return Diag();
+            case "diag2": return Diag2();
+            case "kot": return Kot();
+            case "serve": return Serve();
+            case "sale": return Sale();
+            case "split": return Split();
+            case "direct": return Direct();
+            case "reports": return ReportsScenario();
+            case "deletebill": return DeleteBill();
+            case "inventory": return InventoryScenario();
+            case "masters": return Masters();
+            case "screens": return ScreensScenario();
+            case "menushots": return MenuShots();
+            case "mig30": return Mig30();
+            case "upg30": return Upg30();
+            case "plan": return OwnerPlan();
+            case "qa": return QaPlan();
+            case "qa26": return Qa26();
+            case "qa28": return Qa28();
+            case "qa28grace": return Qa28Grace();
+            case "qa30": return Qa30();
+            // Qa30 with the "split" filter: only the split checks after the settings plan.
+            case "qa30split": _qa30Only = "split"; return Qa30();
+            case "qa31": return Qa31();
+            case "printers": return PrintersScenario();
+            case "printersrestart": return PrintersRestart();
+            case "goldentaxes": return GoldenTaxes();
+            case "goldentables": return GoldenTables();
+            case "goldencounter": return GoldenCounter();
+            case "dashboard": return Dashboard();
+            case "qsr": return Qsr();
+            case "vat": return Vat();
+            case "vatprobe": return VatProbe();
+            case "backup": return BackupCycle();
+            case "usb": return Usb();
+            case "adminduringbilling": return AdminDuringBilling();
+            case "roles": return RoleGatesAndRights();
+            case "update": return UpdateScenarioAsync();
+            case "multiterminal": return MultiTerminalScenarioAsync();
+            default: throw new ArgumentException("There is no E2E scenario named '" + scenario + "'.");
+        }
     }
 }
