@@ -1,5 +1,4 @@
 using System.Windows;
-using System.Windows.Threading;
 using TORRAVIO.Data;
 
 namespace TORRAVIO
@@ -17,15 +16,7 @@ namespace TORRAVIO
             if (Snapshot.TryRun(e.Args)) return;
             if (E2E.TryRun(e.Args)) return;
 
-            DispatcherUnhandledException += OnUnhandled;
             new frmLogin().Show();
-        }
-
-        /// <summary>A failure no screen caught (the server gone, for one) is told, and the program goes on.</summary>
-        private static void OnUnhandled(object sender, DispatcherUnhandledExceptionEventArgs e)
-        {
-            e.Handled = true;
-            MessageBox.Show(e.Exception.Message, "RetailKey Dine", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 }
