@@ -65,8 +65,7 @@ internal static class Jet
     internal static object ToStorage(object? value, OleDbType type)
     {
         if (value == null || value is DBNull) return DBNull.Value;
-        if (type is OleDbType.Date or OleDbType.DBDate or OleDbType.DBTimeStamp && value is string s
-            && DateTime.TryParse(s, CultureInfo.CurrentCulture, DateTimeStyles.None, out var parsed))
+        if (type is OleDbType.Date or OleDbType.DBDate or OleDbType.DBTimeStamp && value is string s && TextDate(s) is DateTime parsed)
             value = parsed;
         return value switch
         {
@@ -83,6 +82,15 @@ internal static class Jet
             ulong u => (double)u,
             _ => value,
         };
+    }
+
+    /// <summary>Text as Jet reads it into a date column: by the machine's date and time formats, a time alone
+    /// on Jet's zero date; null when it holds no date.</summary>
+    internal static DateTime? TextDate(string s)
+    {
+        if (DateTime.TryParseExact(s, DateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)) return d;
+        if (!DateTime.TryParse(s, CultureInfo.CurrentCulture, DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.NoCurrentDateDefault, out d)) return null;
+        return d.Date == DateTime.MinValue ? JetFunctions.ZeroDate + d.TimeOfDay : d;
     }
 
     /// <summary>The CLR type a column of this declared SQLite type reads as; null where it depends on the values
@@ -235,8 +243,8 @@ internal static class Jet
             return new OleDbException($"Cannot find index '{Tail("no such index:")}'.", -1404, ex);
         if (m.Contains("syntax error", StringComparison.OrdinalIgnoreCase))
             return new OleDbException("Syntax error in query expression. " + m, -3100, ex);
-        if (m.Contains("datatype mismatch", StringComparison.OrdinalIgnoreCase))
+        if (m.Contains("datatype mismatch", StringComparison.OrdinalIgnoreCase) || m.Contains("Data type mismatch", StringComparison.Ordinal))
             return new OleDbException("Data type mismatch in criteria expression.", -3030, ex);
-        return new OleDbException(m.StartsWith("SQLite Error", StringComparison.Ordinal) ? m[(m.IndexOf(':') + 1)..].Trim().Trim('\'') : m, -1, ex);
+        return new OleDbException(m.StartsWith("SQLite Error", StringComparison.Ordinal) ? m[(m.IndexOf(':') + 1)..].Trim().TrimEnd('.').Trim('\'') : m, -1, ex);
     }
 }

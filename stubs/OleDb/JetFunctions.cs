@@ -57,6 +57,7 @@ internal static class JetFunctions
         F1(c, "ccur", a => Cast(a, v => Math.Round(v, 4, MidpointRounding.ToEven)));
         F1(c, "cdec", a => Cast(a, v => v));
         F1(c, "cbool", a => Cast(a, v => v != 0 ? Jet.True : 0L));
+        F1(c, "jetdate", a => a is not string s ? a : Jet.TextDate(s) is DateTime d ? Store(d) : throw new InvalidOperationException("Data type mismatch in criteria expression."));
         F1(c, "cdate", a => Date(a) is DateTime d ? Store(d) : null);
         F1(c, "datevalue", a => Date(a) is DateTime d ? Store(d.Date) : null);
         F1(c, "timevalue", a => Date(a) is DateTime d ? Store(ZeroDate + d.TimeOfDay) : null);

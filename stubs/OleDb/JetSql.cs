@@ -66,7 +66,7 @@ internal static class JetSql
         }
         if (toks[0].Is("CREATE") && toks.Count > 1 && toks[1].Is("TABLE"))
         {
-            st.Statements.Add(CreateTable(toks, ref param));
+            st.Statements.AddRange(CreateTable(toks, ref param));
         }
         else if (toks[0].Is("CREATE") && toks.Count > 1 && (toks[1].Is("INDEX") || toks[1].Is("UNIQUE")))
         {
@@ -584,7 +584,7 @@ internal static class JetSql
     }
 
     /// <summary>One column definition in SQLite terms; Counter says it numbers itself.</summary>
-    private static (string Sql, string Name, bool Counter, bool PrimaryKey) Column(List<Tok> def, ref int param)
+    private static (string Sql, string Name, bool Counter, bool PrimaryKey, bool Date) Column(List<Tok> def, ref int param)
     {
         string name = Name(def[0]);
         int at = 1;
@@ -616,15 +616,26 @@ internal static class JetSql
             else throw Syntax("Syntax error in field definition.");
         }
         if (Jet.IsText(type)) sb.Append(" COLLATE NOCASE");
-        return (sb.ToString(), name, counter, pk);
+        return (sb.ToString(), name, counter, pk, type == "DATETIME");
     }
 
-    private static string CreateTable(List<Tok> toks, ref int param)
+    /// <summary>Jet turns text written into a date column into a date: these triggers keep it in the stored form.</summary>
+    internal static IEnumerable<string> DateTriggers(string table, string column)
+    {
+        string t = Quote(table), c = Quote(column);
+        string body = $" ON {t} WHEN NEW.{c} IS NOT jetdate(NEW.{c}) BEGIN UPDATE {t} SET {c} = jetdate(NEW.{c}) WHERE rowid = NEW.rowid; END";
+        yield return $"CREATE TRIGGER {DateTrigger(table, column, "INSERT")} AFTER INSERT" + body;
+        yield return $"CREATE TRIGGER {DateTrigger(table, column, "UPDATE")} AFTER UPDATE OF {c}" + body;
+    }
+
+    private static string DateTrigger(string table, string column, string verb) => Quote(table + "$" + column + "$" + verb);
+
+    private static List<string> CreateTable(List<Tok> toks, ref int param)
     {
         string table = Name(toks[2]);
         if (toks.Count < 5 || toks[3].Kind != K.LParen) throw Syntax();
         int close = Close(toks, 3);
-        var columns = new List<(string Sql, string Name, bool Counter, bool PrimaryKey)>();
+        var columns = new List<(string Sql, string Name, bool Counter, bool PrimaryKey, bool Date)>();
         var constraints = new List<(List<Tok> Tokens, List<string> PrimaryKey)>();
         foreach (var item in SplitCommas(toks, 4, close))
         {
@@ -665,7 +676,9 @@ internal static class JetSql
             sb.Append(", ").Append(Emit(body));
         }
         sb.Append(')');
-        return sb.ToString();
+        var o = new List<string> { sb.ToString() };
+        foreach (var col in columns.Where(c => c.Date)) o.AddRange(DateTriggers(table, col.Name));
+        return o;
     }
 
     private static string CreateIndex(List<Tok> toks)
@@ -711,12 +724,16 @@ internal static class JetSql
                 o.Add("ALTER TABLE " + Quote(table) + " ADD COLUMN " + col.Sql.Replace(" UNIQUE", ""));
                 if (col.Sql.Contains(" UNIQUE", StringComparison.Ordinal) || col.PrimaryKey)
                     o.Add("CREATE UNIQUE INDEX " + Quote(IndexName(table, col.Name)) + " ON " + Quote(table) + " (" + Quote(col.Name) + ")");
+                if (col.Date) o.AddRange(DateTriggers(table, col.Name));
             }
             return o;
         }
         if (verb.Is("DROP"))
         {
-            o.Add("ALTER TABLE " + Quote(table) + " DROP COLUMN " + Quote(Name(toks[at])));
+            string column = Name(toks[at]);
+            o.Add("DROP TRIGGER IF EXISTS " + DateTrigger(table, column, "INSERT"));
+            o.Add("DROP TRIGGER IF EXISTS " + DateTrigger(table, column, "UPDATE"));
+            o.Add("ALTER TABLE " + Quote(table) + " DROP COLUMN " + Quote(column));
             return o;
         }
         throw new OleDbException("The stand-in does not support this ALTER TABLE statement.", -3500);

@@ -132,6 +132,7 @@ public sealed class OleDbCommand : DbCommand
     {
         var conn = OpenConnection();
         var columns = new List<string>();
+        var triggers = new List<string>();
         using (var probe = Build(conn, "SELECT * FROM (" + statement.Statements[0] + ") WHERE 0", statement.ParameterCount))
         using (var r = probe.ExecuteReader())
         {
@@ -139,10 +140,14 @@ public sealed class OleDbCommand : DbCommand
             {
                 string type = Jet.ClrType(r.GetDataTypeName(i)) is Type t ? Jet.DeclaredType(t) : r.GetDataTypeName(i) == "INTEGER" ? "LONG" : "";
                 columns.Add(JetSql.Quote(r.GetName(i)) + (type.Length > 0 ? " " + type : "") + (Jet.IsText(type) ? " COLLATE NOCASE" : ""));
+                if (type == "DATETIME") triggers.AddRange(JetSql.DateTriggers(statement.Target, r.GetName(i)));
             }
         }
-        using (var create = Build(conn, "CREATE TABLE " + JetSql.Quote(statement.Target) + " (" + string.Join(", ", columns) + ")", 0))
+        foreach (var sql in triggers.Prepend("CREATE TABLE " + JetSql.Quote(statement.Target) + " (" + string.Join(", ", columns) + ")"))
+        {
+            using var create = Build(conn, sql, 0);
             create.ExecuteNonQuery();
+        }
         using var insert = Build(conn, "INSERT INTO " + JetSql.Quote(statement.Target) + " " + statement.Statements[0], statement.ParameterCount);
         return insert.ExecuteNonQuery();
     }
