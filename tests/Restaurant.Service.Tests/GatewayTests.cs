@@ -31,7 +31,7 @@ public sealed class GatewayFixture : IDisposable
 public sealed class GatewayTests(GatewayFixture fixture) : IClassFixture<GatewayFixture>
 {
     [Fact]
-    public void GetServerInfo_AnswersWithTheServiceVersion()
+    public void GetServerInfo_answers_with_the_services_version()
     {
         var info = fixture.Host.Channel().GetServerInfo();
 
@@ -41,7 +41,7 @@ public sealed class GatewayTests(GatewayFixture fixture) : IClassFixture<Gateway
     }
 
     [Fact]
-    public void OpenConnection_WithoutDatabase_ReachesTheCallerAsGatewayFault()
+    public void OpenConnection_without_a_database_reaches_the_caller_as_a_GatewayFault()
     {
         var fault = Assert.Throws<FaultException<GatewayFault>>(() => fixture.Host.Channel(fixture.LocalKey).OpenConnection());
 
@@ -50,7 +50,7 @@ public sealed class GatewayTests(GatewayFixture fixture) : IClassFixture<Gateway
     }
 
     [Fact]
-    public async Task ConcurrentCalls_AreEachCheckedWithTheirOwnHeaders()
+    public async Task Concurrent_calls_are_each_checked_with_their_own_headers()
     {
         var local = fixture.Host.Channel(fixture.LocalKey);
         var unpaired = fixture.Host.Channel();
