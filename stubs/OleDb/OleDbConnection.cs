@@ -139,24 +139,13 @@ public sealed class OleDbConnection : DbConnection
 
     protected override DbCommand CreateDbCommand() => CreateCommand();
 
-    public override DataTable GetSchema() => GetSchema("MetaDataCollections");
-
-    public override DataTable GetSchema(string collectionName) => GetSchema(collectionName, null);
-
-    public override DataTable GetSchema(string collectionName, string?[]? restrictionValues)
+    public override DataTable GetSchema(string collectionName)
     {
         if (!string.Equals(collectionName, "Tables", StringComparison.OrdinalIgnoreCase))
             throw new ArgumentException($"The requested collection ({collectionName}) is not defined.");
         var table = new DataTable("Tables");
-        table.Columns.Add("TABLE_CATALOG", typeof(string));
-        table.Columns.Add("TABLE_SCHEMA", typeof(string));
         table.Columns.Add("TABLE_NAME", typeof(string));
         table.Columns.Add("TABLE_TYPE", typeof(string));
-        table.Columns.Add("TABLE_GUID", typeof(Guid));
-        table.Columns.Add("DESCRIPTION", typeof(string));
-        table.Columns.Add("TABLE_PROPID", typeof(long));
-        table.Columns.Add("DATE_CREATED", typeof(DateTime));
-        table.Columns.Add("DATE_MODIFIED", typeof(DateTime));
         Jet.Run(() =>
         {
             using var cmd = Inner.CreateCommand();
@@ -167,12 +156,7 @@ public sealed class OleDbConnection : DbConnection
             {
                 string name = r.GetString(0);
                 bool system = name.StartsWith("sqlite_", StringComparison.OrdinalIgnoreCase) || name.StartsWith("MSys", StringComparison.OrdinalIgnoreCase);
-                string type = system ? "SYSTEM TABLE" : r.GetString(1) == "view" ? "VIEW" : "TABLE";
-                string? wanted = restrictionValues != null && restrictionValues.Length > 3 ? restrictionValues[3] : null;
-                if (wanted != null && !string.Equals(wanted, type, StringComparison.OrdinalIgnoreCase)) continue;
-                string? wantedName = restrictionValues != null && restrictionValues.Length > 2 ? restrictionValues[2] : null;
-                if (wantedName != null && !string.Equals(wantedName, name, StringComparison.OrdinalIgnoreCase)) continue;
-                table.Rows.Add(DBNull.Value, DBNull.Value, name, type, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value);
+                table.Rows.Add(name, system ? "SYSTEM TABLE" : r.GetString(1) == "view" ? "VIEW" : "TABLE");
             }
         });
         return table;
