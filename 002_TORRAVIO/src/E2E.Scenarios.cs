@@ -99,13 +99,13 @@ internal static partial class E2EScenarios
         // The sign-in screen shows the same version, and only warns when the server is on another release.
         var login = await E2E.Open<frmLogin>(); await E2E.Idle(2500);
         string loginVer = E2E.C<TextBlock>(login, "lblVersion").Text;
-        // The private status method is called directly to make the screen show a server on 2.8.0,
+        // The version warning method is called directly to make the screen show a server on 2.8.0,
         // without needing such a server.
-        await E2E.Do("LOGIN: as if the server were 2.8.0", () => typeof(frmLogin).GetMethod("ShowMachineStatus", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(login, new object[] { ("Server 192.168.0.5:3050. Server version 2.8.0. Printer 'TORRAVIO Kitchen Slip (DB_SLAVE)'. Printer 'TORRAVIO Local'. Scanner 'TORRAVIO Tap' (enabled).", false) }));
+        await E2E.Do("LOGIN: as if the server were 2.8.0", () => login.ShowVersionMismatch("2.8.0"));
         string loginWarn = E2E.C<TextBlock>(login, "lblVersion").Text;
-        // A null status with false puts back what the screen shows for the real server, so later
-        // steps do not see the faked state.
-        await E2E.Do("LOGIN: back to the real server version", () => typeof(frmLogin).GetMethod("ShowMachineStatus", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(login, new object[] { ((string?)null, false) }));
+        // The real server's version puts back what the screen shows for it, so later steps do not
+        // see the faked state.
+        await E2E.Do("LOGIN: back to the real server version", () => login.ShowVersionMismatch(sv));
         T("VER-04", "sign-in screen shows the same version; with a server on another release it adds the warning under it",
           expect + "|yes", loginVer + "|" + (loginWarn.StartsWith(expect) && loginWarn.Contains("server has version 2.8.0") ? "yes" : "no"), loginWarn);
         await E2E.CloseAll();
