@@ -55,8 +55,9 @@ public partial class INVENTORY : FormWindow
                 MessageBox.Show("Record Not Found");
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            MessageBox.Show(ex.Message);
         }
     }
 
