@@ -66,9 +66,9 @@ internal static partial class E2EScenarios
         _payC = c.tranId;
         Sales.Sync();
         T("PAY30-A", "invoice A: 520 settled with cash 100, UPI 300, card 20 and 100 on account; 100 due",
-            "520|100", S(E2E.Num(E2E.Scalar($"select GrandTotal from tblTranMaster where ID={_payA}"))) + "|" + S(Due(_payA)), a.message);
+            "520|100", S(E2E.Num(Db.ReadScalar("select GrandTotal from tblTranMaster where ID=?", _payA))) + "|" + S(Due(_payA)), a.message);
         T("PAY30-C", "invoice C: 2,500 settled with card 1,000, UPI 1,000 and 500 on account; 500 due",
-            "2500|500", S(E2E.Num(E2E.Scalar($"select GrandTotal from tblTranMaster where ID={_payC}"))) + "|" + S(Due(_payC)), c.message);
+            "2500|500", S(E2E.Num(Db.ReadScalar("select GrandTotal from tblTranMaster where ID=?", _payC))) + "|" + S(Due(_payC)), c.message);
     }
 
     /// <summary>

@@ -124,9 +124,7 @@ namespace TORRAVIO
             Button MyButton = sender as Button;
             if (MyButton == null) { return; }
             MyButton.BackColor = Color.AliceBlue;
-            da = new OleDbDataAdapter("Select * from tblItem where Visibility=1 and GroupID=" + MyButton.Tag.ToString(), Util.CON);
-            dt = new DataTable();
-            da.Fill(dt);
+            dt = Db.Read("Select * from tblItem where Visibility=1 and GroupID=?", Convert.ToInt32(MyButton.Tag));
             panel5.Children.Clear();
             for (int i = 0; i < dt.Rows.Count; i++)
             {
@@ -167,7 +165,7 @@ namespace TORRAVIO
 
         private void AddItem(int itemId)
         {
-            DataTable dt1 = Util.SelectParticular("tblItem as I,tblGroup as G", "I.ID,I.GroupID,G.GroupName,I.ItemName,I.Rate,I.Discount", "I.ID=" + itemId + " and I.GroupID=G.ID");
+            DataTable dt1 = Db.Read("select I.ID,I.GroupID,G.GroupName,I.ItemName,I.Rate,I.Discount from tblItem as I,tblGroup as G where I.ID=? and I.GroupID=G.ID", itemId);
             if (dt1.Rows.Count == 0) { return; }
             DataRow dr1 = dt1.Rows[0];
             for (int i = 0; i < dgvPurchase.Rows.Count; i++)
@@ -449,7 +447,7 @@ namespace TORRAVIO
             report.ReportDefinition.ReportObjects["txtwaiterName"].Text = cmbwaiter.Text.Trim();
             report.ReportDefinition.ReportObjects["txttableNo"].Text = "Table No";
             report.ReportDefinition.ReportObjects["txtWaiter"].Text = "Waiter";
-            report.ReportDefinition.ReportObjects["txttablename"].Text = Convert.ToString(Util.SelectParticular("tblTableName", "TableName", "ID=" + TblID).Rows.Cast<DataRow>().Select(r => r[0]).FirstOrDefault());
+            report.ReportDefinition.ReportObjects["txttablename"].Text = Convert.ToString(Db.ReadScalar("select TableName from tblTableName where ID=?", TblID));
             DataTable lines = new DataTable();
             lines.Columns.Add("Description");
             lines.Columns.Add("Qty", typeof(int));
@@ -484,14 +482,14 @@ namespace TORRAVIO
                 MessageBox.Show(this, why);
                 return;
             }
-            DataTable master = Util.SelectParticular("tblTranMaster", "*", "ID=" + id);
+            DataTable master = Db.Read("select * from tblTranMaster where ID=?", id);
             tranid = id;
             TblID = Convert.ToInt32(master.Rows[0]["TableIDNo"]);
             txtKOT.Text = master.Rows[0]["BillNo"].ToString();
             txtdate.Text = master.Rows[0]["BillDate"].ToString();
             cmbwaiter.SelectedValue = Convert.ToInt32(master.Rows[0]["WaiterID"]);
             dgvPurchase.Rows.Clear();
-            DataTable details = Util.SelectParticular("tblTranDetail as TD,tblItem as I,tblGroup as G", "TD.*,I.GroupID,G.GroupName,I.ItemName", "TD.ItemID=I.ID and I.GroupID=G.ID and TD.TranID=" + id + " order by TD.ID");
+            DataTable details = Db.Read("select TD.*,I.GroupID,G.GroupName,I.ItemName from tblTranDetail as TD,tblItem as I,tblGroup as G where TD.ItemID=I.ID and I.GroupID=G.ID and TD.TranID=? order by TD.ID", id);
             foreach (DataRow line in details.Rows)
             {
                 int row = dgvPurchase.Rows.Count;
