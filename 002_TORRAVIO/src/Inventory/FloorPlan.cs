@@ -91,8 +91,6 @@ public sealed class FloorPlanData
 
     public void AddArea(string name) => Db.Run(db =>
     {
-        if (Db.Int(db.Scalar("SELECT COUNT(*) FROM tblArea WHERE UCASE(AreaName)=?", name.Trim().ToUpperInvariant())) > 0)
-            throw new InventoryException("An area with this name already exists.");
         db.Exec("INSERT INTO tblArea (AreaName, SortOrder) VALUES (?, ?)", name.Trim(), Db.Int(db.Scalar("SELECT MAX(SortOrder) FROM tblArea")) + 1);
     });
 

@@ -114,7 +114,6 @@ public static class Shifts
     public static void CashMove(string kind, decimal amount, string reason)
     {
         var cur = Current() ?? throw new InventoryException("No shift is open on " + PrinterStore.Terminal + ".");
-        if (kind != "IN" && kind != "OUT") throw new InventoryException("Choose cash in or cash out.");
         if (amount <= 0) throw new InventoryException("Enter the amount.");
         if (string.IsNullOrWhiteSpace(reason)) throw new InventoryException("Give the reason for the cash " + (kind == "IN" ? "in" : "out") + ".");
         Db.Run(db =>
