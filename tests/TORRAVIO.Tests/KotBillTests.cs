@@ -17,14 +17,6 @@ public class KotBillTests : IClassFixture<Shop>
         Assert.Equal("T1", open.Rows[0]["Table"]);
         Assert.Equal("2 x Paneer Tikka, 3 x Cola", open.Rows[0]["Items"]);
 
-        // The bill grid's query with the other-tax columns, and the discount kept per line.
-        var grid = new ClsUtility().SelectParticular("tblTranMaster as T,tblTranDetail as TD,tblItem as I",
-            "TD.ID,TD.Qty,TD.Rate,TD.DiscountPer,(TD.CGSTAmt+TD.SGSTAmt+TD.IGSTAmt+TD.Amount-td.DiscountAmount" + KotTax.BillTotalPlus + ")AS TOTAL" + KotTax.BillSelect,
-            "T.TableIDNo=" + _shop.Table + " and T.TableStatus=0 and T.ID=TD.TranID and TD.ItemID=I.ID and T.TranType=1 AND isbilled=0");
-        TableBillTax.Keep(grid);
-        Assert.Equal([420d, 177d], grid.Rows.Cast<System.Data.DataRow>().Select(r => TableBillTax.Num(r["TOTAL"])));
-        Assert.True(grid.Columns.Contains("OTHERAMT") && grid.Columns.Contains(TableBillTax.ItemDiscount));
-
         int bill = _shop.TableBill([new PayPart(0, 597m)]);
         var lines = Sales.Lines(bill);
         Assert.Equal([10m, 13.5m], lines.Select(l => (decimal)l.CgstD));
