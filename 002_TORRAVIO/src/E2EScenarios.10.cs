@@ -203,21 +203,19 @@ namespace TORRAVIO
             // -- split rules: every item once, quantity available -------------------
             await Kot("M3", ("Food", "Veg Burger", 1));
             (ids, info, var win) = await Split("M3", "ITEM", 2, w => { w.Allocate("Veg Burger", 1, 1); w.Allocate("Veg Burger", 2, 1); w.MakeNow(); }, false);
-            // The refusal of MakeNow is among the messages Split read while the window was open.
-            string twice = info;
+            string twice = win.Info;
             int made = win.Results;
             // Bill 2's share is reset to 0 before asking for 2 on bill 1. This way the refusal
             // comes from exceeding the ordered quantity, not from the earlier double allocation.
-            int mark = MessageBox.SilentLog.Count;
             await E2E.Do("SPLIT: Veg Burger 2 on bill 1", () => { win.Allocate("Veg Burger", 1, 2); win.Allocate("Veg Burger", 2, 0); win.MakeNow(); });
-            string more = LastMsg(mark);
+            string more = win.Info;
             await E2E.CloseAll();
             TCheck("SPL-16", "the same quantity given to two bills (1 ordered, 1 + 1) is refused: no bills", twice.Contains("only 1 ordered") && made == 0, twice, "");
             TCheck("SPL-17", "more than ordered (2 of 1) is refused", more.Contains("only 1 ordered"), more, "");
 
             await Kot("M4", ("Food", "Veg Burger", 2));
             (ids, info, win) = await Split("M4", "ITEM", 2, w => { w.Allocate("Veg Burger", 1, 1); w.MakeNow(); }, false);
-            string missing = info;
+            string missing = win.Info;
             await E2E.CloseAll();
             TCheck("SPL-18", "an item not fully given to bills (1 of 2) is refused", missing.Contains("not given to any bill"), missing, "");
             // A cancelled split must leave the running order untouched: open KOTs (TranType 1,

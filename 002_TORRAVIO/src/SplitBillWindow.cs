@@ -44,7 +44,7 @@ public sealed class SplitBillWindow : InvWindow
         left.Children.Add(Label("BILLS / SHARES"));
         left.Children.Add(_count);
         AmountOnly(_count);
-        left.Children.Add(Bar(Btn("_Split", () => Run(Split), "PrimaryButton", 110), Btn("_Make bills", () => Run(Make), null, 130)));
+        left.Children.Add(Bar(Btn("_Split", () => Run(Split), "PrimaryButton", 110), Btn("_Make bills", MakeNow, null, 130)));
         left.Children.Add(Caption("Item-wise: give each quantity of the order to a bill in the grid, then Make bills."));
         left.Children.Add(Card(_alloc, new Thickness(0, 8, 0, 0)));
 
@@ -147,7 +147,18 @@ public sealed class SplitBillWindow : InvWindow
         row["Bill " + bill] = qty;
     }
 
-    internal void MakeNow() => Run(Make);
+    /// <summary>What the last Make bills showed: why the bills were refused, or "" when they were made.</summary>
+    internal string Info { get; private set; } = "";
+
+    internal void MakeNow()
+    {
+        Info = "";
+        Run(() =>
+        {
+            try { Make(); }
+            catch (System.Exception e) { Info = e.Message; throw; }
+        });
+    }
 
     /// <summary>
     /// Builds the item-wise bills from the grid. A bill made again keeps its customer and points,
