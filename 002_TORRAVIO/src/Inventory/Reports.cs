@@ -88,7 +88,7 @@ public static class Reports
     public static Report Deleted(DateTime from, DateTime to)
     {
         var t = Db.Read("SELECT [At], UserName AS [User], [Action], Details FROM tblAuditLog WHERE [At]>=? AND [At]<? "
-            + "AND ([Action] LIKE '%DELETE%' OR [Action] LIKE '%VOID%' OR [Action] LIKE '%REFUND%' OR [Action] LIKE '%CANCEL%') ORDER BY [At], ID",
+            + "AND RefType='BILL' AND ([Action] LIKE '%DELETE%' OR [Action] LIKE '%VOID%' OR [Action] LIKE '%REFUND%' OR [Action] LIKE '%CANCEL%') ORDER BY [At], ID",
             from.Date, T(to));
         var r = new Report { Title = "Deleted, voided and refunded " + Period(from, to) };
         r.Add("Entries", t.Rows.Count.ToString(Inv));
@@ -183,9 +183,9 @@ public static class Reports
         r.Add("Posted invoices", posted.Count.ToString(Inv));
         r.Add("Cancelled", t.Rows.Cast<DataRow>().Count(x => Db.Str(x["Status"]) == "Cancelled").ToString(Inv));
         r.Add("Drafts (not in stock)", t.Rows.Cast<DataRow>().Count(x => Db.Str(x["Status"]) == "Draft").ToString(Inv));
-        r.Add("Posted before tax", posted.Sum(x => Db.Dec(x["Before tax"])));
-        r.Add("Posted tax", posted.Sum(x => Db.Dec(x["Tax"])));
-        r.Add("Posted total", posted.Sum(x => Db.Dec(x["Total"])));
+        r.Add("Posted, before tax", posted.Sum(x => Db.Dec(x["Before tax"])));
+        r.Add("Posted, tax", posted.Sum(x => Db.Dec(x["Tax"])));
+        r.Add("Posted, total", posted.Sum(x => Db.Dec(x["Total"])));
         r.Tables.Add(("Invoices", t));
         return r;
     }
@@ -206,8 +206,8 @@ public static class Reports
         var r = new Report { Title = "Supplier ledger: " + s.Name + " " + Period(from, to) };
         r.Add("Opening balance", opening);
         r.Add("Purchases", Sum(rows, "Credit"));
-        r.Add("Payments", Sum(rows, "Debit"));
-        r.Add("Closing balance (owed)", balance);
+        r.Add("Payments and cancellations", Sum(rows, "Debit"));
+        r.Add("Balance owed at the end", balance);
         r.Tables.Add(("Entries", t));
         return r;
     }
@@ -238,13 +238,26 @@ public static class Reports
         r.Add("Value in", t.Rows.Cast<DataRow>().Where(x => Db.Dec(x["Value"]) > 0).Sum(x => Db.Dec(x["Value"])));
         r.Add("Value out", -t.Rows.Cast<DataRow>().Where(x => Db.Dec(x["Value"]) < 0).Sum(x => Db.Dec(x["Value"])));
         r.Tables.Add(("Movements (base units)", t));
+        // Each item's opening, in, out and closing in the unit it is kept in.
+        var units = Units.All();
+        var moved = Db.Read("SELECT ItemID, SUM(QtyIn) AS I, SUM(QtyOut) AS O FROM tblStockLedger WHERE EntryDate>=? AND EntryDate<? GROUP BY ItemID", from.Date, T(to))
+            .Rows.Cast<DataRow>().ToDictionary(x => Db.Int(x["ItemID"]), x => (In: Db.Dec(x["I"]), Out: Db.Dec(x["O"])));
+        var summary = Table("Raw material", "Unit", "Opening qty:n", "Qty in:n", "Qty out:n", "Closing qty:n");
+        foreach (var s in Stock.Closing(to).Where(c => itemId != 0 ? c.ItemId == itemId : moved.ContainsKey(c.ItemId) || c.Qty != 0))
+        {
+            moved.TryGetValue(s.ItemId, out var m);
+            Unit u = Units.Find(units, s.Unit);
+            decimal Own(decimal q) => u != null && u.Known ? Math.Round(q / u.Factor, 6) : q;
+            summary.Rows.Add(s.Name, s.Unit, s.Qty - Own(m.In) + Own(m.Out), Own(m.In), Own(m.Out), s.Qty);
+        }
+        r.Tables.Add(("Movement summary", summary));
         return r;
     }
 
     public static Report ClosingStock(DateTime asOf)
     {
-        var t = Table("Item", "Unit", "Qty:n", "Value:n");
-        foreach (var s in Stock.Closing(asOf)) t.Rows.Add(s.Name, s.Unit, s.Qty, s.Value);
+        var t = Table("Raw material", "Unit", "Closing qty:n", "Value:n", "Note");
+        foreach (var s in Stock.Closing(asOf)) t.Rows.Add(s.Name, s.Unit, s.Qty, s.Value, s.Qty < 0 ? "BELOW ZERO" : "");
         var r = new Report { Title = "Closing stock " + asOf.ToString("dd/MM/yyyy") };
         r.Add("Items", t.Rows.Count.ToString(Inv));
         r.Add("Stock value", Sum(t, "Value"));
@@ -278,15 +291,17 @@ public static class Reports
         return r;
     }
 
-    /// <summary>Wastage, damage and expiry written off in the period.</summary>
+    /// <summary>Wastage, damage, expiry and stock counts of the period; a dish wasted after cooking is named, with each ingredient it took.</summary>
     public static Report Wastage(DateTime from, DateTime to)
     {
-        var t = Db.Read("SELECT L.EntryDate AS [Date], I.ItemName AS [Item], L.Kind, L.QtyOut AS [Qty], I.ItemUnit AS [Unit], -L.Amount AS [Value], L.[Note] AS [Reason] "
-            + "FROM tblStockLedger L, tblItem I WHERE L.ItemID=I.ID AND L.Kind IN ('WASTAGE','DAMAGED','EXPIRED') "
+        var t = Db.Read("SELECT L.EntryDate AS [Date], IIF(L.RefType='MENUWASTE', L.RefNo, I.ItemName) AS [Item], "
+            + "IIF(L.RefType='MENUWASTE', 'Menu item (made to order)', IIF(I.RawMaterial=1, 'Raw material', 'Finished item')) AS [Type], "
+            + "IIF(L.RefType='MENUWASTE', I.ItemName, '') AS [Ingredient], L.Kind, L.QtyOut - L.QtyIn AS [Qty], I.ItemUnit AS [Unit], -L.Amount AS [Value], L.[Note] AS [Reason] "
+            + "FROM tblStockLedger L, tblItem I WHERE L.ItemID=I.ID AND L.RefType IN ('ADJUST','MENUWASTE') "
             + "AND L.EntryDate>=? AND L.EntryDate<? ORDER BY L.EntryDate, L.ID", from.Date, T(to));
         var r = new Report { Title = "Wastage " + Period(from, to) };
         r.Add("Entries", t.Rows.Count.ToString(Inv));
-        r.Add("Value written off", Sum(t, "Value"));
+        r.Add("Value written off", t.Rows.Cast<DataRow>().Where(x => Db.Str(x["Kind"]) != "STOCK COUNT").Sum(x => Db.Dec(x["Value"])));
         r.Tables.Add(("Wastage", t));
         return r;
     }
@@ -309,9 +324,9 @@ public static class Reports
         }
         var r = new Report { Title = "Customer statement: " + c.Name + " " + Period(from, to) };
         r.Add("Opening balance", opening);
-        r.Add("Charged on credit", Sum(rows, "Debit"));
-        r.Add("Paid", Sum(rows, "Credit"));
-        r.Add("Balance due", balance);
+        r.Add("Credit bills", Sum(rows, "Debit"));
+        r.Add("Received and cancelled", Sum(rows, "Credit"));
+        r.Add("Owed at the end", balance);
         r.Tables.Add(("Entries", t));
         return r;
     }
@@ -328,11 +343,28 @@ public static class Reports
         return r;
     }
 
-    /// <summary>Per customer: bills, the amount spent and the last bill date.</summary>
-    public static Dictionary<int, (int Bills, decimal Amount, DateTime Last)> CustomerSpending(DateTime from, DateTime to) =>
-        Reports26.Spending(from, to).ToDictionary(s => s.Key, s => (s.Value.Bills, s.Value.Net, s.Value.Last));
+    /// <summary>Per customer: bills, the amount spent and the last bill date; DateTime.MinValue to MaxValue is all time.</summary>
+    public static Dictionary<int, (int Bills, decimal Amount, DateTime Last)> CustomerSpending(DateTime from, DateTime to)
+    {
+        // The bounds are kept inside the dates the database takes, and the day after 'to' must exist.
+        if (from < new DateTime(1900, 1, 1)) from = new DateTime(1900, 1, 1);
+        if (to.Date >= DateTime.MaxValue.Date) to = DateTime.MaxValue.Date.AddDays(-1);
+        return Reports26.Spending(from, to).ToDictionary(s => s.Key, s => (s.Value.Bills, s.Value.Net, s.Value.Last));
+    }
 
-    public static Report CustomerSpendingReport(DateTime from, DateTime to) => Reports26.CustomerSpending(from, to);
+    /// <summary>Customer-wise spending on a database before update 8: the bills of each customer, from the bills alone.</summary>
+    public static Report CustomerSpendingReport(DateTime from, DateTime to)
+    {
+        if (Sales.Available26) return Reports26.CustomerSpending(from, to);
+        var t = Db.Read("SELECT C.MainName AS [Customer], C.ContactMobile AS [Mobile], COUNT(*) AS [Bills], SUM(M.GrandTotal) AS [Spent], MAX(M.BillDate) AS [Last bill] "
+            + "FROM tblTranMaster M, tblClient C WHERE M.CustomerID=C.ID AND M.TranType IN (2,3) AND M.BillDate>=? AND M.BillDate<? "
+            + "GROUP BY C.ID, C.MainName, C.ContactMobile ORDER BY SUM(M.GrandTotal) DESC", from.Date, T(to));
+        var r = new Report { Title = "Customer-wise spending " + Period(from, to) };
+        r.Add("Customers who bought", t.Rows.Count.ToString(Inv));
+        r.Add("Net spent (bill totals)", Sum(t, "Spent"));
+        r.Tables.Add(("Customers", t));
+        return r;
+    }
 
     public static Report LoyaltyReport(DateTime from, DateTime to)
     {
