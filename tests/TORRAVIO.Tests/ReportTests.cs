@@ -52,7 +52,7 @@ public class ReportTests : IClassFixture<Shop>
         // 200 g at 4 paise a gram is written off; the count takes out 300 g more.
         var wastage = Reports.Wastage(DateTime.Today, DateTime.Today);
         Assert.Equal(["Entries 2", "Value written off Rs 8.00"], wastage.Summary.Select(s => s.Label + " " + s.Value));
-        Assert.Equal(["WASTAGE 200", "STOCK COUNT 300"], wastage.Tables[0].Table.Rows.Cast<System.Data.DataRow>().Select(r => $"{r["Kind"]} {Db.Dec(r["Qty"]):0.###}"));
+        Assert.Equal(["WASTAGE 0.2 kg", "STOCK COUNT 0.3 kg"], wastage.Tables[0].Table.Rows.Cast<System.Data.DataRow>().Select(r => $"{r["Kind"]} {Db.Dec(r["Qty"]):0.###} {r["Unit"]}"));
 
         var moves = Reports.StockLedger(onion, DateTime.Today, DateTime.Today).Tables.Single(t => t.Title == "Movement summary").Table;
         Assert.Equal("Onion kg 0 2 0.5 1.5", string.Join(" ", moves.Rows[0].ItemArray.Select(v => v is decimal d ? d.ToString("0.###") : v)));

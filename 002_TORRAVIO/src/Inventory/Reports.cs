@@ -299,6 +299,10 @@ public static class Reports
             + "IIF(L.RefType='MENUWASTE', I.ItemName, '') AS [Ingredient], L.Kind, L.QtyOut - L.QtyIn AS [Qty], I.ItemUnit AS [Unit], -L.Amount AS [Value], L.[Note] AS [Reason] "
             + "FROM tblStockLedger L, tblItem I WHERE L.ItemID=I.ID AND L.RefType IN ('ADJUST','MENUWASTE') "
             + "AND L.EntryDate>=? AND L.EntryDate<? ORDER BY L.EntryDate, L.ID", from.Date, T(to));
+        // The ledger keeps base units: the quantity is shown in the unit the item is kept in.
+        var units = Units.All();
+        foreach (DataRow x in t.Rows)
+            if (Units.Find(units, Db.Str(x["Unit"])) is Unit u && u.Known) x["Qty"] = Math.Round(Db.Dec(x["Qty"]) / u.Factor, 6);
         var r = new Report { Title = "Wastage " + Period(from, to) };
         r.Add("Entries", t.Rows.Count.ToString(Inv));
         r.Add("Value written off", t.Rows.Cast<DataRow>().Where(x => Db.Str(x["Kind"]) != "STOCK COUNT").Sum(x => Db.Dec(x["Value"])));
