@@ -1,8 +1,9 @@
 // Part of the stand-in for the Windows-only Jet OLE DB provider: Jet's built-in functions (UCase, IIf's
-// companions, Nz, CStr, DateDiff, Format …) as SQLite functions, registered on each connection. Dates are
-// the stand-in's stored text (yyyy-MM-dd HH:mm:ss); Jet's True is -1.
+// companions, Nz, CStr, DateDiff, Format …) and its LIKE as SQLite functions, registered on each connection.
+// Dates are the stand-in's stored text (yyyy-MM-dd HH:mm:ss); Jet's True is -1.
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 
 namespace System.Data.OleDb;
@@ -28,6 +29,7 @@ internal static class JetFunctions
         F1(c, "nz", a => IsNull(a) ? 0L : a);
         F2(c, "nz", (a, b) => IsNull(a) ? b : a);
         F1(c, "jetisnull", a => IsNull(a) ? Jet.True : 0L);
+        F2(c, "like", (pattern, value) => Text(pattern) is string p && Text(value) is string v ? (Like(v, p) ? Jet.True : 0L) : null);
         F1(c, "isnumeric", a => !IsNull(a) && Number(a) != null ? Jet.True : 0L);
         F1(c, "isdate", a => !IsNull(a) && a is string && Date(a) != null ? Jet.True : 0L);
         F1(c, "int", a => Rounded(a, Math.Floor));
@@ -176,6 +178,28 @@ internal static class JetFunctions
         if (v is long) return v;
         if (Number(v) is not double x) return null;
         return (double)Math.Round((decimal)x, Math.Clamp(digits, 0, 28), MidpointRounding.ToEven);
+    }
+
+    /// <summary>Jet's LIKE (SQLite's x LIKE y calls like(y, x)): % and _ as wildcards, [list] and [!list] of
+    /// characters, without regard to case.</summary>
+    private static bool Like(string value, string pattern)
+    {
+        var sb = new StringBuilder(@"\A");
+        for (int i = 0; i < pattern.Length; i++)
+        {
+            char ch = pattern[i];
+            if (ch == '%') sb.Append(".*");
+            else if (ch == '_') sb.Append('.');
+            else if (ch == '[' && pattern.IndexOf(']', i + 1) is int close and > 0)
+            {
+                bool not = close > i + 1 && pattern[i + 1] == '!';
+                string list = pattern[(i + (not ? 2 : 1))..close];
+                if (list.Length > 0) sb.Append(not ? "[^" : "[").Append(list.Replace(@"\", @"\\").Replace("^", @"\^").Replace("[", @"\[")).Append(']');
+                i = close;
+            }
+            else sb.Append(Regex.Escape(ch.ToString()));
+        }
+        return Regex.IsMatch(value, sb.Append(@"\z").ToString(), RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant);
     }
 
     /// <summary>Val: the number at the start of the text, spaces ignored; 0 when there is none.</summary>
