@@ -56,6 +56,8 @@ internal static class JetSql
         int param = 0;
         if (toks.Count == 0) throw new OleDbException("Invalid SQL statement; expected 'DELETE', 'INSERT', 'PROCEDURE', 'SELECT', or 'UPDATE'.", -3500);
         if (toks.Any(t => t.IsOp(";"))) throw new OleDbException("Characters found after end of SQL statement.", -3511);
+        if (toks.Any(t => t.Kind is K.Ident or K.Word && string.Equals(t.Text, OleDbConnection.MetaTable, StringComparison.OrdinalIgnoreCase)))
+            throw new OleDbException($"Record(s) cannot be read; no read permission on '{OleDbConnection.MetaTable}'.", -1809);
 
         if (toks[0].Is("ALTER") && toks.Count > 2 && toks[1].Is("DATABASE") && toks[2].Is("PASSWORD"))
         {

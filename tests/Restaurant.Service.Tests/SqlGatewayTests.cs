@@ -61,6 +61,8 @@ public class SqlGatewayTests : ServiceJobTests
         Assert.Contains("Passwords are handled", Site.Refusal(() => g.Fill(Guid.Empty, "select * from tblUserLogin", null)));
         Assert.Contains("Passwords are handled", Site.Refusal(() => g.Execute("UPDATE tblUserLogin SET PinHash='' WHERE UserAutoID=4")));
         Assert.Equal("admin", g.Scalar("SELECT UserName FROM tblUserLogin WHERE UserAutoID=?", 4));
+        // Nor the database password the stand-in keeps in its own table, which Jet would not let a caller read.
+        Assert.Contains("no read permission on 'MSysStandIn'", Site.Refusal(() => g.Scalar("SELECT [Name],[Value] FROM [MSysStandIn]")));
 
         var other = host.Local();
         var a = g.OpenConnection();
