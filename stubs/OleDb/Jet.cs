@@ -65,7 +65,7 @@ internal static class Jet
     internal static object ToStorage(object? value, OleDbType type)
     {
         if (value == null || value is DBNull) return DBNull.Value;
-        if (type is OleDbType.Date or OleDbType.DBDate or OleDbType.DBTimeStamp && value is string s && TextDate(s) is DateTime parsed)
+        if (type == OleDbType.Date && value is string s && TextDate(s) is DateTime parsed)
             value = parsed;
         return value switch
         {

@@ -12,10 +12,6 @@ public sealed class OleDbCommand : DbCommand
     private OleDbConnection? _connection;
     private OleDbTransaction? _transaction;
 
-    public OleDbCommand() { }
-
-    public OleDbCommand(string? commandText) => CommandText = commandText;
-
     public OleDbCommand(string? commandText, OleDbConnection? connection)
     {
         CommandText = commandText;
@@ -33,10 +29,8 @@ public sealed class OleDbCommand : DbCommand
     public override bool DesignTimeVisible { get; set; }
     public override UpdateRowSource UpdatedRowSource { get; set; }
 
-    public new OleDbConnection? Connection { get => _connection; set => _connection = value; }
     protected override DbConnection? DbConnection { get => _connection; set => _connection = (OleDbConnection?)value; }
 
-    public new OleDbTransaction? Transaction { get => _transaction; set => _transaction = value; }
     protected override DbTransaction? DbTransaction { get => _transaction; set => _transaction = (OleDbTransaction?)value; }
 
     public new OleDbParameterCollection Parameters { get; } = new();
@@ -45,8 +39,7 @@ public sealed class OleDbCommand : DbCommand
     public override void Cancel() { }
     public override void Prepare() { }
 
-    public new OleDbParameter CreateParameter() => new();
-    protected override DbParameter CreateDbParameter() => CreateParameter();
+    protected override DbParameter CreateDbParameter() => new OleDbParameter();
 
     public override int ExecuteNonQuery()
     {

@@ -14,8 +14,6 @@ public sealed class OleDbConnection : DbConnection
     private SqliteConnection? _inner;
     private OleDbTransaction? _transaction;
 
-    public OleDbConnection() { }
-
     public OleDbConnection(string connectionString) => _connectionString = connectionString ?? "";
 
     [Diagnostics.CodeAnalysis.AllowNull]
@@ -31,7 +29,6 @@ public sealed class OleDbConnection : DbConnection
 
     public override string Database => "";
     public override string DataSource => Option("Data Source") ?? "";
-    public string Provider => Option("Provider") ?? "";
     public override string ServerVersion => "04.00.0000";
     public override ConnectionState State => _inner == null ? ConnectionState.Closed : ConnectionState.Open;
 
@@ -135,9 +132,7 @@ public sealed class OleDbConnection : DbConnection
         if (ReferenceEquals(_transaction, transaction)) _transaction = null;
     }
 
-    public new OleDbCommand CreateCommand() => new() { Connection = this };
-
-    protected override DbCommand CreateDbCommand() => CreateCommand();
+    protected override DbCommand CreateDbCommand() => new OleDbCommand(null, this);
 
     public override DataTable GetSchema(string collectionName)
     {

@@ -134,18 +134,6 @@ public sealed class OleDbDataReader : DbDataReader
 
     public override IEnumerator GetEnumerator() => new DbEnumerator(this, closeReader: false);
 
-    public override DataTable GetSchemaTable()
-    {
-        var table = new DataTable("SchemaTable");
-        table.Columns.Add("ColumnName", typeof(string));
-        table.Columns.Add("ColumnOrdinal", typeof(int));
-        table.Columns.Add("ColumnSize", typeof(int));
-        table.Columns.Add("DataType", typeof(Type));
-        table.Columns.Add("AllowDBNull", typeof(bool));
-        for (int i = 0; i < FieldCount; i++) table.Rows.Add(GetName(i), i, -1, GetFieldType(i), true);
-        return table;
-    }
-
     public override void Close()
     {
         if (_closed) return;

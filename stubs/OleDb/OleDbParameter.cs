@@ -28,42 +28,14 @@ public sealed class OleDbParameter : DbParameter
 
     public OleDbType OleDbType
     {
-        get => _type ?? Infer(Value);
+        get => _type ?? OleDbType.VarWChar;
         set => _type = value;
     }
 
     public override DbType DbType
     {
-        get => OleDbType switch
-        {
-            OleDbType.Integer => DbType.Int32,
-            OleDbType.SmallInt => DbType.Int16,
-            OleDbType.BigInt => DbType.Int64,
-            OleDbType.Boolean => DbType.Boolean,
-            OleDbType.Currency => DbType.Currency,
-            OleDbType.Decimal or OleDbType.Numeric => DbType.Decimal,
-            OleDbType.Double => DbType.Double,
-            OleDbType.Single => DbType.Single,
-            OleDbType.Date or OleDbType.DBDate or OleDbType.DBTimeStamp => DbType.DateTime,
-            OleDbType.Binary or OleDbType.VarBinary or OleDbType.LongVarBinary => DbType.Binary,
-            OleDbType.Guid => DbType.Guid,
-            _ => DbType.String,
-        };
-        set => _type = value switch
-        {
-            DbType.Int32 => OleDbType.Integer,
-            DbType.Int16 => OleDbType.SmallInt,
-            DbType.Int64 => OleDbType.BigInt,
-            DbType.Boolean => OleDbType.Boolean,
-            DbType.Currency => OleDbType.Currency,
-            DbType.Decimal => OleDbType.Decimal,
-            DbType.Double => OleDbType.Double,
-            DbType.Single => OleDbType.Single,
-            DbType.Date or DbType.DateTime or DbType.DateTime2 => OleDbType.Date,
-            DbType.Binary => OleDbType.Binary,
-            DbType.Guid => OleDbType.Guid,
-            _ => OleDbType.VarWChar,
-        };
+        get => OleDbType == OleDbType.Date ? DbType.DateTime : DbType.String;
+        set => _type = value is DbType.Date or DbType.DateTime or DbType.DateTime2 ? OleDbType.Date : OleDbType.VarWChar;
     }
 
     public override ParameterDirection Direction { get; set; } = ParameterDirection.Input;
@@ -81,22 +53,6 @@ public sealed class OleDbParameter : DbParameter
     public override object? Value { get; set; }
 
     public override void ResetDbType() => _type = null;
-
-    private static OleDbType Infer(object? value) => value switch
-    {
-        int => OleDbType.Integer,
-        short => OleDbType.SmallInt,
-        long => OleDbType.BigInt,
-        bool => OleDbType.Boolean,
-        decimal => OleDbType.Decimal,
-        double => OleDbType.Double,
-        float => OleDbType.Single,
-        DateTime => OleDbType.DBTimeStamp,
-        byte => OleDbType.UnsignedTinyInt,
-        byte[] => OleDbType.VarBinary,
-        Guid => OleDbType.Guid,
-        _ => OleDbType.VarWChar,
-    };
 }
 
 public sealed class OleDbParameterCollection : DbParameterCollection
@@ -104,7 +60,6 @@ public sealed class OleDbParameterCollection : DbParameterCollection
     private readonly List<OleDbParameter> _items = new();
 
     public new OleDbParameter this[int index] { get => _items[index]; set => _items[index] = value; }
-    public new OleDbParameter this[string name] { get => _items[IndexOf(name)]; set => _items[IndexOf(name)] = value; }
 
     public override int Count => _items.Count;
     public override object SyncRoot => this;
@@ -116,8 +71,6 @@ public sealed class OleDbParameterCollection : DbParameterCollection
     }
 
     public OleDbParameter Add(string? name, OleDbType type) => Add(new OleDbParameter(name, type));
-
-    public OleDbParameter Add(string? name, OleDbType type, int size) => Add(new OleDbParameter(name, type) { Size = size });
 
     public OleDbParameter AddWithValue(string? name, object? value) => Add(new OleDbParameter(name, value));
 

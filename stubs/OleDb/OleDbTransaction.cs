@@ -19,7 +19,6 @@ public sealed class OleDbTransaction : DbTransaction
 
     internal SqliteTransaction Inner => _inner ?? throw new InvalidOperationException("This OleDbTransaction has completed; it is no longer usable.");
 
-    public new OleDbConnection Connection => _connection;
     protected override DbConnection DbConnection => _connection;
     public override IsolationLevel IsolationLevel { get; }
 

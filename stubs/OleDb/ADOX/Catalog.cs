@@ -14,10 +14,7 @@ public sealed class Catalog
         var path = conn.DataSource;
         if (File.Exists(path)) throw new OleDbException("Database already exists.", -1301);
         using (var file = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Mode = SqliteOpenMode.ReadWriteCreate, Pooling = false }.ToString()))
-        {
             file.Open();
-            Jet.WriteMeta(file, "Engine", "Jet4");
-        }
         conn.Open();
         return new Connection(conn);
     }
