@@ -1,4 +1,6 @@
-using Microsoft.Data.Sqlite;
+using System.Data;
+using System.Data.OleDb;
+using System.Text.Json;
 using Xunit;
 
 namespace Restaurant.Service.Tests;
@@ -6,26 +8,28 @@ namespace Restaurant.Service.Tests;
 /// <summary>The database as the program creates it, and its schema updates at start.</summary>
 public class DatabaseTests
 {
-    /// <summary>Reads the database file directly (the OLE DB stand-in keeps it as an SQLite file).</summary>
-    static T Read<T>(string file, Func<SqliteConnection, T> read)
+    /// <summary>Opens the database file as the service does: through OLE DB, with the password of the program's appsettings.json.</summary>
+    static T Read<T>(string file, Func<OleDbConnection, T> read)
     {
-        using var c = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = file, Mode = SqliteOpenMode.ReadWrite, Pooling = false }.ToString());
+        using var settings = JsonDocument.Parse(File.ReadAllText(Path.Combine(Path.GetDirectoryName(ServiceHost.ProgramPath)!, "appsettings.json")));
+        string password = settings.RootElement.GetProperty("Database").GetProperty("Password").GetString()!;
+        using var c = new OleDbConnection($"Provider=Microsoft.Jet.OLEDB.4.0;Data Source={file};Jet OLEDB:Database Password={password};");
         c.Open();
         return read(c);
     }
 
-    static object? Scalar(string file, string sql) => Read(file, c => { using var cmd = c.CreateCommand(); cmd.CommandText = sql; return cmd.ExecuteScalar(); });
+    static object? Scalar(string file, string sql) => Read(file, c => { using var cmd = new OleDbCommand(sql, c); return cmd.ExecuteScalar(); });
 
-    static bool HasTable(string file, string table) =>
-        Convert.ToInt32(Scalar(file, $"SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name='{table}'")) == 1;
+    /// <summary>Whether the table is there, asked as the schema update asks it.</summary>
+    static bool HasTable(string file, string table) => Read(file, c =>
+        c.GetSchema("Tables").Rows.Cast<DataRow>().Any(r => string.Equals((string)r["TABLE_NAME"], table, StringComparison.OrdinalIgnoreCase)));
 
-    static List<(long Version, string Backup)> Versions(string file) => Read(file, c =>
+    static List<(int Version, string Backup)> Versions(string file) => Read(file, c =>
     {
-        using var cmd = c.CreateCommand();
-        cmd.CommandText = "SELECT Version, BackupFile FROM tblSchemaVersion ORDER BY Version";
+        using var cmd = new OleDbCommand("SELECT [Version], [BackupFile] FROM [tblSchemaVersion] ORDER BY [Version]", c);
         using var r = cmd.ExecuteReader();
-        var list = new List<(long, string)>();
-        while (r.Read()) list.Add((r.GetInt64(0), r.IsDBNull(1) ? "" : r.GetString(1)));
+        var list = new List<(int, string)>();
+        while (r.Read()) list.Add((r.GetInt32(0), r.IsDBNull(1) ? "" : r.GetString(1)));
         return list;
     });
 
@@ -39,7 +43,7 @@ public class DatabaseTests
 
         Assert.True(exit == 0, output);
         Assert.Contains("Empty database created: " + file, output);
-        Assert.Equal(Enumerable.Range(1, 21).Select(v => (long)v), Versions(file).Select(v => v.Version));
+        Assert.Equal(Enumerable.Range(1, 21), Versions(file).Select(v => v.Version));
         using var service = new ServiceHost(folder);
         var health = service.Health();
         Assert.Contains("\"databaseCheck\":\"Ok\"", health);
@@ -56,7 +60,7 @@ public class DatabaseTests
 
         var versions = Versions(service.DatabasePath);
         var backup = Path.Combine(service.Folder, "Backups", versions[0].Backup);
-        Assert.Equal(Enumerable.Range(1, 21).Select(v => (long)v), versions.Select(v => v.Version));
+        Assert.Equal(Enumerable.Range(1, 21), versions.Select(v => v.Version));
         Assert.All(versions, v => Assert.Equal(versions[0].Backup, v.Backup));
         Assert.StartsWith("BeforeMigration_v21_", versions[0].Backup);
         Assert.True(File.Exists(backup));
@@ -73,7 +77,7 @@ public class DatabaseTests
         // behind: update 2 creates the same table and fails.
         var live = Path.Combine(folder, "Data", "Restaurant.mdb");
         File.Move(Directory.GetFiles(Path.Combine(folder, "Backups"), "BeforeMigration_*.mdb").Single(), live, true);
-        Read(live, c => { using var cmd = c.CreateCommand(); cmd.CommandText = "CREATE TABLE tblArea (ID INTEGER, AreaName TEXT)"; return cmd.ExecuteNonQuery(); });
+        Read(live, c => { using var cmd = new OleDbCommand("CREATE TABLE [tblArea] ([ID] LONG, [AreaName] TEXT(50))", c); return cmd.ExecuteNonQuery(); });
 
         using var service = new ServiceHost(folder);
 

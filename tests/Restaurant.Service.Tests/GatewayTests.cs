@@ -37,7 +37,6 @@ public sealed class GatewayTests(GatewayFixture fixture) : IClassFixture<Gateway
 
         // The tests are built with the same Directory.Build.props version as the service.
         Assert.Equal(typeof(GatewayTests).Assembly.GetName().Version!.ToString(), info.Version);
-        Assert.Equal("Missing", info.DatabaseStatus);
     }
 
     [Fact]

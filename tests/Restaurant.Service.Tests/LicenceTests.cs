@@ -40,7 +40,7 @@ public class LicenceTests : ServiceJobTests
         }
 
         // 61 days on, as the trial record in Licence:Folder tells it.
-        File.WriteAllText(Path.Combine(folder, "Licence", "trial.dat"), TrialRecord(DateTime.UtcNow.AddDays(-61), 60));
+        File.WriteAllText(Path.Combine(folder, "Licence", "trial.dat"), TrialRecord(DateTime.UtcNow.AddDays(-61)));
         using (var host = new ServiceHost(folder))
         {
             var g = host.Local();
@@ -54,10 +54,10 @@ public class LicenceTests : ServiceJobTests
     }
 
     /// <summary>The trial record as the service keeps it in Licence:Folder: sealed for this PC, the earliest start wins.</summary>
-    static string TrialRecord(DateTime startUtc, int days)
+    static string TrialRecord(DateTime startUtc)
     {
         var seal = SHA256.HashData(Encoding.UTF8.GetBytes("TORRAVIO-RPOS-SEAL|" + Environment.MachineName));
-        var token = string.Join('|', "T1", startUtc.Ticks, DateTime.UtcNow.Ticks, days, 1);
+        var token = string.Join('|', "T1", startUtc.Ticks, DateTime.UtcNow.Ticks, 60, 1);
         return token + "|" + Convert.ToHexString(HMACSHA256.HashData(seal, Encoding.UTF8.GetBytes(token)));
     }
 }

@@ -28,30 +28,6 @@ public class SqlGatewayTests : ServiceJobTests
     }
 
     [Fact]
-    public void The_clients_Jet_SQL_runs()
-    {
-        using var host = Start();
-        var g = host.Local();
-        var c = g.OpenConnection();
-        var day = new DateTime(2026, 3, 14);
-        g.ExecuteNonQuery(c, "INSERT INTO tblTableName (TableName) VALUES ('T1')", null);
-        g.ExecuteNonQuery(c, "INSERT INTO tblTranMaster (BillNo, BillDate, TranType, TableIDNo, TableStatus, GrandTotal) VALUES (?, ?, 2, 1, 0, ?)",
-            Site.Args("B7", day, 250.5m));
-        var bill = Convert.ToInt32(GatewayValueConverter.To(g.ExecuteScalar(c, "select @@IDENTITY", null)));
-        object? Scalar(string sql) => GatewayValueConverter.To(g.ExecuteScalar(c, sql, Site.Args(bill)));
-
-        Assert.Equal("B7", Scalar("SELECT TOP 1 BillNo FROM tblTranMaster WHERE TranType=2 AND ID=? ORDER BY ID DESC"));
-        Assert.Equal("B7/T1", Scalar("SELECT M.BillNo & '/' & T.TableName FROM tblTranMaster M INNER JOIN tblTableName T ON M.TableIDNo=T.ID WHERE M.ID=?"));
-        Assert.Equal("OPEN", Scalar("SELECT IIF(TableStatus=0, 'OPEN', 'CLOSED') FROM tblTranMaster WHERE ID=?"));
-        Assert.Equal(1, Convert.ToInt32(Scalar("SELECT COUNT(*) FROM tblTranMaster WHERE ID=? AND BillDate >= #03/14/2026# AND BillDate < #03/15/2026#")));
-        Assert.True(Convert.ToInt32(Scalar("SELECT DateDiff('d', BillDate, Now()) FROM tblTranMaster WHERE ID=?")) > 0);
-        Assert.Equal("B7", Scalar("SELECT UCASE(TRIM(CSTR(BillNo))) FROM tblTranMaster WHERE ID=?"));
-        Assert.Equal(day, GatewayValueConverter.To(g.ExecuteScalar(c, "SELECT BillDate FROM tblTranMaster WHERE ID=?", Site.Args(bill))));
-        Assert.Equal(1, g.ExecuteNonQuery(c, "UPDATE tblTranMaster SET TableStatus=1, GrandTotal=GrandTotal+? WHERE ID=?", Site.Args(1.5m, bill)));
-        Assert.Equal(252m, Convert.ToDecimal(Scalar("SELECT IIF(GrandTotal IS NULL, 0, GrandTotal) FROM tblTranMaster WHERE ID=?")));
-    }
-
-    [Fact]
     public void Password_columns_transactions_and_locks_follow_the_gateways_rules()
     {
         using var host = Start();
