@@ -23,7 +23,8 @@ public static class Reports
         }
         return t;
     }
-    private static decimal Sum(DataTable t, string col) => t.Rows.Cast<DataRow>().Sum(r => Db.Dec(r[col]));
+    private static decimal Sum(DataTable t, string col) => Sum(t.Rows.Cast<DataRow>(), col);
+    private static decimal Sum(IEnumerable<DataRow> rows, string col) => rows.Sum(r => Db.Dec(r[col]));
 
     #region Sales
 
@@ -31,31 +32,89 @@ public static class Reports
     public static Report DaySummary(DateTime from, DateTime to)
     {
         BillStock.SyncQuietly();
-        var bills = Db.Read("SELECT ID, GrandTotal, SubTotal, PaymentMode FROM tblTranMaster WHERE TranType IN (2,3) AND BillDate>=? AND BillDate<?",
-            from.Date, T(to));
+        var bills = Db.Read("SELECT M.ID, M.BillNo, M.BillDate, M.TranType, M.GrandTotal, M.SubTotal, M.PaymentMode, N.TableName, U.UserName "
+            + "FROM (tblTranMaster M LEFT JOIN tblTableName N ON M.TableIDNo=N.ID) LEFT JOIN tblUserLogin U ON M.LoginAutoID=U.UserAutoID "
+            + "WHERE M.TranType IN (2,3) AND M.BillDate>=? AND M.BillDate<? ORDER BY M.BillDate, M.ID", from.Date, T(to));
         var (gross, discount, cgst, sgst, vat, other) = LineTotals(from, to);
         decimal total = Sum(bills, "GrandTotal"), net = Sales.R2(gross - discount), tax = cgst + sgst + vat + other;
+        var lines = Db.Read("SELECT I.ItemName, G.GroupName, D.Qty, D.Qty*D.Rate AS GR, D.DiscountAmount, D.CGSTPer, D.SGSTPer, D.CGSTAmt, D.SGSTAmt, D.IGSTPer, D.IGSTAmt"
+            + (Taxes.HasS8 ? ", D.OtherTaxName, D.OtherTaxAmt" : "")
+            + " FROM tblTranDetail D, tblTranMaster M, tblItem I, tblGroup G WHERE D.TranID=M.ID AND D.ItemID=I.ID AND I.GroupID=G.ID "
+            + "AND M.TranType IN (2,3) AND M.BillDate>=? AND M.BillDate<?", from.Date, T(to)).Rows.Cast<DataRow>().ToList();
+        decimal cogs = -Db.Dec(Db.ReadScalar("SELECT SUM(Amount) FROM tblStockLedger WHERE RefType='BILL' AND Kind IN ('SALE','SALE REVERSAL') AND EntryDate>=? AND EntryDate<?",
+            from.Date, T(to)));
+        var (received, refunded) = ReceiptsAndRefunds(from, to);
+        decimal Of(Dictionary<string, decimal> d, string m) => d.TryGetValue(m, out var v) ? v : 0;
 
-        var modes = ModeTotals(bills);
-        var pay = Table("Mode", "Amount:n");
+        var byBill = BillModes(bills);
+        var modes = ModeTotals(byBill.Values);
+        var pay = Table("Payment mode", "Amount:n");
         foreach (var m in modes.OrderByDescending(x => x.Value)) pay.Rows.Add(m.Key, m.Value);
-        var taxes = Table("Tax", "Amount:n");
-        foreach (var (name, amount) in new[] { ("CGST", cgst), ("SGST", sgst), ("VAT", vat), ("Other tax", other) })
-            if (amount != 0) taxes.Rows.Add(name, amount);
+        var taxes = Table("Tax type", "Taxable sales:n", "Tax:n");
+        var kinds = new List<(string Type, decimal Net, decimal Tax)>();
+        decimal Net(DataRow l) => Db.Dec(l["GR"]) - Db.Dec(l["DiscountAmount"]);
+        foreach (var l in lines)
+        {
+            decimal gst = Db.Dec(l["CGSTPer"]) + Db.Dec(l["SGSTPer"]), gstAmt = Db.Dec(l["CGSTAmt"]) + Db.Dec(l["SGSTAmt"]);
+            if (gst != 0 || gstAmt != 0) kinds.Add(("GST " + gst.ToString("0.##", Inv) + " %", Net(l), gstAmt));
+            if (Db.Dec(l["IGSTPer"]) != 0 || Db.Dec(l["IGSTAmt"]) != 0) kinds.Add(("VAT " + Db.Dec(l["IGSTPer"]).ToString("0.##", Inv) + " %", Net(l), Db.Dec(l["IGSTAmt"])));
+            if (Taxes.HasS8 && Db.Dec(l["OtherTaxAmt"]) != 0) kinds.Add((Db.Str(l["OtherTaxName"]).Trim() is { Length: > 0 } o ? o : "CESS", Net(l), Db.Dec(l["OtherTaxAmt"])));
+        }
+        foreach (var k in kinds.GroupBy(x => x.Type)) taxes.Rows.Add(k.Key, Sales.R2(k.Sum(x => x.Net)), Sales.R2(k.Sum(x => x.Tax)));
+        var items = Table("Item", "Qty:n", "Before tax:n");
+        foreach (var g in lines.GroupBy(l => Db.Str(l["ItemName"])).OrderByDescending(g => g.Sum(Net)))
+            items.Rows.Add(g.Key, g.Sum(l => Db.Dec(l["Qty"])), Sales.R2(g.Sum(Net)));
+        var categories = Table("Category", "Before tax:n");
+        foreach (var g in lines.GroupBy(l => Db.Str(l["GroupName"])).OrderByDescending(g => g.Sum(Net)))
+            categories.Rows.Add(g.Key, Sales.R2(g.Sum(Net)));
+        string OrderType(DataRow b) => Db.Int(b["TranType"]) == 3 ? "Table service" : "QSR / counter";
+        var types = Table("Order type", "Bills:i", "Bill totals:n");
+        foreach (var g in bills.Rows.Cast<DataRow>().GroupBy(OrderType)) types.Rows.Add(g.Key, g.Count(), Sum(g, "GrandTotal"));
+        var register = Table("Bill", "Date", "Order type", "Table", "Payment", "Bill total:n");
+        foreach (DataRow b in bills.Rows)
+            register.Rows.Add(Db.Str(b["BillNo"]), Convert.ToDateTime(b["BillDate"]).ToString("dd/MM/yyyy", Inv), OrderType(b), Db.Str(b["TableName"]),
+                string.Join(" + ", byBill[Db.Int(b["ID"])].Keys), Db.Dec(b["GrandTotal"]));
+        register.Rows.Add("Total", "", "", "", "", total);
+        var tables = Table("Table", "Bills:i", "Bill totals:n");
+        foreach (var g in bills.Rows.Cast<DataRow>().Where(b => Db.Int(b["TranType"]) == 3).GroupBy(b => Db.Str(b["TableName"])))
+            tables.Rows.Add(g.Key, g.Count(), Sum(g, "GrandTotal"));
+        var cashiers = Table("Cashier", "Bills:i", "Cash:n", "UPI:n", "Card:n", "Credit:n", "Other:n", "Total:n");
+        foreach (var g in bills.Rows.Cast<DataRow>().GroupBy(b => Db.Str(b["UserName"])))
+        {
+            var m = ModeTotals(g.Select(b => byBill[Db.Int(b["ID"])]));
+            decimal all = Sum(g, "GrandTotal"), cash = Of(m, "Cash"), upi = Of(m, "UPI"), card = Of(m, "Card"), credit = Of(m, "Credit");
+            cashiers.Rows.Add(g.Key, g.Count(), cash, upi, card, credit, all - cash - upi - card - credit, all);
+        }
 
         var r = new Report { Title = "Sales summary " + Period(from, to) };
         r.Add("Completed bills", bills.Rows.Count.ToString(Inv));
+        r.Add("Menu servings sold", lines.Sum(l => Db.Dec(l["Qty"])).ToString("0.###", Inv));
         r.Add("Amount billed (bill totals)", total);
+        r.Add("Average bill value", bills.Rows.Count == 0 ? 0 : Sales.R2(total / bills.Rows.Count));
         r.Add("Items before discount", Sales.R2(gross));
         r.Add("Discount", Sales.R2(discount));
         r.Add("Sales before tax", net);
         r.Add("Tax", tax);
+        r.Add("Sales including tax", net + tax);
         decimal rest = total - net - tax;
         if (rest != 0) r.Add("Service charge, points and rounding", rest);
         foreach (var m in modes.OrderByDescending(x => x.Value)) r.Add("Paid by " + m.Key, m.Value);
+        r.Add("Ingredient cost of sales (COGS)", cogs);
+        r.Add("Gross margin before overheads", net - cogs);
+        r.Add("Credit collected (receipts)", received.Values.Sum());
+        r.Add("Refunds given", -refunded.Where(x => !x.Key.Equals("CREDIT NOTE", StringComparison.OrdinalIgnoreCase)).Sum(x => x.Value));
+        r.Add("Cash from sales in the drawer (cash bills + cash received - cash refunds)", Of(modes, "Cash") + Of(received, "CASH") - Of(refunded, "CASH"));
+        if (Sales.Available30)
+            r.Add("Tax reversed by returns", Db.Dec(Db.ReadScalar("SELECT SUM(Tax) FROM tblReturn WHERE ReturnDate>=? AND ReturnDate<?", from.Date, T(to))));
         r.Tables.Add(("Payment modes", pay));
         r.Tables.Add(("Tax", taxes));
-        foreach (DataRow p in pay.Rows) r.Chart.Add((Db.Str(p["Mode"]), Db.Dec(p["Amount"])));
+        r.Tables.Add(("Sales by item", items));
+        r.Tables.Add(("Sales by category", categories));
+        r.Tables.Add(("Sales by order type", types));
+        r.Tables.Add(("Bill register", register));
+        r.Tables.Add(("Table-wise sales", tables));
+        r.Tables.Add(("Cashier report", cashiers));
+        foreach (DataRow p in pay.Rows) r.Chart.Add((Db.Str(p["Payment mode"]), Db.Dec(p["Amount"])));
         return r;
     }
 
@@ -71,17 +130,38 @@ public static class Reports
     }
 
     /// <summary>Bill totals by payment method: the recorded parts, else what the bill header says.</summary>
-    internal static Dictionary<string, decimal> ModeTotals(DataTable bills)
+    internal static Dictionary<string, decimal> ModeTotals(DataTable bills) => ModeTotals(BillModes(bills).Values);
+
+    private static Dictionary<string, decimal> ModeTotals(IEnumerable<Dictionary<string, decimal>> bills)
+    {
+        var modes = new Dictionary<string, decimal>();
+        foreach (var parts in bills)
+            foreach (var (mode, amount) in parts) modes[mode] = (modes.TryGetValue(mode, out var a) ? a : 0) + amount;
+        return modes;
+    }
+
+    /// <summary>Each bill's parts by payment method: the recorded parts, else what the bill header says.</summary>
+    private static Dictionary<int, Dictionary<string, decimal>> BillModes(DataTable bills)
     {
         var paid = Sales.PaymentsOf(bills.Rows.Cast<DataRow>().Select(b => Db.Int(b["ID"])));
-        var modes = new Dictionary<string, decimal>();
-        foreach (DataRow b in bills.Rows)
-        {
-            var parts = paid.TryGetValue(Db.Int(b["ID"]), out var p) ? p
-                : new Dictionary<string, decimal> { [Sales.PayName(Db.Str(b["PaymentMode"]))] = Db.Dec(b["GrandTotal"]) };
-            foreach (var (mode, amount) in parts) modes[mode] = (modes.TryGetValue(mode, out var a) ? a : 0) + amount;
-        }
-        return modes;
+        return bills.Rows.Cast<DataRow>().ToDictionary(b => Db.Int(b["ID"]), b => paid.TryGetValue(Db.Int(b["ID"]), out var p) ? p
+            : new Dictionary<string, decimal> { [Sales.PayName(Db.Str(b["PaymentMode"]))] = Db.Dec(b["GrandTotal"]) });
+    }
+
+    /// <summary>
+    /// Money received on customers' accounts and refunds given back in the period, by the mode codes
+    /// the ledger and the refunds keep (CASH, UPI, CARD …).
+    /// </summary>
+    private static (Dictionary<string, decimal> Received, Dictionary<string, decimal> Refunded) ReceiptsAndRefunds(DateTime from, DateTime to)
+    {
+        var received = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
+        if (Sales.Available)
+            foreach (DataRow x in Db.Read("SELECT PayMode, SUM(Credit) AS A FROM tblCustomerLedger WHERE Kind='RECEIPT' AND EntryDate>=? AND EntryDate<? GROUP BY PayMode",
+                         from.Date, T(to)).Rows)
+                received[Db.Str(x["PayMode"])] = Db.Dec(x["A"]);
+        var refunded = Sales.RefundsByMode(from.Date, T(to)).Rows.Cast<DataRow>()
+            .ToDictionary(x => Db.Str(x["PayMode"]), x => Db.Dec(x["Amt"]), StringComparer.OrdinalIgnoreCase);
+        return (received, refunded);
     }
 
     /// <summary>Bills deleted, voided or refunded in the period, from the audit log.</summary>
@@ -142,8 +222,6 @@ public static class Reports
     /// <summary>Closes a business day once: its totals and the cash counted against the opening cash and cash takings.</summary>
     public static void CloseDay(DateTime day, decimal openingCash, decimal countedCash, string note)
     {
-        if (day.Date > DateTime.Today) throw new InventoryException("A day in the future cannot be closed.");
-        if (openingCash < 0 || countedCash < 0) throw new InventoryException("Cash amounts cannot be below 0.");
         if (Shifts.Available)
         {
             var open = Db.Read("SELECT UserName, Terminal FROM tblShift WHERE Status='OPEN' AND BusinessDate<?", T(day)).Rows.Cast<DataRow>().FirstOrDefault();
@@ -154,7 +232,13 @@ public static class Reports
         var (gross, discount, cgst, sgst, vat, other) = LineTotals(day, day);
         var modes = ModeTotals(bills);
         decimal M(string m) => modes.TryGetValue(m, out var v) ? v : 0;
-        decimal cash = M("Cash"), upi = M("UPI"), card = M("Card"), total = Sum(bills, "GrandTotal");
+        // What the drawers took by method: bill parts, money received on accounts less refunds given
+        // back, and for cash the shifts' cash in and out.
+        var (received, refunded) = ReceiptsAndRefunds(day, day);
+        decimal Back(string m) => (received.TryGetValue(m, out var r) ? r : 0) - (refunded.TryGetValue(m, out var f) ? f : 0);
+        decimal Moved(string kind) => Shifts.Available ? Db.Dec(Db.ReadScalar(
+            "SELECT SUM(C.Amount) FROM tblShiftCash C, tblShift S WHERE C.ShiftID=S.ID AND S.BusinessDate=? AND C.Kind=?", day.Date, kind)) : 0;
+        decimal cash = M("Cash") + Back("CASH") + Moved("IN") - Moved("OUT"), upi = M("UPI") + Back("UPI"), card = M("Card") + Back("CARD"), total = Sum(bills, "GrandTotal");
         decimal difference = countedCash - (openingCash + cash);
         Db.Run(db =>
         {
@@ -163,7 +247,7 @@ public static class Reports
             db.Exec("INSERT INTO tblDayClose (BusinessDate, ClosedAt, UserID, UserName, Bills, NetSales, Tax, Total, Cash, Upi, Card, OtherModes, "
                     + "OpeningCash, CountedCash, Difference, [Note]) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)",
                 day.Date, DateTime.Now, ClsUtility.LoginAutoID, ClsUtility.UserName ?? "", bills.Rows.Count, Sales.R2(gross - discount), cgst + sgst + vat + other,
-                total, cash, upi, card, total - cash - upi - card, openingCash, countedCash, difference, (note ?? "").Trim());
+                total, cash, upi, card, total - M("Cash") - M("UPI") - M("Card"), openingCash, countedCash, difference, (note ?? "").Trim());
             if (Shifts.Available)
                 db.Exec("UPDATE tblDayClose SET Shifts=?, ShiftDifference=? WHERE BusinessDate=?",
                     Db.Int(db.Scalar("SELECT COUNT(*) FROM tblShift WHERE BusinessDate=?", day.Date)),
