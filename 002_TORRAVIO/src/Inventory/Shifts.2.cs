@@ -134,11 +134,13 @@ public static class Shifts
         decimal M(string m) => modes.TryGetValue(m, out var v) ? v : 0;
         decimal sales = bills.Rows.Cast<DataRow>().Sum(b => Db.Dec(b["GrandTotal"]));
         decimal Moved(string kind) => Db.Dec(Db.ReadScalar("SELECT SUM(Amount) FROM tblShiftCash WHERE ShiftID=? AND Kind=?", shiftId, kind));
-        // Cash collected from credit customers and cash paid back on refunds while the shift was open.
+        // Cash collected from credit customers and cash paid back on refunds while the shift was open;
+        // with update 11 only the parts given back (done or confirmed) count.
         DateTime until = s.ClosedAt ?? DateTime.Now.AddDays(1);
         decimal receipts = Db.Dec(Db.ReadScalar("SELECT SUM(Credit) FROM tblCustomerLedger WHERE Kind='RECEIPT' AND UCASE(PayMode)='CASH' AND CreatedAt>=? AND CreatedAt<?", s.OpenedAt, until));
         decimal refunds = Sales.Available28
-            ? Db.Dec(Db.ReadScalar("SELECT SUM(Amount) FROM tblRefundPart WHERE UCASE(PayMode)='CASH' AND CreatedAt>=? AND CreatedAt<?", s.OpenedAt, until))
+            ? Db.Dec(Db.ReadScalar("SELECT SUM(Amount) FROM tblRefundPart WHERE UCASE(PayMode)='CASH' AND CreatedAt>=? AND CreatedAt<?"
+                + (Sales.Available30 ? " AND Status IN ('DONE','CONFIRMED')" : ""), s.OpenedAt, until))
             : 0;
         decimal cash = M("Cash"), upi = M("UPI"), card = M("Card"), credit = M("Credit");
         return new ShiftTotals(bills.Rows.Count, sales, cash, upi, card, credit, sales - cash - upi - card - credit,
