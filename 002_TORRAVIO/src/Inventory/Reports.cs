@@ -41,8 +41,8 @@ public static class Reports
             + (Taxes.HasS8 ? ", D.OtherTaxName, D.OtherTaxAmt" : "")
             + " FROM tblTranDetail D, tblTranMaster M, tblItem I, tblGroup G WHERE D.TranID=M.ID AND D.ItemID=I.ID AND I.GroupID=G.ID "
             + "AND M.TranType IN (2,3) AND M.BillDate>=? AND M.BillDate<?", from.Date, T(to)).Rows.Cast<DataRow>().ToList();
-        decimal cogs = -Db.Dec(Db.ReadScalar("SELECT SUM(Amount) FROM tblStockLedger WHERE RefType='BILL' AND Kind IN ('SALE','SALE REVERSAL') AND EntryDate>=? AND EntryDate<?",
-            from.Date, T(to)));
+        decimal cogs = BillStock.Available ? -Db.Dec(Db.ReadScalar("SELECT SUM(Amount) FROM tblStockLedger WHERE RefType='BILL' AND Kind IN ('SALE','SALE REVERSAL') "
+            + "AND EntryDate>=? AND EntryDate<?", from.Date, T(to))) : 0;
         var (received, refunded) = ReceiptsAndRefunds(from, to);
         decimal Of(Dictionary<string, decimal> d, string m) => d.TryGetValue(m, out var v) ? v : 0;
 
