@@ -435,7 +435,7 @@ namespace TORRAVIO
                 // sums go through iif(... is null, 0, ...), so an item with no purchases or no
                 // issues counts as 0 rather than null. Example: 50 purchased and 20 issued gives a
                 // leftstock of 30.
-                da = new OleDbDataAdapter("SELECT * FROM (SELECT  a.ItemName,ItemUnit ,(Select  iif(Sum(ID.Qty) is null,0, Sum(ID.Qty)) as Qty from tblRowMaterial as ID where  a.id=id.item_Code )-sum(a.Qty) AS leftstock FROM (Select iif(Sum(T.IssuedQty) is null,0,Sum(T.IssuedQty)) as Qty ,ItemName,i.id,i.ItemUnit from tblItem as i  left outer join tblIssuedItem  as  t on  i.id=t.itemcode where  RawMaterial=1 group by i.ItemName,i.id,ItemUnit   )  AS a GROUP BY ItemName,i.id,ItemUnit)  AS B", Util.CON);
+                da = new OleDbDataAdapter("SELECT * FROM (SELECT  a.ItemName,ItemUnit ,(Select  iif(Sum(ID.Qty) is null,0, Sum(ID.Qty)) as Qty from tblRowMaterial as ID where  a.id=id.item_Code )-sum(a.Qty) AS leftstock FROM (Select iif(Sum(T.IssuedQty) is null,0,Sum(T.IssuedQty)) as Qty ,ItemName,i.id,i.ItemUnit from tblItem as i  left outer join tblIssuedItem  as  t on  i.id=t.itemcode where  RawMaterial=1 group by i.ItemName,i.id,ItemUnit   )  AS a GROUP BY ItemName,a.id,ItemUnit)  AS B", Util.CON);
                 da.Fill(dt);
                 if (dt.Rows.Count > 0) { dgvTotalReport.DataSource = dt; }
             }

@@ -134,7 +134,7 @@ namespace TORRAVIO
         private void btnShowData_Click(object sender, RoutedEventArgs e)
         {
             string selectionQuery =
-            "ID,Order,Customer_Name,Customer_mobile,Delivery_PersonName, Deliver_PersonNo";
+            "ID,[Order],Customer_Name,Customer_mobile,Delivery_PersonName, Deliver_PersonNo";
             string Condition = "";
             if (checkBox1.IsChecked == true)
             {
