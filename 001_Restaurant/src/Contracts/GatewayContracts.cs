@@ -67,6 +67,16 @@ public static class GatewayValueConverter
             // gives back the same instant and Utc, Local or Unspecified marking.
             text = at.ToString("o", System.Globalization.CultureInfo.InvariantCulture);
         }
+        else if (value is Enum en)
+        {
+            // An enum travels as its underlying number, matching the numeric TypeCode it reports.
+            text = en.ToString("D");
+        }
+        else if (value is byte[] bytes)
+        {
+            // Binary data travels as base64 under its own tag, so To gives back the bytes.
+            return new GatewayValue { TypeCode = "ByteArray", Value = Convert.ToBase64String(bytes) };
+        }
         else if (value is IFormattable fmt)
         {
             // Numbers, decimals and other formattable values are written with the invariant
@@ -89,6 +99,8 @@ public static class GatewayValueConverter
     {
         if (value == null || value.IsNull) return DBNull.Value;
         var inv = System.Globalization.CultureInfo.InvariantCulture;
+
+        if (value.TypeCode == "ByteArray") return Convert.FromBase64String(value.Value);
 
         // An unknown or empty TypeCode is not an error; the raw text comes back as a string.
         if (!Enum.TryParse(value.TypeCode, out TypeCode code)) return value.Value;
