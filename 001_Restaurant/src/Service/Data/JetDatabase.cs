@@ -91,7 +91,7 @@ public sealed class JetDatabase
     void RunSchemaScript(Microsoft.Extensions.Logging.ILogger? log)
     {
         // The schema runs before the password is set, so this opens without one.
-        using var conn = new OleDbConnection(BuildConnectionString(exclusive: true, withPassword: false));
+        using var conn = new OleDbConnection(BuildConnectionString(exclusive: true, withPassword: false) + "OLE DB Services=-4;");
         conn.Open();
         int count = 0;
         foreach (var stmt in ReadSchemaStatements())
@@ -108,7 +108,7 @@ public sealed class JetDatabase
         if (Password.Length == 0) return;
         // The password is not sent here because the new file has none yet. ALTER DATABASE PASSWORD
         // needs an exclusive open.
-        using var conn = new OleDbConnection(BuildConnectionString(exclusive: true, withPassword: false));
+        using var conn = new OleDbConnection(BuildConnectionString(exclusive: true, withPassword: false) + "OLE DB Services=-4;");
         conn.Open();
         // The new password comes first and NULL is the old (empty) one. It is placed inside
         // brackets unescaped, so a password containing ']' ends the literal.
