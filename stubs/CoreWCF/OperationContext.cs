@@ -34,10 +34,13 @@ namespace CoreWCF.Channels
     {
     }
 
-    /// <summary>Where the call came from; stored under the full name of this type.</summary>
+    /// <summary>Where the call came from; stored under <see cref="Name"/>.</summary>
     public sealed class RemoteEndpointMessageProperty
     {
         internal RemoteEndpointMessageProperty(string address) => Address = address;
+
+        /// <summary>The key of this property in the incoming message's properties.</summary>
+        public static string Name => typeof(RemoteEndpointMessageProperty).FullName!;
 
         /// <summary>The caller's IP address (an IPv4 caller in dotted form).</summary>
         public string Address { get; }

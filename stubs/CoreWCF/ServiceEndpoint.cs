@@ -57,7 +57,7 @@ internal sealed class ServiceEndpoint
                         inputs[i] = operation.Inputs[i].Serializer.ReadObject(reader, false)!;
             }
             OperationContext.Current = new OperationContext(request.Headers,
-                new Channels.MessageProperties { [typeof(RemoteEndpointMessageProperty).FullName!] = caller });
+                new Channels.MessageProperties { [RemoteEndpointMessageProperty.Name] = caller });
             object? result = invoker != null
                 ? (await invoker.InvokeAsync(_instance, inputs)).Item1
                 : operation.Method.Invoke(_instance, BindingFlags.DoNotWrapExceptions, null, inputs, null);

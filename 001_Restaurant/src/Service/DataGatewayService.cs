@@ -290,7 +290,19 @@ public sealed class DataGatewayService : IDataGateway
         {
             OleDbTransaction transaction = held.Transaction ?? throw new InvalidOperationException("This OleDbTransaction has completed; it is no longer usable.");
             held.Transaction = null;
-            transaction.Commit();
+            try
+            {
+                transaction.Commit();
+            }
+            catch
+            {
+                try { transaction.Rollback(); } catch { }
+                throw;
+            }
+            finally
+            {
+                transaction.Dispose();
+            }
         }
         return 0;
     });
@@ -464,7 +476,7 @@ public sealed class DataGatewayService : IDataGateway
         {
             MessageProperties? properties = OperationContext.Current?.IncomingMessageProperties;
             if (properties != null
-                && properties.TryGetValue("CoreWCF.Channels.RemoteEndpointMessageProperty", out object? found)
+                && properties.TryGetValue(RemoteEndpointMessageProperty.Name, out object? found)
                 && found is RemoteEndpointMessageProperty address)
             {
                 string from = address.Address;
