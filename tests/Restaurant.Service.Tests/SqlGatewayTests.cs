@@ -35,6 +35,7 @@ public class SqlGatewayTests : ServiceJobTests
 
         // Raw SQL never reaches the password or PIN columns; the other account columns stay readable.
         Assert.Contains("Passwords are handled", Site.Refusal(() => g.Fill(Guid.Empty, "select * from tblUserLogin", null)));
+        Assert.Contains("Passwords are handled", Site.Refusal(() => g.Fill(Guid.Empty, "select distinct * from tblUserLogin", null)));
         Assert.Contains("Passwords are handled", Site.Refusal(() => g.Execute("UPDATE tblUserLogin SET PinHash='' WHERE UserAutoID=4")));
         Assert.Equal("admin", g.Scalar("SELECT UserName FROM tblUserLogin WHERE UserAutoID=?", 4));
         // Nor the database password the stand-in keeps in its own table, which Jet would not let a caller read.

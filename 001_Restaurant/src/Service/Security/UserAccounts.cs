@@ -353,6 +353,6 @@ public sealed class UserAccounts
         // in a literal or comment, counts.
         if (!s.Contains("tbluserlogin")) return false;
         return s.Contains("password") || s.Contains("pinhash")
-            || System.Text.RegularExpressions.Regex.IsMatch(s, @"select\s+(top\s+\d+\s+)?(\w+\.)?\*");
+            || System.Text.RegularExpressions.Regex.IsMatch(s, @"select\s+((distinct|distinctrow|all)\s+)?(top\s+\d+\s+)?((\w+|\[[^\]]*\])\s*\.\s*)?\*");
     }
 }
