@@ -730,10 +730,13 @@ public sealed class UpdateManager : BackgroundService
         // Returning without deleting the result file means the next tick tries again.
         if (UpdaterRunning()) return;   // wait until the updater has really exited
         _installingHere = false;
-        var result = JsonSerializer.Deserialize<UpdateResult>(File.ReadAllText(ResultFile));
+        var json = File.ReadAllText(ResultFile);
         // Deleted before the outcome is applied, so a result that does not parse, or a crash while
         // applying it, can never be processed twice.
         File.Delete(ResultFile);
+        UpdateResult? result;
+        try { result = JsonSerializer.Deserialize<UpdateResult>(json); }
+        catch (JsonException) { result = null; }
         if (result == null) return;
 
         lock (_sync)
