@@ -240,7 +240,7 @@ namespace TORRAVIO
                     dt1.Rows.Add();
                     dt1.Rows[dt1.Rows.Count - 1]["ID"] = dt.Rows[i][0].ToString();
                     dt1.Rows[dt1.Rows.Count - 1]["Bill No"] = dt.Rows[i][1].ToString();
-                    dt.Rows[i][2].ToString().Split(' ');
+                    dt1.Rows[dt1.Rows.Count - 1]["Bill Date"] = dt.Rows[i][2].ToString().Split(' ')[0];
                     dt1.Rows[dt1.Rows.Count - 1]["rate"] = dt.Rows[i][3].ToString();
                     dt1.Rows[dt1.Rows.Count - 1]["discountamount"] = dt.Rows[i][4].ToString();
                     dt1.Rows[dt1.Rows.Count - 1]["taxamount"] = dt.Rows[i][5].ToString();
@@ -252,6 +252,7 @@ namespace TORRAVIO
                 }
                 // The extra row is the footer. Its index is dt1.Rows.Count - 1 once added, and the
                 // same index is used to colour that grid row red.
+                tBill = dt.Rows.Count;
                 dt1.Rows.Add();
                 dt1.Rows[dt1.Rows.Count - 1]["Bill No"] = "Total Bills: " + tBill;
                 dt1.Rows[dt1.Rows.Count - 1]["Grand Total"] = "Total Sale: " + totalsale.ToString("0.00");
@@ -289,6 +290,8 @@ namespace TORRAVIO
                     // The month name comes from the Month field, so it names the last clicked
                     // month tile or the load month.
                     String monthName = System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.GetMonthName(Month);
+                    totalsale = Convert.ToDouble(dt.Compute("Sum([Grand Total])", string.Empty));
+                    tBill = dt.Rows.Count;
                     // The date range, total, bill count and period label are passed to the report
                     // viewer as one comma-joined string.
                     string diffdate = txtDate.Text + "," + txtDateTo.Text + "," + totalsale.ToString() + "," + tBill.ToString() + "," + monthName + "-" + txtYear.Text.Trim();
