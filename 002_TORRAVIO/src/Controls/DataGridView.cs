@@ -559,14 +559,18 @@ namespace TORRAVIO.Controls
 
         internal void SetCellValue(int rowIndex, DataGridViewColumn col, object value)
         {
-            // Writing into the new-row placeholder first creates a real row at that same index, so
-            // the write below then lands on it.
+            // Writing into the new-row placeholder first creates a real row and looks up its index
+            // in the view, so the write below then lands on it.
             if (IsNewRowIndex(rowIndex))
             {
                 if (IsBound)
-                    _view.AddNew().EndEdit();
+                {
+                    var added = _view.AddNew();
+                    added.EndEdit();
+                    rowIndex = IndexOfRow(added.Row);
+                }
                 else
-                    AddRow(Array.Empty<object>());        // materialize from the new-row placeholder
+                    rowIndex = AddRow(Array.Empty<object>());        // materialize from the new-row placeholder
             }
             var drv = _view[rowIndex];
 
@@ -1042,7 +1046,7 @@ namespace TORRAVIO.Controls
                         // OnLoad reads the file or stream fully during EndInit, so the file is not
                         // held open and Freeze can make the bitmap usable across threads.
                         bmp.CacheOption = BitmapCacheOption.OnLoad;
-                        bmp.UriSource = new Uri(path);
+                        bmp.UriSource = new Uri(Path.GetFullPath(path));
                         // Decoding at 80 pixels high limits memory for the 40-pixel-high cell
                         // image.
                         bmp.DecodePixelHeight = 80;
