@@ -140,11 +140,13 @@ public class MessageDialog : FormWindow
         // Closing without an explicit choice == cancel (Cancel if offered, else the OK/primary)
         Closed += (s, e) => { if (Result == TORRAVIO.DialogResult.None) Result = buttons switch
         {
-            MessageBoxButtons.OK => TORRAVIO.DialogResult.OK, MessageBoxButtons.YesNo => TORRAVIO.DialogResult.No, _ => TORRAVIO.DialogResult.Cancel
+            MessageBoxButtons.OK => TORRAVIO.DialogResult.OK, MessageBoxButtons.YesNo => TORRAVIO.DialogResult.No,
+            MessageBoxButtons.AbortRetryIgnore => TORRAVIO.DialogResult.Abort, _ => TORRAVIO.DialogResult.Cancel
         }; };
 
         // PreviewKeyDown catches Escape even when a button without IsCancel has focus. Result
-        // stays None, so Closed applies the fallback: OK for OK, No for YesNo, Cancel otherwise.
+        // stays None, so Closed applies the fallback: OK for OK, No for YesNo, Abort for
+        // AbortRetryIgnore, Cancel otherwise.
         PreviewKeyDown += (s, e) => { if (e.Key == Key.Escape) Close(); }; // Escape closes without a choice
     }
 }
