@@ -192,8 +192,8 @@ public class TypeAssistBox : ComboBox
     protected override void OnDropDownClosed(EventArgs e)
     {
         base.OnDropDownClosed(e);
-        // An item picked from the list that the text doesn't name yet.
-        if (!_committing && SelectedItem is Entry chose && !Same(chose.Name, Text))
+        // An item picked from the list while it is filtered, or that the text doesn't name yet.
+        if (!_committing && SelectedItem is Entry chose && (_view?.Filter != null || !Same(chose.Name, Text)))
         {
             Set(chose);          // a mouse pick settles it, as Tab or Enter would
             Committed?.Invoke(this, EventArgs.Empty);
