@@ -224,6 +224,7 @@ namespace TORRAVIO
                     dtt.Rows.Add();
                     dtt.Rows[dtt.Rows.Count - 1]["ID"] = dt.Rows[i][0].ToString();
                     dtt.Rows[dtt.Rows.Count - 1]["Bill No"] = dt.Rows[i][1].ToString();
+                    dtt.Rows[dtt.Rows.Count - 1]["Bill Date"] = dt.Rows[i][2].ToString().Split(' ')[0];
                     dtt.Rows[dtt.Rows.Count - 1]["rate"] = dt.Rows[i][3].ToString();
                     dtt.Rows[dtt.Rows.Count - 1]["discountamount"] = dt.Rows[i][4].ToString();
                     dtt.Rows[dtt.Rows.Count - 1]["taxamount"] = dt.Rows[i][5].ToString();
@@ -235,7 +236,8 @@ namespace TORRAVIO
                     total += Convert.ToDouble(dt.Rows[i]["GrandTotal"].ToString());
                 }
                 dtt.Rows.Add();
-                // tBill is never set in this class, so it stays at its default of 0.
+                // tBill is the number of bills returned by the query.
+                tBill = dt.Rows.Count;
                 dtt.Rows[dtt.Rows.Count - 1]["Bill No"] = "Total Bills: " + tBill.ToString();
                 dtt.Rows[dtt.Rows.Count - 1]["Grand Total"] = "Total Sale: " + total.ToString("0.00");
                 dgvSaleRegister.DataSource = dtt;
@@ -271,9 +273,11 @@ namespace TORRAVIO
                 if (dt.Rows.Count > 0)
                 {
                     string mnth = DateTimeFormatInfo.CurrentInfo.GetMonthName(this.Month);
-                    // total is still 0 and tBill is never assigned in this class, so the viewer
-                    // receives zeros for both. The month name comes from this.Month, while the
-                    // year comes from txtYear, which a year tile click does not change.
+                    // total is the sum of Grand Total and tBill is the number of bills returned.
+                    total = Convert.ToDouble(dt.Compute("Sum([Grand Total])", string.Empty));
+                    tBill = dt.Rows.Count;
+                    // The month name comes from this.Month, while the year comes from txtYear,
+                    // which a year tile click does not change.
                     string profile = txtDate.Text + "," + txtDateTo.Text + "," + total.ToString() + "," + tBill.ToString() + "," + mnth + "-" + txtYear.Text.Trim();
                     frmReportviewer reportview = new frmReportviewer(dt, profile, "Monthly Sale Register");
                     reportview.ShowDialog();
