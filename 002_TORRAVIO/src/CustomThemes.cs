@@ -77,7 +77,11 @@ namespace TORRAVIO
             // A theme shared as a file is shown straight away, without being copied
             // into this till first.
             if (key.EndsWith(Extension, StringComparison.OrdinalIgnoreCase) && File.Exists(key))
-                return Read(key);
+            {
+                var shared = Read(key);
+                if (shared?.Id is not null && shared.Id.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) shared.Id = null;
+                return shared;
+            }
 
             if (!IsCustomKey(key)) return null;
             var id = key[Prefix.Length..];
