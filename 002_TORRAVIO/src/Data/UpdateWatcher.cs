@@ -283,8 +283,8 @@ public static class UpdateWatcher
         string exe = Environment.ProcessPath ?? "";
         // msiexec runs elevated and waits; the program reopens afterwards even if elevation was
         // refused or the install failed.
-        string cmd = "try{ Start-Process -FilePath msiexec.exe -Verb RunAs -Wait -ArgumentList '/i \"" +
-                     package.Replace("'", "''") + "\" /qb! /norestart' }catch{}; Start-Process -FilePath '" +
+        string cmd = "try{ Start-Process -FilePath msiexec.exe -Verb RunAs -Wait -ArgumentList '/i \\\"" +
+                     package.Replace("'", "''") + "\\\" /qb! /norestart' }catch{}; Start-Process -FilePath '" +
                      exe.Replace("'", "''") + "'";
         Process.Start(new ProcessStartInfo("powershell.exe",
             "-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -Command \"" + cmd + "\"")
