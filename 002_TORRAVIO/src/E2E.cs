@@ -143,11 +143,11 @@ internal static class E2E
             }
             Log("");
             Log($"SUMMARY checks={_checks} failed={_fails} handlerExceptions={_exceptions} legacyIssues={_legacy} messages={MessageBox.SilentLog.Count}");
-            // Handler exceptions fail the result even when every check passed, but the exit code
-            // below depends only on _fails.
+            // Handler exceptions fail the result even when every check passed, and the exit code
+            // below reflects both _fails and _exceptions.
             Log(_fails == 0 && _exceptions == 0 ? "RESULT PASS" : "RESULT FAIL");
             _log.Flush(); _log.Dispose();
-            Environment.Exit(_fails != 0 ? 1 : 0);
+            Environment.Exit(_fails != 0 || _exceptions != 0 ? 1 : 0);
         }));
         return true;
     }
