@@ -20,7 +20,7 @@ namespace TORRAVIO
     static async Task Qa26Other()
     {
       // ---- N1 limits and the "expired points are taken off the book" job --------------------
-      Exec($"insert into tblLoyalty (CustomerID, EntryDate, Kind, Points, Narration, UserName, CreatedAt, Token) values ({Cust(MobA)}, #{DateTime.Today:MM/dd/yyyy}#, 'ADJUST', 200, 'QA fixture for N1', 'qa', Now(), 'ADJ|QA|N1')");
+      Exec($"insert into tblLoyalty (CustomerID, EntryDate, Kind, Points, Narration, UserName, CreatedAt, Token) values ({Cust(MobA)}, #{DateTime.Today.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture)}#, 'ADJUST', 200, 'QA fixture for N1', 'qa', Now(), 'ADJ|QA|N1')");
       // Minimum 5 points per redemption and at most 50 % of the bill. On the Rs 200 bill below,
       // that allows at most Rs 100.
       Loyalty.SaveLimits(5m, 50m, false, true, 0);
@@ -39,7 +39,7 @@ namespace TORRAVIO
 
       // Expiry: 7 points earned three months ago, limit 1 month. One sync takes them off, a second
       // one does not take them off twice.
-      Exec($"insert into tblLoyalty (CustomerID, EntryDate, Kind, TranID, RefNo, Points, Narration, UserName, CreatedAt, Token) values ({Cust(MobC)}, #{DateTime.Today.AddMonths(-3):MM/dd/yyyy}#, 'EARN', 0, 'OLD1', 7, 'QA old points', 'qa', Now(), 'EA|QA|OLD1')");
+      Exec($"insert into tblLoyalty (CustomerID, EntryDate, Kind, TranID, RefNo, Points, Narration, UserName, CreatedAt, Token) values ({Cust(MobC)}, #{DateTime.Today.AddMonths(-3).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture)}#, 'EARN', 0, 'OLD1', 7, 'QA old points', 'qa', Now(), 'EA|QA|OLD1')");
       var earnedC = PointsOf(MobC);
       // The last argument is the expiry in months. With 1 month, the 3-month-old EARN row inserted
       // above is past expiry.
