@@ -58,7 +58,7 @@ namespace TORRAVIO
                 // Items with a null tax list pass null and rely on their HSN code; the cigarette
                 // and water rows pass explicit parts, and the last value is the Service figure
                 // from the row.
-                TORRAVIO.Inventory.Taxes.SaveItemTaxes((int)E2E.Num(E2E.Scalar($"select ID from tblItem where ItemName='{item}'")),
+                TORRAVIO.Inventory.Taxes.SaveItemTaxes((int)E2E.Num(E2E.Scalar($"select max(ID) from tblItem where ItemName='{item}'")),
                     splits?.Select(sp => steps.MakePart(sp)).ToList(), srv);
             }
 
