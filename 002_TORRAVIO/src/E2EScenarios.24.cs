@@ -136,8 +136,8 @@ internal static partial class E2EScenarios
         // customer-wise spending and balances
         DataTable sp = Reports.CustomerSpendingReport(DateTime.Today, DateTime.Today)
             .Tables[0].Item2;
-        // Each customer is given as bills:spent:owed:points, taken from the row's columns in
-        // order.
+        // Each customer is given as bills:spent:owed:points, taken from the row's Bills, Net,
+        // Owes now and Points now columns.
         T("REP-008", "customer-wise spending: Asha 2 bills 882 + 205 = 1,087, owes 0, "
             + "5 points; Ravi 1 bill 252, owes 0, 2 points; Meena 1 bill 126, 1 point",
             "2:1087:0:5|1:252:0:2|1:126:0:1",
@@ -208,10 +208,12 @@ internal static partial class E2EScenarios
                 .Sum(r => Convert.ToDecimal(r["Amount"]));
         }
 
-        DataRow Customer(string phone)
+        string Customer(string phone)
         {
-            return sp.AsEnumerable()
+            DataRow row = sp.AsEnumerable()
                 .First(r => Convert.ToString(r["Mobile (no country code)"]) == phone);
+            return string.Join(":", new[] { "Bills", "Net", "Owes now", "Points now" }
+                .Select(c => S(E2E.Num(row[c]))));
         }
 
         bool HasTile(string text)
