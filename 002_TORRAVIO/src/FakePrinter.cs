@@ -63,10 +63,10 @@ namespace TORRAVIO
                         received.Write(buf, 0, n);
                         // Looks for DLE EOT n (16, 4, n) within one read; a query split across two
                         // reads gets no answer. With n = 4 the paper status is reported (0x72 when
-                        // out), otherwise 0x12.
+                        // out); with n = 1 the offline bit is set (0x1A) in OFFLINE mode; otherwise 0x12.
                         for (int i = 0; i + 2 < n; i++)
                             if (buf[i] == 16 && buf[i + 1] == 4)
-                                nstr.WriteByte(buf[i + 2] == 4 ? (byte)(Mode == "PAPEROUT" ? 0x72 : 0x12) : (byte)0x12);
+                                nstr.WriteByte(buf[i + 2] == 4 ? (byte)(Mode == "PAPEROUT" ? 0x72 : 0x12) : (byte)(buf[i + 2] == 1 && Mode == "OFFLINE" ? 0x1A : 0x12));
                     }
                 }
                 catch { /* connection closed or timed out: job done */ }
