@@ -30,4 +30,23 @@ public class RefundTests : IClassFixture<Shop>
         Assert.Equal("Give the reason for the refund.", Assert.Throws<InventoryException>(() =>
             Sales.Return(bill, "ITEMS", one, 0, suggested, "", "refund-2")).Message);
     }
+
+    [Fact]
+    public void A_UPI_refund_confirmed_on_a_later_day_leaves_the_UPI_ledger_once()
+    {
+        _shop.Kot((_shop.Paneer, 1));
+        int bill = _shop.TableBill([new PayPart(4, 210m)]);
+        ReturnQty[] all = [new ReturnQty(Assert.Single(Sales.ReturnableLines(bill)).DetailId, 1)];
+        Sales.Return(bill, "ITEMS", all, 0, Sales.SuggestRefund(bill, 210m).Lines, "Wrong dish brought", "upi-later");
+        var part = Assert.Single(Sales.RefundParts30(bill));
+        Assert.Equal(("UPI", "REQUESTED"), (part.Mode, part.Status));
+        Sales.ResolveRefund(part.Id, "CONFIRM", "UPI-REF-1");
+        Db.Run(db => db.Exec("UPDATE tblRefundPart SET DoneDate=? WHERE ID=?", DateTime.Today.AddDays(1), part.Id));
+
+        // The credit note owes the money to the provider; the next day's payment takes it from UPI.
+        var refund = AccountsExport.Vouchers(DateTime.Today, DateTime.Today.AddDays(1))
+            .Where(v => v.Narration.Contains("Wrong dish brought") || v.No == "RF" + part.Id).SelectMany(v => v.Lines).ToList();
+        decimal Net(string ledger) => refund.Where(l => l.Ledger == AccountsExport.Ledgers[ledger]).Sum(l => l.Dr - l.Cr);
+        Assert.Equal((-210m, 0m), (Net("UPI"), Net("REFUNDDUE")));
+    }
 }

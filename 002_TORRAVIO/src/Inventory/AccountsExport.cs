@@ -163,18 +163,19 @@ public static class AccountsExport
                 // is reversed on its own line. Together they debit the full Amount.
                 v.Add(Ledgers["RETURNS"], Db.Dec(r["Amount"]) - Db.Dec(r["Tax"]), 0).Add(Ledgers["RETURNTAX"], Db.Dec(r["Tax"]), 0);
                 int custId = Db.Int(Db.ReadScalar("SELECT TOP 1 CustomerID FROM tblCustomerLedger WHERE TranID=? AND Kind='CREDIT SALE'", tranId));
-                foreach (System.Data.DataRow p in Db.Read("SELECT PayMode, Amount, Status FROM tblRefundPart WHERE ReturnID=? ORDER BY [LineNo]", rid).Rows)
+                foreach (System.Data.DataRow p in Db.Read("SELECT PayMode, Amount, Status, DoneDate FROM tblRefundPart WHERE ReturnID=? ORDER BY [LineNo]", rid).Rows)
                 {
                     string mode = Db.Str(p["PayMode"]); string status = Db.Str(p["Status"]);
                     // A replaced part has been superseded by another part, so it is not counted.
                     if (status == "REPLACED") continue;
                     // Refunds to a credit note or an account go to the customer's ledger. An
                     // ACCOUNT refund with no credit-sale customer falls back to the bill's own
-                    // customer. Provider refunds not yet done sit in Refunds Payable, and
+                    // customer. Provider refunds not done on the return's day sit in Refunds Payable, and
                     // everything else leaves the money ledger of its mode.
                     string against = mode == "CREDIT NOTE" || mode == "ACCOUNT" ? CustomerName(mode == "ACCOUNT" && custId == 0
                             ? Db.Int(Db.ReadScalar("SELECT CustomerID FROM tblTranMaster WHERE ID=?", tranId)) : custId)
-                        : status == "REQUESTED" || status == "FAILED" ? Ledgers["REFUNDDUE"]
+                        : status == "REQUESTED" || status == "FAILED"
+                            || (status == "CONFIRMED" && p["DoneDate"] is DateTime dd && dd != Convert.ToDateTime(r["ReturnDate"])) ? Ledgers["REFUNDDUE"]
                         : Money(mode);
                     v.Add(against, 0, Db.Dec(p["Amount"]));
                 }
