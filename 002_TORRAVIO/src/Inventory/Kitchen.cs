@@ -119,14 +119,14 @@ public static class Kitchen
                           Info: info != null && info.TryGetValue(Db.Int(r["ItemID"]), out var li) ? li : new LineInfo(1, "")))
             .ToList();
 
-        // The earliest course of the new lines fires, whatever is already on the screen; later courses
-        // hold until the floor asks.
-        var q2 = new OleDbCommand("SELECT MIN(Course) FROM tblKdsLine WHERE KotTranID=? AND Status<>'HELD'", con, tran);
+        // The highest course already fired on this KOT fires, and so does anything below it; later
+        // courses hold until the floor asks.
+        var q2 = new OleDbCommand("SELECT MAX(Course) FROM tblKdsLine WHERE KotTranID=? AND Status<>'HELD'", con, tran);
         q2.Parameters.AddWithValue("p0", kotTranId);
         var activeCourse = Db.Int(q2.ExecuteScalar());
-        // A zero from MIN means no line on this KOT has fired yet, so only the new lines decide.
+        // A zero from MAX means no line on this KOT has fired yet, so the earliest new course fires.
         // Example: an active course of 2 and new courses 1 and 3 fire course 1, so course 3 holds.
-        var fire = Math.Min(activeCourse == 0 ? int.MaxValue : activeCourse, lines.Min(l => Math.Max(1, l.Info.Course)));
+        var fire = activeCourse == 0 ? lines.Min(l => Math.Max(1, l.Info.Course)) : activeCourse;
         var hold = HoldAndFire;
         var now = DateTime.Now;
 
