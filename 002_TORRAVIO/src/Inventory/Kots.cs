@@ -199,8 +199,10 @@ namespace TORRAVIO.Inventory
                     var key = Db.Int(d["ID"]);
                     if (!want.TryGetValue(key, out var c)) continue;
                     // The range check ran on lines read before the operation, so a quantity
-                    // changed since then could leave this below zero.
+                    // changed since then is checked again here.
                     var left = Db.Int(d["Qty"]) - c;
+                    if (left < 0)
+                        throw new InventoryException("A line of the KOT has changed; open the KOT again.");
                     if (left == 0)
                     {
                         db.Exec("DELETE FROM tblTranDetail WHERE ID=?", key);
