@@ -407,9 +407,14 @@ WHERE U.UsedAt>=? AND U.UsedAt<? GROUP BY C.Code, C.PercentOff, C.[Note] ORDER B
     /// <summary>Handler for the HTTP client; null means a real HttpClient.</summary>
     internal static HttpMessageHandler? HandlerOverride { get; set; }
 
+    /// <summary>Lets only one send run read and send the queued rows at a time.</summary>
+    private static readonly object SendGate = new();
+
     /// <summary>Sends the queued messages.</summary>
     public static int SendQueued(int max=50)
     {
+        lock (SendGate)
+        {
         Need();
         if (!Configured) return 0;
         // At least one row is fetched even when max is 0 or negative. The oldest queued messages
@@ -461,6 +466,7 @@ WHERE U.UsedAt>=? AND U.UsedAt<? GROUP BY C.Code, C.PercentOff, C.[Note] ORDER B
                 status, DateTime.Now, error, Db.Int(r["ID"])));
         }
         return sent;
+        }
     }
 
     /// <summary>Puts the failed and the not-yet-set-up ones back to QUEUED, for a button.</summary>
