@@ -165,9 +165,9 @@ namespace TORRAVIO.Inventory
             {
                 var u = Units.Find(units, it.UnitName);
                 decimal f = u != null && u.Known ? u.Factor : 1;
-                // The ledger is kept in the base unit, so every quantity is converted to the item's own unit before it is read out or added up.
+                // The ledger is kept in the base unit, so quantities are added up there and converted to the item's own unit only when they are read out.
                 decimal Q(string filter, params object[] args) => Db.Dec(Db.ReadScalar(
-                    "SELECT SUM(QtyIn) - SUM(QtyOut) FROM tblStockLedger WHERE ItemID=? AND " + filter, new object[] { it.Id }.Concat(args).ToArray())) / f;
+                    "SELECT SUM(QtyIn) - SUM(QtyOut) FROM tblStockLedger WHERE ItemID=? AND " + filter, new object[] { it.Id }.Concat(args).ToArray()));
                 decimal opening = Q("EntryDate<?", from.Date);
                 decimal produced = Q("Kind='PRODUCED' AND EntryDate>=? AND EntryDate<?", from.Date, T(to));
                 // Sales are outflows, so the net is negative. Negating it shows sold as a positive
@@ -188,7 +188,7 @@ namespace TORRAVIO.Inventory
                 // every ledger kind in the period falls into one of these columns. Any other kind
                 // moves opening and closing but no column, which shows as DIFFERENCE.
                 bool ok = opening + produced - sold + returned - wasted + counted + cancelled == closing;
-                t.Rows.Add(it.Name, it.UnitName, opening, produced, sold, returned, wasted, counted, cancelled, closing, Sales.R2(closingValue), ok ? "adds up" : "DIFFERENCE");
+                t.Rows.Add(it.Name, it.UnitName, opening / f, produced / f, sold / f, returned / f, wasted / f, counted / f, cancelled / f, closing / f, Sales.R2(closingValue), ok ? "adds up" : "DIFFERENCE");
             }
             // Every production can be posted or still a draft - the list covers both, and only posted ones count towards the value produced.
             var prod = Finished.Productions(from, to);
