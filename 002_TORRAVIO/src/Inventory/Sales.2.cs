@@ -110,9 +110,9 @@ namespace TORRAVIO.Inventory
             var v = Scalar("SELECT CreditLimit FROM tblClient WHERE ID=?", new object[] { customerId });
             var limit = v == null || v == DBNull.Value ? decimal.Zero : Convert.ToDecimal(v);
 
-            // A customer with no limit returns before the approval is cleared, so an approval
-            // stays set until a customer with a limit is checked.
-            if (limit <= decimal.Zero) return;
+            // A customer with no limit returns at once; the approval is cleared there too, so it
+            // is never carried over to a later bill.
+            if (limit <= decimal.Zero) { CreditOverride = false; return; }
 
             // Read inside the bill's transaction, so credit already saved in the same transaction
             // counts.
