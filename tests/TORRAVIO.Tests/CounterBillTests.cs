@@ -41,4 +41,32 @@ public class CounterBillTests : IClassFixture<Shop>
         // 10 - 10 used + 5 earned on 528.
         Assert.Equal(5m, Sales.Points(asha.Id));
     }
+
+    [Fact]
+    public void Points_taken_back_with_a_refund_do_not_expire_again_from_the_points_left()
+    {
+        Sales.SaveLoyalty(true, 100m, 1m);
+        var ravi = Sales.CustomerById(Sales.SaveCustomer(new Customer(0, "Ravi", "9876500001", "", "")));
+        LoyaltyPlan Plan()
+        {
+            var plan = new LoyaltyPlan();
+            plan.Lines.Add(new LoyaltyLine { CustomerId = ravi.Id, Name = ravi.Name, Mobile = ravi.Mobile, Balance = Sales.Points(ravi.Id) });
+            plan.Lines[0].EarnBase = Loyalty.Eligible(1050m, 1000m, plan.Value);
+            return plan;
+        }
+
+        // Two bills of 1050 earn 10 points each, and the first is refunded whole.
+        int first = _shop.CounterBill([new PayPart(0, 1050m)], Plan(), (_shop.Paneer, 5));
+        _shop.CounterBill([new PayPart(0, 1050m)], Plan(), (_shop.Paneer, 5));
+        ReturnQty[] all = [new ReturnQty(Assert.Single(Sales.ReturnableLines(first)).DetailId, 5)];
+        Sales.Return(first, "ITEMS", all, 0, Sales.SuggestRefund(first, 1050m).Lines, "Order cancelled", "ravi-1");
+        Assert.Equal(10m, Sales.Points(ravi.Id));
+
+        // The first bill's points are three months old, past a one-month expiry.
+        Db.Run(db => db.Exec("UPDATE tblLoyalty SET EntryDate=? WHERE Kind='EARN' AND TranID=?", DateTime.Today.AddMonths(-3), first));
+        Loyalty.SaveLimits(0m, 100m, false, true, 1);
+        try { Sales.Sync(); }
+        finally { Loyalty.SaveLimits(0m, 100m, false, true, 0); }
+        Assert.Equal(10m, Sales.Points(ravi.Id));
+    }
 }

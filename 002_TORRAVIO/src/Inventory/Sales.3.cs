@@ -242,8 +242,13 @@ namespace TORRAVIO.Inventory
                     // only once.
                     if (Db.Int(db.Scalar("SELECT COUNT(*) FROM tblLoyalty WHERE Token=?", "EX|" + id)) > 0) return;
 
-                    // Never more than the customer still has.
-                    var points = Math.Min(Db.Dec(e["Points"]), Math.Max(decimal.Zero, Points(db, customer)));
+                    // An earn row already taken back with its bill has nothing left to expire.
+                    if (Db.Int(db.Scalar("SELECT COUNT(*) FROM tblLoyalty WHERE Token LIKE ?", "XEA|%|" + id)) > 0) return;
+
+                    // What returns of the bill took back of the row is not expired again, and
+                    // never more than the customer still has.
+                    var points = Math.Min(Db.Dec(e["Points"]) + Db.Dec(db.Scalar("SELECT SUM(Points) FROM tblLoyalty WHERE Token LIKE ?", $"XL|{id}|%")),
+                        Math.Max(decimal.Zero, Points(db, customer)));
 
                     db.Exec("INSERT INTO tblLoyalty (CustomerID, EntryDate, Kind, TranID, RefNo, Points, Amount, Narration, UserName, CreatedAt, Token)"
                             + " VALUES (?, ?, 'EXPIRED', 0, ?, ?, 0, ?, ?, ?, ?)",
@@ -407,7 +412,7 @@ namespace TORRAVIO.Inventory
 
                     // The credit comes off the earn base of its own share, the credit customer's
                     // row first, then the others, until it is used up.
-                    foreach (var s in earnBase.Keys.Where(l => Db.Int(l["ShareNo"]) == c.Share).OrderBy(l => Db.Int(l["CustomerID"]) == customer ? 0 : 1).ToList())
+                    foreach (var s in earnBase.Keys.Where(l => !c.Part || Db.Int(l["ShareNo"]) == c.Share).OrderBy(l => Db.Int(l["CustomerID"]) == customer ? 0 : 1).ToList())
                     {
                         var cut = Math.Min(left, earnBase[s]);
                         earnBase[s] -= cut;
