@@ -729,7 +729,8 @@ namespace TORRAVIO.Inventory
                     if (q <= decimal.Zero) continue;
 
                     // At the rate the sale took it out, or the average rate when that is not found.
-                    var sale = db.Query("SELECT TOP 1 Rate FROM tblStockLedger WHERE Kind='SALE' AND Token LIKE ?", $"SALE|{key}|{itemId}%");
+                    var sale = db.Query("SELECT TOP 1 Rate FROM tblStockLedger WHERE Kind='SALE' AND (Token=? OR Token LIKE ?)",
+                        $"SALE|{key}|{itemId}", $"SALE|{key}|{itemId}|%");
                     var rate = sale.Rows.Count > 0 ? Db.Dec(sale.Rows[0]["Rate"]) : Stock.AverageRate(db, itemId);
                     var note = "returned: " + reason;
 
