@@ -49,6 +49,7 @@ public static class Users
         CheckPassword(password);
         // The login row is committed before the gateway stores the password, so the two steps do
         // not share a transaction.
+        bool hasActive = HasActive;
         int newId = Db.Run(db =>
         {
             if (Db.Int(db.Scalar("SELECT COUNT(*) FROM tblUserLogin WHERE UCASE(UserName)=?", name.ToUpperInvariant())) > 0)
@@ -56,7 +57,7 @@ public static class Users
             // IDs are assigned by hand, always above both the current maximum and AdminId. An
             // empty table gives 5, and a maximum of 9 gives 10.
             int id = Math.Max(AdminId, Db.Int(db.Scalar("SELECT MAX(UserAutoID) FROM tblUserLogin"))) + 1;
-            db.Exec("INSERT INTO tblUserLogin (UserAutoID, UserName, UserType, Active) VALUES (?, ?, 'Cashier', 1)", id, name);
+            db.Exec("INSERT INTO tblUserLogin (UserAutoID, UserName, UserType" + (hasActive ? ", Active" : "") + ") VALUES (?, ?, 'Cashier'" + (hasActive ? ", 1" : "") + ")", id, name);
             Stock.Audit(db, "USER ADDED", "USER", id, "Cashier login " + name);
             return id;
         });
