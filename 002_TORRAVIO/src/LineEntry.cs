@@ -28,6 +28,7 @@ public sealed class LineEntry : StackPanel
     private readonly bool _purchase;
     private readonly Func<string, string> _stockUnitOf;
     private readonly Button _add;
+    private bool _readOnly;
 
     public LineEntry(ObservableCollection<EditLine> lines, IEnumerable<string> items,
                      IEnumerable<string> units, Func<string, string> stockUnitOf,
@@ -125,13 +126,13 @@ public sealed class LineEntry : StackPanel
         // back into the inputs.
         List.PreviewKeyDown += (_, e) =>
         {
-            if (List.SelectedItem is not EditLine l) return;
+            if (_readOnly || List.SelectedItem is not EditLine l) return;
             if (e.Key == Key.Delete) { Remove(l); e.Handled = true; }
             else if (e.Key is Key.Enter or Key.F2) { EditBack(l); e.Handled = true; }
         };
         List.MouseDoubleClick += (_, _) =>
         {
-            if (List.SelectedItem is EditLine l) EditBack(l);
+            if (!_readOnly && List.SelectedItem is EditLine l) EditBack(l);
         };
         Children.Add(List);
 
@@ -149,7 +150,7 @@ public sealed class LineEntry : StackPanel
     }
 
     /// <summary>When on, the operator cannot build or change the document - only read it.</summary>
-    public bool ReadOnly { set { foreach (var c in new Control[] { Item, Qty, Unit, Rate, Tax, _add }) c.IsEnabled = !value; } }
+    public bool ReadOnly { set { _readOnly = value; foreach (var c in new Control[] { Item, Qty, Unit, Rate, Tax, _add }) c.IsEnabled = !value; } }
 
     /// <summary>Raised when a line is added, removed or edited - so the caller can refresh
     /// whatever the lines feed into.</summary>
