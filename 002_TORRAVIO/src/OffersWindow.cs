@@ -257,8 +257,8 @@ public sealed class OffersWindow : InvWindow
             _min.Text = c.MinBill.ToString("0.##", global::System.Globalization.CultureInfo.InvariantCulture);
             _from.SelectedDate = c.From;
             _to.SelectedDate = c.To;
-            // A used-up coupon (negative UsesLeft) shows 0 here.
-            _uses.Text = Math.Max(0, c.UsesLeft).ToString(global::System.Globalization.CultureInfo.InvariantCulture);
+            // A used-up coupon shows its negative UsesLeft here, so saving it keeps it used up.
+            _uses.Text = c.UsesLeft.ToString(global::System.Globalization.CultureInfo.InvariantCulture);
             _once.IsChecked = c.OncePerCustomer;
             _active.IsChecked = c.Active;
         }
