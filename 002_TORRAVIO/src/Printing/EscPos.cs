@@ -189,6 +189,16 @@ public sealed class EscPos
                 char c = (char)data[i + 1];
                 if (c == '!' && i + 2 < data.Length) { size = data[i + 2]; i += 2; continue; }
                 if (c == 'V' && i + 3 < data.Length) { r.Append("<CUT>\n"); i += 3; continue; }
+                if (c == '(' && i + 4 < data.Length && data[i + 2] == (byte)'k')
+                {
+                    int n = data[i + 3] + data[i + 4] * 256;
+                    if (i + 4 + n < data.Length)
+                    {
+                        if (n >= 3 && data[i + 6] == (byte)'P')
+                            r.Append("<QR:").Append(Encoding.UTF8.GetString(data, i + 8, n - 3)).Append(">\n");
+                        i += 4 + n; continue;
+                    }
+                }
             }
             // DLE EOT status requests are three bytes and print nothing, so they are skipped.
             if (bb == 0x10 && i + 2 < data.Length && data[i + 1] == 0x04) { i += 2; continue; }  // DLE EOT
