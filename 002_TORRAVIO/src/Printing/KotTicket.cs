@@ -95,9 +95,9 @@ public sealed class KotTicket
         o["txttablename"].Text = TakeAway ? "TAKE-AWAY" + (Customer != "" ? " " + Customer : "") : Table == "" ? "COUNTER" : Table;
 
         var t = new DataTable();
-        t.Columns.Add("Description"); t.Columns.Add("Qty", typeof(int));
+        t.Columns.Add("Description"); t.Columns.Add("Qty", typeof(decimal));
         foreach (var (item, qty) in Lines)
-            t.Rows.Add(item, qty == 0 ? (object)DBNull.Value : (int)qty);
+            t.Rows.Add(item, qty == 0 ? (object)DBNull.Value : qty);
         doc.SetDataSource(t);
         return doc;
     }
