@@ -197,7 +197,7 @@ public static class PrintCenter
             "RetailKey test print", p.Name, "For: " + (p.Purpose == "BOTH" ? "KOT and receipts" : p.Purpose == "KOT" ? "KOT" : "receipts"),
             "Connection: " + (p.ConnType == "NETWORK" ? "network " : "Windows ") + p.Where,
             $"Paper: {p.PaperMM} mm, {p.Columns} columns",
-            string.Concat(Enumerable.Repeat("1234567890", 5)).Substring(0, p.Columns),
+            string.Concat(Enumerable.Repeat("1234567890", p.Columns / 10 + 1)).Substring(0, p.Columns),
             DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss"),
         };
         // Test pages use order 0, an empty reference and copy 0, so they are journalled without
