@@ -194,9 +194,9 @@ public static class ModHook
                     grid.Rows.RemoveAt(row);
                     // Row indexes already reported as changed are shifted down by one when a row
                     // above them is deleted, and a deleted row is dropped from the list.
-                    list = (from x in list.Select((int x) => (x > row) ? (x - 1) : x)
+                    list = (from x in list
                             where x != row
-                            select x).ToList();
+                            select (x > row) ? (x - 1) : x).ToList();
                     continue;
                 }
                 int left = quantity - removed;
