@@ -36,7 +36,7 @@ namespace TORRAVIO
                 Exec($"insert into tblItem (GroupID, ItemName, TaxID, Rate, ServiceChargeApplicable, Discount, Visibility, HSNCode, RawMaterial) values ({g}, '{it.Name}', {tid}, {it.Rate}, 0, {it.Disc}, 1, '{it.Hsn}', 0)");
             // The cigarette item has no HSN code, so its taxes are set on the item itself: CGST 14
             // %, SGST 14 %, and cess of 5 % plus 2.
-            TORRAVIO.Inventory.Taxes.SaveItemTaxes((int)E2E.Num(E2E.Scalar("select ID from tblItem where ItemName='DD Cigarette'")),
+            TORRAVIO.Inventory.Taxes.SaveItemTaxes((int)E2E.Num(E2E.Scalar("select max(ID) from tblItem where ItemName='DD Cigarette'")),
                 new List<TORRAVIO.Inventory.TaxPart>
                 {
                     new TORRAVIO.Inventory.TaxPart(taxId["CGST"], "CGST", 14m, 0m),
