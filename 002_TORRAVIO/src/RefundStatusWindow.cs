@@ -56,12 +56,12 @@ public sealed class RefundStatusWindow : InvWindow
 
     private void Act(string action)
     {
-        if (_grid.SelectedIndex < 0 || _grid.SelectedIndex >= _parts.Count)
+        if (_grid.SelectedItem is not DataRowView row)
         {
             MessageBox.Show(this, "Select a refund first.", Title);
             return;
         }
-        Act(_parts[_grid.SelectedIndex].Id, action, _text.Text);
+        Act(int.Parse((string)row["ID"], System.Globalization.CultureInfo.InvariantCulture), action, _text.Text);
     }
 
     internal bool Act(int partId, string action, string text)
