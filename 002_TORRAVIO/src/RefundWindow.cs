@@ -330,9 +330,12 @@ public sealed class RefundWindow : InvWindow
         // Item quantities are sent as null for an amount-only refund, and the amount as 0 for the
         // other kinds. Lines() is read again for the message, so it reflects the same rows that
         // were saved.
+        bool requested;
+        try { requested = Lines().Any(l => Sales.IsProvider(l.Mode) && !l.DoneNow); }
+        catch (InventoryException) { requested = false; }
         if (Run(() => Sales.Return(_tranId, Kind, Kind == "AMOUNT" ? null : Quantities(), Kind == "AMOUNT" ? Num(_amount, "Amount") : 0,
             Lines(), _reason.Text, _token, true), "Refund recorded." +
-            (Lines().Any(l => Sales.IsProvider(l.Mode) && !l.DoneNow) ? " The UPI / card refund is REQUESTED: confirm it in REFUND STATUS when the provider has paid it back." : "")))
+            (requested ? " The UPI / card refund is REQUESTED: confirm it in REFUND STATUS when the provider has paid it back." : "")))
         {
             Close();
         }
