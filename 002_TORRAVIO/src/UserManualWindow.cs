@@ -77,8 +77,8 @@ public class UserManualWindow : FormWindow
 		Content = grid;
 
 		// Selecting the first chapter raises SelectionChanged, so the first chapter is shown on
-		// open; an empty manual shows nothing.
-		Loaded += (o, e) => { if (_toc.Items.Count > 0) _toc.SelectedIndex = 0; };
+		// open unless a chapter was already chosen; an empty manual shows nothing.
+		Loaded += (o, e) => { if (_toc.Items.Count > 0 && _toc.SelectedIndex < 0) _toc.SelectedIndex = 0; };
 	}
 
 	internal List<Chapter> Chapters { get; }
@@ -140,7 +140,7 @@ public class UserManualWindow : FormWindow
 			if (line.StartsWith("## "))
 				doc.Blocks.Add(Heading(line.Substring(3), 18));
 			else if (Regex.Match(line, @"^!\[(.+?)\]\((.+?)\)$") is { Success: true } img)
-				doc.Blocks.AddRange(Image(img.Groups[1].Value, img.Groups[2].Value));
+				doc.Blocks.AddRange(Image(img.Groups[2].Value, img.Groups[1].Value));
 			else if (numbered || bulleted)
 			{
 				var marker = numbered ? TextMarkerStyle.Decimal : TextMarkerStyle.Disc;
