@@ -150,11 +150,14 @@ namespace TORRAVIO
 
         void dgvSaleRegister_DoubleClick(object sender, EventArgs e)
         {
-            // Reads the first selected cell; Convert.ToInt32 fails on the totals row, whose ID
-            // cell is empty.
+            // Reads the first selected cell; the totals row, whose ID cell is empty, opens
+            // nothing.
             int r1 = dgvSaleRegister.SelectedCells[0].RowIndex;
 
-            ID = Convert.ToInt32(dgvSaleRegister.Rows[r1].Cells[0].Value.ToString());
+            if (!int.TryParse(Convert.ToString(dgvSaleRegister.Rows[r1].Cells[0].Value), out ID))
+            {
+                return;
+            }
             trantype = Convert.ToInt32(dgvSaleRegister.Rows[r1].Cells[4].Value.ToString());
             // Only Trantype 2 rows are loaded above, so the Trantype 3 branch opens only if the
             // query widens.
