@@ -142,8 +142,10 @@ namespace TORRAVIO
 
         void dgvSaleRegister_DoubleClick(object sender, EventArgs e)
         {
-            // On the totals row the ID cell is empty and the conversion fails.
+            // On the totals row the ID cell is empty, so nothing is opened.
             int r1 = dgvSaleRegister.SelectedCells[0].RowIndex;
+            if (string.IsNullOrEmpty(Convert.ToString(dgvSaleRegister.Rows[r1].Cells[0].Value)))
+                return;
 
             ID = Convert.ToInt32(dgvSaleRegister.Rows[r1].Cells[0].Value.ToString());
             trantype = Convert.ToInt32(dgvSaleRegister.Rows[r1].Cells[4].Value.ToString());
