@@ -60,16 +60,16 @@ namespace TORRAVIO
         }
 
         /// <summary>
-        /// This fills the grid with the bills of one day, followed by a summary row.
+        /// This fills the grid with the bills of the From to To range, followed by a summary row.
         /// </summary>
         private void ShowReport()
         {
             string FromDate = Convert.ToDateTime(this.txtDate.Text).ToString("MMM/dd/yyyy");
             string Todate = Convert.ToDateTime(this.txtDateTo.Text).ToString("MMM/dd/yyyy");
             double totalSale = 0.0;
-            // This matches bills whose BillDate equals the From date and whose Trantype is 2 or 3.
-            // Txtdateto does not affect this query.
-            DataTable dt = Util.SelectParticular("tblTranmaster", "ID,BillNo,BillDate,GrandTotal,Trantype", " BillDate = #" + FromDate + "# and Trantype in(2,3)");
+            // This matches bills whose BillDate lies from the From date to the To date, both ends
+            // inclusive, and whose Trantype is 2 or 3.
+            DataTable dt = Util.SelectParticular("tblTranmaster", "ID,BillNo,BillDate,GrandTotal,Trantype", "(BillDate >= #" + FromDate + "# and BillDate <= #" + Todate + "#) and Trantype in(2,3)");
             if (dt.Rows.Count > 0)
             {
                 DataTable dbRpt;
@@ -185,6 +185,8 @@ namespace TORRAVIO
         private void dgvSaleRegister_DoubleClick(object sender, EventArgs e)
         {
             int selRow = dgvSaleRegister.SelectedCells[0].RowIndex;
+            if (string.IsNullOrEmpty(Convert.ToString(dgvSaleRegister.Rows[selRow].Cells[0].Value)))
+                return;
             ID = Convert.ToInt32(dgvSaleRegister.Rows[selRow].Cells[0].Value.ToString());
             trantype = Convert.ToInt32 (dgvSaleRegister.Rows[selRow].Cells[4].Value.ToString ());
             if ( trantype == 2)
