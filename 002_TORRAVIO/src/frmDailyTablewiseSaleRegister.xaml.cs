@@ -178,6 +178,8 @@ namespace TORRAVIO
         private void dgvSaleRegister_DoubleClick(object sender, EventArgs e)
         {
             int selRow = dgvSaleRegister.SelectedCells[0].RowIndex;
+            if (string.IsNullOrEmpty(Convert.ToString(dgvSaleRegister.Rows[selRow].Cells[0].Value)) || string.IsNullOrEmpty(Convert.ToString(dgvSaleRegister.Rows[selRow].Cells[4].Value)))
+                return;
             ID = Convert.ToInt32(dgvSaleRegister.Rows[selRow].Cells[0].Value.ToString());
             trantype = Convert.ToInt32(dgvSaleRegister.Rows[selRow].Cells[4].Value.ToString());
             if (trantype == 2)
