@@ -187,6 +187,10 @@ namespace TORRAVIO
         private void dgvSaleRegister_DoubleClick(object sender, EventArgs e)
         {
             int b = dgvSaleRegister.SelectedCells[0].RowIndex;
+            if (string.IsNullOrEmpty(Convert.ToString(dgvSaleRegister.Rows[b].Cells[0].Value)))
+            {
+                return;
+            }
             // Cells 0 and 4 are the hidden ID and TranType columns. Their order must match the
             // columns added in ShowReport.
             ID = Convert.ToInt32(dgvSaleRegister.Rows[b].Cells[0].Value.ToString());
