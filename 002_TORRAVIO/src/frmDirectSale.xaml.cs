@@ -802,6 +802,7 @@ namespace TORRAVIO
             }
             catch (Exception)
             {
+                subtotal = 0;
             }
         }
 
@@ -1148,7 +1149,7 @@ namespace TORRAVIO
             }
             catch (Exception ex)
             {
-                if (tran != null) { tran.Rollback(); }
+                if (tran != null) { try { tran.Rollback(); } catch { } }
                 var inv = ex as InventoryException;
                 MessageBox.Show(inv != null ? inv.Message : "The transaction failed due to an error");
             }
