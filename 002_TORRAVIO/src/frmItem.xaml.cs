@@ -133,6 +133,11 @@ namespace TORRAVIO
                 txtRate.Focus();
                 return "Enter Rate";
             }
+            if (txtDiscount.Text.Trim() != "" && !double.TryParse(txtDiscount.Text.Trim(), out _))
+            {
+                txtDiscount.Focus();
+                return "Enter a valid discount";
+            }
             if (txtGroupName.Text.Trim() == "")
             {
                 txtGroupName.Focus();
