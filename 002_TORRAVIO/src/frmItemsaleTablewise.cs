@@ -132,26 +132,26 @@ namespace TORRAVIO
                 DataTable dt = new DataTable();
                 if (ItemId != 0 && TblID == 0)
                 {
-                    da = new OleDbDataAdapter("select T.ID,I.ItemName,TD.Qty as Qty,TB.TableName,T.BillNo,T.Billdate,T.trantype  from tblTranmaster as T,tblTranDetail as TD,tblItem as I ,tblTableName as TB  where  T.ID=TD.Tranid and TD.ItemID=I.ID  and I.ID=" + ItemId.ToString() + " and  T.tableIDno=  TB.ID and (T.BillDate >= #" + s + "# and T.BillDate <= #" + s1 + "#) and T.Trantype in(3) union select T.ID,I.ItemName,TD.Qty as Qty,' ' as Tablename,T.BillNo,T.Billdate,T.trantype  from tblTranmaster as T,tblTranDetail as TD,tblItem as I   where  T.ID=TD.Tranid and TD.ItemID=I.ID  and I.ID=" + ItemId.ToString() + " and  (T.BillDate >= #" + s + "# and T.BillDate <= #" + s1 + "#) and T.Trantype in(2)", Util.CON);
+                    da = new OleDbDataAdapter("select T.ID,I.ItemName,TD.Qty as Qty,TB.TableName,T.BillNo,T.Billdate,T.trantype  from tblTranmaster as T,tblTranDetail as TD,tblItem as I ,tblTableName as TB  where  T.ID=TD.Tranid and TD.ItemID=I.ID  and I.ID=" + ItemId.ToString() + " and  T.tableIDno=  TB.ID and (T.BillDate >= #" + s + "# and T.BillDate <= #" + s1 + "#) and T.Trantype in(3) union all select T.ID,I.ItemName,TD.Qty as Qty,' ' as Tablename,T.BillNo,T.Billdate,T.trantype  from tblTranmaster as T,tblTranDetail as TD,tblItem as I   where  T.ID=TD.Tranid and TD.ItemID=I.ID  and I.ID=" + ItemId.ToString() + " and  (T.BillDate >= #" + s + "# and T.BillDate <= #" + s1 + "#) and T.Trantype in(2)", Util.CON);
                     
                 }
                 else if (ItemId != 0 && TblID != 0)
                 {
                     // When a table is chosen, direct sales (trantype 2) are also filtered on
                     // TableIDNo, not just table sales.
-                    da = new OleDbDataAdapter("select T.ID,I.ItemName,TD.Qty as Qty,TB.TableName,T.BillNo,T.Billdate,T.trantype  from tblTranmaster as T,tblTranDetail as TD,tblItem as I ,tblTableName as TB  where  T.ID=TD.Tranid and TD.ItemID=I.ID  and I.ID=" + ItemId.ToString() + " and  T.tableIDno=TB.ID and TB.ID=" + TblID.ToString() + "and (T.BillDate >= #" + s + "# and T.BillDate <= #" + s1 + "#) and T.Trantype in(3) union select T.ID,I.ItemName,TD.Qty as Qty,' ' as Tablename,T.BillNo,T.Billdate,T.trantype  from tblTranmaster as T,tblTranDetail as TD,tblItem as I   where  T.ID=TD.Tranid and TD.ItemID=I.ID  and I.ID=" + ItemId.ToString() + " and T.TableIDNo=" + TblID.ToString()+ " and (T.BillDate >= #" + s + "# and T.BillDate <= #" + s1 + "#)  and T.Trantype in(2)", Util.CON);
+                    da = new OleDbDataAdapter("select T.ID,I.ItemName,TD.Qty as Qty,TB.TableName,T.BillNo,T.Billdate,T.trantype  from tblTranmaster as T,tblTranDetail as TD,tblItem as I ,tblTableName as TB  where  T.ID=TD.Tranid and TD.ItemID=I.ID  and I.ID=" + ItemId.ToString() + " and  T.tableIDno=TB.ID and TB.ID=" + TblID.ToString() + "and (T.BillDate >= #" + s + "# and T.BillDate <= #" + s1 + "#) and T.Trantype in(3) union all select T.ID,I.ItemName,TD.Qty as Qty,' ' as Tablename,T.BillNo,T.Billdate,T.trantype  from tblTranmaster as T,tblTranDetail as TD,tblItem as I   where  T.ID=TD.Tranid and TD.ItemID=I.ID  and I.ID=" + ItemId.ToString() + " and T.TableIDNo=" + TblID.ToString()+ " and (T.BillDate >= #" + s + "# and T.BillDate <= #" + s1 + "#)  and T.Trantype in(2)", Util.CON);
                 }
                 else if (ItemId == 0 && TblID == 0)
                 {
-                    // UNION drops rows that are identical in every selected column. So two equal
-                    // lines for the same item on one bill show as one row.
-                    da = new OleDbDataAdapter("select T.ID,I.ItemName,TD.Qty as Qty,TB.TableName,T.BillNo,T.Billdate,T.trantype  from tblTranmaster as T,tblTranDetail as TD,tblItem as I ,tblTableName as TB  where  T.ID=TD.Tranid and TD.ItemID=I.ID and  T.tableIDno=TB.ID and (T.BillDate >= #" + s + "# and T.BillDate <= #" + s1 + "#) and T.Trantype in(3) union " +
+                    // UNION ALL keeps rows that are identical in every selected column. So two equal
+                    // lines for the same item on one bill show as two rows.
+                    da = new OleDbDataAdapter("select T.ID,I.ItemName,TD.Qty as Qty,TB.TableName,T.BillNo,T.Billdate,T.trantype  from tblTranmaster as T,tblTranDetail as TD,tblItem as I ,tblTableName as TB  where  T.ID=TD.Tranid and TD.ItemID=I.ID and  T.tableIDno=TB.ID and (T.BillDate >= #" + s + "# and T.BillDate <= #" + s1 + "#) and T.Trantype in(3) union all " +
                         " select T.ID,I.ItemName,TD.Qty as Qty,' ' as Tablename,T.BillNo,T.Billdate,T.trantype  from tblTranmaster as T,tblTranDetail as TD,tblItem as I   where  T.ID=TD.Tranid and TD.ItemID=I.ID   and (T.BillDate >= #" + s + "# and T.BillDate <= #" + s1 + "#)  and T.Trantype in(2)", Util.CON);
                 }
 
                 else if(ItemId==0&& TblID !=0)
                 {
-                    da=new OleDbDataAdapter("select T.ID,I.ItemName,TD.Qty as Qty,TB.TableName,T.BillNo,T.Billdate,T.trantype  from tblTranmaster as T,tblTranDetail as TD,tblItem as I ,tblTableName as TB  where  T.ID=TD.Tranid and TD.ItemID=I.ID and  T.tableIDno=TB.ID and (T.BillDate >= #" + s + "# and T.BillDate <= #" + s1 + "#) and T.TableIDNO=" + TblID.ToString() + " and  T.Trantype in(3) union " +
+                    da=new OleDbDataAdapter("select T.ID,I.ItemName,TD.Qty as Qty,TB.TableName,T.BillNo,T.Billdate,T.trantype  from tblTranmaster as T,tblTranDetail as TD,tblItem as I ,tblTableName as TB  where  T.ID=TD.Tranid and TD.ItemID=I.ID and  T.tableIDno=TB.ID and (T.BillDate >= #" + s + "# and T.BillDate <= #" + s1 + "#) and T.TableIDNO=" + TblID.ToString() + " and  T.Trantype in(3) union all " +
                         " select T.ID,I.ItemName,TD.Qty as Qty,' ' as Tablename,T.BillNo,T.Billdate,T.trantype  from tblTranmaster as T,tblTranDetail as TD,tblItem as I   where  T.ID=TD.Tranid and TD.ItemID=I.ID   and (T.BillDate >= #" + s + "# and T.BillDate <= #" + s1 + "#)and T.TableIDNO="+ TblID.ToString() + "  and T.Trantype in(2)", Util.CON);
                 }
 
@@ -161,8 +161,8 @@ namespace TORRAVIO
    
 
                 dt = new DataTable();
-                // If no branch assigned da, this throws and the empty catch below ends the report
-                // without a message.
+                // If no branch assigned da, this throws and the catch below ends the report
+                // with the error message.
                 da.Fill(dt);
                 if (dt.Rows.Count > 0)
                 {
@@ -191,7 +191,7 @@ namespace TORRAVIO
                         dt1.Rows[dt1.Rows.Count - 1]["Bill No"] = dt.Rows[i][4].ToString();
                         dt1.Rows[dt1.Rows.Count - 1]["Trantype"] = dt.Rows[i][6].ToString();
                         // A Qty that is not numeric throws here. The catch then abandons the whole
-                        // report without a message.
+                        // report and shows the error message.
                         TotalWaiterSale += Convert.ToDouble(dt.Rows[i][2].ToString());
                     }
 
@@ -217,7 +217,7 @@ namespace TORRAVIO
 
             }
             catch (Exception ex)
-            { }
+            { MessageBox.Show(ex.Message); }
 
         }
         #endregion
@@ -334,6 +334,8 @@ namespace TORRAVIO
         private void dgvSaleRegister_DoubleClick(object sender, EventArgs e)
         {
             int nrow = dgvSaleRegister.SelectedCells[0].RowIndex;
+            if (string.IsNullOrEmpty(Convert.ToString(dgvSaleRegister.Rows[nrow].Cells[0].Value)))
+                return;
             ID = Convert.ToInt32(dgvSaleRegister.Rows[nrow].Cells[0].Value.ToString());
             trantype = Convert.ToInt32(dgvSaleRegister.Rows[nrow].Cells[6].Value.ToString());
             if (trantype == 2)
