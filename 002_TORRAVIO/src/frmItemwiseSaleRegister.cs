@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -54,8 +55,8 @@ namespace TORRAVIO
         /// </summary>
         private void ShowReport()
          {
-             string s = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy");
-             string s1 = Convert.ToDateTime(txtDateTo.Text).ToString("MMM/dd/yyyy");
+             string s = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy", CultureInfo.InvariantCulture);
+             string s1 = Convert.ToDateTime(txtDateTo.Text).ToString("MMM/dd/yyyy", CultureInfo.InvariantCulture);
 
              // Column 0 is Itemid, which the double-click reads. Grouping by ID and name yields
              // one row per item.
@@ -106,8 +107,8 @@ namespace TORRAVIO
                 String itemname = dgvSaleRegister.Rows[nrow].Cells[1].Value.ToString();
                 // The drill-down dates use a numeric month, while ShowReport uses an abbreviated
                 // one. Both go into # literals.
-                string d = Convert.ToDateTime(txtDate.Text).ToString("MM/dd/yyyy");
-                string d1 = Convert.ToDateTime(txtDateTo.Text).ToString("MM/dd/yyyy");
+                string d = Convert.ToDateTime(txtDate.Text).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
+                string d1 = Convert.ToDateTime(txtDateTo.Text).ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
 
 
                 // Inner joins mean only bills with a matching waiter appear, and table sales also
