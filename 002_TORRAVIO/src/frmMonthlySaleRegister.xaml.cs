@@ -206,8 +206,8 @@ namespace TORRAVIO
             double grandamount = 0;
             DataTable dt;
             // The date literals use MM/dd/yyyy inside # delimiters, and only bills of trantype 2
-            // or 3 with isvoid=0 are read here, whatever the window title.
-            dt = Util.SelectParticular("tblTranmaster  t, tbltrandetail d", "t.ID,BillNo,BillDate,sum(d.rate),sum(d.discountamount),sum(d.taxamount),GrandTotal,Trantype", "(BillDate >= #" + fromdate + "# and BillDate <= #" + todate + "#) and Trantype in(2,3) and isvoid=0 and t.id=d.tranid group by  t.ID,BillNo,BillDate,GrandTotal,Trantype");
+            // or 3 whose isvoid matches isVoid are read here.
+            dt = Util.SelectParticular("tblTranmaster  t, tbltrandetail d", "t.ID,BillNo,BillDate,sum(d.rate),sum(d.discountamount),sum(d.taxamount),GrandTotal,Trantype", "(BillDate >= #" + fromdate + "# and BillDate <= #" + todate + "#) and Trantype in(2,3) and isvoid=" + isVoid.ToString() + " and t.id=d.tranid group by  t.ID,BillNo,BillDate,GrandTotal,Trantype");
             if (dt.Rows.Count > 0)
             {
                 DataTable dt1 = new DataTable();
@@ -225,6 +225,7 @@ namespace TORRAVIO
                     dt1.Rows[dt1.Rows.Count - 1]["ID"] = dt.Rows[i][0].ToString();
                     dt1.Rows[dt1.Rows.Count - 1]["Bill No"] = dt.Rows[i][1].ToString();
                     string[] d = dt.Rows[i][2].ToString().Split(' ');
+                    dt1.Rows[dt1.Rows.Count - 1]["Bill Date"] = d[0];
                     dt1.Rows[dt1.Rows.Count - 1]["rate"] = dt.Rows[i][3].ToString();
                     dt1.Rows[dt1.Rows.Count - 1]["discountamount"] = dt.Rows[i][4].ToString();
                     dt1.Rows[dt1.Rows.Count - 1]["taxamount"] = dt.Rows[i][5].ToString();
@@ -235,6 +236,7 @@ namespace TORRAVIO
                 // The totals row must stay last, because the red styling below picks it by its
                 // index, dt1.Rows.Count - 1.
                 dt1.Rows.Add();
+                tBill = dt.Rows.Count;
                 dt1.Rows[dt1.Rows.Count - 1]["Bill No"] = "Total Bills: " + tBill.ToString();
                 dt1.Rows[dt1.Rows.Count - 1]["Grand Total"] = "Total Sale: " + grandamount.ToString("0.00");
 
@@ -274,6 +276,8 @@ namespace TORRAVIO
                     // The viewer gets one comma-joined string of from date, to date, grand amount,
                     // bill count and month-year, so the order of these parts must match what it
                     // splits.
+                    grandamount = Convert.ToDouble(dt1.Compute("Sum([Grand Total])", string.Empty));
+                    tBill = dt1.Rows.Count;
                     string parameter = txtDate.Text + "," + txtDateTo.Text + "," + grandamount + "," + tBill.ToString()+ "," + mname + "-" + txtYear.Text.Trim();
                     frmReportviewer r1 = new frmReportviewer(dt1, parameter, "Monthly Sale Register");
                     r1.ShowDialog();
@@ -297,7 +301,7 @@ namespace TORRAVIO
                 DataTable dt;
                 // These date literals use the MMM/dd/yyyy form, unlike the MM/dd/yyyy form used in
                 // ShowReport and print.
-                dt = Util.SelectParticular("tblTranmaster  t, tbltrandetail d", "t.ID,BillNo as [Bill No],BillDate as [Bill Date],SUM(AMOUNT) as SUBTOTAL,serv as serviceschgs,SUM(D.DisCOUNTAMOUNT) as [Discount Amount],pointamt as [POINT AMOUNT],sum(d.CGSTAmt+d.SGSTAmt)+((serv*5)/100) as [GST Amount],SUM(d.IGSTAmt) AS VATAMOUNT,(t.GRANDTOTAL) as [Grand Total],Trantype" + KotTax.RegisterOtherSql + "", "(BillDate >= #" + fromdate + "# and BillDate <= #" + todate + "#) and Trantype in(2,3) and t.id=d.tranid  group by  t.ID,BillNo,BillDate,GrandTotal,PaymentMode,TRANTYPE,pointamt,serv");
+                dt = Util.SelectParticular("tblTranmaster  t, tbltrandetail d", "t.ID,BillNo as [Bill No],BillDate as [Bill Date],SUM(AMOUNT) as SUBTOTAL,serv as serviceschgs,SUM(D.DisCOUNTAMOUNT) as [Discount Amount],pointamt as [POINT AMOUNT],sum(d.CGSTAmt+d.SGSTAmt)+((serv*5)/100) as [GST Amount],SUM(d.IGSTAmt) AS VATAMOUNT,(t.GRANDTOTAL) as [Grand Total],Trantype" + KotTax.RegisterOtherSql + "", "(BillDate >= #" + fromdate + "# and BillDate <= #" + todate + "#) and Trantype in(2,3) and t.id=d.tranid and isvoid=" + isVoid.ToString() + " group by  t.ID,BillNo,BillDate,GrandTotal,PaymentMode,TRANTYPE,pointamt,serv");
                 if (dt.Rows.Count > 0)
                 {
                     // The values must follow the SELECT column order, with ID and Bill Date null
