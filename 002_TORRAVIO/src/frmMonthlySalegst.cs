@@ -251,6 +251,7 @@ namespace TORRAVIO
                     dt.Rows.Add();
                     dt.Rows[dt.Rows.Count - 1]["ID"] = dtExpense.Rows[i][0].ToString();
                     dt.Rows[dt.Rows.Count - 1]["Bill No"] = dtExpense.Rows[i][1].ToString();
+                    dt.Rows[dt.Rows.Count - 1]["Bill Date"] = dtExpense.Rows[i][2].ToString().Split(' ')[0];
                     dt.Rows[dt.Rows.Count - 1]["rate"] = dtExpense.Rows[i][3].ToString();
                     dt.Rows[dt.Rows.Count - 1]["discountamount"] = dtExpense.Rows[i][4].ToString();
                     dt.Rows[dt.Rows.Count - 1]["taxamount"] = dtExpense.Rows[i][5].ToString();
@@ -264,6 +265,7 @@ namespace TORRAVIO
                 // The totals row is appended after all bill rows. The colouring below relies on it
                 // being the last row.
                 dt.Rows.Add();
+                tBill = dtExpense.Rows.Count;
                 dt.Rows[dt.Rows.Count - 1]["Bill No"] = "Total Bills: " + tBill.ToString();
                 dt.Rows[dt.Rows.Count - 1]["Grand Total"] = "Total Sale: " + F.ToString("0.00");
 
@@ -323,8 +325,8 @@ namespace TORRAVIO
                         string[] str = dtExpense.Rows[i][2].ToString().Split(' ');
                         dt.Rows[dt.Rows.Count - 1]["Bill Date"] = str[0];
                         dt.Rows[dt.Rows.Count - 1]["Rate"] = dtExpense.Rows[i][3].ToString();
-                        dt.Rows[dt.Rows.Count - 1]["discountamount"] = dtExpense.Rows[i][4].ToString();
-                        dt.Rows[dt.Rows.Count - 1]["taxamount"] = dtExpense.Rows[i][5].ToString();
+                        dt.Rows[dt.Rows.Count - 1]["discountamount"] = dtExpense.Rows[i]["DiscountAmount"].ToString();
+                        dt.Rows[dt.Rows.Count - 1]["taxamount"] = dtExpense.Rows[i]["TaxAmount"].ToString();
                         dt.Rows[dt.Rows.Count - 1]["STaxAmt"] = dtExpense.Rows[i]["STaxAmt"].ToString();
                         dt.Rows[dt.Rows.Count - 1]["SubTotal"] = dtExpense.Rows[i]["SubTotal"];
                         dt.Rows[dt.Rows.Count - 1]["Grand Total"] = dtExpense.Rows[i]["GrandTotal"].ToString();
@@ -339,6 +341,7 @@ namespace TORRAVIO
                     string m = System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.GetMonthName(Month);
                     // The viewer receives one comma-joined string in this order: from date, to
                     // date, total sale, bill count, then month name and year.
+                    tBill = dtExpense.Rows.Count;
                     string dateandrecords = txtDate.Text + "," + txtDateTo.Text + "," + F.ToString() + "," + tBill.ToString() + "," + m + "-" + txtYear.Text.Trim();
                     frmReportviewer noofrecords = new frmReportviewer(dt, dateandrecords, "Monthly Sale Register");
                     noofrecords.ShowDialog();
@@ -370,6 +373,7 @@ namespace TORRAVIO
                 // added to the 5% column, so serv 200 adds 10. SubTotal is shown as disamt plus
                 // the stored SubTotal, and the stored SubTotal is shown as the taxable amount.
                 string query = "select  t.ID,t.BillNo,t.BillDate,(t.disamt+t.SubTotal) as SubTotal,serv as serviceschgs,t.disamt as DiscountAmount,t.SubTotal  AS TaxAbleAmount, fiveper+((serv*5)/100) as  [GST 5%],     twper as  [GST 12%],etper as  [GST 18%],twtper as  [GST 28%],Vatamount, Round((t.GrandTotal),1) as GrandTotal from  (select tranid, sum((iif ( cgstper  = 2.5,   (cgstamt +sgstamt) , 0))) as fiveper , sum((iif ( cgstper = 6,   (cgstamt +sgstamt), 0))) as twper, sum((iif ( cgstper = 9,   (cgstamt +sgstamt), 0))) as etper,sum((iif ( cgstper = 14,  (cgstamt +sgstamt) , 0))) as twtper , sum( igstamt) as Vatamount  , sum(rate*qty) as tbillamt from tbltrandetail  group by tranid) as d, tbltranmaster as t where   t.Trantype in(2,3)  and t.id = d.tranid and (t.BillDate >= #" + Fdate + "# and t.BillDate <= #" + Ldate + "#)";
+                query += " and t.isvoid=0";
                 da = new OleDbDataAdapter(query, Util.CON);
                 da.Fill(dt);
 
