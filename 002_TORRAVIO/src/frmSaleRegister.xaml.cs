@@ -71,8 +71,8 @@ namespace TORRAVIO
 
         private void ShowReport()
         {
-             string fdate = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy");
-             string tdate = Convert.ToDateTime(txtDateTo.Text).ToString("MMM/dd/yyyy");
+             string fdate = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+             string tdate = Convert.ToDateTime(txtDateTo.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             double amt = 0;
             // The dates are written in a month-name format between # delimiters. Both bounds are
             // inclusive, and only transaction types 2 and 3 are listed.
@@ -192,8 +192,10 @@ namespace TORRAVIO
             if (dgvSaleRegister.Rows.Count > 0)
             {
                 // The selected row's hidden columns 0 (ID) and 4 (TranType) identify the bill. The
-                // summary row has an empty ID, so converting it throws.
+                // summary row has an empty ID, so it is skipped.
                 int rowindex = dgvSaleRegister.SelectedCells[0].RowIndex;
+                if (Convert.ToString(dgvSaleRegister.Rows[rowindex].Cells[0].Value) == "")
+                    return;
                 ID = Convert.ToInt32(dgvSaleRegister.Rows[rowindex].Cells[0].Value.ToString());
                 trantype = Convert.ToInt32(dgvSaleRegister.Rows[rowindex].Cells[4].Value.ToString());
 
