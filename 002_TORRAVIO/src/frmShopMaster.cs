@@ -93,19 +93,16 @@ namespace TORRAVIO
                     if (btnSave.Text == "Save")
                     {
                         str = "insert into tblShopMaster([Shop],[AddressLine1],[AddressLine2],[AddressLine3],[Contact_No],[Email-ID])Values('" + Util.FixQuotes(txtShop.Text) + "','" + Util.FixQuotes(txtAddressline1.Text) + "','" + Util.FixQuotes(txtAddressLine2.Text) + "','" + Util.FixQuotes(txtAddressline3.Text) + "','" + Util.FixQuotes(txtContactNo.Text) + "','" + Util.FixQuotes(txtMail.Text) + "')";
-                        str = Util.MultipleTransactions(str);
                         RetrieveData();
                     }
                     else
                     {
                         str = "Update tblShopMaster set [Shop]= '" + Util.FixQuotes(txtShop.Text) + "',[AddressLine1]='" + Util.FixQuotes(txtAddressline1.Text) + "',[AddressLine2]='" + Util.FixQuotes(txtAddressLine2.Text) + "',[AddressLine3]='" + Util.FixQuotes(txtAddressline3.Text) + "',[Contact_No]='" + Util.FixQuotes(txtContactNo.Text) + "',[Email-ID]='" + Util.FixQuotes(txtMail.Text) + "' WHERE ID =" + iWareHouseiD.ToString();
                     }
-                    // In the insert branch the insert result is passed here again as SQL text, so
-                    // this call runs for both branches.
+                    // This call runs the statement built by either branch.
                     str = Util.MultipleTransactions(str);
-                    // Any non-empty result counts as success here, unlike the other screens which
-                    // compare with "Successfull".
-                    if (str != "")
+                    // Only a "Successfull" result counts as success, as on the other screens.
+                    if (str == "Successfull")
                     {
                         MessageBox.Show("Data saved successfully");
                         re_fresh();
@@ -165,13 +162,19 @@ namespace TORRAVIO
             txtAddressline3.Clear();
             txtContactNo.Clear();
             txtShop.Clear();
+            iWareHouseiD = 0;
+            btnSave.Text = "Save";
+            btnClear.Text = "Clear";
         }
 
         private void dgvWareHouseData_CellDoubleClick(object sender, DataGridViewCellEventArgs e)
         {
+            if (e.RowIndex < 0 || dgvWareHouseData.Rows[e.RowIndex].IsNewRow)
+            {
+                return;
+            }
             iWareHouseiD = 0;
-            // The ID is converted through Int16, so IDs above 32767 throw here.
-            iWareHouseiD = System.Convert.ToInt16(dgvWareHouseData.Rows[e.RowIndex].Cells[0].Value);
+            iWareHouseiD = System.Convert.ToInt32(dgvWareHouseData.Rows[e.RowIndex].Cells[0].Value);
             txtShop.Text = dgvWareHouseData.Rows[e.RowIndex].Cells[1].Value.ToString();
             txtAddressline1.Text = dgvWareHouseData.Rows[e.RowIndex].Cells[2].Value.ToString();
             txtAddressLine2.Text = dgvWareHouseData.Rows[e.RowIndex].Cells[3].Value.ToString();
@@ -187,16 +190,16 @@ namespace TORRAVIO
 
         public void Cancel(int Flag)
         {
-            // After a double-click the button reads "Cancel", so this opens a new modal copy of
-            // the screen instead of just clearing the fields.
+            // After a double-click the button reads "Cancel", so this clears the fields and
+            // reloads the grid to restore the removed row.
             if (btnClear.Text == "Clear")
             {
                 re_fresh();
             }
             else
             {
-                frmShopMaster frmShopMaster = new frmShopMaster();
-                frmShopMaster.ShowDialog();
+                re_fresh();
+                RetrieveData();
             }
         }
 
