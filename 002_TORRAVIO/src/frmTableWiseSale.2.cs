@@ -507,8 +507,7 @@ namespace TORRAVIO
         {
             try
             {
-                // When a mobile number is already set, the new balance is rounded but then dropped
-                // and nothing is saved. Only the else path writes to tblClient.
+                // Both paths round the new balance and write it to tblClient.
                 if (iCustomeMobileNo != "")
                 {
                     string NewTotal = string.Empty;
@@ -525,13 +524,14 @@ namespace TORRAVIO
                         double Total = Convert.ToDouble((dtClient.Rows[0][0]));
                         if (txtRedemPoint.Text != "")
                         {
-                            Math.Round(Total - Amt + CurrentTotalPoint, MidpointRounding.AwayFromZero).ToString("0.00");
+                            NewTotal = Math.Round(Total - Amt + CurrentTotalPoint, MidpointRounding.AwayFromZero).ToString("0.00");
                         }
                         else
                         {
-                            Math.Round(Total + CurrentTotalPoint, MidpointRounding.AwayFromZero).ToString("0.00");
+                            NewTotal = Math.Round(Total + CurrentTotalPoint, MidpointRounding.AwayFromZero).ToString("0.00");
                         }
                     }
+                    Inventory.Db.Run(db => db.Exec("Update tblClient set [RedemPoint] =? where [ContactMobile] = ?", NewTotal, iCustomeMobileNo ?? ""));
                 }
                 else
                 {
