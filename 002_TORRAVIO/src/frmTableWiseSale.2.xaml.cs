@@ -435,6 +435,15 @@ namespace TORRAVIO
 							// label.
 							if (lblCustomerName.Text == "")
 							{
+								if (iLOP > 0)
+								{
+									Cmd = new OleDbCommand("delete from tblTranMasterp where 1=1", Util.CON);
+									Cmd.Transaction = tran;
+									Cmd.ExecuteNonQuery();
+									Cmd = new OleDbCommand("delete from tblTranDetailp where 1=1", Util.CON);
+									Cmd.Transaction = tran;
+									Cmd.ExecuteNonQuery();
+								}
 								insertTranmasterP();
 
 								if (btnSave.Text == "&Update")
@@ -473,7 +482,15 @@ namespace TORRAVIO
 				// Rolls back only an open transaction; one that was already committed for an
 				// earlier pass stays in the tables.
 				if (tran != null)
-					tran.Rollback();
+				{
+					try
+					{
+						tran.Rollback();
+					}
+					catch (InvalidOperationException)
+					{
+					}
+				}
 				MessageBox.Show(Ex.ToString());
 
 				return;
