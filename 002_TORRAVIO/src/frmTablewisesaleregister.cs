@@ -186,6 +186,8 @@ namespace TORRAVIO
         {
             // No row-count check is made here, so with an empty grid SelectedCells[0] throws.
             int rowindex = dgvSaleRegister.SelectedCells[0].RowIndex;
+            if (Convert.ToString(dgvSaleRegister.Rows[rowindex].Cells[0].Value) == "")
+                return;
             ID = Convert.ToInt32(dgvSaleRegister.Rows[rowindex].Cells[0].Value.ToString());
             trantype = Convert.ToInt32(dgvSaleRegister.Rows[rowindex].Cells[4].Value.ToString());
 
