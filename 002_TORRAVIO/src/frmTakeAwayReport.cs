@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using TORRAVIO.Controls;
 using TORRAVIO.Data;
 using RoutedEventArgs = System.Windows.RoutedEventArgs;
@@ -174,11 +175,11 @@ namespace TORRAVIO
                 }
                 if (chkDateWise.IsChecked == true)
                 {
-                    // Dates are put in the text as short-date strings between # marks. The result
-                    // therefore follows the current culture's date format. Example: 5 March 2024
-                    // becomes #3/5/2024# under en-US.
-                    string dt1 = dtStartDate.Value.ToShortDateString();
-                    string dt2 = dtDateFrom.Value.ToShortDateString();
+                    // Dates are put in the text as month/day/year strings between # marks. The result
+                    // is the same under every culture. Example: 5 March 2024
+                    // becomes #03/05/2024#.
+                    string dt1 = dtStartDate.Value.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
+                    string dt2 = dtDateFrom.Value.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
 
                     // "and" is added only when a clause already exists, so a date-only filter
                     // starts the condition.
@@ -200,8 +201,8 @@ namespace TORRAVIO
                 // closed by "Status = 0". Cancelled orders are the rows whose Status is 0.
                 if (chkDateWise.IsChecked == true)
                 {
-                    string dt1 = dtStartDate.Value.ToShortDateString();
-                    string dt2 = dtDateFrom.Value.ToShortDateString();
+                    string dt1 = dtStartDate.Value.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
+                    string dt2 = dtDateFrom.Value.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
                     if (chkSelf.IsChecked == true || chkDelivaryOrder.IsChecked == true)
                     {
                         if (chkSelf.IsChecked == true)
