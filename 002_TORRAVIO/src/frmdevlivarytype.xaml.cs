@@ -66,6 +66,9 @@ public partial class frmDevlivaryType : global::TORRAVIO.Controls.FormWindow {
         }
 
         private void dgvDelivaryType_CellDoubleClick(object sender, TORRAVIO.Controls.DataGridViewCellEventArgs e) {
+            if (e.RowIndex < 0) {
+                return;
+            }
             txtDelivarytype.Text = dgvDelivaryType.Rows[e.RowIndex].Cells[0].Value.ToString();
         }
 
