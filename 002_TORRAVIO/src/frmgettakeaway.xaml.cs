@@ -1,6 +1,8 @@
 using System;
 using System.Data;
 using System.Linq;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -24,6 +26,7 @@ namespace TORRAVIO
         string supdateStatus;
         int irowsIndex = 0;
         string sCustomerno;
+        private readonly HashSet<ComboBox> wiredCombos = new HashSet<ComboBox>();
 
         public frmGetTakeAway()
         {
@@ -180,9 +183,8 @@ namespace TORRAVIO
 
                     if (dlgresult == DialogResult.Yes)
                     {
-                        // Cell 0 holds the order ID from tblOrderStatus. Convert.ToInt16 throws
-                        // for IDs above 32767.
-                        int status = Convert.ToInt16(dgvCustomerOrder.Rows[e.RowIndex].Cells[0].Value);
+                        // Cell 0 holds the order ID from tblOrderStatus.
+                        int status = Convert.ToInt32(dgvCustomerOrder.Rows[e.RowIndex].Cells[0].Value);
 
                         string cstno = dgvCustomerOrder.Rows[e.RowIndex].Cells[3].Value.ToString();
 
@@ -224,20 +226,21 @@ namespace TORRAVIO
                 Cmd.ExecuteNonQuery();
 
                 // Takes the first client whose ContactMobile matches the order's mobile. If no
-                // client matches, Rows[0] throws before the tblTranMaster update runs, although
-                // the status update above has already executed.
-                int ical = Convert.ToInt16(dt.Rows[0].ItemArray[0].ToString());
+                // client matches, the tblTranMaster update is skipped.
+                if (dt.Rows.Count > 0)
+                {
+                    int ical = Convert.ToInt32(dt.Rows[0].ItemArray[0].ToString());
 
-                // Only transactions still at TakeAway = 1 for this client move to 2. Rows already
-                // at another value stay as they are.
-                Str = "Update tblTranMaster set[TakeAway] = 2 where TakeAwayCustomerid = " + ical.ToString() + " and  TakeAway =1";
-                Cmd = new OleDbCommand(Str, Util.CON);
-                Cmd.Transaction = tran;
-                Cmd.ExecuteNonQuery();
+                    // Only transactions still at TakeAway = 1 for this client move to 2. Rows already
+                    // at another value stay as they are.
+                    Str = "Update tblTranMaster set[TakeAway] = 2 where TakeAwayCustomerid = " + ical.ToString() + " and  TakeAway =1";
+                    Cmd = new OleDbCommand(Str, Util.CON);
+                    Cmd.Transaction = tran;
+                    Cmd.ExecuteNonQuery();
+                }
 
                 // RefreshPage closes this window and opens a fresh one with ShowDialog. The call
-                // blocks until that new window is closed, and only then does the second call run.
-                RefreshPage();
+                // blocks until that new window is closed.
                 RefreshPage();
             }
             catch (Exception)
@@ -323,7 +326,7 @@ namespace TORRAVIO
         private void dgvCustomerOrder_EditingControlShowing(object sender, DataGridViewEditingControlShowingEventArgs e)
         {
             var comboBox = e.Control as ComboBox;
-            if (comboBox != null)
+            if (comboBox != null && wiredCombos.Add(comboBox))
             {
                 // The handler is queued through the Dispatcher so it runs after the selection
                 // change has finished. That way ComboBox.Text already holds the newly picked item
@@ -497,9 +500,9 @@ namespace TORRAVIO
 
             FromB = FromB.Date;
 
-            sFromB = FromB.ToShortDateString();
+            sFromB = FromB.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
 
-            // The date is inserted as a #...# literal in the current culture's short date format.
+            // The date is inserted as a #...# literal in month/day/year format.
             // The filter keeps orders dated up to and including today.
             string Str = "Select *  from tblOrderStatus where status = 4 AND Customer_orderDate <=#" + sFromB + "#";
             try
