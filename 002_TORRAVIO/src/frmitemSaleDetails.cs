@@ -91,6 +91,8 @@ namespace TORRAVIO
         {
             // ID and trantype are read from hidden columns 0 and 6. Trantype 2 opens the direct
             // sale, 3 the table sale, and any other value opens nothing.
+            if (dgvSaleRegister.SelectedCells.Count == 0)
+                return;
             int nrow = dgvSaleRegister.SelectedCells[0].RowIndex;
             ID = Convert.ToInt32(dgvSaleRegister.Rows[nrow].Cells[0].Value.ToString());
             trantype = Convert.ToInt32(dgvSaleRegister.Rows[nrow].Cells[6].Value.ToString());
