@@ -83,7 +83,7 @@ namespace TORRAVIO
             // rounded to one decimal, so 450 s shows as "7.5  mint". While an item is unserved,
             // the served time and time taken both show 0.
             dt = Util.SelectParticular("tblTranMaster as T,tblTranDetail as TD,tblItem as I", "T.ID,T.BillNo as KOTNO,T.TableIDNo,TD.ItemID,I.ItemName,TD.QTY,TD.Rate,T.TableStatus ,td.ID,iif(tD.ServeOrder = 1,'SERVED','SERVE') as [Serve Status],td.ServeOrder,(CStr([BillDate] ) +  ' ' +CStr([KOTDATE] ) ) as [KOT DATE TIME],iif(Order_ServeTime is  null,0,(CStr([BillDate] )+' ' + CStr([Order_ServeTime] ) )) as [ORDER SERVED TIME],iif((Round((DateDiff(\"s\",[KOTDATE] ,[Order_ServeTime])/60),1)) is  null ,0,(CStr(Round((DateDiff(\"s\",[KOTDATE] ,[Order_ServeTime])/60),1)) +'  mint'))  as [TIME TAKEN]", "T.TableIDNo=" + TblID.ToString() + "and T.TableStatus=0 and T.ID=TD.TranID and TD.ItemID=I.ID and T.TranType=1");
-            // When the table has no matching rows, the grid keeps whatever it showed before.
+            // When the table has no matching rows, the grid is cleared.
             if (dt.Rows.Count > 0)
             {
                 dgvServeOrder.DataSource = dt;
@@ -123,6 +123,10 @@ namespace TORRAVIO
                 // hidden.
                 dgvServeOrder.Columns[10].Visible = false;
 
+            }
+            else
+            {
+                dgvServeOrder.DataSource = null;
             }
         }
         public void Re_fresh()
@@ -171,8 +175,9 @@ namespace TORRAVIO
                     }
 
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    MessageBox.Show(ex.Message, "Error");
                 }
             }
         }
