@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -125,12 +126,12 @@ namespace TORRAVIO
         {
             // Index 0 is treated as "nothing chosen", so the first item of each combo cannot be
             // saved.
-            if (cmbHSNCode.SelectedIndex == 0)
+            if (cmbHSNCode.SelectedIndex <= 0)
             {
                 cmbHSNCode.Focus();
                 return "Please Select HSN Code";
             }
-            if (cmbTaxCode.SelectedIndex == 0)
+            if (cmbTaxCode.SelectedIndex <= 0)
             {
                 cmbTaxCode.Focus();
                 return "Please Select Tax Code";
@@ -140,9 +141,15 @@ namespace TORRAVIO
                 txtTaxPercentage.Focus();
                 return "Please Enter Tax %";
             }
-            // Convert.ToDecimal throws on text it cannot parse; 100 itself is accepted, 100.01 is
+            // Text that is not a number is refused; 100 itself is accepted, 100.01 is
             // not.
-            if (Convert.ToDecimal(util.FixQuotes(txtTaxPercentage.Text.Trim())) > 100m)
+            decimal percentage;
+            if (!decimal.TryParse(util.FixQuotes(txtTaxPercentage.Text.Trim()), out percentage))
+            {
+                txtTaxPercentage.Focus();
+                return "Please Enter Tax %";
+            }
+            if (percentage > 100m)
             {
                 txtTaxPercentage.Focus();
                 return "Tax % must be 100 or less";
@@ -205,14 +212,14 @@ namespace TORRAVIO
             {
                 if (btnSave.Text == "&Save")
                 {
-                    // The percentage is written as a bare number in the SQL text, so its
-                    // formatting follows the current culture's decimal separator.
-                    cmd = new OleDbCommand("insert into tblTax_Rate(HSNCode,TaxCode,TaxPercentage,CreateUser,CreationDate) VALUES (" + Convert.ToInt32(cmbHSNCode.SelectedValue).ToString() + "," + Convert.ToInt32(cmbTaxCode.SelectedValue).ToString() + ", " + Convert.ToDecimal(txtTaxPercentage.Text.Trim()).ToString() + "," + ClsUtility.LoginAutoID + ",'" + DateTime.Now.ToString() + "')", util.CON);
+                    // The percentage is written as a bare number in the SQL text, so it is
+                    // formatted with the invariant culture's decimal point.
+                    cmd = new OleDbCommand("insert into tblTax_Rate(HSNCode,TaxCode,TaxPercentage,CreateUser,CreationDate) VALUES (" + Convert.ToInt32(cmbHSNCode.SelectedValue).ToString() + "," + Convert.ToInt32(cmbTaxCode.SelectedValue).ToString() + ", " + Convert.ToDecimal(txtTaxPercentage.Text.Trim()).ToString(CultureInfo.InvariantCulture) + "," + ClsUtility.LoginAutoID + ",'" + DateTime.Now.ToString() + "')", util.CON);
                     cmd.Transaction = tran;
                 }
                 else if (btnSave.Text == "&Update")
                 {
-                    cmd = new OleDbCommand("Update tblTax_Rate set [HSNCode]=" + Convert.ToInt32(cmbHSNCode.SelectedValue).ToString() + ",[TaxCode]=" + Convert.ToInt32(cmbTaxCode.SelectedValue).ToString() + ",[TaxPercentage]=" + Convert.ToDecimal(txtTaxPercentage.Text.Trim()).ToString() + ",[ModifyUser]=" + ClsUtility.LoginAutoID + ",[ModificationDate]='" + DateTime.Now.ToString() + "' where ID=" + ID, util.CON);
+                    cmd = new OleDbCommand("Update tblTax_Rate set [HSNCode]=" + Convert.ToInt32(cmbHSNCode.SelectedValue).ToString() + ",[TaxCode]=" + Convert.ToInt32(cmbTaxCode.SelectedValue).ToString() + ",[TaxPercentage]=" + Convert.ToDecimal(txtTaxPercentage.Text.Trim()).ToString(CultureInfo.InvariantCulture) + ",[ModifyUser]=" + ClsUtility.LoginAutoID + ",[ModificationDate]='" + DateTime.Now.ToString() + "' where ID=" + ID, util.CON);
                     cmd.Transaction = tran;
                 }
                 // Any failure here or at Commit goes to the catch, which rolls back so no partial
