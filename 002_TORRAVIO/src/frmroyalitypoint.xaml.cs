@@ -57,15 +57,15 @@ namespace TORRAVIO
         #region Methods
         /// <summary>
         /// Returns an empty string when input is acceptable, otherwise the message to show.
-        /// Placeholder text is not empty, so it passes these checks.
+        /// Placeholder text counts as empty in these checks.
         /// </summary>
         public string validateField()
         {
-            if (string.IsNullOrEmpty(txtPoint.Text))
+            if (string.IsNullOrEmpty(txtPoint.Text) || txtPoint.Text == "ENTER NO. OF POINTS")
             {
                 return "Please enter the number of points";
             }
-            else if (string.IsNullOrEmpty(txtNoofRupee.Text))
+            else if (string.IsNullOrEmpty(txtNoofRupee.Text) || txtNoofRupee.Text == "ENTER NO. OF RUPEES")
             {
                 return "Please enter the number of rupees";
             }
@@ -195,6 +195,10 @@ namespace TORRAVIO
             {
                 // Cells 1 and 2 are expected to hold points and rupees, following the hidden key
                 // in column 0.
+                if (e.RowIndex < 0)
+                {
+                    return;
+                }
                 txtPoint.Text = dgvPoints.Rows[e.RowIndex].Cells[1].Value.ToString();
                 txtNoofRupee.Text = dgvPoints.Rows[e.RowIndex].Cells[2].Value.ToString();
                 txtNoofRupee.ForeColor = Color.Black;
