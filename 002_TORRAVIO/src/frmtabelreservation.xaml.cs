@@ -38,9 +38,9 @@ namespace TORRAVIO
             // Blocks the UI thread for half a second before loading tables.
             Thread.Sleep(500);
             DataTable DT = Util.SelectParticular("tblTableName", "ID,TableName,Status", "Visibility=1");
-            // Reservations are matched to tiles by comparing tableID with the table name, so the
-            // tile text and the stored tableID must agree.
-            DataTable DTBS = Util.SelectParticular("[tblTableName] as Tbl,[tblTableReservation] as TR", "TR.tableID", "Tbl.[TableName]= TR.[tableID]");
+            // Reservations are matched to tiles by comparing tableID with the table ID kept in
+            // each tile's Tag.
+            DataTable DTBS = Util.SelectParticular("[tblTableReservation] as TR", "TR.tableID", "1=1");
             for (int i = 0; i < DT.Rows.Count; i++)
             {
                 Button button = new Button();
@@ -61,12 +61,12 @@ namespace TORRAVIO
                 string table = DTBS.Rows[i][0].ToString();
                 foreach (Button item in pnlTable.Children.OfType<Button>().ToList<Button>())
                 {
-                    if (item.Text == table)
+                    if (item.Tag.ToString() == table)
                     {
                         // Reserved tiles turn yellow and get "RES" on a second line; clicking a
                         // tile relies on that suffix to offer unreserving.
                         item.BackColor = System.Drawing.Color.Yellow;
-                        string tableRES = table + "\r\nRES";
+                        string tableRES = item.Text + "\r\nRES";
                         item.Text = tableRES;
                     }
                 }
@@ -87,8 +87,8 @@ namespace TORRAVIO
             if (text.Contains("RES"))
             {
                 DataTable DT = new DataTable();
-                // The reservation is looked up by the tile's ID, while FetchTable matched
-                // reservations by table name, so both keys must be the same for a row to be found.
+                // The reservation is looked up by the tile's ID, the same key FetchTable uses to
+                // match reservations.
                 DT = Util.SelectParticular("[tblTableReservation]", "[ID],[Customer_Name],[Customer_Mobile]", "[tableID] ='" + TblID.ToString() + "'");
                 if (DT.Rows.Count > 0)
                 {
@@ -137,13 +137,13 @@ namespace TORRAVIO
                         // confirmation; answering Yes still inserts the reservation.
                         if (MessageBox.Show(this, "This table is already occupied. Are you sure you want to reserve it?", "ALERT", MessageBoxButtons.YesNo) == TORRAVIO.DialogResult.Yes)
                         {
-                            SaveSdetails();
+                            MessageBox.Show(SaveSdetails());
                             Reload();
                         }
                     }
                     else
                     {
-                        SaveSdetails();
+                        MessageBox.Show(SaveSdetails());
                         Reload();
                     }
                 }
@@ -209,8 +209,8 @@ namespace TORRAVIO
         public string ValidateTableReservtion()
         {
             DataTable dt = new DataTable();
-            // The busy status is found by matching TableName to the table ID.
-            dt = Util.SelectParticular("tblTableName", "[Status]", "[TableName]='" + TblID.ToString() + "'");
+            // The busy status is found by matching ID to the table ID.
+            dt = Util.SelectParticular("tblTableName", "[Status]", "[ID]=" + TblID.ToString());
             if (dt.Rows.Count > 0)
             {
                 // Status 1 means busy and takes precedence over the reserved check.
