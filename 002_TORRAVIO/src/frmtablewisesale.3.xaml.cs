@@ -292,14 +292,14 @@ namespace TORRAVIO
                         if (distinctValues.Rows[i][0].ToString() == "2.5")
                         {
                             vatamt = (Convert.ToDouble(servgst.Text) / 2) + vatamt;
-                            final = vatamt;
+                            final = final + vatamt;
                             vatpertax = Convert.ToDouble(SERV.Text) + totalamount;
                             getvat = 1;
                         }
                         else
                         {
-                            // final adds up the SGST amounts of the non-2.5 slabs, but a 2.5 slab
-                            // overwrites it instead of adding. The COUNT != 0 grand total doubles
+                            // final adds up the SGST amounts of all slabs, the 2.5 slab included.
+                            // The COUNT != 0 grand total doubles
                             // it to cover CGST.
                             final = final + vatamt;
                             vatpertax = totalamount;
