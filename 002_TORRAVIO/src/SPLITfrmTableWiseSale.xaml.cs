@@ -874,8 +874,8 @@ namespace TORRAVIO
 
         /// <summary>
         /// Updates the customer's loyalty balance: stored points − redeemed + bill ×
-        /// NUMBER_OF_RUPEE. Example: 100 − 20 + 500 × 0.01 = 85.00. Only the branch taken when
-        /// iCustomeMobileNo was empty writes the value back.
+        /// NUMBER_OF_RUPEE. Example: 100 − 20 + 500 × 0.01 = 85.00. Both branches write the value
+        /// back.
         /// </summary>
         public void FillTotalPoints()
         {
@@ -902,6 +902,7 @@ namespace TORRAVIO
                             totalpoints = Math.Round(dbpoints + totalpurchasepoints, System.MidpointRounding.AwayFromZero).ToString("0.00");
                         }
                     } 
+                    Inventory.Db.Run(db => db.Exec("Update tblClient set [RedemPoint] =? where [ContactMobile] = ?", totalpoints, iCustomeMobileNo));
                 }
                 else
                 {
