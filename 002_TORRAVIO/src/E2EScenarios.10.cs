@@ -351,7 +351,7 @@ namespace TORRAVIO
             // The date uses #MM/dd/yyyy# literal syntax, so the query depends on that month-first
             // format. Only table bills (2) and split bills (3) are summed. This total is the
             // figure all three report lines must match.
-            decimal billed = (decimal)E2E.Num(E2E.Scalar($"select sum(GrandTotal) from tblTranMaster where TranType in (2,3) and BillDate=#{DateTime.Today:MM/dd/yyyy}#"));
+            decimal billed = (decimal)E2E.Num(E2E.Scalar($"select sum(GrandTotal) from tblTranMaster where TranType in (2,3) and BillDate=#{DateTime.Today.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture)}#"));
             TCheck("SPL-28", "reports: sales summary and payment reconciliation equal the bills (split bills once); billed by mode adds up to the bill totals",
                    SummaryValue(day, "Amount billed") == Stock.Money(billed) && SummaryValue(recon, "Billed (bill totals)") == Stock.Money(billed) && SummaryValue(recon, "Billed by mode") == Stock.Money(billed),
                    "bills " + Stock.Money(billed) + ", summary " + SummaryValue(day, "Amount billed") + ", reconciliation " + SummaryValue(recon, "Billed (bill totals)") + " / by mode " + SummaryValue(recon, "Billed by mode"), "");

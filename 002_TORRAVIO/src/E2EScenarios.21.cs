@@ -115,7 +115,7 @@ static partial class E2EScenarios
         Report hour = StockPlus.SalesByHour(DateTime.Today, DateTime.Today);
         // This is an Access date literal, month first. Types 2 and 3 are the bills the hourly
         // report counts.
-        int billsToday = (int)E2E.Num(E2E.Scalar($"select count(*) from tblTranMaster where TranType in (2,3) and BillDate>=#{DateTime.Today:MM/dd/yyyy}#"));
+        int billsToday = (int)E2E.Num(E2E.Scalar($"select count(*) from tblTranMaster where TranType in (2,3) and BillDate>=#{DateTime.Today.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture)}#"));
         T("C31-05", "REPORTS > SALES BY HOUR: today's bills by hour (a bar each, a heat map by day of the week); the bills counted are all of today's bills",
             billsToday + "|yes|yes", hour.Summary.First(s => s.Item1 == "Bills").Item2 + "|"
             + (hour.Chart.Count > 0 && hour.Chart.Count == hour.Tables[0].Item2.Rows.Count ? "yes" : "no") + "|" + (hour.Tables[1].Item2.Columns.Contains("Sat") ? "yes" : "no"),

@@ -139,7 +139,7 @@ namespace TORRAVIO
                 // Zero-point customers get no opening ledger row; the client's RedemPoint is still
                 // set, so C stays at 0 both ways.
                 if (points != 0)
-                    Exec($"insert into tblLoyalty (CustomerID, EntryDate, Kind, Points, Narration, UserName, CreatedAt, Token) values ({id}, #{System.DateTime.Today:MM/dd/yyyy}#, 'OPENING', {points}, 'QA fixture', 'qa', Now(), 'OPENING|QA|{id}')");
+                    Exec($"insert into tblLoyalty (CustomerID, EntryDate, Kind, Points, Narration, UserName, CreatedAt, Token) values ({id}, #{System.DateTime.Today.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture)}#, 'OPENING', {points}, 'QA fixture', 'qa', Now(), 'OPENING|QA|{id}')");
                 Exec($"update tblClient set RedemPoint={points} where ID={id}");
             }
             // Makes 45 tables, L1–L9, S1–S9, M1–M9, N1–N9 and P1–P9, for the scenarios to use.
