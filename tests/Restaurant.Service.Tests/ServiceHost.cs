@@ -106,13 +106,19 @@ public sealed class ServiceHost : IDisposable
         throw new TimeoutException("The service did not listen on " + port + ":\n" + Output);
     }
 
+    // Ports are handed out in turn from a block of this process below Linux's ephemeral range
+    // (32768 on), so no client socket of a running test takes one before the service binds it.
+    static int _next = 20000 + Environment.ProcessId % 120 * 100;
+
     static int FreePort()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
+        while (true)
+        {
+            int port = Interlocked.Increment(ref _next);
+            var l = new TcpListener(IPAddress.Loopback, port);
+            try { l.Start(); l.Stop(); return port; }
+            catch (SocketException) { }
+        }
     }
 
     /// <summary>A channel of the client's contract, bound as the client binds it.</summary>
