@@ -415,57 +415,57 @@ WHERE U.UsedAt>=? AND U.UsedAt<? GROUP BY C.Code, C.PercentOff, C.[Note] ORDER B
     {
         lock (SendGate)
         {
-        Need();
-        if (!Configured) return 0;
-        // At least one row is fetched even when max is 0 or negative. The oldest queued messages
-        // go first.
-        var rows = Db.Read($"SELECT TOP {Math.Max(1, max)} ID, Mobile, [Text] FROM tblMessageOutbox WHERE Status='QUEUED' ORDER BY ID").Rows.Cast<DataRow>().ToList();
-        int sent = 0;
-        // An injected handler is not disposed with the client (false), so it can be reused across
-        // calls.
-        using var http = HandlerOverride != null
-            ? new HttpClient(HandlerOverride, false) { Timeout = TimeSpan.FromSeconds(15) }
-            : new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
-        foreach (var r in rows)
-        {
-            string status, error = "";
-            try
+            Need();
+            if (!Configured) return 0;
+            // At least one row is fetched even when max is 0 or negative. The oldest queued messages
+            // go first.
+            var rows = Db.Read($"SELECT TOP {Math.Max(1, max)} ID, Mobile, [Text] FROM tblMessageOutbox WHERE Status='QUEUED' ORDER BY ID").Rows.Cast<DataRow>().ToList();
+            int sent = 0;
+            // An injected handler is not disposed with the client (false), so it can be reused across
+            // calls.
+            using var http = HandlerOverride != null
+                ? new HttpClient(HandlerOverride, false) { Timeout = TimeSpan.FromSeconds(15) }
+                : new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+            foreach (var r in rows)
             {
-                HttpResponseMessage resp;
-                if (Provider == "SMS")
+                string status, error = "";
+                try
                 {
-                    var url = Setting("MsgSmsUrl", "")
-                        .Replace("{mobile}", Uri.EscapeDataString(Db.Str(r["Mobile"])))
-                        .Replace("{text}", Uri.EscapeDataString(Db.Str(r["Text"])));
-                    // Both placeholders are filled with URL-escaped values, so spaces and '&' in
-                    // the text do not break the query.
-                    resp = http.GetAsync(url).GetAwaiter().GetResult();
+                    HttpResponseMessage resp;
+                    if (Provider == "SMS")
+                    {
+                        var url = Setting("MsgSmsUrl", "")
+                            .Replace("{mobile}", Uri.EscapeDataString(Db.Str(r["Mobile"])))
+                            .Replace("{text}", Uri.EscapeDataString(Db.Str(r["Text"])));
+                        // Both placeholders are filled with URL-escaped values, so spaces and '&' in
+                        // the text do not break the query.
+                        resp = http.GetAsync(url).GetAwaiter().GetResult();
+                    }
+                    else
+                    {
+                        var body = JsonSerializer.Serialize(
+                            new { messaging_product = "whatsapp", to = Db.Str(r["Mobile"]), type = "text", text = new { body = Db.Str(r["Text"]) } });
+                        var msg = new HttpRequestMessage(HttpMethod.Post,
+                            "https://graph.facebook.com/v19.0/" + Uri.EscapeDataString(Setting("MsgWaPhoneId", "")) + "/messages")
+                        { Content = new StringContent(body, Encoding.UTF8, "application/json") };
+                        msg.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Setting("MsgWaToken", ""));
+                        resp = http.SendAsync(msg).GetAwaiter().GetResult();
+                    }
+                    if (resp.IsSuccessStatusCode) { status = "SENT"; sent++; }
+                    else { status = "FAILED"; error = $"{(int)resp.StatusCode} {resp.ReasonPhrase}"; }
                 }
-                else
+                catch (Exception ex)
                 {
-                    var body = JsonSerializer.Serialize(
-                        new { messaging_product = "whatsapp", to = Db.Str(r["Mobile"]), type = "text", text = new { body = Db.Str(r["Text"]) } });
-                    var msg = new HttpRequestMessage(HttpMethod.Post,
-                        "https://graph.facebook.com/v19.0/" + Uri.EscapeDataString(Setting("MsgWaPhoneId", "")) + "/messages")
-                    { Content = new StringContent(body, Encoding.UTF8, "application/json") };
-                    msg.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Setting("MsgWaToken", ""));
-                    resp = http.SendAsync(msg).GetAwaiter().GetResult();
+                    status = "FAILED";
+                    // The error text is cut to 200 characters before it is stored.
+                    error = ex.Message.Length > 200 ? ex.Message.Substring(0, 200) : ex.Message;
                 }
-                if (resp.IsSuccessStatusCode) { status = "SENT"; sent++; }
-                else { status = "FAILED"; error = $"{(int)resp.StatusCode} {resp.ReasonPhrase}"; }
+                // Each row is updated on its own as soon as it is tried, so a crash midway leaves the
+                // earlier ones marked. Attempts counts every try, whether it succeeded or failed.
+                Db.Run(db => db.Exec("UPDATE tblMessageOutbox SET Status=?, SentAt=?, [Error]=?, Attempts=Attempts+1 WHERE ID=?",
+                    status, DateTime.Now, error, Db.Int(r["ID"])));
             }
-            catch (Exception ex)
-            {
-                status = "FAILED";
-                // The error text is cut to 200 characters before it is stored.
-                error = ex.Message.Length > 200 ? ex.Message.Substring(0, 200) : ex.Message;
-            }
-            // Each row is updated on its own as soon as it is tried, so a crash midway leaves the
-            // earlier ones marked. Attempts counts every try, whether it succeeded or failed.
-            Db.Run(db => db.Exec("UPDATE tblMessageOutbox SET Status=?, SentAt=?, [Error]=?, Attempts=Attempts+1 WHERE ID=?",
-                status, DateTime.Now, error, Db.Int(r["ID"])));
-        }
-        return sent;
+            return sent;
         }
     }
 
