@@ -299,8 +299,7 @@ namespace TORRAVIO
                         else
                         {
                             // final adds up the SGST amounts of all slabs, the 2.5 slab included.
-                            // The COUNT != 0 grand total doubles
-                            // it to cover CGST.
+                            // The COUNT != 0 grand total doubles it to cover CGST.
                             final = final + vatamt;
                             vatpertax = totalamount;
                         }

@@ -175,9 +175,8 @@ namespace TORRAVIO
                 }
                 if (chkDateWise.IsChecked == true)
                 {
-                    // Dates are put in the text as month/day/year strings between # marks. The result
-                    // is the same under every culture. Example: 5 March 2024
-                    // becomes #03/05/2024#.
+                    // Dates are put in the text as month/day/year strings between # marks, the same
+                    // under every culture. Example: 5 March 2024 becomes #03/05/2024#.
                     string dt1 = dtStartDate.Value.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
                     string dt2 = dtDateFrom.Value.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
 
