@@ -216,8 +216,8 @@ namespace TORRAVIO
 
         void ShowReport()
         {
-            string fDate = Convert.ToDateTime(txtDate.Text.ToString()).ToString("MM/dd/yyyy");
-            string lDate = Convert.ToDateTime(txtDateTo.Text.ToString()).ToString("MM/dd/yyyy");
+            string fDate = Convert.ToDateTime(txtDate.Text.ToString()).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            string lDate = Convert.ToDateTime(txtDateTo.Text.ToString()).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             double totalsale = 0;
             // One row per bill: detail lines are joined on t.id=d.tranid and grouped by the bill
             // columns, so rate, discount and tax are summed per bill while GrandTotal comes from
@@ -278,8 +278,8 @@ namespace TORRAVIO
         {
             try
             {
-                string fDate = Convert.ToDateTime(txtDate.Text.ToString()).ToString("MM/dd/yyyy");
-                string lDate = Convert.ToDateTime(txtDateTo.Text.ToString()).ToString("MM/dd/yyyy");
+                string fDate = Convert.ToDateTime(txtDate.Text.ToString()).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+                string lDate = Convert.ToDateTime(txtDateTo.Text.ToString()).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
                 double totalsale = 0;
                 // isVoid picks void or live bills. Grand Total is SubTotal plus the summed CGST,
                 // SGST and IGST, plus any KotTax addition, minus DisAmt, rounded to 2 places, e.g.
@@ -313,8 +313,8 @@ namespace TORRAVIO
             {
                 // MMM writes the month as a name abbreviation, e.g. Mar/01/2024, in the current
                 // culture.
-                string fDate = Convert.ToDateTime(txtDate.Text.ToString()).ToString("MMM/dd/yyyy");
-                string lDate = Convert.ToDateTime(txtDateTo.Text.ToString()).ToString("MMM/dd/yyyy");
+                string fDate = Convert.ToDateTime(txtDate.Text.ToString()).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+                string lDate = Convert.ToDateTime(txtDateTo.Text.ToString()).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
                 // Only bills with PaymentMode '0' are listed here. Void bills are not filtered out
                 // in this query.
                 DataTable dt = Util.SelectParticular("tblTranmaster  t, tbltrandetail d", "t.ID,BillNo as [Bill No],BillDate as [Bill Date],SUM(AMOUNT) as SUBTOTAL,serv as serviceschgs,SUM(D.DisCOUNTAMOUNT) as [Discount Amount],pointamt as [POINT AMOUNT],sum(d.CGSTAmt+d.SGSTAmt)+((serv*5)/100) as [GST Amount], SUM(d.IGSTAmt) AS Vatamount ,(t.GRANDTOTAL) as [Grand Total]" +

@@ -199,8 +199,8 @@ namespace TORRAVIO
         }
         private void ShowReport()
         {
-            string firstdate = Convert.ToDateTime(txtDate.Text).ToString("MM/dd/yyyy");
-            string lastdate = Convert.ToDateTime(txtDateTo.Text).ToString("MM/dd/yyyy");
+            string firstdate = Convert.ToDateTime(txtDate.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            string lastdate = Convert.ToDateTime(txtDateTo.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             double total = 0;
 
             // The date window is inclusive on both ends and uses MM/dd/yyyy inside # delimiters,
@@ -261,8 +261,8 @@ namespace TORRAVIO
         {
             try
             {
-                string firstdate = Convert.ToDateTime(txtDate.Text).ToString("MM/dd/yyyy");
-                string lastdate = Convert.ToDateTime(txtDateTo.Text).ToString("MM/dd/yyyy");
+                string firstdate = Convert.ToDateTime(txtDate.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+                string lastdate = Convert.ToDateTime(txtDateTo.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
                 double total = 0;
 
                 // Unlike ShowReport, the void filter comes from isVoid, so the same query can list
@@ -296,8 +296,8 @@ namespace TORRAVIO
         {
             try
             {
-                string firstdate = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy");
-                string lastdate = Convert.ToDateTime(txtDateTo.Text).ToString("MMM/dd/yyyy");
+                string firstdate = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+                string lastdate = Convert.ToDateTime(txtDateTo.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
 
                 // The dates are formatted with MMM, so the month name comes from the current
                 // culture. Rows with PaymentMode '0' are excluded, and void bills are not filtered

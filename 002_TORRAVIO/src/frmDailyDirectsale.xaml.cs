@@ -70,8 +70,8 @@ namespace TORRAVIO
             // The dates are built into the filter text between # marks, so their format decides
             // how the database reads them; the print path builds the same filter with
             // "MM/dd/yyyy".
-            string fromddate = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy");
-            string Todate = Convert.ToDateTime(txtDateTo.Text).ToString("MMM/dd/yyyy");
+            string fromddate = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            string Todate = Convert.ToDateTime(txtDateTo.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             double Totsale = 0;
             // Both ends are compared against BillDate as given, so bills later in the day than the
             // To time of day may fall outside the range.
@@ -179,8 +179,8 @@ namespace TORRAVIO
         /// </summary>
         void print()
         {
-            string fromddate = Convert.ToDateTime(txtDate.Text).ToString("MM/dd/yyyy");
-            string Todate = Convert.ToDateTime(txtDateTo.Text).ToString("MM/dd/yyyy");
+            string fromddate = Convert.ToDateTime(txtDate.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            string Todate = Convert.ToDateTime(txtDateTo.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             double Totsale = 0;
             DataTable table1 = Util.SelectParticular("tblTranmaster", "ID,BillNo,BillDate,GrandTotal,Trantype", "(BillDate >= #" + fromddate.ToString() + "# and BillDate <= #" + Todate.ToString() + "#)  and Trantype in(2)");
             if (table1.Rows.Count > 0)

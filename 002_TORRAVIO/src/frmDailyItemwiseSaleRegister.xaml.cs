@@ -57,7 +57,7 @@ namespace TORRAVIO
 
         void ShowReport()
         {
-            string fromddate = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy");
+            string fromddate = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             // The To date is converted but not used, so only bad input is caught; the summary
             // covers the From date only.
             Convert.ToDateTime(txtDateTo.Text).ToString("MMM/dd/yyyy");
@@ -96,8 +96,8 @@ namespace TORRAVIO
                 string itemName = dgvSaleRegister.Rows[r1].Cells[1].Value!.ToString()!;
                 // Unlike the summary, the drill-down uses the full From–To range, so its
                 // quantities may go beyond the one day shown.
-                string fromddate = Convert.ToDateTime(txtDate.Text).ToString("MM/dd/yyyy");
-                string Todate = Convert.ToDateTime(txtDateTo.Text).ToString("MM/dd/yyyy");
+                string fromddate = Convert.ToDateTime(txtDate.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+                string Todate = Convert.ToDateTime(txtDateTo.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
                 // Table bills (Trantype 3) are joined to a table name while direct sales (Trantype
                 // 2) get a blank one; each half needs the same columns in the same order for the
                 // union.

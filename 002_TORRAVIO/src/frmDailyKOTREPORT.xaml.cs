@@ -68,8 +68,8 @@ namespace TORRAVIO
         {
             // Dates go into the filter text between # marks, so the format decides how they are
             // read; the print path uses "MM/dd/yyyy".
-            string fromddate = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy");
-            string Todate = Convert.ToDateTime(txtDateTo.Text).ToString("MMM/dd/yyyy");
+            string fromddate = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            string Todate = Convert.ToDateTime(txtDateTo.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             double Totsale = 0;
             // BillNo is aliased KOT, but rows are copied by position, so the alias only matters to
             // other readers of table1.
@@ -163,8 +163,8 @@ namespace TORRAVIO
         /// </summary>
         void print()
         {
-            string fromddate = Convert.ToDateTime(txtDate.Text).ToString("MM/dd/yyyy");
-            string Todate = Convert.ToDateTime(txtDateTo.Text).ToString("MM/dd/yyyy");
+            string fromddate = Convert.ToDateTime(txtDate.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            string Todate = Convert.ToDateTime(txtDateTo.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             double Totsale = 0;
             DataTable table1 = Util.SelectParticular("tblTranmaster", "ID,BillNo as KOT,BillDate,GrandTotal,Trantype", "(BillDate >= #" + fromddate.ToString() + "# and BillDate <= #" + Todate.ToString() + "#)  and Trantype in(1)");
             if (table1.Rows.Count > 0)

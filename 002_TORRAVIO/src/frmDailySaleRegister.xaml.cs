@@ -64,8 +64,8 @@ namespace TORRAVIO
         /// </summary>
         private void ShowReport()
         {
-            string FromDate = Convert.ToDateTime(this.txtDate.Text).ToString("MMM/dd/yyyy");
-            string Todate = Convert.ToDateTime(this.txtDateTo.Text).ToString("MMM/dd/yyyy");
+            string FromDate = Convert.ToDateTime(this.txtDate.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            string Todate = Convert.ToDateTime(this.txtDateTo.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             double totalSale = 0.0;
             // This matches bills whose BillDate lies from the From date to the To date, both ends
             // inclusive, and whose Trantype is 2 or 3.
@@ -127,8 +127,8 @@ namespace TORRAVIO
         {
             // Here the format is numeric month/day/year, while ShowReport uses the abbreviated
             // month name.
-            string FromDate = Convert.ToDateTime(this.txtDate.Text).ToString("MM/dd/yyyy");
-            string Todate = Convert.ToDateTime(this.txtDateTo.Text).ToString("MM/dd/yyyy");
+            string FromDate = Convert.ToDateTime(this.txtDate.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            string Todate = Convert.ToDateTime(this.txtDateTo.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             double totalSale = 0.0;
             DataTable dt = Util.SelectParticular("tblTranmaster", "ID,BillNo,BillDate,GrandTotal,Trantype", "(BillDate >= #" + FromDate + "# and BillDate <= #" + Todate + "#) and Trantype in(2,3)");
             if (dt.Rows.Count > 0)

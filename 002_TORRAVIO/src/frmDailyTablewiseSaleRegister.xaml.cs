@@ -105,8 +105,8 @@ namespace TORRAVIO
         /// </summary>
         private void ShowReport()
         {
-            string FromDate = Convert.ToDateTime(this.txtDate.Text).ToString("MMM/dd/yyyy");
-            string Todate = Convert.ToDateTime(this.txtDateTo.Text).ToString("MMM/dd/yyyy");
+            string FromDate = Convert.ToDateTime(this.txtDate.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            string Todate = Convert.ToDateTime(this.txtDateTo.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             double totalSale = 0.0;
             // The table filter uses TblID, the ID taken from the clicked tile's Tag.
             DataTable dt = Util.SelectParticular("tblTranmaster", "ID,BillNo,BillDate,GrandTotal,Trantype", "(BillDate >= #" + FromDate + "# and BillDate <= #" + Todate + "#) and TableIDNo=" + TblID.ToString() + " and Trantype in(2,3)");

@@ -111,8 +111,8 @@ namespace TORRAVIO
 
         private void ShowReport()
         {
-            string date1 = Convert.ToDateTime(this.txtDate.Text).ToString("MMM/dd/yyyy");
-            string date2 = Convert.ToDateTime(this.txtDateTo.Text).ToString("MMM/dd/yyyy");
+            string date1 = Convert.ToDateTime(this.txtDate.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            string date2 = Convert.ToDateTime(this.txtDateTo.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             double totalsale = 0.0;
             // Only Trantype 2 and 3 are listed, the two types the double-click handler can open.
             // Both date bounds are inclusive, and the dates go into the filter text between #
@@ -212,8 +212,8 @@ namespace TORRAVIO
         {
             // Same query as ShowReport, with no summary row added, because the totals travel in
             // Filterby instead.
-            string date1 = Convert.ToDateTime(this.txtDate.Text).ToString("MM/dd/yyyy");
-            string date2 = Convert.ToDateTime(this.txtDateTo.Text).ToString("MM/dd/yyyy");
+            string date1 = Convert.ToDateTime(this.txtDate.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            string date2 = Convert.ToDateTime(this.txtDateTo.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             double totalsale = 0.0;
             DataTable dtb2 = Util.SelectParticular("tblTranmaster", "ID,BillNo,BillDate,GrandTotal,Trantype", "(BillDate >= #" + date1 + "# and BillDate <= #" + date2 + "#) and Waiterid=" + TblID.ToString() + " and Trantype in(2,3)");
             if (dtb2.Rows.Count > 0)

@@ -239,8 +239,8 @@ public partial class frmDeleteMonthlySaleRegister : FormWindow
 	{
 		// Dates go into the Access-style #...# literals as month/day/year, whatever the display
 		// culture.
-		string text = Convert.ToDateTime(txtDate.Text).ToString("MM/dd/yyyy");
-		string text2 = Convert.ToDateTime(txtDateTo.Text).ToString("MM/dd/yyyy");
+		string text = Convert.ToDateTime(txtDate.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+		string text2 = Convert.ToDateTime(txtDateTo.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
 		double num = 0.0;
 		System.Data.DataTable dataTable = Util.SelectParticular("tblTranmaster  t, tbltrandetail d", "t.ID,BillNo,BillDate,sum(d.rate),sum(d.discountamount),sum(d.taxamount),GrandTotal,Trantype", "(BillDate >= #" + text + "# and BillDate <= #" + text2 + "#) and Trantype in(2,3) and isvoid=0 and t.id=d.tranid group by  t.ID,BillNo,BillDate,GrandTotal,Trantype");
 		if (dataTable.Rows.Count > 0)
@@ -302,8 +302,8 @@ public partial class frmDeleteMonthlySaleRegister : FormWindow
 			{
 				dgvSaleRegister.Columns.Remove("btn");
 			}
-			string text = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy");
-			string text2 = Convert.ToDateTime(txtDateTo.Text).ToString("MMM/dd/yyyy");
+			string text = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+			string text2 = Convert.ToDateTime(txtDateTo.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
 			// GST adds five percent of the service charge to the summed line taxes. For example,
 			// serv 200 with line taxes of 90 gives 90 + 200*5/100 = 100.
 			System.Data.DataTable dataTable = Util.SelectParticular("tblTranmaster  t, tbltrandetail d", "t.ID,BillNo as [Bill No],BillDate as [Bill Date],SUM(AMOUNT) as SUBTOTAL,serv as serviceschgs,SUM(D.DisCOUNTAMOUNT) as [Discount Amount],pointamt as [POINT AMOUNT],sum(d.CGSTAmt+d.SGSTAmt)+((serv*5)/100) as [GST Amount],sum(d.IGSTAmt) as Vatamount,(t.GRANDTOTAL) as [Grand Total],Trantype" + KotTax.RegisterOtherSql, "(BillDate >= #" + text + "# and BillDate <= #" + text2 + "#) and Trantype in(2,3) and t.id=d.tranid  group by  t.ID,BillNo,BillDate,GrandTotal,PaymentMode,TRANTYPE,pointamt,serv");
@@ -340,8 +340,8 @@ public partial class frmDeleteMonthlySaleRegister : FormWindow
 			{
 				dgvSaleRegister.Columns.Remove("btn");
 			}
-			string text = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy");
-			string text2 = Convert.ToDateTime(txtDateTo.Text).ToString("MMM/dd/yyyy");
+			string text = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+			string text2 = Convert.ToDateTime(txtDateTo.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
 			// Same query as print1, limited to PaymentMode '0', which this screen treats as cash.
 			System.Data.DataTable dataTable = Util.SelectParticular("tblTranmaster  t, tbltrandetail d", "t.ID,BillNo as [Bill No],BillDate as [Bill Date],SUM(AMOUNT) as SUBTOTAL,serv as serviceschgs,SUM(D.DisCOUNTAMOUNT) as [Discount Amount],pointamt as [POINT AMOUNT],sum(d.CGSTAmt+d.SGSTAmt)+((serv*5)/100) as [GST Amount],sum(d.IGSTAmt) as Vatamount,(t.GRANDTOTAL) as [Grand Total],Trantype" + KotTax.RegisterOtherSql, "(BillDate >= #" + text + "# and BillDate <= #" + text2 + "#) and Trantype in(2,3) and t.id=d.tranid AND T.PaymentMode='0'  group by  t.ID,BillNo,BillDate,GrandTotal,PaymentMode,TRANTYPE,pointamt,serv");
 			if (dataTable.Rows.Count > 0)
@@ -377,8 +377,8 @@ public partial class frmDeleteMonthlySaleRegister : FormWindow
 			{
 				dgvSaleRegister.Columns.Remove("btn");
 			}
-			string text = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy");
-			string text2 = Convert.ToDateTime(txtDateTo.Text).ToString("MMM/dd/yyyy");
+			string text = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+			string text2 = Convert.ToDateTime(txtDateTo.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
 			// Same query as print1, limited to any PaymentMode other than '0', which this screen
 			// treats as bank or non-cash.
 			System.Data.DataTable dataTable = Util.SelectParticular("tblTranmaster  t, tbltrandetail d", "t.ID,BillNo as [Bill No],BillDate as [Bill Date],SUM(AMOUNT) as SUBTOTAL,serv as serviceschgs,SUM(D.DisCOUNTAMOUNT) as [Discount Amount],pointamt as [POINT AMOUNT],sum(d.CGSTAmt+d.SGSTAmt)+((serv*5)/100) as [GST Amount],sum(d.IGSTAmt) as Vatamount,(t.GRANDTOTAL) as [Grand Total],Trantype" + KotTax.RegisterOtherSql, "(BillDate >= #" + text + "# and BillDate <= #" + text2 + "#) and Trantype in(2,3) and t.id=d.tranid AND T.PaymentMode<>'0'  group by  t.ID,BillNo,BillDate,GrandTotal,PaymentMode,TRANTYPE,pointamt,serv");

@@ -126,8 +126,8 @@ namespace TORRAVIO
 
                 // Dates go into Access # literals with an abbreviated month name. Both ends are
                 // inclusive on the stored BillDate.
-                string s = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy");
-                string s1 = Convert.ToDateTime(txtDateTo.Text).ToString("MMM/dd/yyyy");
+                string s = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+                string s1 = Convert.ToDateTime(txtDateTo.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
                 double TotalWaiterSale = 0;
                 DataTable dt = new DataTable();
                 if (ItemId != 0 && TblID == 0)

@@ -201,8 +201,8 @@ namespace TORRAVIO
         }
         void ShowReport()
         {
-            string fromdate = Convert.ToDateTime(txtDate.Text).ToString("MM/dd/yyyy");
-            string todate = Convert.ToDateTime(txtDateTo.Text).ToString("MM/dd/yyyy");
+            string fromdate = Convert.ToDateTime(txtDate.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            string todate = Convert.ToDateTime(txtDateTo.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             double grandamount = 0;
             DataTable dt;
             // The date literals use MM/dd/yyyy inside # delimiters, and only bills of trantype 2
@@ -261,8 +261,8 @@ namespace TORRAVIO
         {
             try
             {
-                string fromdate = Convert.ToDateTime(txtDate.Text).ToString("MM/dd/yyyy");
-                string todate = Convert.ToDateTime(txtDateTo.Text).ToString("MM/dd/yyyy");
+                string fromdate = Convert.ToDateTime(txtDate.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+                string todate = Convert.ToDateTime(txtDateTo.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
                 double grandamount = 0;
                 DataTable dt1;
                 // Here isvoid follows isVoid, so the void register title prints voided bills and
@@ -296,8 +296,8 @@ namespace TORRAVIO
         {
             try
             {
-                string fromdate = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy");
-                string todate = Convert.ToDateTime(txtDateTo.Text).ToString("MMM/dd/yyyy");
+                string fromdate = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+                string todate = Convert.ToDateTime(txtDateTo.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
                 DataTable dt;
                 // These date literals use the MMM/dd/yyyy form, unlike the MM/dd/yyyy form used in
                 // ShowReport and print.

@@ -225,8 +225,8 @@ namespace TORRAVIO
 
         private void ShowReport()
         {
-            string Fdate = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy");
-            string Ldate = Convert.ToDateTime(txtDateTo.Text).ToString("MMM/dd/yyyy");
+            string Fdate = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            string Ldate = Convert.ToDateTime(txtDateTo.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             double F = 0;
             // Rows are grouped per bill so each bill gets one row with its detail rate, discount
             // and tax summed. Dates go between # delimiters as OLE DB date literals. Only
@@ -293,8 +293,8 @@ namespace TORRAVIO
             try
             {
 
-                string Fdate = Convert.ToDateTime(txtDate.Text).ToString("MM/dd/yyyy");
-                string Ldate = Convert.ToDateTime(txtDateTo.Text).ToString("MM/dd/yyyy");
+                string Fdate = Convert.ToDateTime(txtDate.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+                string Ldate = Convert.ToDateTime(txtDateTo.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
                 double F = 0;
                 // This register covers only trantype 1, unlike the screen list, which covers 2 and
                 // 3. GrandTotal is recomputed as the header SubTotal minus disamt, rounded to one
@@ -362,8 +362,8 @@ namespace TORRAVIO
             try
             {
                 DataTable dt = new DataTable();
-                string Fdate = Convert.ToDateTime(txtDate.Text).ToString("MM/dd/yyyy");
-                string Ldate = Convert.ToDateTime(txtDateTo.Text).ToString("MM/dd/yyyy");
+                string Fdate = Convert.ToDateTime(txtDate.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+                string Ldate = Convert.ToDateTime(txtDateTo.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
 
                 // Each bill's detail lines are first collapsed into one row per tranid, then
                 // joined to the bill header. A line counts toward a GST slab by its CGST rate,

@@ -179,7 +179,7 @@ namespace TORRAVIO
 
         public void ReteriveData()
         {
-            string iday = System.DateTime.Now.ToString("MM/dd/yyyy");
+            string iday = System.DateTime.Now.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             string istr = string.Empty;
             try
             {
@@ -314,8 +314,8 @@ namespace TORRAVIO
             {
                 string idate = dateTimePicker2.Text;
                 // An empty picker falls back to today's date.
-                if (idate == "") { DateTime dt = System.DateTime.Now.Date; idate = dt.ToString("MM/dd/yyyy"); }
-                else { idate = dateTimePicker2.Value.Date.ToString("MM/dd/yyyy"); }
+                if (idate == "") { DateTime dt = System.DateTime.Now.Date; idate = dt.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture); }
+                else { idate = dateTimePicker2.Value.Date.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture); }
                 DataTable d1 = new DataTable();
                 // Lists only issues recorded on the chosen date.
                 da = new OleDbDataAdapter("Select * from tblIssuedItem  WHERE  DateOFIssued = #" + idate + "#", Util.CON);

@@ -124,8 +124,8 @@ namespace TORRAVIO
         private void print()
         {
             // Unlike the Show path, this query uses a numeric month format.
-            string fdate = Convert.ToDateTime(txtDate.Text).ToString("MM/dd/yyyy");
-            string tdate = Convert.ToDateTime(txtDateTo.Text).ToString("MM/dd/yyyy");
+            string fdate = Convert.ToDateTime(txtDate.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            string tdate = Convert.ToDateTime(txtDateTo.Text).ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             double amt = 0;
             DataTable dtItem = Util.SelectParticular("tblTranmaster", "ID,BillNo,BillDate,GrandTotal,Trantype", "(BillDate >= #" + fdate + "# and BillDate <= #" + tdate + "#) and Trantype in(" + 2 + "," + 3 + ")");
             if (dtItem.Rows.Count > 0)

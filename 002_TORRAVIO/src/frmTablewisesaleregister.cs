@@ -112,8 +112,8 @@ namespace TORRAVIO
 
         private void ShowReport()
         {
-            string fdate = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy");
-            string tdate = Convert.ToDateTime(txtDateTo.Text).ToString("MMM/dd/yyyy");
+            string fdate = Convert.ToDateTime(txtDate.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            string tdate = Convert.ToDateTime(txtDateTo.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
              double amt = 0;
             // This is the same range and type filter as the full register, narrowed to the
             // selected table. TblID stays 0 until a table is clicked.

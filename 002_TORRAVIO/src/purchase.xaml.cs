@@ -91,8 +91,8 @@ public partial class PURCHASE : FormWindow
             {
                 // The dates become literals between # marks in the filter. The month is written as
                 // a name so day and month cannot be swapped.
-                string value = Convert.ToDateTime(dateTimePicker2.Text).ToString("MMM/dd/yyyy");
-                string value2 = Convert.ToDateTime(dateTimePicker1.Text).ToString("MMM/dd/yyyy");
+                string value = Convert.ToDateTime(dateTimePicker2.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+                string value2 = Convert.ToDateTime(dateTimePicker1.Text).ToString("MMM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
                 dataTable = Util.SelectParticular("tblRowMaterial tr,tblitem Ti", " tr.item_Description AS NAME,tr.UNIT,Ti.Rate,tr.Qty ,tr.DateOfPurchase AS [DATE],tr.Amount,tr.CgstAmount,tr.SgstAmount,VATAMOUNT,tr.Total as GrandTotal", "(tr.DateOfPurchase >= #" + value + "# and tr.DateOfPurchase <= #" + value2 + "#) and Ti.ID = tr.item_Code");
             }
             // Shop-wise is checked after date-wise and would replace its result. The check
