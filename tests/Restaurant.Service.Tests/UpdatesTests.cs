@@ -51,6 +51,22 @@ public class UpdatesTests : ServiceJobTests
         Assert.Contains("This server has version", Site.Refusal(() => g.GetUpdatePackage("0.0.1", 0, 1024)));
     }
 
+    [Fact]
+    public void An_updater_result_that_does_not_read_is_dropped_and_billing_goes_on()
+    {
+        var folder = NewDatabase();
+        var updates = Path.Combine(folder, "Updates");
+        Directory.CreateDirectory(updates);
+        File.WriteAllText(Path.Combine(updates, "update-state.json"), "{\"Phase\":\"Installing\"}");
+        File.WriteAllText(Path.Combine(updates, "update-result.json"), "{ cut off");
+        using var host = new ServiceHost(folder, "--Updates:TickSeconds=1");
+        var g = host.Local();
+        for (int i = 0; i < 100 && g.GetUpdateStatus(false).Phase == "Installing"; i++) Thread.Sleep(200);
+        Assert.Equal("Idle", g.GetUpdateStatus(false).Phase);
+        Assert.False(File.Exists(Path.Combine(updates, "update-result.json")));
+        g.BeginTransaction(g.OpenConnection());
+    }
+
     /// <summary>A release feed served on 127.0.0.1, signed with no key the program knows.</summary>
     sealed class Feed : IDisposable
     {
