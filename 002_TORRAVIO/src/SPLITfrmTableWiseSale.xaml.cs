@@ -1930,7 +1930,7 @@ namespace TORRAVIO
             if (e.ColumnIndex == 0)
             {
                 short custID = Convert.ToInt16(dataGridView1.Rows[e.RowIndex].Cells[1].Value);
-                int iOrderID = Convert.ToInt16(dataGridView1.Rows[e.RowIndex].Cells[2].Value);
+                int iOrderID = Convert.ToInt32(dataGridView1.Rows[e.RowIndex].Cells[2].Value);
                 string i_teor = dataGridView1.Rows[e.RowIndex].Cells[3].Value.ToString();
                 frmKot frmKOT = new frmKot(custID, iOrderID, i_teor);
                 this.Close();

@@ -1499,7 +1499,7 @@ namespace TORRAVIO
             if (e.ColumnIndex == 0)
             {
                 short partnerid = Convert.ToInt16(dataGridView1.Rows[e.RowIndex].Cells[1].Value);
-                int orderid = Convert.ToInt16(dataGridView1.Rows[e.RowIndex].Cells[2].Value);
+                int orderid = Convert.ToInt32(dataGridView1.Rows[e.RowIndex].Cells[2].Value);
                 string phone = dataGridView1.Rows[e.RowIndex].Cells[3].Value.ToString();
                 frmKot kot = new frmKot(partnerid, orderid, phone);
                 this.Close();
