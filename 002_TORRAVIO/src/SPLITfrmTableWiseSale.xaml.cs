@@ -1116,10 +1116,11 @@ namespace TORRAVIO
             }
             catch (Exception ex)
             {
-                // Rollback after a commit would throw. Here it is reached only when the failure
-                // came before Commit.
+                // A transaction already committed (the failure came after Commit) is left as it is.
                 if (tran != null)
-                    tran.Rollback();
+                {
+                    try { tran.Rollback(); } catch (InvalidOperationException) { }
+                }
                 MessageBox.Show(ex.ToString());
             }
             finally

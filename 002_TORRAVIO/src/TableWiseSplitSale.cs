@@ -884,7 +884,9 @@ namespace TORRAVIO
             catch (Exception ex)
             {
                 if (tran != null)
-                    tran.Rollback();
+                {
+                    try { tran.Rollback(); } catch (InvalidOperationException) { }
+                }
                 MessageBox.Show(ex.ToString());
             }
             finally

@@ -255,7 +255,7 @@ namespace TORRAVIO
 			}
 			catch (Exception ex)
 			{
-				if (tran != null) { tran.Rollback(); }
+				if (tran != null) { try { tran.Rollback(); } catch (InvalidOperationException) { } }
 				MessageBox.Show(ex.ToString());
 			}
 			finally
