@@ -105,7 +105,7 @@ namespace TORRAVIO.Data
                 catch (Exception error) when (error is CommunicationException || error is TimeoutException)
                 {
                     lock (Sync) { Reset(); }
-                    if (attempt == 0 && (error is EndpointNotFoundException || error is CommunicationObjectFaultedException || error is CommunicationObjectAbortedException))
+                    if (attempt == 0 && error is not TimeoutException)
                         continue;
                     throw new GatewayException("Cannot reach the RetailKey Dine server at " + EndpointAddress + ". " + error.Message, error);
                 }
