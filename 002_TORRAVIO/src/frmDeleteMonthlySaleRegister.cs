@@ -259,6 +259,7 @@ public partial class frmDeleteMonthlySaleRegister : FormWindow
 				dataTable2.Rows.Add(Array.Empty<object>());
 				dataTable2.Rows[dataTable2.Rows.Count - 1]["ID"] = dataTable.Rows[i][0]?.ToString();
 				dataTable2.Rows[dataTable2.Rows.Count - 1]["Bill No"] = dataTable.Rows[i][1]?.ToString();
+				dataTable2.Rows[dataTable2.Rows.Count - 1]["Bill Date"] = dataTable.Rows[i][2]?.ToString().Split(' ')[0];
 				dataTable2.Rows[dataTable2.Rows.Count - 1]["rate"] = dataTable.Rows[i][3]?.ToString();
 				dataTable2.Rows[dataTable2.Rows.Count - 1]["discountamount"] = dataTable.Rows[i][4]?.ToString();
 				dataTable2.Rows[dataTable2.Rows.Count - 1]["taxamount"] = dataTable.Rows[i][5]?.ToString();
@@ -573,29 +574,40 @@ public partial class frmDeleteMonthlySaleRegister : FormWindow
 				// The audit write and all four statements are enlisted in the same transaction, so
 				// a bill's audit entry, its backup copies and its deletion commit together.
 				tran = Util.CON.BeginTransaction();
-				Inventory.BillStock.AuditDeletion(Util.CON, tran, result, empty2);
-				// The master row is copied to its backup table before it is deleted. The backup
-				// insert must stay ahead of the delete, or the copy would select nothing.
-				Cmd = new OleDbCommand("Insert into Backup_tblTranMaster select * from tblTranMaster where ID=" + result, Util.CON);
-				Cmd.Transaction = tran;
-				Cmd.ExecuteNonQuery();
-				Cmd.Cancel();
-				Cmd = new OleDbCommand("delete from tblTranMaster where ID=" + result, Util.CON);
-				Cmd.Transaction = tran;
-				Cmd.ExecuteNonQuery();
-				Cmd.Cancel();
-				// The detail lines are backed up and removed by TranID after the master row. Both
-				// pairs share the transaction, so the order between master and detail has no
-				// visible effect once committed.
-				Cmd = new OleDbCommand("Insert into Backup_tblTranDetail select * from tblTranDetail where TranID=" + result, Util.CON);
-				Cmd.Transaction = tran;
-				Cmd.ExecuteNonQuery();
-				Cmd.Cancel();
-				Cmd = new OleDbCommand("delete from tblTranDetail where TranID=" + result, Util.CON);
-				Cmd.Transaction = tran;
-				Cmd.ExecuteNonQuery();
-				Cmd.Cancel();
-				tran.Commit();
+				try
+				{
+					Inventory.BillStock.AuditDeletion(Util.CON, tran, result, empty2);
+					// The master row is copied to its backup table before it is deleted. The backup
+					// insert must stay ahead of the delete, or the copy would select nothing.
+					Cmd = new OleDbCommand("Insert into Backup_tblTranMaster select * from tblTranMaster where ID=" + result, Util.CON);
+					Cmd.Transaction = tran;
+					Cmd.ExecuteNonQuery();
+					Cmd.Cancel();
+					Cmd = new OleDbCommand("delete from tblTranMaster where ID=" + result, Util.CON);
+					Cmd.Transaction = tran;
+					Cmd.ExecuteNonQuery();
+					Cmd.Cancel();
+					// The detail lines are backed up and removed by TranID after the master row. Both
+					// pairs share the transaction, so the order between master and detail has no
+					// visible effect once committed.
+					Cmd = new OleDbCommand("Insert into Backup_tblTranDetail select * from tblTranDetail where TranID=" + result, Util.CON);
+					Cmd.Transaction = tran;
+					Cmd.ExecuteNonQuery();
+					Cmd.Cancel();
+					Cmd = new OleDbCommand("delete from tblTranDetail where TranID=" + result, Util.CON);
+					Cmd.Transaction = tran;
+					Cmd.ExecuteNonQuery();
+					Cmd.Cancel();
+					tran.Commit();
+				}
+				catch (Exception ex)
+				{
+					// The failed bill's audit, copies and deletion are undone; the bills after it
+					// are left untouched.
+					tran.Rollback();
+					MessageBox.Show(ex.Message);
+					break;
+				}
 				// Stock is resynced after every committed bill, not once per batch.
 				Inventory.BillStock.SyncQuietly();
 			}
@@ -630,7 +642,7 @@ public partial class frmDeleteMonthlySaleRegister : FormWindow
 			// Column 11 is taken to be the DELETE button column, which is appended after the
 			// query's eleven columns. Changing the select list in print1, printCASH or printBANK
 			// moves the button and breaks this index.
-			if (e.ColumnIndex == 11)
+			if (e.ColumnIndex == 11 && index >= 0)
 			{
 				// Red is the only record of which rows are selected. btnExport_Click reads the
 				// same colour, so toggling here selects or deselects a bill.

@@ -284,8 +284,8 @@ namespace TORRAVIO
                 // available" message.
                 if (valQty() != "")
                 {
-                    // The issue date is written in dd/MM/yyyy form.
-                    DateTime dt1 = System.DateTime.Now.Date; string itoday = dt1.ToString("dd/MM/yyyy");
+                    // The issue date is written as a #MM/dd/yyyy# literal, as the issue list reads it.
+                    DateTime dt1 = System.DateTime.Now.Date; string itoday = dt1.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
                     iSelectedValue = cmbBoxIssueItem.GetItemText(cmbBoxIssueItem.SelectedItem).ToString();
                     string iItemName = iSelectedValue.Replace("'", "''");
                     string iIssuedUnit = txtIssuedUnit.Text.Replace("'", "''");
@@ -293,7 +293,7 @@ namespace TORRAVIO
                     int iIssueQty = Convert.ToInt32(txtIsuueQty.Text);
                     if (btnIssue.Content.ToString() == "ISSUE")
                     {
-                        string iStr = "insert into tblIssuedItem ([ItemCode],[Unit],[IssuedQty],[item_Name],[DateOFIssued]) values(" + iIssueCode.ToString() + ",'" + iIssuedUnit + "'," + iIssueQty.ToString() + ",'" + iItemName + "','" + itoday + "')";
+                        string iStr = "insert into tblIssuedItem ([ItemCode],[Unit],[IssuedQty],[item_Name],[DateOFIssued]) values(" + iIssueCode.ToString() + ",'" + iIssuedUnit + "'," + iIssueQty.ToString() + ",'" + iItemName + "',#" + itoday + "#)";
                         if (Util.CON.State == ConnectionState.Closed) { Util.CON.Open(); }
                         Cmd = new OleDbCommand(iStr, Util.CON); Cmd.ExecuteNonQuery(); MessageBox.Show("ITEM ISSUED"); Re_Fresh();
                     }
@@ -398,6 +398,7 @@ namespace TORRAVIO
                 }
                 else { d1.Clear(); d1 = Util.SelectParticular("tblRowMaterial", "sum(qty)", "Item_Code =" + iItem.ToString()); txtAvailqty.Text = d1.Rows[0][0].ToString(); }
             }
+            else { txtAvailqty.Clear(); txtIssueCode.Clear(); }
         }
 
         private void txtFilter_TextChanged(object sender, TextChangedEventArgs e)
@@ -526,8 +527,8 @@ namespace TORRAVIO
         public string GenerateQuery2()
         {
             string idate = string.Empty; string iitem = string.Empty;
-            // Both query builders format the filter date as dd/MM/yyyy inside the # literal.
-            DateTime dt = dtpickerFilter.Value; idate = dt.ToString("dd/MM/yyyy");
+            // Both query builders format the filter date as MM/dd/yyyy inside the # literal.
+            DateTime dt = dtpickerFilter.Value; idate = dt.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             iitem = cmbfilterItem.GetItemText(cmbfilterItem.SelectedItem).ToString().Replace("'", "''");
             // Each combination of the two filters gives its own WHERE text. When neither filter is
             // on, an empty string is returned.
@@ -539,7 +540,7 @@ namespace TORRAVIO
         public string GenerateQuery()
         {
             string idate = string.Empty; string iitem = string.Empty;
-            DateTime dt = dtpickerFilter.Value; idate = dt.ToString("dd/MM/yyyy");
+            DateTime dt = dtpickerFilter.Value; idate = dt.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             iitem = cmbfilterItem.GetItemText(cmbfilterItem.SelectedItem).ToString().Replace("'", "''");
             // Same filter logic as GenerateQuery2, applied to the purchase columns.
             if (chkByDate.IsChecked == true && chkByName.IsChecked == true) { return "DateOfPurchase =#" + idate + "# and [item_Description] ='" + iitem + "'"; }

@@ -155,7 +155,7 @@ namespace TORRAVIO
             dt_main1.Columns.Add("GrandTotal");
             dt_main1.Columns.Add("TaxName");
             dt_main1.Columns.Add("TaxAmount", typeof(double));
-            double hsncodetax = 0, vatamt = 0, vatpertax = 0, final = 0, server = 0;
+            double hsncodetax = 0, vatamt = 0, vatpertax = 0, final = 0, server = 0, vatline = 0;
             double getvat = 0; double cgstbase = 0;
             double servchargegst = 0;
             // The discount lines are printed when there is a discount percent or when
@@ -276,6 +276,7 @@ namespace TORRAVIO
                                 break;
                         }
                         vatamt = Math.Round((totalamount * percenttax) / 100, 2);
+                        vatline = vatamt;
                         vatpertax = totalamount;
                         dt_main1.Rows.Add(new object[] { });
                         dt_main1.Rows[dt_main1.Rows.Count - 1]["TaxName"] = "VAT @ " + percenttax + "% on " + Math.Round(vatpertax, 2);
@@ -396,10 +397,9 @@ namespace TORRAVIO
                 if (COUNT == 0)
                 {
                     dt_main1.Rows.Add(new object[] { });
-                    // On the VAT part, vatamt holds whichever tax line was worked out last, not a
-                    // sum of all tax lines. Math.Round rounds to the nearest even whole unit, so
-                    // 342.5 becomes 342.
-                    dt_main1.Rows[dt_main1.Rows.Count - 1]["GrandTotal"] = Math.Round(((dis - Convert.ToDouble(txtdisamt.Text)) + Convert.ToDouble(SERV.Text) + Convert.ToDouble(servgst.Text) + vatamt + kotOtherTotal)).ToString("0.00");
+                    // On the VAT part, the VAT line and any SGST and CGST lines are all added.
+                    // Math.Round rounds to the nearest even whole unit, so 342.5 becomes 342.
+                    dt_main1.Rows[dt_main1.Rows.Count - 1]["GrandTotal"] = Math.Round(((dis - Convert.ToDouble(txtdisamt.Text)) + Convert.ToDouble(SERV.Text) + Convert.ToDouble(servgst.Text) + vatline + final * 2 + kotOtherTotal)).ToString("0.00");
                 }
                 else
                 {

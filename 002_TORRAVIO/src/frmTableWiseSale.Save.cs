@@ -348,15 +348,18 @@ namespace TORRAVIO
 			dtgstamount.Rows[dtgstamount.Rows.Count - 1]["TaxAmount"] = gtotal.ToString("0.00");
 			if (dt2.Rows.Count > 0)
 			{
+				double discounttotal = 0;
 				for (int discount = 0; discount <= dt2.Rows.Count - 1; discount++)
 				{
 					dtgstamount.Rows.Add();
 					dtgstamount.Rows[dtgstamount.Rows.Count - 1]["TaxName"] = "Dis " + dt2.Rows[discount]["DiscountPer"].ToString() + "% on " + dt2.Rows[discount]["Amount"].ToString();
 					dtgstamount.Rows[dtgstamount.Rows.Count - 1]["TaxAmount"] = dt2.Rows[discount]["DiscountAmount"].ToString();
+					discounttotal += Convert.ToDouble(dt2.Rows[discount]["DiscountAmount"].ToString());
 					
-					if (cgstamt > 0)
+					// The whole bill's CGST and SGST follow the last discount line, once.
+					if (cgstamt > 0 && discount == dt2.Rows.Count - 1)
 					{
-						netamt = totalnetamt - Convert.ToDouble(dt2.Rows[discount]["DiscountAmount"].ToString());
+						netamt = totalnetamt - discounttotal;
 						dtgstamount.Rows.Add();
 						dtgstamount.Rows[dtgstamount.Rows.Count - 1]["TaxName"] = "CGST @ 9% on Rs. " + netamt.ToString("0.00");
 						dtgstamount.Rows[dtgstamount.Rows.Count - 1]["TaxAmount"] = cgstamt.ToString("0.00");

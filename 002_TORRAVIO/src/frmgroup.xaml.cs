@@ -202,18 +202,18 @@ namespace TORRAVIO
                     return;
                 }
                 else {
-                    // In update mode, the stored file is replaced only when the file named in the
-                    // row exists. Otherwise photoid keeps the value it already had.
+                    // In update mode, the file named in the row is deleted when it exists, and the
+                    // picture is saved under the group's id.
                     DataTable ch = Util.SelectParticular("tblGroup", "groupimage", ("ID=" 
                                         + DID.ToString()));
                     string path = (ImageHelper.ImageFolder("GroupImage") + (@"\" 
                                     + ch.Rows[0]["groupimage"].ToString()));
                     if (File.Exists(path)) {
                         File.Delete(path);
-                        SaveImage(pictureBox1.Source, (ImageHelper.ImageFolder("GroupImage") + (@"\" 
-                                            + (DID.ToString() + ".jpg"))));
-                        photoid = (DID.ToString() + ".jpg");
                     }
+                    SaveImage(pictureBox1.Source, (ImageHelper.ImageFolder("GroupImage") + (@"\" 
+                                        + (DID.ToString() + ".jpg"))));
+                    photoid = (DID.ToString() + ".jpg");
                 }
             }
         }

@@ -214,14 +214,15 @@ namespace TORRAVIO
                 {
                     // The percentage is written as a bare number in the SQL text, so it is
                     // formatted with the invariant culture's decimal point.
-                    cmd = new OleDbCommand("insert into tblTax_Rate(HSNCode,TaxCode,TaxPercentage,CreateUser,CreationDate) VALUES (" + Convert.ToInt32(cmbHSNCode.SelectedValue).ToString() + "," + Convert.ToInt32(cmbTaxCode.SelectedValue).ToString() + ", " + Convert.ToDecimal(txtTaxPercentage.Text.Trim()).ToString(CultureInfo.InvariantCulture) + "," + ClsUtility.LoginAutoID + ",'" + DateTime.Now.ToString() + "')", util.CON);
+                    cmd = new OleDbCommand("insert into tblTax_Rate(HSNCode,TaxCode,TaxPercentage,EffectiveDate,CreateUser,CreationDate) VALUES (" + Convert.ToInt32(cmbHSNCode.SelectedValue).ToString() + "," + Convert.ToInt32(cmbTaxCode.SelectedValue).ToString() + ", " + Convert.ToDecimal(txtTaxPercentage.Text.Trim()).ToString(CultureInfo.InvariantCulture) + ",?," + ClsUtility.LoginAutoID + ",'" + DateTime.Now.ToString() + "')", util.CON);
                     cmd.Transaction = tran;
                 }
                 else if (btnSave.Text == "&Update")
                 {
-                    cmd = new OleDbCommand("Update tblTax_Rate set [HSNCode]=" + Convert.ToInt32(cmbHSNCode.SelectedValue).ToString() + ",[TaxCode]=" + Convert.ToInt32(cmbTaxCode.SelectedValue).ToString() + ",[TaxPercentage]=" + Convert.ToDecimal(txtTaxPercentage.Text.Trim()).ToString(CultureInfo.InvariantCulture) + ",[ModifyUser]=" + ClsUtility.LoginAutoID + ",[ModificationDate]='" + DateTime.Now.ToString() + "' where ID=" + ID, util.CON);
+                    cmd = new OleDbCommand("Update tblTax_Rate set [HSNCode]=" + Convert.ToInt32(cmbHSNCode.SelectedValue).ToString() + ",[TaxCode]=" + Convert.ToInt32(cmbTaxCode.SelectedValue).ToString() + ",[TaxPercentage]=" + Convert.ToDecimal(txtTaxPercentage.Text.Trim()).ToString(CultureInfo.InvariantCulture) + ",[EffectiveDate]=?,[ModifyUser]=" + ClsUtility.LoginAutoID + ",[ModificationDate]='" + DateTime.Now.ToString() + "' where ID=" + ID, util.CON);
                     cmd.Transaction = tran;
                 }
+                cmd.Parameters.AddWithValue("EffectiveDate", dtpEffectivedate.Value.Date);
                 // Any failure here or at Commit goes to the catch, which rolls back so no partial
                 // change remains.
                 cmd.ExecuteNonQuery();

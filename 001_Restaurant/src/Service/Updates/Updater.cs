@@ -141,10 +141,11 @@ public static class Updater
                 Msi("/x " + job.TargetProductCode + " /qn /norestart REBOOT=ReallySuppress",
                     "remove-" + job.TargetVersion);
         }
-        // 2. the database goes back only when no bill was saved since the pre-update backup
+        // 2. the database goes back only when no bill was saved since the pre-update backup; the
+        // service is stopped first, so no bill is written while the counts are compared
+        StopServiceAndWait();
         var databaseNote = RestoreIfUnchanged(job);
         // 3. put the previous version back from its own MSI
-        StopServiceAndWait();
         var msi = Msi("/i \"" + job.PreviousPackage + "\" /qn /norestart REBOOT=ReallySuppress " +
                       "MSIRESTARTMANAGERCONTROL=Disable" +
                       (job.Features.Length > 0 ? " ADDLOCAL=" + job.Features : ""),
